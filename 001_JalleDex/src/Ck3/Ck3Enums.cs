@@ -1,0 +1,57 @@
+namespace JalleDex.Ck3;
+
+public enum Ck3PendingEventsStatus
+{
+    Read,
+    Busy,
+    Unreadable,
+}
+
+public enum CombatEntryOutcome
+{
+    Found,
+    NotPresent,
+    Unreadable,
+}
+
+public enum LedgerRowKind
+{
+    Unknown,
+    Knight,
+    MenAtArms,
+    Levy,
+}
+
+public enum PlayerClaim
+{
+    None,
+    Owns,
+    Commands,
+}
+
+public enum RealmParticipantSource
+{
+    SideIdentity,
+    ArmyOwner,
+    ArmyCommander,
+    LevyLord,
+}
+
+public enum RegimentKind
+{
+    MenAtArms,
+    Levy,
+    Champion,
+}
+
+/// <summary>
+/// Declared lowest to highest, so comparing values follows rank.
+/// </summary>
+public enum TitleTier
+{
+    Barony,
+    County,
+    Duchy,
+    Kingdom,
+    Empire,
+}

@@ -1,0 +1,36 @@
+namespace JalleDex.Core.Ck3
+{
+    public enum DisplayedArmsRoute
+    {
+      OwnArms,
+      HolderHouse,
+      Liege,
+      Unknown
+    }
+
+    public enum DuelButtonState { Hidden, Lit, Greyed }
+
+    /// <summary>
+    /// Unhurt is 0, so each WoundedN level has the value N: Wounded2 is 2. Maimed is 4.
+    /// </summary>
+    public enum FateState
+    {
+      Unhurt,
+      Wounded1,
+      Wounded2,
+      Wounded3,
+      Maimed,
+      Killed,
+      Incapable
+    }
+
+    public enum PrisonType { HouseArrest, Dungeon }
+
+    public enum LiveCoatOfArmsReadOutcome
+    {
+      NotAttempted,
+      Read,
+      Unreadable,
+      Incomplete
+    }
+}

@@ -1,0 +1,69 @@
+using System.Buffers.Binary;
+
+namespace JalleDex.Orchestration;
+
+/// <summary>Defines the layer roles of Bannerlord banner textures.</summary>
+public enum BannerlordBannerAssetRole
+{
+    /// <summary>Background</summary>
+    Background,
+    /// <summary>Emblem</summary>
+    Emblem,
+}
+
+/// <summary>
+/// Enumerates the banner texture families.
+/// </summary>
+public enum Ck3BannerTextureFamily
+{
+    /// <summary>Represents a solid color banner.</summary>
+    Solid,
+    /// <summary>Banner with a raven design.</summary>
+    Raven,
+    /// <summary>Banner with a ship design.</summary>
+    Ship,
+    /// <summary>Banner with vertical stripes.</summary>
+    VerticalStripes,
+}
+
+/// <summary>Realm banner era.</summary>
+public enum Ck3RealmBannerEra
+{
+    /// <summary>Early era.</summary>
+    Early,
+    /// <summary>Late era.</summary>
+    Late,
+}
+
+/// <summary>Realm banner culture.</summary>
+public enum Ck3RealmBannerCulture
+{
+    /// <summary>Base culture.</summary>
+    Base,
+    /// <summary>Norse culture.</summary>
+    Norse,
+    /// <summary>Norman culture.</summary>
+    Norman,
+}
+
+/// <summary>Resolves Bannerlord banner colors and icons.</summary>
+public interface IBannerlordBannerArt
+{
+    /// <summary>Resolves color.</summary>
+    bool TryColor(int colorId, out BannerlordRgb color);
+    /// <summary>Resolves icon.</summary>
+    bool TryIcon(int iconId, out DdsImage atlas, out int textureIndex);
+}
+
+/// <summary>
+/// Where realm banner packs are available.
+/// </summary>
+public enum Ck3RealmBannerPackSources
+{
+    /// <summary>No source.</summary>
+    Neither = 0,
+    /// <summary>The base game.</summary>
+    BaseGame = 1,
+    /// <summary>Files.</summary>
+    Files = 2,
+}

@@ -1,0 +1,10 @@
+namespace JalleDex.Orchestration.Installs;
+
+/// <summary>
+/// Declaration order sets the values: Ck3 is 0, Bannerlord 1.
+/// </summary>
+public enum InstalledGame
+{
+    Ck3,
+    Bannerlord,
+}
