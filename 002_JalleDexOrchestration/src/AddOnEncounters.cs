@@ -2,8 +2,6 @@ using System.Xml;
 using System.Text.Json;
 using JalleDex.Core.Battlefield;
 using JalleDex.Core.Contract;
-using JalleDex.Core.Roster;
-using JalleDex.Core.Roster.Ck3Convert;
 using JalleDex.Ck3;
 using JalleDex.Orchestration.ShogunsBlade;
 

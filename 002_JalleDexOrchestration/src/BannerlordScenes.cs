@@ -6,19 +6,6 @@ using JalleDex.Core.Battlefield;
 
 namespace JalleDex.Orchestration;
 
-/// <summary>A Bannerlord <c>&lt;Scene&gt;</c>, one ground a battle may be fought on.</summary>
-/// <param name="Id">The scene asset's name.</param>
-/// <param name="Name">Its display name (empty for campaign scenes).</param>
-/// <param name="Terrain">The ground's terrain.</param>
-/// <param name="RandomTerrainVariant">True for a generic terrain scene.</param>
-/// <param name="IsSiegeMap">True for a siege ground.</param>
-/// <param name="IsVillageMap">True for a village ground.</param>
-/// <param name="Ground">The biome this ground stands for (<c>"plain"</c>,
-/// <c>"hills"</c>, ...), or <c>null</c> when none was recorded.</param>
-public sealed record BattleScene(
-    string Id, string Name, TerrainKind Terrain, bool RandomTerrainVariant,
-    bool IsSiegeMap, bool IsVillageMap, string? Ground = null);
-
 /// <summary>
 /// Reads the battle grounds the installed Bannerlord modules declare.
 /// </summary>

@@ -26,4 +26,13 @@ public sealed record BattleScene(string Id, string Name, TerrainKind Terrain, bo
     /// The ground this scene is set in, where known; null where nothing says.
     /// </summary>
     public string? Ground { get; init; }
+
+    /// <summary>A Bannerlord <c>&lt;Scene&gt;</c> as BannerlordScenes reads it: a generic terrain scene serves the open field.</summary>
+    public BattleScene(string Id, string Name, TerrainKind Terrain, bool RandomTerrainVariant,
+        bool IsSiegeMap, bool IsVillageMap, string? Ground = null)
+        : this(Id, Name, Terrain, RandomTerrainVariant, IsSiegeMap, IsVillageMap) => this.Ground = Ground;
 }
+
+/// <summary>The scene chosen for a fight: its id and terrain, why it was chosen, and the name and ground it is told by.</summary>
+public sealed record ChosenScene(string SceneId, TerrainKind Terrain, string Why, bool Naval = false,
+    string? Name = null, string? Ground = null);

@@ -3,7 +3,6 @@ using JalleDex.Core.Battlefield;
 using JalleDex.Ck3;
 using JalleDex.Core.Contract;
 using JalleDex.Core.Localization;
-using JalleDex.Heraldry;
 
 namespace JalleDex.Orchestration;
 

@@ -14,6 +14,9 @@ public sealed record EuropeanFieldPool(
     string SourceGroup,
     IReadOnlyList<BattleScene> Scenes);
 
+/// <summary>One region's fixed shortlist of scene ids, before it meets the installed game.</summary>
+public sealed record EuropeanFieldSceneCatalogue(string Region, string SourceGroup, IReadOnlyList<string> SceneIds);
+
 public static class EuropeanFieldScenes
 {
     private sealed record RegionPool(string Region, string SourceGroup, HashSet<string> SceneIds);

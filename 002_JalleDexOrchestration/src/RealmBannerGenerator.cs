@@ -1,10 +1,8 @@
-using JalleDex.Bannerlord;
 using JalleDex.Ck3;
 using JalleDex.Core;
 using JalleDex.Core.Ck3;
 using JalleDex.Core.Contract;
 using JalleDex.Core.Mapping;
-using JalleDex.Heraldry;
 
 namespace JalleDex.Orchestration;
 

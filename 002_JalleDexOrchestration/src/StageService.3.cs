@@ -3,7 +3,6 @@ using JalleDex.Core.Battlefield;
 using JalleDex.Core.Ck3;
 using JalleDex.Core.Contract;
 using JalleDex.Core.Mapping;
-using JalleDex.Core.Platform;
 using JalleDex.Orchestration.CultureFlavour;
 using JalleDex.Ck3;
 using BoutsAuthority = JalleDex.Ck3.Ck3TournamentBouts;

@@ -2,7 +2,6 @@ using System.Globalization;
 using JalleDex.Core;
 using JalleDex.Core.Contract;
 using JalleDex.Core.Mapping;
-using JalleDex.Core.Bannerlord;
 using JalleDex.Core.Battlefield;
 using JalleDex.Core.Ck3;
 using JalleDex.Ck3;

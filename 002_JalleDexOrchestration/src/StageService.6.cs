@@ -8,7 +8,6 @@ using JalleDex.Core.Battlefield;
 using JalleDex.Core.Battlefield.CommanderTactics;
 using JalleDex.Core.Ck3;
 using JalleDex.Core.Contract;
-using JalleDex.Heraldry;
 
 namespace JalleDex.Orchestration;
 

@@ -3,12 +3,8 @@ using JalleDex.Core.Battlefield;
 using JalleDex.Core.Battlefield.CommanderTactics;
 using JalleDex.Core.Contract;
 using JalleDex.Core.Ck3;
-using JalleDex.Core.Files;
-using JalleDex.Core.Handoff;
-using JalleDex.Core.Map;
 using JalleDex.Core.Mapping;
 using JalleDex.Ck3;
-using JalleDex.Heraldry;
 
 namespace JalleDex.Orchestration;
 

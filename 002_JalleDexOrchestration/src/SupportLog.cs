@@ -3,7 +3,6 @@ using System.Text.Json.Serialization.Metadata;
 using JalleDex.Core;
 using JalleDex.Core.Ck3;
 using JalleDex.Core.Contract;
-using JalleDex.Heraldry;
 
 namespace JalleDex.Orchestration;
 

@@ -4,7 +4,7 @@ namespace JalleDex.Core
     /// This type has no explicit values, so NeedsRebuilding is 0 and becomes the value of any field
     /// left unset.
     /// </summary>
-    public enum AddOnNotReady { NeedsRebuilding, NeedsPreparing, NotBuilt, NotPrepared, KitsNeedAModule }
+    public enum AddOnNotReady { NeedsRebuilding, NeedsPreparing, NotBuilt, NotPrepared, KitsNeedAModule, MissingNeeds, LateNeedsOlderTroops, NotInThisVersion }
 
     public enum AgentPresenceVerdict { Watching, Blind, BlindButPinned, OlderAgent }
 
@@ -42,8 +42,6 @@ namespace JalleDex.Core
     public enum FightOperationBlock { None, Fighting, PreparingEquipment, RealmBanners }
 
     public enum IssueSeverity { Info, Warning, Error }
-
-    public enum ModuleEvidence { RunningGame, Launcher, Unknown }
 
     // What is displayed must say whether its source can be trusted.
     public enum DisplayedBattleVerdict { Trust, NoWindow, CannotTell, PanelShut }

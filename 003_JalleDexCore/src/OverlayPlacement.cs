@@ -137,7 +137,7 @@ namespace JalleDex.Core
         {
             // Both duel anchors go one way, and every other anchor, the siege panel included, goes
             // the other.
-            return anchor == OverlayAnchor.DuelMove || anchor == OverlayAnchor.DuelBout ? -1 : 1;
+            return anchor == OverlayAnchor.DuelWindow || anchor == OverlayAnchor.BoutScreen ? -1 : 1;
         }
     }
 }

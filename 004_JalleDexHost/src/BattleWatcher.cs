@@ -299,7 +299,7 @@ public sealed partial class BattleWatcher : IDisposable
                 ? LookAtTheDuels(_status.Player, ofHis, panels)
                 : Duelling.Of(_status);
             var duelDiffers = duelling.DiffersFrom(_status);
-            SiegeWait wait = heldSiege is null ? SiegeWait.Open : _siegeWait;
+            SiegeWait wait = heldSiege is null ? SiegeWait.None : _siegeWait;
             // The status is replaced as a whole new record through the volatile field, and
             // PanelChanged fires only when something the panel watch sees has changed.
             if (panels.Battle != _status.Panel || panels.Siege != _status.SiegePanel
@@ -480,7 +480,7 @@ public sealed partial class BattleWatcher : IDisposable
             EventWindowPanel: panels.EventWindow,
             EventShownPanel: panels.EventShown,
             ActivityPanel: panels.Activity,
-            SiegeWait: live_siege is null ? SiegeWait.Open : _siegeWait);
+            SiegeWait: live_siege is null ? SiegeWait.None : _siegeWait);
         // _announcedReady is cleared only by Reset, so Ready fires once until the next Reset, not
         // on every reconnect.
         if (player is not null && !_announcedReady)
@@ -1153,6 +1153,54 @@ public sealed partial class BattleWatcher : IDisposable
         }
     }
 
+    /// <summary>
+    /// Attaches to a running CK3 once it has settled and is past its menu, and starts watching its
+    /// panels. With no CK3 running, the status says nothing is connected.
+    /// </summary>
+    void Connect()
+    {
+        var found = Process.GetProcessesByName("ck3");
+        foreach (var other in found.Skip(1)) other.Dispose();
+        using var ck3 = found.FirstOrDefault();
+        if (ck3 is null)
+        {
+            if (_preparedPid != 0) ForgetTheProcess();
+            _status = BattleStatus.Idle;
+            Announce("CK3 is not running.");
+            return;
+        }
+        if (!ReadyToTry(ck3)) return;
+        switch (Prepare(ck3))
+        {
+            case Gate.AtMenu:
+                _status = BattleStatus.Idle;
+                Announce("CK3 is at its main menu. Nothing is read until a game is loaded.");
+                return;
+            case Gate.WaitForCatch:
+                Announce("Waiting for CK3 to hand over the player object as it builds the campaign.");
+                return;
+        }
+        _lastAttempt = DateTime.UtcNow;
+        _status = BattleStatus.Idle with { Connecting = true, Scan = _scan };
+        var problem = Ck3Session.TryOpen(out var session, new Straight(ReportScan), _locator);
+        if (session is null)
+        {
+            _status = BattleStatus.Trouble(problem!.Said);
+            Announce("CK3 could not be read: " + problem.Message);
+            // Each failed attempt waits longer before the next, up to 30 s; a reset starts again at 2 s.
+            _retryAfter = TimeSpan.FromSeconds(Math.Min(30, _retryAfter.TotalSeconds * 2));
+            return;
+        }
+        _retryAfter = TimeSpan.FromSeconds(2);
+        _session = session;
+        var date = session.Reader.CurrentDate();
+        _hoursAtTheAttach = date is not null && date.Status == Ck3CurrentDateStatus.Read ? date.Hours : null;
+        HostLog.Text("Connected to CK3.");
+        HostLog.Debug($"CK3 ATTACHED (pid {session.Pid}) in {session.OpenedIn.TotalSeconds:0.0} s.");
+        WarmTheMap(session.ExePath);
+        StartPanelDetector(session);
+    }
+
     bool ReadThePlayerList(Ck3Process process)
     {
         if (_preparedImage is null || _preparedBuild is null) return false;
@@ -1524,18 +1572,18 @@ public sealed partial class BattleWatcher : IDisposable
         var fighting = choice.Handle is { } chosen
             ? _mySieges.FirstOrDefault(s => s.Fights && s.Siege.Handle == chosen)
             : null;
-        _siegeWait = fighting is null ? SiegeWait.Open : WaitFor(fighting.Siege);
+        _siegeWait = fighting is null ? SiegeWait.None : WaitFor(fighting.Siege);
         // Each grey-button reason is said once per siege handle and wait kind.
-        if (siegePanel == PanelState.Open && choice.Handle is { } waiting && _siegeWait != SiegeWait.Open
+        if (siegePanel == PanelState.Open && choice.Handle is { } waiting && _siegeWait != SiegeWait.None
             && _siegeWaitSaid != (waiting, _siegeWait))
         {
             _siegeWaitSaid = (waiting, _siegeWait);
-            if (_siegeWait == SiegeWait.AfterLoad)
+            if (_siegeWait == SiegeWait.TheLoad)
                 HostLog.Message($"The Fight button is greyed: this siege was already on when your save loaded, and CK3 works out a holding's walls on its first day after a load. Let the game run a day and the button lights.");
             else
                 HostLog.Message($"The Fight button is greyed: the walls of this siege fell in Bannerlord, and CK3 hands the holding over on its next day. Let the game run a day.");
         }
-        if (siegePanel == PanelState.Open && choice.Handle is { } lit && _siegeWait == SiegeWait.Open
+        if (siegePanel == PanelState.Open && choice.Handle is { } lit && _siegeWait == SiegeWait.None
             && _siegeHandleSaid != lit)
         {
             _siegeHandleSaid = lit;
@@ -1592,7 +1640,7 @@ public sealed partial class BattleWatcher : IDisposable
 
     void ForgetTheSiege()
     {
-        _siegeWait = SiegeWait.Open;
+        _siegeWait = SiegeWait.None;
         _mySieges = Array.Empty<PlayerSiege>();
         _siegeRead = null;
         _siegesReadAt = DateTime.MinValue;
@@ -1639,7 +1687,7 @@ public sealed partial class BattleWatcher : IDisposable
                 null, DuelButtonState.Hidden, null,
                 null, DuelButtonState.Hidden, null,
                 null, DuelButtonState.Hidden, null,
-                PanelState.Unknown, PanelState.Unknown, PanelState.Unknown, SiegeWait.Open);
+                PanelState.Unknown, PanelState.Unknown, PanelState.Unknown, SiegeWait.None);
             return false;
         }
         return true;

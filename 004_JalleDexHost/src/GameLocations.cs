@@ -29,7 +29,7 @@ internal sealed class GameLocations
 
     // Where this game is, searching again from the remembered path and the
     // Steam roots. What was found is remembered.
-    internal GameInstall? Locate(InstalledGame game, bool deep)
+    internal GameInstall? Locate(InstalledGame game, bool deep = false)
     {
         lock (_gate)
         {

@@ -90,11 +90,11 @@ namespace JalleDex.Host
             if (_watcher.State.Ck3.Running)
             {
                 NativeWindows.Raise(_watcher.State.Ck3.Handle);
-                return new StartOutcome(Ok: false, "Crusader Kings III is already running.");
+                return new StartOutcome(Started: false, "Crusader Kings III is already running.");
             }
 
             GameInstall? install = Find(InstalledGame.Ck3);
-            if (install == null) return new StartOutcome(Ok: false, NotFound(InstalledGame.Ck3));
+            if (install == null) return new StartOutcome(Started: false, NotFound(InstalledGame.Ck3));
 
             // The first Steam root holding steam.exe is used. CK3 must still have been found
             // above, so with Steam present but CK3 missing the start fails.
@@ -110,7 +110,7 @@ namespace JalleDex.Host
                 // then opens the game is not checked.
                 string? failed = Launch(steam, applaunch, Path.GetDirectoryName(steam), null);
                 if (failed is null)
-                    return new StartOutcome(Ok: true,
+                    return new StartOutcome(Started: true,
                         "Starting Crusader Kings III through Steam. Its launcher will appear — click Play there, " +
                         "so your Paradox account and its DLC come with it.");
 
@@ -119,17 +119,17 @@ namespace JalleDex.Host
 
             // The fallback: its launcher, started directly.
             if (install.Launcher is null)
-                return new StartOutcome(Ok: false,
+                return new StartOutcome(Started: false,
                     "Crusader Kings III is installed but its launcher is missing (" +
                     Path.Combine(install.Root, "launcher", "dowser.exe") +
                     "), and Steam could not start it either. Verify the game's files in Steam.");
 
             string? launcherFailed = Launch(install.Launcher, null, Path.GetDirectoryName(install.Launcher), null);
             if (launcherFailed is not null)
-                return new StartOutcome(Ok: false,
+                return new StartOutcome(Started: false,
                     "Could not start the Crusader Kings III launcher: " + launcherFailed);
 
-            return new StartOutcome(Ok: true,
+            return new StartOutcome(Started: true,
                 "Starting the Crusader Kings III launcher. Click Play there.");
         }
 
@@ -424,7 +424,7 @@ namespace JalleDex.Host
             if (bannerlordUp.Running)
             {
                 NativeWindows.Raise(bannerlordUp.Handle);
-                return new StartOutcome(Ok: false, "Bannerlord is already running.");
+                return new StartOutcome(Started: false, "Bannerlord is already running.");
             }
 
             // Zero means no engine capacity. IsValid is checked only for a chosen, non-zero
@@ -434,11 +434,11 @@ namespace JalleDex.Host
             // it is narrowed here first.
             bool inputBridge = _settings.EngineInputBridgeEnabled && engineCapacity > 2040;
             if (engineCapacity != 0 && !BannerlordCapacityPlan.IsValid(engineCapacity))
-                return new StartOutcome(Ok: false,
+                return new StartOutcome(Started: false,
                     "Choose an engine capacity under LARGE BATTLE ENGINE CAPACITY on Battle Settings before starting Bannerlord.");
 
             GameInstall? install = Find(InstalledGame.Bannerlord);
-            if (install is null) return new StartOutcome(Ok: false, NotFound(InstalledGame.Bannerlord));
+            if (install is null) return new StartOutcome(Started: false, NotFound(InstalledGame.Bannerlord));
 
             JalleDexModuleCopy? ourModule = JalleDexSetup.JalleDexModule(install.Root);
             string? versionWarning = JalleDexSetup.VersionWarning(ourModule, TrayHost.AppVersion);
@@ -460,7 +460,7 @@ namespace JalleDex.Host
             // banners and the start goes on.
             string? packageProblem = PreparePrivateHeraldryPackage(install.Root);
             if (packageProblem is not null)
-                return new StartOutcome(Ok: false, packageProblem);
+                return new StartOutcome(Started: false, packageProblem);
 
             // The realm-banner preparation above is a blocking build. If the player started Bannerlord
             // through another route while it ran, fail closed here.
@@ -468,7 +468,7 @@ namespace JalleDex.Host
             if (bannerlordUp.Running)
             {
                 NativeWindows.Raise(bannerlordUp.Handle);
-                return new StartOutcome(Ok: false,
+                return new StartOutcome(Started: false,
                     "Bannerlord started elsewhere while its realm banners were being prepared. Restart it before testing refreshed realm banners.");
             }
 
@@ -701,7 +701,7 @@ namespace JalleDex.Host
                 Path.GetDirectoryName(install.Executable), environment, out Process? process,
                 engineCapacity, inputBridge, shaderCacheRepair);
             if (failure is not null || process is null)
-                return new StartOutcome(Ok: false, "Could not start Bannerlord: " + (failure ?? "Windows returned no process"));
+                return new StartOutcome(Started: false, "Could not start Bannerlord: " + (failure ?? "Windows returned no process"));
 
             // Recorded before Park waits, so WeighedBy and RbmMadeFor can answer for this game
             // while it is still starting. Volatile because those are read from other threads.
@@ -719,12 +719,12 @@ namespace JalleDex.Host
                 }
                 catch (Exception ex) when (engineCapacity > 2040)
                 {
-                    return new StartOutcome(Ok: false, RefuseExpandedStart(process,
+                    return new StartOutcome(Started: false, RefuseExpandedStart(process,
                         "Protected Bannerlord startup could not be confirmed: " + ex.Message));
                 }
 
                 if (parked.Problem is not null)
-                    return new StartOutcome(Ok: false, parked.Problem);
+                    return new StartOutcome(Started: false, parked.Problem);
 
                 string said = parked.State == BannerlordReadyState.WaitingForBattle
                     ? "Bannerlord is ready and waiting for a battle."
@@ -756,7 +756,7 @@ namespace JalleDex.Host
                     }
                 }
 
-                return new StartOutcome(Ok: true, said);
+                return new StartOutcome(Started: true, said);
             }
             finally
             {

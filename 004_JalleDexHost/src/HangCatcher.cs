@@ -113,13 +113,13 @@ static class HangCatcher
                     var began = DateTime.Now;
                     var ok = Interop.SendMessageTimeout(
                         bannerlord.Handle, Interop.WM_NULL,
-                        nint.Zero, nint.Zero, Interop.SMTO_BLOCK, PingWait, out _) != 0;
+                        IntPtr.Zero, IntPtr.Zero, Interop.SMTO_BLOCK, PingWait, out _) != 0;
                     var error = ok ? 0 : Marshal.GetLastWin32Error();
                     var ended = DateTime.Now;
 
                     if (ok)
                     {
-                        if (_watch.Answered(began, ended) == HangStep.Stalled
+                        if (_watch.Answered(began, ended) == HangStep.StallEnded
                             && _watch.LastStall is { } stall)
                         {
                             // The friendly log's one line, then the diagnostic line beside it,

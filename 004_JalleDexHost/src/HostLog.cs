@@ -32,7 +32,7 @@ public static partial class HostLog
     public static string Language
     {
         get => _language;
-        set => _language = JalleDexLanguages.Resolve(value);
+        set => _language = JalleDexLanguages.Resolve(value, null);
     }
 
     /// <summary>A literal line in the player's language, with the English to write beside it.</summary>
@@ -145,6 +145,16 @@ public static partial class HostLog
 
     /// <summary>A line stamped at a moment already taken, for the two logs that have to agree.</summary>
     private static string Stamped(DateTime now, string message) => $"{now:yyyy-MM-dd HH:mm:ss}  {message}";
+
+    // One stamped line (or block) added to the day's file of that log; a log that cannot be written is skipped.
+    private static void Append(string log, DateTime now, string message)
+    {
+        lock (Gate)
+        {
+            try { File.AppendAllText(DatedLog.For(log, now), Stamped(now, message) + Environment.NewLine); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+    }
 
     private static string Indented(DateTime now, IReadOnlyList<string> lines)
     {

@@ -447,7 +447,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         _resettle.Start();
     }
 
-    private readonly List<(Control Star, Control Port)> _battleSettingsBands = new();
+    private readonly List<(Control Left, Control Right)> _battleSettingsBands = new();
 
     /// <summary>
     /// The place is remembered on every close. A user close outside preview only hides the window

@@ -1,11 +1,7 @@
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
-using JalleDex.Core.Territory;
-using JalleDex.Core.Setup;
-using JalleDex.Core.Team;
 using JalleDex.Orchestration;
-using static JalleDex.Host.CampaignMemory;
 using System.Text.Json;
 using System.Linq;
 using Font = System.Drawing.Font;

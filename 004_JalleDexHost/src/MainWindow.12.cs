@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using JalleDex.Core;
-using JalleDex.Heraldry;
 using JalleDex.Orchestration.Installs;
 
 namespace JalleDex.Host;
@@ -46,7 +45,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             }
             return narrow;
         }
-        return SideBySide(rows.Select(row => (pa(row.Above, row.Left), pa(row.Above, row.Right))).ToArray(),
+        return SideBySide(rows.Select(row => (SectionColumn(row.Above, row.Left), SectionColumn(row.Above, row.Right))).ToArray(),
             gutter);
     }
 

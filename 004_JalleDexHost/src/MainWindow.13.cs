@@ -8,8 +8,8 @@ using System.Windows.Forms;
 using JalleDex.Core;
 using JalleDex.Core.Battlefield;
 using JalleDex.Core.Ck3;
-using JalleDex.Heraldry;
 using DialogResult = System.Windows.Forms.DialogResult;
+using StandInCommanderTactics = JalleDex.Core.Battlefield.CommanderTactics.StandInCommand;
 using Panel = System.Windows.Forms.Panel;
 using Size = System.Drawing.Size;
 
@@ -36,7 +36,7 @@ namespace JalleDex.Host
 			// ContentWidth at the end.
 			_wrap = columns.FieldWidth;
 
-			var rows = new List<(int Pair, List<Control> Left, List<Control> Right)>();
+			var rows = _battleSettingsRows = new List<(int Pair, List<Control> Left, List<Control> Right)>();
 			SpaceNextRow(0f);
 
 			var flowCol = Column();

@@ -6,11 +6,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using JalleDex.Ck3;
 using JalleDex.Core;
-using JalleDex.Heraldry;
 using JalleDex.Orchestration.Installs;
-using JalleDex.Orchestration.Logging;
-using JalleDex.Orchestration.Process;
-using JalleDex.Orchestration.RealmBanners;
 
 namespace JalleDex.Host;
 
@@ -39,6 +35,9 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         // wider than the room is wrapped in more lines than an unwrapping
         // measure counts, and what it then draws overlaps its neighbour.
         var width = (int)room.Width;
+        var title = new TitleDraw { g = g, width = width, centred = centred };
+        float Measured(string text, System.Drawing.Font font) => MeasureTitleLine(text, font, ref title);
+        System.Drawing.Font Font((string, float, FontStyle, Brush, int, int) row, double type) => TitleLineFont(row, type, ref title);
         int natural = 0;
         foreach (var row in rows)
         {

@@ -8,7 +8,6 @@ using Vortice.Mathematics;
 using Microsoft.Win32;
 using JalleDex.Core.Mapping;
 using JalleDex.Core.Localization;
-using JalleDex.Heraldry;
 using JalleDex.Orchestration;
 using JalleDex.Orchestration.Installs;
 using JalleDex.Orchestration.RbmCulturePacks;

@@ -47,7 +47,6 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         {
             Description = ScreenText.F(
                 $"Choose your {"Medieval II: Total War — Kingdoms"} folder: the one holding medieval2.exe"),
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = false,
             SelectedPath = Directory.Exists(source) ? source : string.Empty,
         };

@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using JalleDex.Core;
-using JalleDex.Core.Contracts;
 using JalleDex.Orchestration;
 using System.Text.Json;
 using System.Windows.Forms;

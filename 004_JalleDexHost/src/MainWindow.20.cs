@@ -1,7 +1,5 @@
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
-using JalleDex.Heraldry;
-using JalleDex.Host.Anvil;
 using JalleDex.Orchestration;
 using JalleDex.Orchestration.Installs;
 using JalleDex.Orchestration.ShogunsBlade;

@@ -284,7 +284,6 @@ internal sealed partial class MainWindow : Form, IMessageFilter
 		using var dialog = new FolderBrowserDialog
 		{
 			Description = ScreenText.L("Choose the Shogun 2 folder containing shogun2.exe."),
-			UseDescriptionForTitle = true,
 			ShowNewFolderButton = false,
 			SelectedPath = Directory.Exists(saved) ? saved : string.Empty
 		};

@@ -78,7 +78,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
           // e.g. tu = 1 gives a 15 × 21.9 shield, so a row is never shorter than 21.9.
           if ((double) y + (double) rowHigh > (double) chronicle.bottom)
             break;
-          MainWindow.PaintChronicleShield(chronicle.canvas, MainWindow.ChronicleRealmBanner(chronicle.entry, side.Role, index), new RectangleF(left, y + 1f * chronicle.u, shieldWide, shieldHigh), chronicle.u * 0.6f);
+          MainWindow.PaintChronicleShield(chronicle.canvas, ChronicleRealmBanner(chronicle.entry, side.Role, index), new RectangleF(left, y + 1f * chronicle.u, shieldWide, shieldHigh), chronicle.u * 0.6f);
           float x = left + shieldWide + 6f * chronicle.u;
           chronicle.canvas.DrawString(realm.Name, chronicle.body, (Brush) chronicle.ink, new RectangleF(x, y, textWide, nameSize.Height));
           chronicle.canvas.DrawString(contributionWords, chronicle.body, (Brush) (realm.IsYours ? chronicle.rubric : chronicle.muted), new RectangleF(x, y + nameSize.Height, textWide, wordsSize.Height));

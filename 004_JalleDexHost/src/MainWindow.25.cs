@@ -1,17 +1,7 @@
 using System.Drawing.Drawing2D;
 using JalleDex.Ck3;
-using JalleDex.Core.Fonts;
 using JalleDex.Core.Editor;
-using JalleDex.Core.Zh;
-using JalleDex.Heraldry;
-using JalleDex.Orchestration.Jobs;
-using JalleDex.Orchestration.Cultures;
-using JalleDex.Orchestration.Editor;
-using JalleDex.Orchestration.Fonts;
 using JalleDex.Orchestration.Installs;
-using JalleDex.Orchestration.Progress;
-using JalleDex.Orchestration.Runtime;
-using JalleDex.Orchestration.Settings;
 
 namespace JalleDex.Host;
 

@@ -877,12 +877,12 @@ sealed partial class MainWindow : Form, IMessageFilter
         {
             // Sections and Under always fill the last row, so AddRow must come first. With no
             // rows, the index is -1 and this throws.
-            return Layout(rows[rows.Count - 1].sections);
+            return Half(rows[rows.Count - 1].sections);
         }
 
         internal FlowLayoutPanel Under()
         {
-            return Layout(rows[rows.Count - 1].under);
+            return Half(rows[rows.Count - 1].under);
         }
     }
 }

@@ -12,8 +12,10 @@ internal sealed partial class MainWindow
     /// What the battle options page keeps between its rows: the handlers that read and write
     /// each setting, and the rows that show or hide one another.
     /// </summary>
-    private sealed partial class BattleOptions
+    private sealed partial class BattleSettingsPage
     {
+        private MainWindow azv => window;
+
         /// <summary>
         /// This creates a block, adds it to the given half of a row, and hands it back to be
         /// filled.

@@ -22,6 +22,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         Close,
         Sound,
         Muted,
+        Mute = Muted,
     }
 
     private enum Motion
@@ -30,11 +31,15 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         /// None, as zero, is the default.
         /// </summary>
         None,
+        Still = None,
+        Idle = None,
         Closed,
         Shelving,
         Opening,
         Closing,
         Turning,
+        ToChapters,
+        ToRules,
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using JalleDex.Ck3;
 using JalleDex.Core;
-using JalleDex.Heraldry;
 using JalleDex.Orchestration;
 using JalleDex.Orchestration.ShogunsBlade;
 using Microsoft.Win32;

@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using JalleDex.Ck3;
 using JalleDex.Core;
 using JalleDex.Core.Ck3;
-using JalleDex.Heraldry;
 using JalleDex.Orchestration;
 
 namespace JalleDex.Host;

@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using JalleDex.Core;
 using JalleDex.Core.Ck3;
 using JalleDex.Core.Contract;
-using JalleDex.Heraldry;
 using JalleDex.Orchestration;
 
 namespace JalleDex.Host

@@ -1,7 +1,4 @@
 using JalleDex.Ck3;
-using JalleDex.Core.SpeechMode;
-using JalleDex.Core.Zh;
-using JalleDex.Orchestration.Routing;
 
 namespace JalleDex.Host;
 

@@ -1,8 +1,4 @@
 using JalleDex.Ck3;
-using JalleDex.Core.Subtitles;
-using JalleDex.Orchestration.Clipboard;
-using JalleDex.Orchestration.Routing;
-using JalleDex.Orchestration.Settings;
 
 namespace JalleDex.Host;
 

@@ -1,7 +1,5 @@
 using JalleDex.Ck3;
-using JalleDex.Heraldry;
 using JalleDex.Orchestration.Installs;
-using JalleDex.Orchestration.Runtime;
 
 namespace JalleDex.Host;
 

@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using JalleDex.Orchestration.Installs;
-using JalleDex.Orchestration.Runtime;
-using static JalleDex.Host.Native;
 
 namespace JalleDex.Host;
 

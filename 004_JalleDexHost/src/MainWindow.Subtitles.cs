@@ -1,8 +1,4 @@
 using JalleDex.Core.Editor;
-using JalleDex.Core.Subtitles;
-using JalleDex.Orchestration.Jobs;
-using JalleDex.Orchestration.Routing;
-using JalleDex.Orchestration.Settings;
 
 namespace JalleDex.Host;
 

@@ -1,16 +1,6 @@
 using JalleDex.Ck3;
 using JalleDex.Core.Editor;
-using JalleDex.Core.Fonts;
-using JalleDex.Core.Subtitles;
-using JalleDex.Heraldry;
-using JalleDex.Orchestration.Cultures;
-using JalleDex.Orchestration.Editor;
-using JalleDex.Orchestration.Fonts;
 using JalleDex.Orchestration.Installs;
-using JalleDex.Orchestration.Jobs;
-using JalleDex.Orchestration.Progress;
-using JalleDex.Orchestration.Routing;
-using JalleDex.Orchestration.Runtime;
 
 namespace JalleDex.Host;
 

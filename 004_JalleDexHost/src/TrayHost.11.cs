@@ -24,12 +24,12 @@ internal sealed partial class TrayHost : ApplicationContext
         lock (_realmBannerOperationGate)
         {
             FightOperationBlock block = FightReservationBlock();
-            if (block == FightOperationBlock.Battle)
+            if (block == FightOperationBlock.Fighting)
             {
                 ReportText("Fight again: a battle is being fought right now.");
                 return;
             }
-            if (block == FightOperationBlock.AddOnPreparation)
+            if (block == FightOperationBlock.PreparingEquipment)
             {
                 ReportText("Fight again: finish preparing the add-on first.");
                 return;
@@ -324,7 +324,7 @@ internal sealed partial class TrayHost : ApplicationContext
             _battles.Dispose();
             // A freeze that is still suspended after 3 seconds is only logged. It is disposed
             // either way, and the player is told how to recover CK3.
-            if (_freeze != null && _freeze.ThawWithin(TimeSpan.FromSeconds(3)) == ThawOutcome.StillSuspended)
+            if (_freeze != null && _freeze.ThawWithin(TimeSpan.FromSeconds(3)) == ThawOutcome.Failed)
             {
                 HostLog.Message($"JalleDex closed with CK3 still frozen. Close CK3 from Task Manager and start it again.");
                 HostLog.Debug($"SHUTTING DOWN WITH CK3 STILL SUSPENDED (pid {_freeze.Pid}, " + $"status 0x{_freeze.LastStatus:X8}).");
@@ -337,7 +337,7 @@ internal sealed partial class TrayHost : ApplicationContext
             {
                 bannerlordFreeze = _bannerlordFreeze;
             }
-            if (bannerlordFreeze != null && bannerlordFreeze.ThawWithin(TimeSpan.FromSeconds(3)) == ThawOutcome.StillSuspended)
+            if (bannerlordFreeze != null && bannerlordFreeze.ThawWithin(TimeSpan.FromSeconds(3)) == ThawOutcome.Failed)
             {
                 HostLog.Message($"JalleDex closed with Bannerlord still frozen. Close Bannerlord from Task Manager and start it again.");
                 HostLog.Debug($"SHUTTING DOWN WITH BANNERLORD STILL SUSPENDED (pid {bannerlordFreeze.Pid}, status 0x{bannerlordFreeze.LastStatus:X8}).");
@@ -422,7 +422,7 @@ internal sealed partial class TrayHost : ApplicationContext
 
     internal void BuildCultureFlavourFromWindow(bool full = false)
     {
-        WorkOnCultureFlavour(ScreenText.L("Preparing Culture Pack Flavour…"), root => BuildCultureFlavour(root, full));
+        WorkOnCultureFlavour(ScreenText.L("Preparing Culture Pack Flavour…"), root => PrepareCultureFlavours(root, full));
     }
 
     internal void InstallCultureFlavourSourcesFromWindow(IReadOnlyList<string> downloads)

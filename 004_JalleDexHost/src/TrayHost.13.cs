@@ -261,9 +261,9 @@ namespace JalleDex.Host
             var runningNow = RunningBannerlord();
             var ownJalleDex = AddOnsForStaging(readyNow, runningNow, false);
             var bannerlordPlan = PlanBannerlordForTheFight(readyNow, runningNow, ownJalleDex, false);
-            // With a Held plan the add-ons are announced now; otherwise they are announced after
+            // With a Use plan the add-ons are announced now; otherwise they are announced after
             // Bannerlord is readied below.
-            if (bannerlordPlan.Action == BannerlordForTheFightAction.Held) { SayAddOns(ownJalleDex); }
+            if (bannerlordPlan.Action == BannerlordForTheFightAction.Use) { SayAddOns(ownJalleDex); }
 
             // The culture packs Bannerlord reported, when its ready signal comes from the running game.
             IReadOnlyCollection<string>? modules =
@@ -361,7 +361,7 @@ namespace JalleDex.Host
                 // When the plan is not Held, Bannerlord is readied only now, with CK3 already
                 // held. The ready signal, the running game, the add-ons and the packs are then
                 // read again, because starting Bannerlord can change all of them.
-                if (bannerlordPlan.Action != BannerlordForTheFightAction.Held)
+                if (bannerlordPlan.Action != BannerlordForTheFightAction.Use)
                 {
                     var ready = ReadyBannerlordForTheFight(bannerlordPlan);
                     if (ready.Refusal != null)
@@ -445,7 +445,7 @@ namespace JalleDex.Host
                     }
 
                     // This wait runs whether or not Bannerlord was raised.
-                    var result = WaitForResult(request.BattleId, lease, out var noResultWhy, hasMeleeChoice: true);
+                    var result = WaitForResult(request.BattleId, lease, out var noResultWhy, retainHostLease: true);
 
                     // The fight is over; the return cover goes up before CK3 is shown again.
                     returning.Show();
@@ -529,8 +529,8 @@ namespace JalleDex.Host
                     // frozen stays true only when the covered handover failed, so the finally
                     // tries ResumeCk3 once more. After a good handover it is false and CK3 is not
                     // resumed a second time.
-                    frozen = resumed == ThawOutcome.CoveredFailed;
-                    if (resumed == ThawOutcome.CoveredFailed)
+                    frozen = resumed == ThawOutcome.Failed;
+                    if (resumed == ThawOutcome.Failed)
                     {
                         ReportText(commitUncertain
                             ? "The melee return is unconfirmed, and CK3 could not be resumed. Use Un-freeze CK3 so JalleDex can check its response."

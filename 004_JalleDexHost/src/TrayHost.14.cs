@@ -297,7 +297,7 @@ internal sealed partial class TrayHost : ApplicationContext
     /// When culturePacks is true, two more conditions apply: realm banners must not be generating
     /// and no equipment preparation may be active.
     /// </summary>
-    internal bool CanChangeBannerlordsFiles(bool culturePacks) =>
+    internal bool CanChangeBannerlordsFiles(bool culturePacks = false) =>
         !_watcher.State.BannerlordUp.Running && !_startingBannerlord && !_working &&
         (!culturePacks || !_generatingRealmBanners && !EquipmentPreparationActive);
 

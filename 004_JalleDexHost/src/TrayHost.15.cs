@@ -133,7 +133,7 @@ internal sealed partial class TrayHost : ApplicationContext
             // find nothing.
             var install = _locations.Known(InstalledGame.Bannerlord)
                       ?? _locations.Locate(InstalledGame.Bannerlord)
-                      ?? _locations.Locate(InstalledGame.Bannerlord, refresh: true);
+                      ?? _locations.Locate(InstalledGame.Bannerlord, deep: true);
             if (install is null)
             {
                 SetShogunateEditionFailureMessage($"JalleDex could not find Bannerlord. Set its folder on the Options tab, then try again.");

@@ -107,13 +107,13 @@ internal sealed partial class TrayHost : ApplicationContext
     private BannerlordForTheFightPlan PlanBannerlordForTheFight(
         BannerlordReady? signal, ProcessInstanceIdentity? running, AddOnDecision addOns, bool byTheBattleAi = false)
     {
-        // While the app's own start is under way, the plan is Wait with no missing modules, and
+        // While the app's own start is under way, the plan is Start (which waits for that start) with no missing modules, and
         // nothing is weighed, so nothing is said about the Battle AI.
         if (_startingBannerlord)
         {
             // The app is already starting Bannerlord; whatever it loads is what this fight waits for.
             HostLog.Debug("BANNERLORD FOR THE FIGHT: Bannerlord is being started from the app; the fight waits for it.");
-            return new BannerlordForTheFightPlan(BannerlordForTheFightAction.Wait, Array.Empty<string>(), BannerlordKept.Undecided, RbmDifference.Undecided);
+            return new BannerlordForTheFightPlan(BannerlordForTheFightAction.Start, Array.Empty<string>(), BannerlordKept.Undecided, RbmDifference.Undecided);
         }
         // The Battle AI is weighed only where it is what is being set up, so a fight that does not need it never asks after it.
         var rbm = byTheBattleAi ? RbmDiffersFor(signal, running) : RbmDifference.Undecided;
@@ -170,7 +170,7 @@ internal sealed partial class TrayHost : ApplicationContext
     /// </remarks>
     private TrayHost.BannerlordReadied ReadyBannerlordForTheFight(BannerlordForTheFightPlan plan)
     {
-        if (plan.Action == BannerlordForTheFightAction.Nothing)
+        if (plan.Action == BannerlordForTheFightAction.Use)
             return new BannerlordReadied(null, false);
 
         // Only one start runs at a time; a second waits for the first.
@@ -195,7 +195,7 @@ internal sealed partial class TrayHost : ApplicationContext
         try
         {
             var up = _watcher.State.BannerlordUp;
-            if (BannerlordForTheFight.AtTheHold(plan.Action, up.Running) == BannerlordForTheFightAction.Nothing)
+            if (BannerlordForTheFight.AtTheHold(plan.Action, up.Running) == BannerlordForTheFightAction.Use)
             {
                 // Bannerlord came up since the plan was made: wait for it to say what it loaded.
                 HostLog.Debug($"BANNERLORD FOR THE FIGHT: Bannerlord came up meanwhile (pid {up.Pid}); the fight waits for it to say what it loaded.");
@@ -204,7 +204,7 @@ internal sealed partial class TrayHost : ApplicationContext
                 return WhenItHasSaid(!(_starter.WeighedBy(ProcessInstanceIdentity.Of(up.Pid)) is null), BannerlordStartsWithin);
             }
 
-            if (plan.Action == BannerlordForTheFightAction.RestartInBannerlordMode)
+            if (plan.Action == BannerlordForTheFightAction.Restart)
             {
                 foreach (var module in plan.Missing)
                     HostLog.Message($"Bannerlord was started without {AddOnModules.NamePart(module)}, which this fight would field.");
@@ -404,7 +404,6 @@ internal sealed partial class TrayHost : ApplicationContext
     private volatile string _cultureFlavourMessage = string.Empty;
     private volatile string _culturePacksWhy = string.Empty;
     private readonly Dictionary<EditorBook, (bool, bool, bool, DateTime)> _editorChecks = new Dictionary<EditorBook, (bool, bool, bool, DateTime)>();
-    private string _lateCulturesBuildMessage = string.Empty;
     // What the Medieval II import is doing, in one sentence.
     private string _medievalSpeechImportStatus = "Medieval II speeches — not imported.";
     private string _rbmCulturePacksMessage = string.Empty;

@@ -102,7 +102,7 @@ internal sealed partial class TrayHost : ApplicationContext
             Ambiguous = battle.Ambiguous,
             SiegeLit = battle.SiegeAllowsButton,
             SiegeGreys = battle.SiegeWindowGreys,
-            SiegeWaits = battle.SiegeWait != SiegeWait.NotWaiting,
+            SiegeWaits = battle.SiegeWait != SiegeWait.None,
             DuelLit = battle.DuelAllowsButton,
             DuelGreys = battle.DuelGreys,
             DuelFought = duelFought,
@@ -140,7 +140,7 @@ internal sealed partial class TrayHost : ApplicationContext
             _loggedWindow = state.Ck3.Handle;
             var where = anchor switch
             {
-                OverlayAnchor.BoutWindow => $", {_settings.BoutButtonOffsetBelowMiddle} below the screen's middle and {_settings.BoutButtonOffsetFromCentre} from its centre",
+                OverlayAnchor.BoutScreen => $", {_settings.BoutButtonOffsetBelowMiddle} below the screen's middle and {_settings.BoutButtonOffsetFromCentre} from its centre",
                 OverlayAnchor.DuelWindow => $", {_settings.DuelButtonOffsetBelowMiddle} below the duel window's middle and {_settings.DuelButtonOffsetFromCentre} from its centre",
                 _ => ""
             };
@@ -293,7 +293,7 @@ internal sealed partial class TrayHost : ApplicationContext
                 {
                     // A siege still waiting for CK3's day stages nothing and reserves nothing, so
                     // the press can simply be repeated later.
-                    if (status.SiegeWait != SiegeWait.NotWaiting)
+                    if (status.SiegeWait != SiegeWait.None)
                     {
                         HostLog.Debug($"Fight pressed over siege 0x{waitingSiege.Handle:X8} while it waits for "
                                  + $"CK3's day ({status.SiegeWait}): nothing staged.");
@@ -409,7 +409,7 @@ internal sealed partial class TrayHost : ApplicationContext
             // The remaining blocks are realm-banner generation and add-on preparation.
             default:
                 _tray.ShowBalloonTip(5000, "JalleDex",
-                    reservationBlock == FightOperationBlock.EquipmentPreparation
+                    reservationBlock == FightOperationBlock.PreparingEquipment
                         ? ScreenText.L("Finish preparing the add-on before staging this battle.")
                         : ScreenText.L("Wait for the realm-banner pack to finish before staging this battle."),
                     ToolTipIcon.Info);

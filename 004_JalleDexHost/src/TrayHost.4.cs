@@ -33,7 +33,7 @@ internal sealed partial class TrayHost : ApplicationContext
         // start.
         AddOnDecision addOns = AddOnsForStaging(ready, bannerlord, false);
         BannerlordForTheFightPlan plan = PlanBannerlordForTheFight(ready, bannerlord, addOns, false);
-        if (plan.Action == BannerlordForTheFightAction.None)
+        if (plan.Action == BannerlordForTheFightAction.Use)
         {
             SayAddOns(addOns);
         }
@@ -100,7 +100,7 @@ internal sealed partial class TrayHost : ApplicationContext
                     return;
                 }
 
-                if (plan.Action != BannerlordForTheFightAction.None)
+                if (plan.Action != BannerlordForTheFightAction.Use)
                 {
                     var readied = ReadyBannerlordForTheFight(plan);
                     string? startRefusal = readied.Refusal;
@@ -242,7 +242,7 @@ internal sealed partial class TrayHost : ApplicationContext
 
                         // This path does not call LetCk3Draw, because a CK3 that is still paused
                         // cannot redraw.
-                        if (thawed == ThawOutcome.StillFrozen)
+                        if (thawed == ThawOutcome.Failed)
                         {
                             AfterTheFight(null, false);
                             KeepStory(story?.UnfinishedNarrated(StoryText.Literal("unfinished.duel.resume", "CK3 could not be resumed, so nothing was sent to its duel."), null));
@@ -274,7 +274,7 @@ internal sealed partial class TrayHost : ApplicationContext
                         // the recipient, who is the player being spoken to.
                         recipientWon = (winner == SideRole.Attacker ? duel.Attacker.Handle : duel.Defender.Handle) == duel.Recipient;
                         HostLog.Debug($"Duel {result.BattleId}: {result.Outcome}. Posting the winner to CK3, " + "with the duel's window behind the cover until it is in.");
-                        // The 20 s limit matches the wait named in the Unconfirmed log line.
+                        // The 20 s limit matches the wait named in the NotSeen log line.
                         posted = DuelReturn.PostWinner(ck3Session, winner, duel, line => HostLog.Debug(line), TimeSpan.FromSeconds(20));
                         LetCk3Draw();
                     }
@@ -284,21 +284,21 @@ internal sealed partial class TrayHost : ApplicationContext
 
                     AfterTheFight(posted.Status, false);
                     StoryText cost = StoryText.Literal("after.duel.cost", "CK3 decides what losing costs, from the winner Bannerlord decided.");
-                    // Unconfirmed counts as sent: the winner went out, and only CK3's uptake could
+                    // NotSeen counts as sent: the winner went out, and only CK3's uptake could
                     // not be read back.
-                    bool sent = posted.Status is DuelReturnStatus.Confirmed or DuelReturnStatus.Unconfirmed;
+                    bool sent = posted.Status is DuelReturnStatus.Landed or DuelReturnStatus.NotSeen;
                     KeepStory(sent
                         ? story?.Duelled(result, winner, new[] { cost.English }).WithAfterwardsNarration(new[] { new StoryTextAtLine(0, cost) })
                         : story?.UnfinishedNarrated(StoryText.Literal("unfinished.duel.not_sent", "The duel was won in Bannerlord, but it could not be sent to CK3."), null));
 
                     switch (posted.Status)
                     {
-                        case DuelReturnStatus.Confirmed:
+                        case DuelReturnStatus.Landed:
                             HostLog.Debug("  CK3 has it: " + posted.Why + ".");
                             HostLog.Message($"{who} won the duel in Bannerlord. Pick any move in CK3's duel window: the round goes to {whom}, and CK3 decides what losing costs.");
                             Tell(ScreenText.F($"{who} won. Pick any move in CK3's duel window to finish it."));
                             break;
-                        case DuelReturnStatus.Unconfirmed:
+                        case DuelReturnStatus.NotSeen:
                             HostLog.Debug("  not seen within 20 s - unknown whether CK3 ran it, not a no. Last read: " + posted.Why + ".");
                             HostLog.Message($"{who} won the duel in Bannerlord, and it was sent to CK3; whether CK3 has taken it could not be read back. Give it a few seconds before you pick a move in CK3's duel window.");
                             Tell(ScreenText.F($"{who} won. Give CK3 a few seconds, then pick a move in its duel window."));

@@ -22,11 +22,11 @@ internal sealed partial class TrayHost : ApplicationContext
         SetPresentationLanguage(language);
         var ready = BannerlordReadySignal.Read(ApplyService.ExchangeDirectory);
         var runningBannerlord = RunningBannerlord();
-        var addOns = AddOnsForStaging(ready, runningBannerlord, reply: false);
+        var addOns = AddOnsForStaging(ready, runningBannerlord, false);
         var bannerlordPlan = PlanBannerlordForTheFight(ready, runningBannerlord, addOns, reply: false);
         // When Bannerlord needs no preparation, the add-ons are announced now. Otherwise they are
         // announced after it has been readied.
-        if (bannerlordPlan.Action == BannerlordForTheFightAction.Nothing)
+        if (bannerlordPlan.Action == BannerlordForTheFightAction.Use)
             SayAddOns(addOns);
         // Add-in modules count only when the ready signal comes from the Bannerlord that is
         // running now and lists at least one module. Otherwise this is null.
@@ -88,7 +88,7 @@ internal sealed partial class TrayHost : ApplicationContext
                 return;
             }
 
-            if (bannerlordPlan.Action != BannerlordForTheFightAction.Nothing)
+            if (bannerlordPlan.Action != BannerlordForTheFightAction.Use)
             {
                 var prepared = ReadyBannerlordForTheFight(bannerlordPlan);
                 if (prepared.Refusal is { } preparationProblem)
@@ -119,7 +119,7 @@ internal sealed partial class TrayHost : ApplicationContext
             }
 
             // canAsk: false means finding the install never prompts the player.
-            var bannerlord = (_locations.Known(InstalledGame.Bannerlord) ?? _locations.Locate(InstalledGame.Bannerlord, canAsk: false));
+            var bannerlord = (_locations.Known(InstalledGame.Bannerlord) ?? _locations.Locate(InstalledGame.Bannerlord, deep: false));
             using var battleCover = new BattleLoadingCover(exchangeDirectory, battlefieldBarrier, showingLoading);
             // The hour is dealt before staging but kept only after staging succeeds, so a refused
             // stage does not keep it.
@@ -217,7 +217,7 @@ internal sealed partial class TrayHost : ApplicationContext
                 int remaining = 1500 - (int)shown.ElapsedMilliseconds;
                 if (remaining > 0) Thread.Sleep(remaining);
             };
-            if (outcome == ThawOutcome.Unresponsive)
+            if (outcome == ThawOutcome.Failed)
             {
                 // Every post-fight path passes keepCk3Pause: true.
                 AfterTheFight(null, keepCk3Pause: true);
@@ -289,20 +289,20 @@ internal sealed partial class TrayHost : ApplicationContext
             AfterTheFight(returned.Status, keepCk3Pause: true);
             // Unseen is treated like Returned here, because the bout was sent and only its receipt
             // could not be read back.
-            KeepStory(returned.Status is DuelReturnStatus.Returned or DuelReturnStatus.Unseen
+            KeepStory(returned.Status is DuelReturnStatus.Landed or DuelReturnStatus.NotSeen
                 ? story?.Duelled(result, returnSide)
                 : story?.UnfinishedNarrated(StoryText.Literal(
                     "unfinished.bout.not_sent",
                     "The bout was won in Bannerlord, but it could not be sent to CK3.")));
             switch (returned.Status)
             {
-                case DuelReturnStatus.Returned:
+                case DuelReturnStatus.Landed:
                     HostLog.Debug($"  CK3 has it: {returned.Why}.");
                     HostLog.Message(
                         $"{playerPhrase} won the bout in Bannerlord. Pick any approach in CK3: the bout goes to {winnerPhrase} when CK3 rolls it a day later, and CK3 decides what losing costs.");
                     Tell(ScreenText.F($"{playerPhrase} won. Pick any approach in CK3 to finish the bout."));
                     break;
-                case DuelReturnStatus.Unseen:
+                case DuelReturnStatus.NotSeen:
                     HostLog.Debug($"  not seen within 20 s - unknown whether CK3 ran it, not a no. Last read: {returned.Why}.");
                     HostLog.Message(
                         $"{playerPhrase} won the bout in Bannerlord, and it was sent to CK3; whether CK3 has taken it could not be read back. Give it a few seconds before you pick an approach.");

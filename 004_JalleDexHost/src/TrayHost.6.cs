@@ -42,7 +42,7 @@ internal sealed partial class TrayHost : ApplicationContext
         int preexistingLauncherPid =
             _watcher.State.BannerlordUp.Running ? _watcher.State.BannerlordUp.Pid : 0;
         ProcessInstanceIdentity? runningBannerlord = RunningBannerlord();
-        AddOnDecision readinessDecision = AddOnsForStaging(existing, runningBannerlord, stagingReady: false);
+        AddOnDecision readinessDecision = AddOnsForStaging(existing, runningBannerlord, false);
         // The modules are passed on only when the ready signal comes from the Bannerlord process
         // now running and lists at least one module. A stale or empty signal gives null.
         IReadOnlyList<string>? readyModules = existing?.IsFrom(runningBannerlord) == true
@@ -55,7 +55,7 @@ internal sealed partial class TrayHost : ApplicationContext
             readinessDecision);
         // If Bannerlord is already ready, the add-ons are announced now. Otherwise they are
         // announced only after it has been started further down.
-        if (readinessPlan.Action == BannerlordForTheFightAction.AlreadyReady)
+        if (readinessPlan.Action == BannerlordForTheFightAction.Use)
             SayAddOns(readinessDecision);
 
         _returnLook = CoverLook(ck3 => siege == null ? null : _battles.SiegeOnScreen(ck3));
@@ -207,7 +207,7 @@ internal sealed partial class TrayHost : ApplicationContext
                     // paused and the text tells the player how to un-freeze it.
                     if (!Confirm(twoSided))
                     {
-                        HostLog.Text(GoToCk3() == ThawOutcome.Refused
+                        HostLog.Text(GoToCk3() == ThawOutcome.Failed
                             ? "You chose not to fight it, but CK3 could not be resumed and is still paused. Use Un-freeze CK3."
                             : siege == null
                                 ? "You chose not to fight it. CK3 fights the battle itself."
@@ -226,7 +226,7 @@ internal sealed partial class TrayHost : ApplicationContext
             }
 
             // Bring Bannerlord in once CK3 is confirmed frozen and readable.
-            if (readinessPlan.Action != BannerlordForTheFightAction.AlreadyReady)
+            if (readinessPlan.Action != BannerlordForTheFightAction.Use)
             {
                 BannerlordReadied started = ReadyBannerlordForTheFight(readinessPlan);
                 if (started.Refusal is { } launchRefusal)
@@ -270,7 +270,7 @@ internal sealed partial class TrayHost : ApplicationContext
             // announcing. A missing install gives a null gamePath.
             GameInstall? bannerlordInstall =
                 _locations.Known(InstalledGame.Bannerlord) ??
-                _locations.Locate(InstalledGame.Bannerlord, announce: false);
+                _locations.Locate(InstalledGame.Bannerlord, deep: false);
             // The cover is disposed explicitly once the battle scene is up, or at once if
             // Bannerlord is not running. The using declaration disposes it again when the try
             // ends.
@@ -463,7 +463,7 @@ internal sealed partial class TrayHost : ApplicationContext
             // why the result is missing.
             if (back == null)
             {
-                EndUnfinished(story, ThawCk3() == ThawOutcome.Refused
+                EndUnfinished(story, ThawCk3() == ThawOutcome.Failed
                     ? StoryText.Interpolated("unfinished.no_result_frozen",
                         $"{gap} Nothing was written, and CK3 could not be resumed: it is still frozen. Use Un-freeze CK3.")
                     : StoryText.Interpolated("unfinished.no_result_resumed",

@@ -202,28 +202,28 @@ internal sealed partial class TrayHost : ApplicationContext
             ReportMessage($"""
                 CK3 is still frozen while Bannerlord finishes or cancels the battle it is starting. Try Un-freeze CK3 again in a moment.
                 """);
-            return ThawOutcome.Unsettled;
+            return ThawOutcome.Failed;
         }
 
         // The field is read once into a local, so every step below works on the same freeze
         // object.
         var freeze = _freeze;
-        if (freeze == null) return ThawOutcome.NotNeeded;
+        if (freeze == null) return ThawOutcome.NothingToDo;
 
         var outcome = freeze.Thaw();
-        // The held mark is cleared whatever the outcome, including Unsettled. A still-suspended
+        // The held mark is cleared whatever the outcome, including Failed. A still-suspended
         // CK3 is followed through ThawFailed and the retries, not through Ck3Held.
         _battles.Ck3Held = false;
 
         switch (outcome)
         {
-            case ThawOutcome.Done:
+            case ThawOutcome.Resumed:
                 HostLog.Text("CK3 is running again.");
                 break;
-            case ThawOutcome.Gone:
+            case ThawOutcome.GameGone:
                 HostLog.Debug("CK3 had already closed, so there was nothing to let go.");
                 break;
-            case ThawOutcome.Unsettled:
+            case ThawOutcome.Failed:
                 HostLog.Debug("CK3 COULD NOT BE THAWED AND IS STILL SUSPENDED "
                     + $"(status 0x{freeze.LastStatus:X8}). It will be retried automatically every "
                     + "few seconds.");
@@ -264,21 +264,21 @@ internal sealed partial class TrayHost : ApplicationContext
 
         switch (outcome)
         {
-            case ThawOutcome.Done:
+            case ThawOutcome.Resumed:
                 HostLog.Message(
                     $"JalleDex closed last time with {game} frozen. It has been woken up. {consequence}");
                 break;
-            case ThawOutcome.Unsettled:
+            case ThawOutcome.Failed:
                 HostLog.Message(
                     $"JalleDex closed last time with {game} frozen, and it could not be woken. Use Un-freeze {game} on the tray menu; if that fails too, close {game} from Task Manager.");
                 break;
-            case ThawOutcome.Gone:
+            case ThawOutcome.GameGone:
                 HostLog.Debug($"A previous run left {game} suspended, but that {game} is gone. "
                     + "Nothing to release.");
                 break;
 
             // When nothing was stranded, nothing is said.
-            case ThawOutcome.NotNeeded:
+            case ThawOutcome.NothingToDo:
             default:
                 return;
         }
@@ -519,7 +519,7 @@ internal sealed partial class TrayHost : ApplicationContext
         // The field is copied under the lock and the thaw runs outside it. Callers asking
         // BannerlordHeld then never wait on the resume.
         lock (_bannerlordFreezeGate) freeze = _bannerlordFreeze;
-        if (freeze == null || !freeze.IsFrozen) return ThawOutcome.NotNeeded;
+        if (freeze == null || !freeze.IsFrozen) return ThawOutcome.NothingToDo;
 
         /*
          * Bannerlord's window is NOT shown here: it is left in the state the player put it in.
@@ -528,13 +528,13 @@ internal sealed partial class TrayHost : ApplicationContext
 
         switch (outcome)
         {
-            case ThawOutcome.Done:
+            case ThawOutcome.Resumed:
                 HostLog.Debug($"Bannerlord released (pid {freeze.Pid}).");
                 break;
-            case ThawOutcome.Gone:
+            case ThawOutcome.GameGone:
                 HostLog.Debug("Bannerlord had already closed, so there was nothing to let go.");
                 break;
-            case ThawOutcome.Unsettled:
+            case ThawOutcome.Failed:
                 HostLog.Debug($"BANNERLORD COULD NOT BE RESUMED and is still suspended (pid {freeze.Pid}, "
                     + $"status 0x{freeze.LastStatus:X8}). It is retried on every poll.");
                 ReportMessage($"""
@@ -553,7 +553,7 @@ internal sealed partial class TrayHost : ApplicationContext
     {
         // Done, Gone and NotNeeded all let the fight go ahead. Only a Bannerlord that is still
         // suspended holds it back.
-        var mayProceed = ThawBannerlord() is not ThawOutcome.Unsettled;
+        var mayProceed = ThawBannerlord() is not ThawOutcome.Failed;
 
         return mayProceed;
     }

@@ -312,12 +312,12 @@ internal sealed partial class TrayHost : ApplicationContext
                 // then asking the user.
                 GameInstall? writeTarget =
                     _locations.Known(InstalledGame.Ck3)
-                    ?? _locations.Locate(InstalledGame.Ck3, askIfNeeded: false)
-                    ?? _locations.Locate(InstalledGame.Ck3, askIfNeeded: true);
+                    ?? _locations.Locate(InstalledGame.Ck3, deep: false)
+                    ?? _locations.Locate(InstalledGame.Ck3, deep: true);
                 GameInstall? bannerlord =
                     _locations.Known(InstalledGame.Bannerlord)
-                    ?? _locations.Locate(InstalledGame.Bannerlord, askIfNeeded: false)
-                    ?? _locations.Locate(InstalledGame.Bannerlord, askIfNeeded: true);
+                    ?? _locations.Locate(InstalledGame.Bannerlord, deep: false)
+                    ?? _locations.Locate(InstalledGame.Bannerlord, deep: true);
                 if (writeTarget is null || bannerlord is null)
                 {
                     object missing = writeTarget is null && bannerlord is null

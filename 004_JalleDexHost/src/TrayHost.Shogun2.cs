@@ -12,16 +12,6 @@ internal sealed partial class TrayHost
 {
     // ---- Shogun 2's advisors and battle music --------------------------------
 
-    /// <summary>
-    /// What Shogun 2's voices and music are doing: one import at a time, with the share of
-    /// the work done, and <see cref="Failure"/> set when the last run stopped with an error.
-    /// </summary>
-    internal readonly record struct Shogun2ImportState(
-        Shogun2PackKind? Kind,
-        bool Active,
-        double Fraction,
-        string? Failure);
-
     /// <summary>Shogun 2's voices and battle music, being imported.</summary>
     internal Shogun2ImportState Shogun2Import => _shogun2Import;
 

@@ -33,7 +33,7 @@ public interface ICk3Memory
 
     string ReadAscii(long address, int maxLength = 64);
 
-    IEnumerable<(long, long)> PrivateRegions(bool writableOnly = true);
+    IEnumerable<(long Address, long Size)> PrivateRegions(bool writableOnly = true);
 }
 
 public interface ICk3SingletonLocator

@@ -35,8 +35,8 @@ internal static class FlavourArmoury
         IReadOnlyDictionary<string, XElement> shipped,
         IReadOnlyCollection<string> modifierGroups,
         IReadOnlyDictionary<string, string> art,
-        IReadOnlySet<string> ownParts,
-        IReadOnlyDictionary<string, IReadOnlySet<string>> templates)
+        ISet<string> ownParts,
+        IReadOnlyDictionary<string, ISet<string>> templates)
     {
         // Group names that differ only in case collapse to the first spelling seen, so lookups
         // ignore case but write back a given spelling.
@@ -155,7 +155,7 @@ internal static class FlavourArmoury
         .Where(id => !string.IsNullOrEmpty(id))
         .Select(id => id!);
 
-    internal static string? Refused(XElement weapon, IReadOnlyDictionary<string, IReadOnlySet<string>> templates)
+    internal static string? Refused(XElement weapon, IReadOnlyDictionary<string, ISet<string>> templates)
     {
         var template = (string?)weapon.Attribute("crafting_template") ?? "";
         if (!templates.TryGetValue(template, out var takes)) return "its template " + template + " is none of the game's";

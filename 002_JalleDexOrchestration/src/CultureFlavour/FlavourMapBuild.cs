@@ -139,9 +139,9 @@ internal static partial class FlavourMapBuild
 
 	private static bool Is(string path, string name) => string.Equals(Path.GetFileName(path), name, StringComparison.OrdinalIgnoreCase);
 
-	[GeneratedRegex("<path name=\"spawn_path_([0-9])\"", RegexOptions.CultureInvariant)]
-	private static partial Regex ShortSpawnPath();
+	private static readonly Regex ShortSpawnPathPattern = new("<path name=\"spawn_path_([0-9])\"", RegexOptions.CultureInvariant);
+	private static Regex ShortSpawnPath() => ShortSpawnPathPattern;
 
-	[GeneratedRegex("<path name=\"spawn_path_[0-9]+\"", RegexOptions.CultureInvariant)]
-	private static partial Regex SpawnPath();
+	private static readonly Regex SpawnPathPattern = new("<path name=\"spawn_path_[0-9]+\"", RegexOptions.CultureInvariant);
+	private static Regex SpawnPath() => SpawnPathPattern;
 }

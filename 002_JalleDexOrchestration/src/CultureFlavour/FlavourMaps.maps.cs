@@ -49,7 +49,7 @@ public sealed partial class FlavourMaps
     internal IReadOnlyList<BattleScene> Sieges(string? culture, string? heritage, int level) =>
         [.. Peoples(_maps.Sieges, culture, heritage)
             .Where(map => HasWalls(map, level))
-            .Select(map => new BattleScene(map.Id, string.Empty, TerrainKind.Plains, Excluded: false, OutdoorSettlement: true))];
+            .Select(map => new BattleScene(map.Id, string.Empty, TerrainKind.Plain, OpenField: false, SiegeMap: true))];
 
     /// <summary>
     /// A map that lists no levels counts as having walls at every level.
@@ -105,7 +105,7 @@ public sealed partial class FlavourMaps
     /// The map's own ground wins. Otherwise the terrain's default ground is used.
     /// </summary>
     private static BattleScene Scene(FlavourMap map, TerrainKind terrain) =>
-        new(map.Id, string.Empty, terrain, Excluded: true, OutdoorSettlement: false)
+        new(map.Id, string.Empty, terrain, OpenField: true, SiegeMap: false)
         {
             Ground = map.Ground ?? BannerlordScenes.GroundOf(terrain, false),
         };

@@ -324,7 +324,7 @@ public static class FlavourPackInstall
         }
         return FlavourArmoury.Build(source, definitions, build.Worn, troops.Items,
             modifierGroups, FlavourArt.Spellings(bannerlordRoot, source.Donors.Select(id => donors[id]), cancellation),
-            donated, pieces.ToDictionary(pair => pair.Key, pair => (IReadOnlySet<string>)pair.Value, StringComparer.Ordinal));
+            donated, pieces.ToDictionary(pair => pair.Key, pair => (ISet<string>)pair.Value, StringComparer.Ordinal));
     }
 
     /// <summary>

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using JalleDex.Core.Ck3Pipeline;
 using SharpCompress.Archives.SevenZip;
 
 namespace JalleDex.Orchestration.CultureFlavour;

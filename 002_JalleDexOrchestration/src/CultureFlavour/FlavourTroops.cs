@@ -11,7 +11,7 @@ namespace JalleDex.Orchestration.CultureFlavour;
 internal sealed class FlavourTroops
 {
     internal FlavourTroops(IReadOnlyDictionary<string, XElement> items, IReadOnlyList<FlavourTroop> troops,
-        IReadOnlyDictionary<string, string> families, IReadOnlySet<string> bases)
+        IReadOnlyDictionary<string, string> families, ISet<string> bases)
     {
         Items = items;
         Troops = troops;
@@ -29,7 +29,7 @@ internal sealed class FlavourTroops
     public IReadOnlyDictionary<string, string> Families { get; }
 
     /// <summary>The cultures whose file name starts with an underscore.</summary>
-    public IReadOnlySet<string> Bases { get; }
+    public ISet<string> Bases { get; }
 
     const string Suffix = "_ck3maty743";
 

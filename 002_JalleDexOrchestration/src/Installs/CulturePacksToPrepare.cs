@@ -12,7 +12,7 @@ public static class CulturePacksToPrepare
     /// Late Cultures when it has sources but is not ready or lacks its
     /// shaders, and each flavour pack that is not prepared, outdated, or
     /// ready without its shaders.</summary>
-    public static IReadOnlyList<string> Of(bool lateOn, LateCulturesStatus? late, bool lateShaders, bool flavourOn, IReadOnlyDictionary<string, FlavourPackStatus>? flavour, IReadOnlySet<string>? flavourShaders)
+    public static IReadOnlyList<string> Of(bool lateOn, LateCulturesStatus? late, bool lateShaders, bool flavourOn, IReadOnlyDictionary<string, FlavourPackStatus>? flavour, ISet<string>? flavourShaders)
     {
         var queue = new List<string>();
         // Late Cultures needs at least one source module, and is then queued when it is not ready

@@ -4,7 +4,7 @@ namespace JalleDex.Orchestration.Installs;
 /// <param name="Items">Every item id some loaded module defines.</param>
 /// <param name="Troops">Every troop id some loaded module defines.</param>
 /// <param name="Unread">The loaded module ids whose folders could not be read.</param>
-public sealed record GameDefined(IReadOnlySet<string> Items, IReadOnlySet<string> Troops,
+public sealed record GameDefined(ISet<string> Items, ISet<string> Troops,
 	IReadOnlyList<string> Unread)
 {
 	/// <summary>True when every loaded module could be read.</summary>

@@ -30,7 +30,7 @@ public static class ModuleDownloadInstall
     /// <summary>Every version of Ben's Armory that is accepted, exactly as its locked sources describe them.</summary>
     public static IReadOnlyList<ModuleDownload> BensArmory() =>
         LateCulturesInstall.LockedSources(BensArmoryId)
-            .Select(locked => new ModuleDownload(BensArmoryId, locked.Name, BensArmoryId, locked.Files))
+            .Select(locked => new ModuleDownload(BensArmoryId, locked.Version, BensArmoryId, locked.Files))
             .ToList()
             .AsReadOnly();
 

@@ -71,7 +71,7 @@ public static class OwnModuleManifests
                 aligned.Add(new OwnModuleAligned(
                     module,
                     BannerlordModuleFolder.DisplayName(module),
-                    Error: null));
+                    Problem: null));
             }
             catch (Exception ex) when (JalleDexSetup.Unreadable(ex))
             {

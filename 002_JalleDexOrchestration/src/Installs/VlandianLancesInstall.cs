@@ -510,7 +510,7 @@ public static class VlandianLancesInstall
                 using (FileStream open = File.OpenRead(package)) open.ReadExactly(header);
                 // Bytes 8 to 23 of the header are read as a GUID. The cache file is
                 // "RuntimeDataCache/" plus that GUID in upper-case D format plus ".rdc".
-                string rdc = Path.Combine(cache, new Guid(header.AsSpan(8, 16)).ToString("D").ToUpperInvariant() + ".rdc");
+                string rdc = Path.Combine(cache, new Guid(header.AsSpan(8, 16).ToArray()).ToString("D").ToUpperInvariant() + ".rdc");
                 string source = package;
                 // With a cache file, an expanded copy of the package is read from scratch instead.
                 if (File.Exists(rdc))

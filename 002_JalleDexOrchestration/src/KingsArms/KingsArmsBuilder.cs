@@ -176,7 +176,7 @@ public static class KingsArmsBuilder {
                     using (var read = File.OpenRead(packagePath))
                         read.ReadExactly(header);
                     string expectedCache = "FourCornersOfEarth/RuntimeDataCache/" +
-                        new Guid(header.AsSpan(8, 16)).ToString("D").ToUpperInvariant() + ".rdc";
+                        new Guid(header.AsSpan(8, 16).ToArray()).ToString("D").ToUpperInvariant() + ".rdc";
                     var cache = lockedSource.Files.SingleOrDefault(candidate =>
                         candidate.Path.Equals(expectedCache, StringComparison.OrdinalIgnoreCase));
                     // An editor package without its cache is accepted only when no resource in its
@@ -195,7 +195,7 @@ public static class KingsArmsBuilder {
                 // are .fbx resources.
                 selectedResources.AddRange(ShogunsBlade.TpacExtractor.ReadTable(packagePath)
                     .Where(resource =>
-                        new Guid(resource.Record.AsSpan(0, 16)) != new Guid("3eba3679-debd-4c7a-8f9f-666ef7f9d60e")
+                        new Guid(resource.Record.AsSpan(0, 16).ToArray()) != new Guid("3eba3679-debd-4c7a-8f9f-666ef7f9d60e")
                         && !resource.Name.EndsWith(".fbx", StringComparison.OrdinalIgnoreCase)));
             }
             // Names collide without regard to case. The first resource found wins, in the order of

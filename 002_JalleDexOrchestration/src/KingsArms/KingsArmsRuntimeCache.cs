@@ -14,7 +14,7 @@ public static class KingsArmsRuntimeCache {
         var resources = ReadTable(editorPackage);
         var pending = new byte[36];
         using (var stream = File.OpenRead(editorPackage)) stream.ReadExactly(pending);
-        var editorPackageGuid = new Guid(pending.AsSpan(8, 16));
+        var editorPackageGuid = new Guid(pending.AsSpan(8, 16).ToArray());
         // The runtime cache file name must be the package Guid stored at bytes 8–23 of the header.
         if (!Guid.TryParse(Path.GetFileNameWithoutExtension(runtimeCache), out var expectedPackage) || expectedPackage != editorPackageGuid)
             throw new KingsArmsBuildException("Runtime cache does not belong to the editor package: " + editorPackage);
@@ -26,7 +26,7 @@ public static class KingsArmsRuntimeCache {
         };
         // Every resource of these two record types must have at least one runtime-cache entry.
         if (resources.Any(resource =>
-            runtimeTypes.Contains(new Guid(resource.Record.AsSpan(0, 16))) &&
+            runtimeTypes.Contains(new Guid(resource.Record.AsSpan(0, 16).ToArray())) &&
             !runtimeOwners.Contains(resource.Guid)))
             throw new KingsArmsBuildException("An editor mesh or texture is missing its runtime-cache payload.");
         // Cache entries for assets that are not in the package are dropped, and the return value

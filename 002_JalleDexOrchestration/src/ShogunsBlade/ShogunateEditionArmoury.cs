@@ -174,8 +174,8 @@ internal static class ShogunateEditionArmoury
 	/// The extras as items, ordered by id: each tiered armour piece copied under <see cref="Prefix" />, its protection
 	/// scaled to the tier peak of the worn piece it steps against; everything else as it is.
 	/// </summary>
-	public static List<EtElement> Items(IReadOnlyList<EtElement> extras, IReadOnlySet<string> dreams, IReadOnlyList<EtElement> written,
-		IReadOnlySet<string> wornDreams)
+	public static List<EtElement> Items(IReadOnlyList<EtElement> extras, ISet<string> dreams, IReadOnlyList<EtElement> written,
+		ISet<string> wornDreams)
 	{
 		Dictionary<string, List<int>> copies = new(StringComparer.Ordinal);
 		foreach (EtElement item in written)

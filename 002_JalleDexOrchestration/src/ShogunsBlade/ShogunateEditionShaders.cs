@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Text;
 using JalleDex.Core;
 using JalleDex.Orchestration.Engine.Shaders;
-using JalleDex.Orchestration.Shogunate;
 
 namespace JalleDex.Orchestration.ShogunsBlade;
 

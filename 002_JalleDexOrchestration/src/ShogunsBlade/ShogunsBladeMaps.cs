@@ -90,11 +90,11 @@ public static class ShogunsBladeMaps
         ["TateShieldsSpawner"] = "sho_tate_shield_a_burnable",
     };
     /// <summary>Shokuho's scripts stripped from a siege scene and from the prefabs it carries.</summary>
-    public static readonly IReadOnlySet<string> SiegeStrip = new HashSet<string>(StringComparer.Ordinal)
+    public static readonly ISet<string> SiegeStrip = new HashSet<string>(StringComparer.Ordinal)
         {"ShoFlammableEnabler", "GlobalMeshBannerChanger", "DrowningEnablerScript"};
 
     /// <summary>Scripts JalleDex's own module provides.</summary>
-    public static readonly IReadOnlySet<string> Ours = new HashSet<string>(StringComparer.Ordinal)
+    public static readonly ISet<string> Ours = new HashSet<string>(StringComparer.Ordinal)
     {
         "ShoArcherStrategicPositionEnforcer", "ShoArcherStrategicPositionEnforcerHandler",
         "ShoInnerGateScript",
@@ -953,7 +953,7 @@ public static class ShogunsBladeMaps
     private static (Dictionary<string, EtElement>, Dictionary<string, EtElement>, MapNeeds) Follow(
         Named sceneNames, Dictionary<string, EtElement> gamePrefabs, Dictionary<string, EtElement> gameFlora,
         Dictionary<string, EtElement> sourcePrefabs, Dictionary<string, EtElement> sourceFlora,
-        GameScripts knownScripts, IReadOnlySet<string> stripped)
+        GameScripts knownScripts, ISet<string> stripped)
     {
         var prefabs = new Dictionary<string, EtElement>(StringComparer.Ordinal);
         var carriedFlora = new Dictionary<string, EtElement>(StringComparer.Ordinal);
@@ -1614,7 +1614,7 @@ public static class ShogunsBladeMaps
         return ShogunsBladeRoster.Concat(new[] {xscene[..at], newTag, xscene[(at + oldTag.Length)..]});
     }
 
-    private static EtElement Without(EtElement element, IReadOnlySet<string> scripts)
+    private static EtElement Without(EtElement element, ISet<string> scripts)
     {
         var copy = element.DeepCopy();
         foreach (var node in copy.Iter("game_entity").ToList())

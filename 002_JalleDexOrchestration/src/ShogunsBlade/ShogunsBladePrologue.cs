@@ -1,8 +1,3 @@
-using JalleDex.Ck3.CultureNames;
-using JalleDex.Ck3.Cosmetics;
-using JalleDex.Ck3.Texts;
-using JalleDex.Orchestration.Ck3;
-using JalleDex.ShogunsBlade.Heraldry;
 using JalleDex.Ck3;
 
 namespace JalleDex.Orchestration.ShogunsBlade;

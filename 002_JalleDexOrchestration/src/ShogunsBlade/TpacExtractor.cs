@@ -176,7 +176,7 @@ public static class TpacExtractor
 
         // Only declared dependencies are refused when unresolved; metadata windows cannot be,
         // since any 16 bytes could match by chance.
-        var unknown = chosen.SelectMany(r => r.Deps).Select(d => new Guid(d.AsSpan(0, 16))).Where(g => !known.ContainsKey(g))
+        var unknown = chosen.SelectMany(r => r.Deps).Select(d => new Guid(d.AsSpan(0, 16).ToArray())).Where(g => !known.ContainsKey(g))
             .Distinct().Select(g => g.ToString("D")).OrderBy(s => s, StringComparer.Ordinal).ToList();
         if (unknown.Count > 0) throw Refuse("dependencies found neither in the source nor in the game: " + string.Join(", ", unknown));
         return (chosen, usesGameOrder);

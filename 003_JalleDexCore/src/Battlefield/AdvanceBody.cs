@@ -12,4 +12,4 @@ namespace JalleDex.Core.Battlefield;
 /// <param name="Id">The number the block keeps over the battle, when there is more than one to it.</param>
 /// <param name="Riders">Whether the men in the block are riding.</param>
 /// <param name="Speed">How fast the block can move; <c>0</c> when not given.</param>
-public readonly record struct AdvanceBody(Spot Front, Spot Facing, float Width, float Depth, int Men, int Id = 0, bool Riders = false, float Speed = 0);
+public record struct AdvanceBody(Spot Front, Spot Facing, float Width, float Depth, int Men, int Id = 0, bool Riders = false, float Speed = 0);

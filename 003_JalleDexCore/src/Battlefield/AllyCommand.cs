@@ -77,12 +77,10 @@ public static class AllyCommand
     /// <remarks>
     /// <paramref name="underOneMind"/> keeps an ally of the player's own mind from charging without him.
     /// </remarks>
-    public static AllyStep StepFor(int tactics, bool underOneMind = false) => tactics switch
-    {
-        < CommanderTactics.FirstPlan when !underOneMind => AllyStep.Charge,
-        < CommanderTactics.AllPlans => AllyStep.FightBeside,
-        _ => AllyStep.FightBesideWithReserve,
-    };
+    public static AllyStep StepFor(int tactics, bool underOneMind = false) =>
+        tactics < CommanderTactics.FirstPlan && !underOneMind ? AllyStep.Charge
+        : tactics < CommanderTactics.AllPlans ? AllyStep.FightBeside
+        : AllyStep.FightBesideWithReserve;
 
     /// <summary>
     /// Where an ally starts, from whether the player's war is the war it fights for and from its commander's tactics.

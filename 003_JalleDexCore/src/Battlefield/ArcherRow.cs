@@ -97,6 +97,6 @@ namespace JalleDex.Core.Battlefield
 			return new Spot(ahead.X * cos + right.X * sin, ahead.Y * cos + right.Y * sin);
 		}
 
-		public readonly record struct Body(float Wanted, float Width);
+		public record struct Body(float Wanted, float Width);
 	}
 }

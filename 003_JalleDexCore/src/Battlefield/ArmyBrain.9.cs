@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using JalleDex.Core.Model;
 
 namespace JalleDex.Core.Battlefield
 {

@@ -11,4 +11,4 @@ namespace JalleDex.Core.Battlefield;
 /// <param name="At">부대가 서는 곳</param>
 /// <param name="Guard">호위 부(部)인가</param>
 /// <param name="AssaultFoot">공격 보졸(步卒) 부(部)인가</param>
-public readonly record struct ArrayRegiment(int Id, ArrayKind Kind, int Men, float Width, float Depth, Spot At, bool Guard = false, bool AssaultFoot = false);
+public record struct ArrayRegiment(int Id, ArrayKind Kind, int Men, float Width, float Depth, Spot At, bool Guard = false, bool AssaultFoot = false);

@@ -1,11 +1,6 @@
 namespace JalleDex.Core.Battlefield
 {
-    /// <summary>
-    /// No is 0, so a default value means nothing has to be read again.
-    /// </summary>
-    public enum ReadAfresh { No, HeTookHisLine, HeHandedItBack }
-
-    public enum ReadyHand { Yours, AlreadyYours, YouGaveItToTheSergeants, ArchersToTheCover, WithItsEngine }
+    public enum ReadyHand { Yours, AlreadyYours, YouGaveItToTheSergeants, ArchersToTheCover, WithItsEngine, ForTheWalls, ForEngines = WithItsEngine }
 
     public enum RegimentFormRequest { Deep, Wide, Wider, Custom }
 

@@ -26,7 +26,11 @@ namespace JalleDex.Core.Battlefield
     Blocked,
     Dressing,
     Ready,
-    Clashing
+    Clashing,
+    // Later pieces of the brain name the blocked stage by these.
+    March = Blocked,
+    Continue = Blocked,
+    RoundCorner = Blocked
   }
 
   /// <summary>
@@ -90,7 +94,9 @@ namespace JalleDex.Core.Battlefield
     Unknown,
     Levies,
     MenAtArms,
-    Mixed
+    Mixed,
+    None = Unknown,
+    Levy = Levies
   }
 
   public enum InfantrySpearDuty

@@ -13,9 +13,9 @@ namespace JalleDex.Core.Battlefield
     Reserve, StrikeAtTheBreak, PullBack, Regroup
   }
 
-  public enum AllyStart { Ahead, Flank, Behind }
+  public enum AllyStart { Ahead, Flank, Behind, Front = Ahead }
 
-  public enum AllyStep { Charge, FightBeside, FightBesideWithReserve }
+  public enum AllyStep { Charge, FightBeside, FightBesideWithReserve, None }
 
   /// <summary>
   /// Each danger is its own bit, so dangers combine. For example, HorseComing | NoCover is 5. None
@@ -35,17 +35,17 @@ namespace JalleDex.Core.Battlefield
     int blockerIndex,
     ArcheryRangePoint blocker);
 
-  public enum ArmouredLevyBand { None, Early, Mid, Late }
+  public enum ArmouredLevyBand { None, Early, Mid, Late, Normal = None }
 
   public enum ArmyLeaning
   {
     Neutral, ShieldWall, Knightly, Hill, Slavic, Forest, Imperial, PersianArab, Steppe,
-    DesertHorse, ElephantSouth, FormationEast, Japanese, Bush
+    DesertHorse, ElephantSouth, FormationEast, Japanese, Bush, None = Neutral
   }
 
-  public enum ArmyOrderKind { Move, Charge }
+  public enum ArmyOrderKind { Move, Charge, Archers, Reform }
 
-  public enum ArmyPhase { Forming, Marching, Exchanging, Closing, Standing }
+  public enum ArmyPhase { Forming, Marching, Exchanging, Closing, Standing, Holding, Charging }
 
   public enum ArmyPlanKind
   {
@@ -53,17 +53,22 @@ namespace JalleDex.Core.Battlefield
     SteadyCentre, Elephants, SupportedAdvance, HorseArcherHarassment
   }
 
-  public enum ArrayKind { Levy, MenAtArms, Archers, Horse }
+  public enum ArrayKind { Levy, MenAtArms, Archers, Horse, Levies = Levy, Foot = Levy, Infantry = Levy }
 
-  public enum ArrayRole { Front, FlankGuard, Reserve, Archers, Horse }
+  // The front line is read under several names across the brain's files.
+  public enum ArrayRole
+  {
+    Front, FlankGuard, Reserve, Archers, Horse,
+    Line = Front, Main = Front, Middle = Front, Foot = Front, Infantry = Front, MenAtArms = Front, Array = Front
+  }
 
   public enum AssaultWayIn { Shut, GatesDown, Breached, WallTaken, MenInside }
 
-  public enum BackMove { Hold, GoAt, RideWith }
+  public enum BackMove { Hold, GoAt, RideWith, Refine, Holding = Hold, Kept = GoAt, Beside = RideWith }
 
   public enum BannerClothDetailChoice { Off, Normal, Extra }
 
-  public enum BannerGroup { Regiment, General, Guard, SiegeCrews, NamedMen }
+  public enum BannerGroup { Regiment, General, Guard, SiegeCrews, NamedMen, None }
 
   // Returns a named (MinSpacing, MaxSpacing) pair for a block of the given size, mounted or on
   // foot. Callers can read either field by name.
@@ -112,11 +117,11 @@ namespace JalleDex.Core.Battlefield
   /// <summary>
   /// Poor is 0 and Inspiring is 4, in the order written.
   /// </summary>
-  public enum CommanderSpeechQuality { Poor, Weak, Ordinary, Effective, Inspiring }
+  public enum CommanderSpeechQuality { Poor, Weak, Ordinary, Effective, Inspiring, Terrible, Promising, Fearsome }
 
-  public enum ContactArrangement { Line, ShieldWall, Loose, Other }
+  public enum ContactArrangement { Line, ShieldWall, Loose, Other, DeployedAs }
 
-  public enum CorpseRetentionMode { Unknown, GameDefault, ClearBetweenWaves, KeepAll }
+  public enum CorpseRetentionMode { Unknown, GameDefault, ClearBetweenWaves, KeepAll, Unspecified = Unknown }
 
   public enum DefenderMachine { Ballista, FireBallista, Catapult, FireCatapult }
 
@@ -125,17 +130,17 @@ namespace JalleDex.Core.Battlefield
   /// </summary>
   public enum DefensiveEquipmentStrength { Off, VeryWeak, Weak, Normal, Strong, VeryStrong, Full }
 
-  public enum DefensivePlan { OneLine, LineAndReserve, TwoLines, Anchored, ClosedUp }
+  public enum DefensivePlan { OneLine, LineAndReserve, TwoLines, Anchored, ClosedUp, Line = OneLine }
 
   public enum DropBackReason { NotYet, OrderedForward, MovedOff, EnemyClose }
 
-  public enum EdgeKind { Free, Runner, WideStray }
+  public enum EdgeKind { Free, Runner, WideStray, Stray = Runner }
 
   public enum EndOfBattleLine { None, HowItEnded, PressTab }
 
   public enum EndOfBattleOutcome { Won, Lost, Finished }
 
-  public enum ExtraGarrisonMen { Peasants, TheEraBefore, LevyAndBowmen }
+  public enum ExtraGarrisonMen { Peasants, TheEraBefore, LevyAndBowmen, MenAtArms }
 
   public enum FieldGroupKind { Foot, Archers, Horse, HorseArchers, Other }
 
@@ -184,7 +189,7 @@ namespace JalleDex.Core.Battlefield
   /// </summary>
   public enum GroundMark : byte { Unread, No, Yes }
 
-  public enum GroupOrder { Holds, Charges, Advances, Attacks, Follows, FallsBack, Retreats }
+  public enum GroupOrder { Holds, Charges, Advances, Attacks, Follows, FallsBack, Retreats, Front, Defends, ToPosition }
 
   public enum HangStep { Nothing, StallEnded }
 
@@ -212,8 +217,6 @@ namespace JalleDex.Core.Battlefield
 
   public enum JoustItemKind { Other, OneHanded, TwoHanded, Polearm, Shield, Ranged }
 
-  public enum JoustLanceSource { Tournament, VlandianTournament }
-
   /// <summary>
   /// These values are plain sequential numbers with no Flags attribute, so members name single
   /// items and are not meant to be combined.
@@ -225,10 +228,12 @@ namespace JalleDex.Core.Battlefield
     ArmyBrain, YourGroupsAtReady, InnerGate, SiegeArcherCover, HorseOnTheWings,
     CavalryKeepTheirSide, KeepRegiments, RetreatToTheKeep, WallsManned, CastleArcherPosts,
     LaddersWithTheRam, RamCrew, RegimentsKeepTheirWidth, HoldAgainstCavalry,
-    LaddersFedFromBehind, LadderStream, EveryWayIn
+    LaddersFedFromBehind, LadderStream, EveryWayIn, BattleDeployment, StrongholdBench
   }
 
-  public enum KingsGuardMove { Stay, Form, MakeTheGeneralsGroupAndForm, OwnGroup, FollowsYou }
+  public enum KitWarning { HorseInFootGroup, NoHorseInMountedGroup }
+
+  public enum KingsGuardMove { Stay, Form, MakeTheGeneralsGroupAndForm, OwnGroup, FollowsYou, HoldsOwnGround, StayWithKing }
 
   public enum LevyArm { None, OneHanded, Other }
 
@@ -240,7 +245,7 @@ namespace JalleDex.Core.Battlefield
 
   public enum OpeningOrder { AsTheyArrived, BattleArray, LineOfBattle, LineOfBattleAndReserve }
 
-  public enum OpeningRole { Foot, Archers, Cavalry, Guard, Knights, Levies }
+  public enum OpeningRole { Foot, Archers, Cavalry, Guard, Knights, Levies, Pikes }
 
   public enum OutsiderMove { Leave, KeepPlace, Fight }
 
@@ -272,7 +277,7 @@ namespace JalleDex.Core.Battlefield
 
   public enum RoyalWeaponRole
   {
-    OneHandedSword, TwoHandedSword, Dagger, Mace, Polearm, OneHandedAxe, TwoHandedAxe
+    OneHandedSword, TwoHandedSword, Dagger, Mace, Polearm, OneHandedAxe, TwoHandedAxe, OneHandedMace
   }
 
   public enum SashimonoRefusal
@@ -280,7 +285,7 @@ namespace JalleDex.Core.Battlefield
     CarriesABanner, Hero, LowestTier, Bandit, ArcherBesideGuns, HasAShield, NoFreeSlot
   }
 
-  public enum SideGate { Free, Hold, Go }
+  public enum SideGate { Free, Hold, Go, Plain = Free, Bound = Go }
 
   public enum SiegeAnchorKind { Gate, Lane, Archers, Reserve }
 
@@ -294,7 +299,7 @@ namespace JalleDex.Core.Battlefield
 
   public enum StandEnd { None, NobodyCame, OnlyShotAt, CounterAttack }
 
-  public enum StandOffKind { Unchanged, HeldAtRange, FallsBack, ClosesIn }
+  public enum StandOffKind { Unchanged, HeldAtRange, FallsBack, ClosesIn, PullsBack }
 
   /// <summary>
   /// Unknown is 0, so a default TerrainKind is Unknown and not Plain. Plain is 1.
@@ -312,7 +317,7 @@ namespace JalleDex.Core.Battlefield
 
   public enum WingTargetKind { Horse, Archers, Foot, Elephants }
 
-  public enum WingWaits { InRange, TheBows, TheCharge, TheClash }
+  public enum WingWaits { InRange, TheBows, TheCharge, TheClash, TheEngage }
 
   public enum WingWent { Straight, Gathered, WaitedItsTime, AtArchers, GroundStoppedIt, OutOfTime }
 

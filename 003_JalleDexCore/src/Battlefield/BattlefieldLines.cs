@@ -7,11 +7,6 @@ namespace JalleDex.Core.Battlefield
         (Spot Reference, Spot Forward, float FrontAhead, float LeftEdge, float RightEdge);
 
     /// <summary>
-    /// 想定する敵（味方）情報。
-    /// </summary>
-    public enum WingTargetKind { Light, Heavy }
-
-    /// <summary>
     /// 軍勢の横幅、及び位置と姿勢を把握するための型。
     /// </summary>
     public readonly record struct WingBody(Spot Middle, Spot Facing, float Width, float Depth, int Men);

@@ -6,7 +6,7 @@ namespace JalleDex.Core.Battlefield;
 /// Omitted arguments default to zero, false or null, except Ours, which is true, and
 /// ContactReadiness, which is Unknown.
 /// </summary>
-public readonly record struct BrainRegiment(int Id, ArrayKind Kind, int Men,
+public record struct BrainRegiment(int Id, ArrayKind Kind, int Men,
     float Width, float Depth, Spot Front, Spot Facing, float Pace,
     float Reach = 0f, bool Fighting = false, bool Held = false, bool Ours = true,
     Spot? Set = default, Spot? SetFacing = default,

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using JalleDex.Core.Battle;
 
 namespace JalleDex.Core.Battlefield
 {

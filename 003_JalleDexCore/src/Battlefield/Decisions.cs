@@ -1,8 +1,6 @@
 namespace JalleDex.Core.Battlefield;
 
 using System.Collections.Generic;
-using JalleDex.Core.Physics;
-using JalleDex.Core.Tactics;
 
 /// <summary>One of my groups as the battle sees it - its kind, this turn's strength, its peak,
 /// and whether the foe is striking at it.</summary>

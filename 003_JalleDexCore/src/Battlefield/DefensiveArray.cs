@@ -224,8 +224,8 @@ public static class DefensiveArray
     public static IReadOnlyDictionary<int, ArrayRole> Assign(
         DefensivePlan plan,
         IReadOnlyList<ArrayRegiment> regiments,
-        Spot centre,
-        Spot forward,
+        Spot centre = default,
+        Spot forward = default,
         int anchoredSide = 0)
     {
         var roles = new Dictionary<int, ArrayRole>();

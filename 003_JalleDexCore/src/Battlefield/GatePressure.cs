@@ -1,5 +1,3 @@
-using JalleDex.Core.Sim;
-
 namespace JalleDex.Core.Battlefield
 {
     /// <summary>

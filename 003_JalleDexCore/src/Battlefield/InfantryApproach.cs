@@ -17,7 +17,7 @@ public readonly record struct InfantryContactSpan(
 /// <summary>
 /// AllowsCapture depends on Stage alone; Place, Facing and Span play no part in it.
 /// </summary>
-public readonly record struct InfantryApproachPlan(
+public record struct InfantryApproachPlan(
     Spot Place,
     Spot Facing,
     InfantryApproachStage Stage,

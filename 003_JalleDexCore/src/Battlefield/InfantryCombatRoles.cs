@@ -91,9 +91,9 @@ public static class InfantryCombatRoles
         return source == InfantryRegimentKind.None
             ? default
             : new InfantryFormationRole(
-                SpearPhalanx: source != InfantryRegimentKind.Mixed && anySpear,
-                AssaultFormation: anyKnown && everyKnownAssault,
-                FootArcherFormation: anyKnown && everyKnownBowman);
+                FightsWithSpears: source != InfantryRegimentKind.Mixed && anySpear,
+                Assault: anyKnown && everyKnownAssault,
+                FootArcher: anyKnown && everyKnownBowman);
     }
 
     public static InfantryCombatRole ForAuthoredKits(

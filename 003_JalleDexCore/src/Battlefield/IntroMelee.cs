@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using JalleDex.Core.Battlefield.Intro;
 using JalleDex.Core.Contract;
 
 namespace JalleDex.Core.Battlefield;

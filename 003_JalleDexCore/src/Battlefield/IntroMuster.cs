@@ -245,7 +245,7 @@ namespace JalleDex.Core.Battlefield
             // The war side that contains any realm on the field is used, with attackers checked
             // first. If neither side matches, the result is empty.
             IReadOnlyList<RequestWarRealm> theirs = Present(war.Attackers) ? war.Attackers : Present(war.Defenders) ? war.Defenders : null;
-            return theirs?.Where(r => r != null && !names.Contains(r.Name)).ToList()
+            return theirs?.Where(r => r != null && !names.Contains(r.Name)).ToArray()
                 ?? Array.Empty<RequestWarRealm>();
         }
 

@@ -273,6 +273,9 @@ public static class IntroWar
     /// </summary>
     public static bool IsVassal(RequestWarRealm realm) => !string.IsNullOrWhiteSpace(realm?.VassalOf);
 
+    /// <summary>Whether the realm has a contribution or losses to print.</summary>
+    public static bool HasStats(RequestWarRealm realm) => realm?.Contribution is not null || realm?.BattleLosses is not null;
+
     /// <summary>
     /// Which class a realm sits in, by its own key word, never its display name: a bandit
     /// captain can be named anything, and the keys are the contract (see

@@ -46,7 +46,7 @@ public static class JoustEquipment
     public static bool RidesPlain(Duellist rider)
     {
         if (rider is null) throw new ArgumentNullException(nameof(rider));
-        var champion = IntroDuel.ChampionOf(rider, keepPage: false);
+        var champion = IntroDuel.ChampionOf(rider, player: false);
         // A missing prowess counts as 0, so that rider rides plain.
         return rider.Hero.Prowess.GetValueOrDefault() < PlainBelowProwess || champion.Realm is null
             || champion.Banner?.Source == RealmBannerSource.Ck3Lowborn;

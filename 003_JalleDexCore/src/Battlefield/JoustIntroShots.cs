@@ -25,7 +25,7 @@ public static class JoustIntroShots
     public static (IntroPoint Camera, IntroPoint Subject) At(IntroFlight flight,
         double time, Func<double, double, double> ground)
     {
-        var pose = IntroShots.At(flight, time, ground);
+        (IntroPoint Camera, IntroPoint Subject) pose = IntroShots.At(flight, time, ground);
         // Before the first key this is null, so no rise is added.
         var active = flight.Keys.LastOrDefault(key => key.Time <= time);
         if (active?.Shot != "the two") return pose;

@@ -6,7 +6,6 @@ using System.Linq;
 
 /// <summary>Where a rider's lance came from.</summary>
 public enum JoustLanceSource { Tournament, Stamped, VlandianTournament }
-public enum JoustItemKind { Shield, OneHanded }
 
 public sealed record JoustKitItem(string Id, JoustItemKind Kind, bool Couchable = false, bool Cloak = false);
 
@@ -39,7 +38,7 @@ public static class JoustKit
         // Sparring always takes the culture's sword, so the rider's own sword goes into the
         // left-off list.
         var swordIsCultures = sparring || ownSword is null;
-        var sword = swordIsCultures ? fallback.Sword : ownSword.Id;
+        var sword = swordIsCultures ? fallback.Weapon : ownSword.Id;
 
         var carried = new HashSet<JoustKitItem>();
         if (ownShield is not null) carried.Add(ownShield);

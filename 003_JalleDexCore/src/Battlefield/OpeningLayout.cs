@@ -226,9 +226,9 @@ namespace JalleDex.Core.Battlefield
                     g.Group.Men,
                     g.Width,
                     g.Depth,
-                    group: default,
-                    protectsRear: g.Group.Role == OpeningRole.Guard,
-                    assault: g.Group.AssaultFoot))
+                    At: default,
+                    Guard: g.Group.Role == OpeningRole.Guard,
+                    AssaultFoot: g.Group.AssaultFoot))
                 .ToList();
             // Regiments DefensiveArray.Assign marks Reserve leave the front and stand in rows
             // behind it.
@@ -1131,9 +1131,9 @@ namespace JalleDex.Core.Battlefield
                     g.Group.Men,
                     g.Width,
                     g.Depth,
-                    group: default,
-                    protectsRear: g.Group.Role == OpeningRole.Guard,
-                    assault: g.Group.AssaultFoot))
+                    At: default,
+                    Guard: g.Group.Role == OpeningRole.Guard,
+                    AssaultFoot: g.Group.AssaultFoot))
                 .ToList();
             foreach (KeyValuePair<int, ArrayRole> role in DefensiveArray.Assign(
                          reserve

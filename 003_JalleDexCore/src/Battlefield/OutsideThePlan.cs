@@ -30,11 +30,11 @@ public static class OutsideThePlan
 {
     /// <summary>The tactics that order the whole army to move together.</summary>
     public static IReadOnlyCollection<string> WholeArmyPlans { get; } =
-        new[] { nameof(TacticsIds.TacticCharge) };
+        new[] { "TacticCharge" };
 
     /// <summary>The tactics that make the whole army fall back together.</summary>
     public static IReadOnlyCollection<string> FallingBackPlans { get; } =
-        new[] { nameof(TacticsIds.TacticCoordinatedRetreat) };
+        new[] { "TacticCoordinatedRetreat" };
 
     /// <summary>The plan's kind, read off its tactic's type name.</summary>
     /// <param name="isTheGamesOwn">

@@ -3,17 +3,6 @@ using System.Collections.Generic;
 
 namespace JalleDex.Core.Battlefield
 {
-    public enum PlanEvent
-    {
-        None,
-        HisHorseAreGone,
-        HisArchersAreGone,
-        OurHorseAreGone,
-        OurArchersAreGone,
-        MoreOfOursCame,
-        MoreOfHimCame,
-    }
-
     /// <summary>
     /// Reports battle changes worth a new plan, one per call, in the order checked. An event
     /// already waiting is not queued twice.

@@ -1,12 +1,5 @@
 namespace JalleDex.Core.Battlefield
 {
-    public enum FiringIntent
-    {
-        None,
-        HoldFire,
-        FireAtWill,
-    }
-
     public static class PlayerFiring
     {
         /// <summary>

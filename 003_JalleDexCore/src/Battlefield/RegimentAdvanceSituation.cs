@@ -1,14 +1,6 @@
 using System.Collections.Generic;
 
 namespace JalleDex.Core.Battlefield {
-    /// <summary>What a regiment should do about an advance order right now.</summary>
-    public enum AdvanceOrderKind {
-        /// Nothing changes.
-        Keep,
-        /// The order holds nothing back any more.
-        Release,
-    }
-
     /// <summary>
     /// What, if anything, should change about a regiment's advance order, and where its men would end up if it changed.
     /// </summary>

@@ -2,4 +2,4 @@ namespace JalleDex.Core.Battlefield;
 
 /// <summary>One commitment of a side: the enemy it is set against, the men it commits,
 /// and whether that covers the whole of it.</summary>
-public readonly record struct SideClaim(int Enemy, int Men, bool Covers = false);
+public record struct SideClaim(int Enemy, int Men, bool Covers = false);

@@ -2,7 +2,7 @@ namespace JalleDex.Core.Battlefield;
 
 /// <summary>A stretch of the level measured along <see cref="Across"/>, from
 /// <see cref="Least"/> to <see cref="Most"/>.</summary>
-public readonly record struct SideSector(Spot Across, float Least, float Most)
+public record struct SideSector(Spot Across, float Least, float Most)
 {
     /// <summary>The whole level: no bound on either side.</summary>
     public static readonly SideSector Whole = new(new Spot(1, 0), float.NegativeInfinity, float.PositiveInfinity);

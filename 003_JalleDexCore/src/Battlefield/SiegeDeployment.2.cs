@@ -484,7 +484,7 @@ public static class SiegeDeployment
                 rejected?.Invoke(group.Slot, area.Name, SiegePlacementRejection.TooWide);
                 continue;
             }
-            var centre = feasible.Nearest(target);
+            (float x, float z) centre = feasible.Nearest(target);
             var points = new List<(float x, float z)>();
             for (var row = 0; row <= NearRows; row++)
             for (var i = -NearColumns; i <= NearColumns; i++)
@@ -793,7 +793,7 @@ public static class SiegeDeployment
         float width,
         float depth)
     {
-        var points = boundary.Points;
+        IReadOnlyList<(float x, float z)> points = boundary.Points;
         var polygon = points.ToList();
         var left = (-forward.Item2, forward.Item1);
         // Clips one edge half-plane at a time. The loop stops once nothing is left, and fewer than
@@ -967,5 +967,5 @@ public static class SiegeDeployment
         && Finite(direction.z) && (double)direction.x * direction.x + (double)direction.z * direction.z > 1e-6;
 
     static bool ValidFootprint(SiegeFootprint f) => Positive(f.Width) && Positive(f.Depth)
-        && Finite(f.Front.x) && Finite(f.Front.z) && ValidDirection(f.Forward);
+        && Finite(f.Front.X) && Finite(f.Front.Y) && ValidDirection(f.Forward);
 }

@@ -125,7 +125,7 @@ namespace JalleDex.Core.Battlefield
                         with.Target,
                         "rides with his lords",
                         Place: new Spot(with.Middle.X - ((with.Facing.X / facing) * behind), with.Middle.Y - ((with.Facing.Y / facing) * behind)),
-                        Aim: with.Facing);
+                        Facing: with.Facing);
                 }
             }
 
@@ -462,7 +462,7 @@ namespace JalleDex.Core.Battlefield
                         with.Target,
                         "rides with his lords",
                         Place: new Spot(with.Middle.X - ((with.Facing.X / facing) * behind), with.Middle.Y - ((with.Facing.Y / facing) * behind)),
-                        Aim: with.Facing);
+                        Facing: with.Facing);
                 }
             }
 

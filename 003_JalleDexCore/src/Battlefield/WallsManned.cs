@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JalleDex.Core.Contract;
-using JalleDex.Core.Mission;
 
 namespace JalleDex.Core.Battlefield;
 

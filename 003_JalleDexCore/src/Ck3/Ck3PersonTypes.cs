@@ -1,14 +1,6 @@
 namespace JalleDex.Core.Ck3
 {
-    public enum DisplayedArmsRoute
-    {
-      OwnArms,
-      HolderHouse,
-      Liege,
-      Unknown
-    }
-
-    public enum DuelButtonState { Hidden, Lit, Greyed }
+    // DisplayedArmsRoute is built from Ck3DisplayedArms.cs, DuelButtonState from Duel.cs.
 
     /// <summary>
     /// Unhurt is 0, so each WoundedN level has the value N: Wounded2 is 2. Maimed is 4.

@@ -18,14 +18,7 @@ public sealed record LiveCoatOfArmsEmblem(
     LiveCoatOfArmsColors Colors,
     IReadOnlyList<LiveCoatOfArmsInstance> Instances);
 
-/// One copy of an emblem, in the shield's own space. A non-uniform scale is two numbers here, not
-/// one.
-public sealed record LiveCoatOfArmsInstance(
-    double X,
-    double Y,
-    double ScaleX,
-    double ScaleY,
-    double Rotation);
+// LiveCoatOfArmsInstance is built from LiveCoatOfArmsInstance.cs.
 
 /// The brush of a coat of arms: the pattern everything is coloured by, the colours, and the
 /// charges in the order they are listed. The design is read out of CK3's files; nothing here is

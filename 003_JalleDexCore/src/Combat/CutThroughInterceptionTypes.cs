@@ -34,4 +34,43 @@ namespace JalleDex.Core.Combat
     Pierce,
     Blunt
   }
+
+  public enum CutThroughWeaponFamily
+  {
+    Unknown,
+    OneHandedSword,
+    TwoHandedSword,
+    OneHandedAxe,
+    TwoHandedAxe,
+    Polearm
+  }
+
+  public enum CutThroughSwingDirection
+  {
+    Unknown,
+    Left,
+    Right,
+    Overhead
+  }
+
+  public enum CutThroughRejectionReason
+  {
+    None,
+    MissingOptions,
+    Disabled,
+    AttackerNotAllowed,
+    UnknownAttacker,
+    WeaponNotAllowed,
+    SwingDirectionNotAllowed,
+    DamageTypeNotAllowed,
+    CollisionNotEligible,
+    ShieldHit,
+    AlternativeAttack,
+    PassiveAttack,
+    InvalidDamage,
+    InsufficientDamage,
+    ArmorAbsorptionTooHigh,
+    InvalidMomentum,
+    NoRemainingMomentum
+  }
 }

@@ -67,7 +67,7 @@ namespace JalleDex.Core.Combat
                 momentumRetention: 0.49f),
             new FriendlyFirePolicyOptions(enabled: true, aiEnabled: true),
             RealisticBattleSoundsOptions.Defaults,
-            HeadCutSettings.FromPage(enabled: true, aiCanCut: true, cutChance: 0.8f, realism: true, slowMotionChance: 0f, slowMotions: true),
+            HeadCutSettings.FromPage(headsComeOff: true, aiTakesHeads: true, cutChance: 0.8f, criticalBlowsOnly: true, slowMotionChance: 0f, dismemberedMessage: true),
             SpearRulesOptions.Defaults,
             new HorseChargeOptions(deadly: true, atFullGallop: HorseChargeDeadliness.BadlyHurts, strength: 0.8f, speed: 1.1f));
     }

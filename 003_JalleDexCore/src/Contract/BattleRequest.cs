@@ -37,7 +37,7 @@ public sealed record BattleRequest(
     /// <summary>
     /// The kind of battle.
     /// </summary>
-    EngagementKind Engagement = EngagementKind.Unknown,
+    EngagementKind Engagement = EngagementKind.Unspecified,
     /// <summary>
     /// Round-by-round survival data for a duel or tournament match, when present.
     /// Absent for pitched battles and sieges.

@@ -371,7 +371,7 @@ namespace JalleDex.Core.Contract
             {
                 // Unspecified is refused along with numbers that name no member, so a policy must
                 // be chosen explicitly.
-                if (performance.CorpsePolicy == CorpseRetentionMode.Unspecified
+                if (performance.CorpsePolicy == CorpseRetentionMode.Unknown
                     || !Enum.IsDefined(typeof(CorpseRetentionMode), performance.CorpsePolicy))
                     problems.Add("the request names an unknown body retention policy");
                 if (performance.DistantAnimationIntervalMilliseconds is < 100 or > 500)

@@ -1,6 +1,5 @@
 using JalleDex.Core.Battlefield;
 using JalleDex.Core.Ck3;
-using JalleDex.Core.Dump;
 
 namespace JalleDex.Core.Contract;
 

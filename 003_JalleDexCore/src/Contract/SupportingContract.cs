@@ -3,10 +3,10 @@ namespace JalleDex.Core.Contract;
 public sealed record RequestTroopSource(
     TroopSourceKind Kind,
     int Count,
-    string BaseType,
-    int RealmIndex,
-    int? ArmyIndex,
-    int? RegimentIndex,
+    string? BaseType = null,
+    int RealmIndex = 0,
+    int? ArmyIndex = null,
+    int? RegimentIndex = null,
     int? Max = null,
     string? UnitBaseType = null);
 

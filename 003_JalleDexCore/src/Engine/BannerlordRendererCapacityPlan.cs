@@ -97,7 +97,7 @@ namespace JalleDex.Core.Engine
                 var after = (byte[])before.Clone();
                 // At vanilla capacity, after equals before. Any other valid capacity writes the
                 // table's value, not the requested number.
-                if (capacity != BannerlordCapacityPlan.VanillaMaximumCharacters)
+                if (capacity != BannerlordCapacityPlan.StockCapacity)
                 {
                     for (var b = 0; b < width; b++)
                     {

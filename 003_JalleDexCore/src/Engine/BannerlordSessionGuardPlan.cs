@@ -30,7 +30,7 @@ namespace JalleDex.Core.Engine
             {
                 throw new ArgumentOutOfRangeException(nameof(capacity));
             }
-            var expanded = capacity != BannerlordCapacityPlan.VanillaMaximumCharacters;
+            var expanded = capacity != BannerlordCapacityPlan.StockCapacity;
             var edits = new List<BannerlordCapacityPlan.Edit>(engine.SessionRecorders.Count + 1);
             foreach (var recorder in engine.SessionRecorders)
             {

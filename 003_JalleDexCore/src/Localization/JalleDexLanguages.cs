@@ -55,7 +55,7 @@ public static class JalleDexLanguages
 
     /// The language a reader should actually see: its own choice, else the one its game
     /// uses, else English.
-    public static string Resolve(string? preference, string? ck3Language)
+    public static string Resolve(string? preference, string? ck3Language = null)
     {
         string chosen = Normalize(preference);
         if (chosen != Automatic)

@@ -11,21 +11,6 @@ public enum BannerlordBannerAssetRole
     Emblem,
 }
 
-/// <summary>
-/// Enumerates the banner texture families.
-/// </summary>
-public enum Ck3BannerTextureFamily
-{
-    /// <summary>Represents a solid color banner.</summary>
-    Solid,
-    /// <summary>Banner with a raven design.</summary>
-    Raven,
-    /// <summary>Banner with a ship design.</summary>
-    Ship,
-    /// <summary>Banner with vertical stripes.</summary>
-    VerticalStripes,
-}
-
 /// <summary>Realm banner era.</summary>
 public enum Ck3RealmBannerEra
 {

@@ -1250,7 +1250,7 @@ public static class Ck3HeraldryPrivatePackageBuilder
         var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(StableGuidNamespace + "/" + value));
         bytes[6] = (byte)((bytes[6] & 0x0F) | 0x50); // version 5
         bytes[8] = (byte)((bytes[8] & 0x3F) | 0x80); // RFC 4122 variant
-        return new Guid(bytes.AsSpan(0, 16));
+        return new Guid(bytes.AsSpan(0, 16).ToArray());
     }
 
     /// <summary>XXHash64 with seed 0, required by TPAC v2 atlas-segment checksums.</summary>

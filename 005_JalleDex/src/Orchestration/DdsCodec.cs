@@ -468,7 +468,7 @@ public static partial class DdsCodec
             char character = (char)((value >> (index * 8)) & 0xff);
             chars[index] = char.IsControl(character) ? '?' : character;
         }
-        return new string(chars);
+        return chars.ToString();
     }
 
     private static void EnsureAvailable(ReadOnlySpan<byte> bytes, int offset, long requiredByteCount, string description)

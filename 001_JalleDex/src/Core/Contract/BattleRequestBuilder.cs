@@ -84,11 +84,11 @@ public static class BattleRequestBuilder
                 $"used '{resolver.Mapping.DefaultCulture}'"));
 
         return new BuildResult(new BattleRequest(
-            SchemaVersion: "battle-request/v1",
+            Schema: "battle-request/v1",
             BattleId: options.BattleId,
             CreatedUtc: options.CreatedUtc,
             Source: new RequestSource(
-                Game: battle.SchemaVersion,
+                DumpSchema: battle.SchemaVersion,
                 Ck3LogPath: options.Ck3LogPath,
                 Scale: Math.Round(sceneScale, 6),
                 MaxTotalTroops: options.MaxTotalTroops,
@@ -100,7 +100,7 @@ public static class BattleRequestBuilder
                 CommanderTacticsMultiplier: options.CommanderTacticsMultiplier,
                 StandInCommanderTactics: options.StandInCommanderTactics,
                 TroopLevelBonus: options.TroopLevelBonus,
-                ArmouredLevies: options.ArmouredLevies != ArmouredLevyBand.Normal,
+                ArmouredLevies: options.ArmouredLevies != ArmouredLevyBand.None,
                 ChampionFate: options.ChampionFate,
                 MaxOnFieldTroops: options.MaxOnFieldTroops,
                 Bannermen: options.Bannermen,
@@ -255,13 +255,13 @@ public static class BattleRequestBuilder
             .Where(g => g.Select(x => x.Role).Distinct().Count() > 1))
         {
             issues.Add(new Issue(
-                IssueSeverity.Blocking, 0,
+                IssueSeverity.Error, 0,
                 $"CK3 handle {duplicate.Key} was read on BOTH sides — " +
                 $"{string.Join(" and ", duplicate.Select(x => $"{x.Role.ToString().ToLowerInvariant()} '{x.Hero.Name}'"))}. " +
                 "One person cannot fight themselves, so one of those reads is wrong. " +
                 "Refusing rather than staging them twice."));
         }
-        if (issues.Any(static i => i.Severity == IssueSeverity.Blocking))
+        if (issues.Any(static i => i.Severity == IssueSeverity.Error))
         {
             return new Staging(scales, scale, sides, Refused: true);
         }
@@ -422,7 +422,7 @@ public static class BattleRequestBuilder
         }
 
         playerSide = default;
-        issues.Add(new Issue(IssueSeverity.Blocking, 0,
+        issues.Add(new Issue(IssueSeverity.Error, 0,
             battle.SchemaVersion == "v1"
                 ? "this dump does not say which side you are on — it predates v2. " +
                   "Re-deploy the CK3 mod, or say which with --player."
@@ -639,17 +639,17 @@ public static class BattleRequestBuilder
                         Id: $"{prefix}-maa-{nextMaa++}",
                         TroopId: troopId,
                         Count: count,
-                        Source: new RequestTroopSource(
+                        Ck3: new RequestTroopSource(
                             TroopSourceKind.MenAtArms,
-                            CK3Men: regiment.Current,
-                            CK3BaseType: regiment.RawBaseType,
+                            Count: regiment.Current,
+                            BaseType: regiment.RawBaseType,
                             RealmIndex: realmIndex,
                             ArmyIndex: armyIndex,
                             RegimentIndex: regimentIndex,
-                            MaxStrength: regiment.Max,
-                            PackKey: Ck3UnitBaseTypes.PackKeysFor(regiment.BaseType).FirstOrDefault()),
-                        Name: regiment.DisplayName,
-                        Extras: flavours.For(who, troopId, equipmentYear),
+                            Max: regiment.Max,
+                            UnitBaseType: Ck3UnitBaseTypes.PackKeysFor(regiment.BaseType).FirstOrDefault()),
+                        DisplayName: regiment.DisplayName,
+                        ExtraKits: flavours.For(who, troopId, equipmentYear),
                         // A war elephant regiment carries its elephant as the mount
                         Mount: elephant ? WarElephants.Mount(regiment.TypeKey, realm.HeritageKey) : null));
                 }
@@ -672,12 +672,12 @@ public static class BattleRequestBuilder
                     Id: $"{prefix}-levy-r{realmIndex}",
                     TroopId: culturesLevies,
                     Count: parts?.Infantry ?? count,
-                    Source: new RequestTroopSource(
+                    Ck3: new RequestTroopSource(
                         TroopSourceKind.Levies, parts?.InfantryCk3 ?? realmLevies,
                         RealmIndex: realmIndex),
-                    Name: levyName,
+                    DisplayName: levyName,
                     RaisedBy: raisers,
-                    Extras: flavours.For(who, culturesLevies, equipmentYear)));
+                    ExtraKits: flavours.For(who, culturesLevies, equipmentYear)));
                 if (parts is not null)
                 {
                     levyFormations.Add(BowmenOf(
@@ -705,19 +705,19 @@ public static class BattleRequestBuilder
                         ? resolver.ResolveLevies(realmCulture, armouredLevies)
                         : extra.PlainLevies is { } shire
                             ? shire.ResolveLevies(shire.ResolveCulture(
-                                realm.CultureKey, realm.CultureName, realm.HeritageKey), ArmouredLevyBand.Normal)
-                            : resolver.ResolveLevies(realmCulture, ArmouredLevyBand.Normal);
+                                realm.CultureKey, realm.CultureName, realm.HeritageKey), ArmouredLevyBand.None)
+                            : resolver.ResolveLevies(realmCulture, ArmouredLevyBand.None);
                     var kitYear = guards ? equipmentYear : (extra.PlainLevyYear ?? equipmentYear);
                     var parts = LevyMix.Parts(extra.Men, count, levyInfantryPercent);
                     levyFormations.Add(new RequestFormation(
                         Id: $"{prefix}-levy-extra-r{realmIndex}",
                         TroopId: body,
                         Count: parts?.Infantry ?? count,
-                        Source: new RequestTroopSource(
+                        Ck3: new RequestTroopSource(
                             TroopSourceKind.Levies, parts?.InfantryCk3 ?? extra.Men,
                             RealmIndex: realmIndex),
-                        Name: LevyLabel.PeasantryOf(levyName, peasantryName),
-                        Extras: flavours.For(who, body, kitYear),
+                        DisplayName: LevyLabel.PeasantryOf(levyName, peasantryName),
+                        ExtraKits: flavours.For(who, body, kitYear),
                         GarrisonExtra: true));
                     if (parts is not null)
                         levyFormations.Add(BowmenOf(
@@ -801,7 +801,7 @@ public static class BattleRequestBuilder
         var built = new RequestSide(
             Role: side.Role,
             Culture: culture.Bannerlord,
-            PlayerInfantryPreferred: side.Role == playerSide,
+            IsPlayerSide: side.Role == playerSide,
             Ck3: new RequestCk3Side(
                 side.Soldiers, side.MenAtArms, side.Levies,
                 // Every realm on the side, not only the leader's.
@@ -835,7 +835,7 @@ public static class BattleRequestBuilder
             !(duel || melee)
                 ? BuildHero(o.Id, o.Person, o.Role, o.Source, resolver, CultureOf(o.Person),
                     RealmOf(o.Person)?.RulerDynasty, RealmOf(o.Person)?.Government, issues)
-                : BuildHero(o.Id, o.Person, melee ? HeroRole.Melee : HeroRole.Duelist, null, resolver,
+                : BuildHero(o.Id, o.Person, melee ? HeroRole.Contestant : HeroRole.Duellist, null, resolver,
                     CultureOf(o.Person), null, RealmOf(o.Person)?.Government, issues);
 
         RequestRealmBanner? ResolveBannerOrFallback(SideRealmName? realmName, string whose)
@@ -844,7 +844,7 @@ public static class BattleRequestBuilder
             if (realmBanners is null) return null;
             if (resolved is not null)
             {
-                var how = resolved.Source == RealmBannerSource.Translated
+                var how = resolved.Source == RealmBannerSource.Ck3
                     ? "was translated automatically from CK3's coat of arms"
                     : "has a reviewed Bannerlord reconstruction";
                 issues.Add(new Issue(IssueSeverity.Info, 0, $"{whose}: '{realmName?.TitleKey}' {how}"));
@@ -906,7 +906,7 @@ public static class BattleRequestBuilder
             int onField, int ck3Men, IReadOnlyList<RequestLevySource>? bowRaisedBy, bool? extraGarrison,
             string? bowBody = null, int? bowKitYear = null)
         {
-            var bowTroop = bowBody ?? resolver.ResolveLevies(bowCulture, ArmouredLevyBand.Normal);
+            var bowTroop = bowBody ?? resolver.ResolveLevies(bowCulture, ArmouredLevyBand.None);
             var japanese = RoyalWeapons.IsJapaneseCulture(
                 bowCulture.FightsAs ?? bowRealm.CultureKey, bowRealm.HeritageKey, bowCulture.PackId);
             return new RequestFormation(
@@ -1070,7 +1070,7 @@ public static class BattleRequestBuilder
             var conflict = Conflict(first.Person, entry.Person);
             if (conflict is not null)
             {
-                issues.Add(new Issue(IssueSeverity.Blocking, 0,
+                issues.Add(new Issue(IssueSeverity.Error, 0,
                     $"{side.ToString().ToLowerInvariant()}: CK3 handle {handle} was read twice " +
                     $"with different {conflict} — '{first.Person.Name}' as {first.Role} and " +
                     $"'{entry.Person.Name}' as {entry.Role}. Refusing rather than guessing which " +
@@ -1079,7 +1079,7 @@ public static class BattleRequestBuilder
             }
             if (first.Source.KnightIndex is { } firstKnight && entry.Source.KnightIndex is { } secondKnight)
             {
-                issues.Add(new Issue(IssueSeverity.Blocking, 0,
+                issues.Add(new Issue(IssueSeverity.Error, 0,
                     $"{side.ToString().ToLowerInvariant()}: CK3 handle {handle} appears in two " +
                     $"champion entries (knights {firstKnight} and {secondKnight}). Refusing " +
                     "rather than selecting one."));
@@ -1094,7 +1094,7 @@ public static class BattleRequestBuilder
                     first.Source.CommanderIndex ?? entry.Source.CommanderIndex,
                     first.Source.KnightIndex ?? entry.Source.KnightIndex),
             };
-            if (role == HeroRole.CommanderKnight && first.Role != HeroRole.CommanderKnight)
+            if (role == HeroRole.CommanderAndKnight && first.Role != HeroRole.CommanderAndKnight)
                 issues.Add(new Issue(IssueSeverity.Info, 0,
                     $"{side.ToString().ToLowerInvariant()}: {first.Person.Name} both commands and " +
                     $"stands as a champion — staged once, as {role}."));

@@ -88,11 +88,11 @@ public sealed class RealmBannerCatalog
 
     public bool Contains(string titleKey)
     {
-        // Entries with a blank code or a None source count as absent.
+        // Entries with a blank code or an Unknown source count as absent.
         return !string.IsNullOrWhiteSpace(titleKey)
                && _byTitle.TryGetValue(titleKey, out var banner)
                && !string.IsNullOrWhiteSpace(banner.Code)
-               && banner.Source != RealmBannerSource.None;
+               && banner.Source != RealmBannerSource.Unknown;
     }
 
     public RequestRealmBanner? ForTitle(string titleKey)
@@ -109,7 +109,7 @@ public sealed class RealmBannerCatalog
         if (string.IsNullOrWhiteSpace(realm?.TitleKey)
             || !_byTitle.TryGetValue(realm!.TitleKey, out var banner)
             || string.IsNullOrWhiteSpace(banner.Code)
-            || banner.Source == RealmBannerSource.None)
+            || banner.Source == RealmBannerSource.Unknown)
         {
             return null;
         }

@@ -40,10 +40,10 @@ public static class BattleScaler
 
     public static bool IsCavalry(Ck3UnitBaseType type) =>
         type == Ck3UnitBaseType.LightCavalry
-        || type == Ck3UnitBaseType.MenAtArms
+        || type == Ck3UnitBaseType.ArcherCavalry
         || type == Ck3UnitBaseType.HeavyCavalry
-        || type == Ck3UnitBaseType.Camels
-        || type == Ck3UnitBaseType.Knights;
+        || type == Ck3UnitBaseType.CamelCavalry
+        || type == Ck3UnitBaseType.ElephantCavalry;
 
     public static bool IsWeighted(Ck3UnitBaseType type) =>
         type == Ck3UnitBaseType.HeavyInfantry || type == Ck3UnitBaseType.Pikemen;

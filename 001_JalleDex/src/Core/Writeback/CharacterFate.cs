@@ -15,7 +15,7 @@ public sealed record CharacterFate(
     double DeathChance,
     bool? Landed = null,
     int? Handle = null,
-    HeroRole Role = HeroRole.None,
+    HeroRole Role = HeroRole.Unknown,
     int? Kills = null,
     RequestHeroSource? Source = null,
     string? DownedBy = null,
@@ -61,10 +61,10 @@ public sealed record CharacterFate(
             // Any state not listed is described as unreported.
             var f = BattleState switch
             {
-                HeroState.Active => "came through Bannerlord unharmed",
-                HeroState.KnockedOut => DownedBy is { Length: > 0 } k
+                HeroState.Unharmed => "came through Bannerlord unharmed",
+                HeroState.Wounded => DownedBy is { Length: > 0 } k
                     ? $"was knocked unconscious by {k} in Bannerlord" : "was knocked unconscious in Bannerlord",
-                HeroState.Killed => DownedBy is { Length: > 0 } k
+                HeroState.Slain => DownedBy is { Length: > 0 } k
                     ? $"was killed by {k} in Bannerlord" : "was killed in Bannerlord",
                 _ => "was not reported on by Bannerlord",
             };

@@ -1,4 +1,3 @@
-using JalleDex.Core.CalBattle;
 
 namespace JalleDex.Core.Writeback;
 

@@ -188,7 +188,7 @@ public static class WritebackPlanner
             if (idle > 0 && !sideWon)
                 routed = Math.Min(f.Ck3.Count - killed, routed + idle);
 
-            if (f.Ck3.Kind == TroopSourceKind.Levy)
+            if (f.Ck3.Kind == TroopSourceKind.Levies)
             {
                 levies.Add(new LevyCasualty(
                     request.Role, f.Ck3.RealmIndex, f.Ck3.Count, killed, routed, f.Id));
@@ -216,18 +216,18 @@ public static class WritebackPlanner
         // rest of it lost someone.
         if (aside.Count > 0 && !sideWon)
         {
-            issues.Add(new Issue(IssueSeverity.Information, 0, $"{label}: Bannerlord never put {string.Join(", ", aside.Select(n => $"{n.Men:N0} {n.Kind} ({n.Handle})"))} on the field, and the side LOST — so they rout with it rather than standing untouched in a province their army has just fled. They are SOFT casualties, not dead: CK3 hands most of them back."));
+            issues.Add(new Issue(IssueSeverity.Info, 0, $"{label}: Bannerlord never put {string.Join(", ", aside.Select(n => $"{n.Men:N0} {n.Kind} ({n.Handle})"))} on the field, and the side LOST — so they rout with it rather than standing untouched in a province their army has just fled. They are SOFT casualties, not dead: CK3 hands most of them back."));
         }
         else if (aside.Count > 0 && lost > 0)
         {
-            issues.Add(new Issue(IssueSeverity.Information, 0, $"{label}: Bannerlord never put {string.Join(", ", aside.Select(n => $"{n.Men:N0} {n.Kind} ({n.Handle})"))} on the field, so they take NO casualties while the rest of the side lost {lost:N0}. The side WON, so that is the original's answer too: reserves behind a line that held are genuinely fine."));
+            issues.Add(new Issue(IssueSeverity.Info, 0, $"{label}: Bannerlord never put {string.Join(", ", aside.Select(n => $"{n.Men:N0} {n.Kind} ({n.Handle})"))} on the field, so they take NO casualties while the rest of the side lost {lost:N0}. The side WON, so that is the original's answer too: reserves behind a line that held are genuinely fine."));
         }
 
         // This is shown whenever a garrison formation was requested, even if none of them matched
         // a result line.
         if (request.Formations.Any(f => f.GarrisonExtra == true))
         {
-            issues.Add(new Issue(IssueSeverity.Information, 0, $"{label}: the garrison's extra men (Defensive garrison amount) fielded {garrisonStaged:N0} and lost {garrisonLost:N0}, {garrisonKilled:N0} of {garrisonInCk3:N0} in CK3's numbers; they are the garrison with " +
+            issues.Add(new Issue(IssueSeverity.Info, 0, $"{label}: the garrison's extra men (Defensive garrison amount) fielded {garrisonStaged:N0} and lost {garrisonLost:N0}, {garrisonKilled:N0} of {garrisonInCk3:N0} in CK3's numbers; they are the garrison with " +
                 "CK3's own, so the garrison's write takes its share of all of their dead, in CK3's numbers."));
         }
 
@@ -362,7 +362,7 @@ public static class WritebackPlanner
         {
             // The battle was over before it reached them: they are unharmed, and no kills
             // are written for them.
-            issues.Add(new Issue(IssueSeverity.Information, 0, $"{side.ToString().ToLowerInvariant()}: {hero.Name} never reached the field - the battle was over before they came on - so they are unharmed, and CK3's own count of their kills is left alone"));
+            issues.Add(new Issue(IssueSeverity.Info, 0, $"{side.ToString().ToLowerInvariant()}: {hero.Name} never reached the field - the battle was over before they came on - so they are unharmed, and CK3's own count of their kills is left alone"));
             return new CharacterFate(
                 side, hero.Id, hero.Name, strength, isPlayer,
                 HeroState.Unharmed, CharacterOutcome.Unharmed, null,
@@ -398,9 +398,9 @@ public static class WritebackPlanner
 
         // A death the settings forbid is warned about and then falls through to the wound and
         // survive checks below. The hero may still come back wounded.
-        if (reported.State == HeroState.Dead && !canBeHurt)
+        if (reported.State == HeroState.Slain && !canBeHurt)
             issues.Add(new Issue(IssueSeverity.Warning, 0, $"{side.ToString().ToLowerInvariant()}: {hero.Name} came back slain, but your settings do not allow that death, so they live"));
-        else if (reported.State == HeroState.Dead)
+        else if (reported.State == HeroState.Slain)
             return new CharacterFate(
                 side, hero.Id, hero.Name, strength, isPlayer,
                 reported.State, CharacterOutcome.Died, null, chance,
@@ -450,7 +450,7 @@ public static class WritebackPlanner
     {
         // Only a hero reported dead can die here, and the chance falls with prowess between the
         // two option values.
-        double death = reported.State == HeroState.Dead ? DeathChance(prowess, options) : 0d;
+        double death = reported.State == HeroState.Slain ? DeathChance(prowess, options) : 0d;
         // With the matching option off, no death is written even for a hero reported dead.
         if (isPlayer ? !options.PlayerCanDie : !options.ChampionsCanDie)
             death = 0d;
@@ -492,7 +492,7 @@ public static class WritebackPlanner
         if (isPlayerBody || hero.IsPlayer == true)
             return ChampionKind.Player;
 
-        return Contract.HeroRoles.Commands(hero.Role) ? ChampionKind.Champion : ChampionKind.Messenger;
+        return Contract.HeroRoles.Commands(hero.Role) ? ChampionKind.Commander : ChampionKind.Knight;
     }
 
     private static ChampionFateSettings FateSettings(BattleRequest request)

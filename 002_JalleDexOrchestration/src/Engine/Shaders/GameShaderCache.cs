@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using JalleDex.Core;
-using JalleDex.Ck3.Shaders;
 
 namespace JalleDex.Orchestration.Engine.Shaders;
 

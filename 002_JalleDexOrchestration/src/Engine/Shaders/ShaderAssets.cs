@@ -162,7 +162,7 @@ public sealed partial class ShaderAssets
         // it equals a known material guid.
         for (int i = 0; i + 16 <= meta.Length; i++)
         {
-            var guid = new Guid(meta.AsSpan(i, 16));
+            var guid = new Guid(meta.AsSpan(i, 16).ToArray());
             if (_materialRecords.ContainsKey(guid)) seen.Add(guid);
         }
         return seen.ToList();
@@ -213,13 +213,13 @@ public sealed partial class ShaderAssets
             at += 4;                                // programmer flags
             List<string> vertexFlags = Texts();
             string blend = Text();
-            Guid shader = new(meta.AsSpan(at, 16)); at += 16;
+            Guid shader = new(meta.AsSpan(at, 16).ToArray()); at += 16;
             Dictionary<int, Guid> textures = [];
             uint textureCount = U32();
             for (int i = 0; i < textureCount; i++)
             {
                 int slot = (int)U32();
-                textures[slot] = new Guid(meta.AsSpan(at, 16)); at += 16;
+                textures[slot] = new Guid(meta.AsSpan(at, 16).ToArray()); at += 16;
             }
             float bumpLevel = BitConverter.Int32BitsToSingle((int)U32());
             List<string> options = Texts();
@@ -374,7 +374,7 @@ public sealed partial class ShaderAssets
             // 48-byte entries. Every field must be consumed in this order or the next row is
             // misread.
             byte[] kind = table.AsSpan(at, 16).ToArray(); at += 16;
-            var guid = new Guid(table.AsSpan(at, 16));    at += 16 + 4;    // guid, then a 4-byte field
+            var guid = new Guid(table.AsSpan(at, 16).ToArray());    at += 16 + 4;    // guid, then a 4-byte field
             int nameLength = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(table.AsSpan(at, 4))); at += 4;
             string name = Encoding.UTF8.GetString(table, at, nameLength); at += nameLength;
             // checked makes a size beyond int range throw instead of wrapping to a negative or

@@ -1,5 +1,4 @@
 using System;
-using JalleDex.Orchestration.Parsers.PDXAssets;
 
 namespace JalleDex.Orchestration.Engine.Shaders;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JalleDex.Core.Battlefield.V2;
-using static JalleDex.Core.Battlefield.V2.RegimentAdvance;
+using static JalleDex.Core.Battlefield.RegimentAdvance;
 
 namespace JalleDex.Core.Battlefield.V2
 {

@@ -1,0 +1,3 @@
+namespace JalleDex.Orchestration.CultureFlavour;
+
+public enum FlavourPackState { NotPrepared, SourceMissing, Outdated, Ready }

@@ -1,0 +1,5 @@
+namespace JalleDex.Orchestration.KingsArms;
+
+public enum KingsArmsBuildStage { CheckingSource, Data, ArtPackage, Writing }
+
+public enum KingsArmsBuilt { No, Outdated, Yes }

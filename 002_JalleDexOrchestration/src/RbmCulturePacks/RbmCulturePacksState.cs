@@ -1,0 +1,3 @@
+namespace JalleDex.Orchestration.RbmCulturePacks;
+
+public enum RbmCulturePacksState { RbmNotInstalled, NotPrepared, Outdated, Ready }

@@ -1,0 +1,3 @@
+namespace JalleDex.Orchestration.Shogun2Speeches;
+
+public enum Shogun2PackKind { Commander, Advisor, General }
