@@ -61,7 +61,7 @@ internal sealed class ChronicleList : BookControl
     {
         string language = _language();
         var words = new List<(string Kind, string Text, int Entry, int Indent)>();
-        void Battle(int index, int indent) => words.Add(("Battle", _entries[index].Story.TitleOnPage(language), index, indent));
+        void Battle(int index, int indent) => words.Add(("Battle", StoryNarration.TitleOnPage(_entries[index].Story, language), index, indent));
         var shelves = ChronicleRulers.Of(_entries);
         if (shelves.Dynasties.Count == 0)
         {

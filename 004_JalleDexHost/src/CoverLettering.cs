@@ -121,7 +121,7 @@ internal sealed class CoverLettering : IDisposable
             if (prefix.Length > done) runs.Add((ch, done, prefix.Length));
             done = prefix.Length;
         }
-        var parts = runs.Select(r => new GraphicsPath(points[r.first..r.last], types[r.first..r.last],
+        var parts = runs.Select(r => new GraphicsPath(points.Skip(r.first).Take(r.last - r.first).ToArray(), types.Skip(r.first).Take(r.last - r.first).ToArray(),
                                                       FillMode.Winding)).ToList();
         try
         {

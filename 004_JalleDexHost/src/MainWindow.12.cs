@@ -153,9 +153,9 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             Margin = new Padding(0, (int)Px(4), 0, (int)Px(4)),
         };
         _startCk3 = Action(ScreenText.L("Start Crusader Kings III"),
-            (_, _) => _host.StartGameFromWindow(InstalledGame.Ck3, thenThaw: false));
+            (_, _) => _host.StartGameFromWindow(InstalledGame.Ck3));
         _startBannerlord = Action(ScreenText.L("Start Bannerlord"),
-            (_, _) => _host.StartGameFromWindow(InstalledGame.Bannerlord, thenThaw: false));
+            (_, _) => _host.StartGameFromWindow(InstalledGame.Bannerlord));
         _holdBannerlord = Action(ScreenText.L("Freeze Bannerlord"), (_, _) => ToggleBannerlordHold());
         tiles.Controls.Add(_startCk3);
         tiles.Controls.Add(_startBannerlord);

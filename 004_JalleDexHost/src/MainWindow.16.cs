@@ -28,7 +28,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
 
         var language = Column();
         Section(language, T("language.section"), 0f);
-        BuildJalleDexLanguage(language, firstRun: true);
+        BuildJalleDexLanguage(language, true);
         Section(language, ScreenText.L("SELECT BANNERLORD VERSION"));
         BuildKingsSetupGame(language);
         if (_kingsPrologueDemo)
@@ -111,7 +111,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         var banner = Column();
         AddKingsEras(banner);
         AddKingsTerrain(banner);
-        AddRbmCulturePacks(banner);
+        AddRbmCulturePacks(banner, false);
         AddMedievalSpeeches(banner);
         AddKingsRealmBanners(banner);
         AddKingsEditor(banner);
@@ -183,7 +183,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             if (era is EquipmentEra.Charlemagne1168 or EquipmentEra.Anthemius1259)
                 AddEraAddition(column, ScreenText.L("Late culture packs' horse covers, from Ben's Ultimate Armory: realm-coloured, for Western cavalry"),
                     EraPack.LateCultures, "bens-armory", false);
-            foreach (var mod in specialised.Where(mod => CultureFlavour.FlavourEras.Of(mod.FlavourPack).Contains(era)))
+            foreach (var mod in specialised.Where(mod => Orchestration.CultureFlavour.FlavourEras.Of(mod.FlavourPack).Contains(era)))
                 AddEraAddition(column, ScreenText.F($"Culture Pack Flavour, from {mod.Name}"), EraPack.Flavour, mod.Id, false);
             AddEraAddition(column, RbmOnTheEras, EraPack.Rbm, null, false);
         }
@@ -198,7 +198,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             ScreenText.L("Bannerlord's own battlefields, castles and arenas, by CK3's terrain and region; Bannerlord 1.5.7 adds four battle terrains, and War Sails sixteen Nordic fields."),
             Faded);
         column.Controls.Add(_kingsTerrain);
-        var maps = CultureFlavour.FlavourMaps.Listed;
+        var maps = Orchestration.CultureFlavour.FlavourMaps.Listed;
         AddEraAddition(column, ScreenText.F($"Burning Empires' {maps.Battles} battlefields, in Britain, Germany, Italy, Hungary and Slavonia, eastern and south-eastern Europe, the North, the western steppe and Brittany"),
             EraPack.Flavour, "burning-empires", false);
         AddEraAddition(column, ScreenText.L("Its landmarks, only where they stand: Stonehenge, the Pyramids, Naqsh-e Rostam"),
@@ -210,7 +210,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             private static string RbmOnTheEras => ScreenText.L("RBM culture packs, optional, used while RBM's combat rules are on");
 
             private void AddEraAddition(
-        Control column, string what, EraPack pack, string? source, bool shoguns)
+        Control column, string what, EraPack pack, string? source = null, bool shoguns = true)
     {
         var line = Body(string.Empty, Faded);
         line.Margin = new Padding((int)Px(10), (int)Px(1), 0, (int)Px(1));

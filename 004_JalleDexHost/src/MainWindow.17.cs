@@ -9,7 +9,7 @@ namespace JalleDex.Host;
 
 sealed partial class MainWindow : Form, IMessageFilter
 {
-    private void RefreshKingsPrologue(bool bannerlordRunning)
+    private void RefreshKingsPrologue(bool bannerlordRunning = false)
     {
         // Only the JalleDex book's prologue is refreshed here.
         if (_shogunsBook || !_prologue)

@@ -56,16 +56,17 @@ internal sealed partial class MainWindow: Form, IMessageFilter
     internal void ExportKingsProloguePreview(string folder)
     {
         Directory.CreateDirectory(folder);
+        _shotsFolder = folder;
         // The resettle timer is stopped so no layout pass moves controls between shots.
         _resettle.Stop();
         _renderingFrames = true;
         _settings.ShogunsBladeEnabled = false;
         List<string> verified = [];
 
-        var missing = BuildKingsSetup(false, false, "v2.4.2");
-        var installedModule = BuildKingsSetup(true, false, "v2.4.2");
-        var readyToGenerate = BuildKingsSetup(true, true, "v2.4.2");
-        var malformedUpdate = BuildKingsSetup(true, false, "v2.3.0");
+        var missing = PreviewSetup(false, false, "v2.4.2");
+        var installedModule = PreviewSetup(true, false, "v2.4.2");
+        var readyToGenerate = PreviewSetup(true, true, "v2.4.2");
+        var malformedUpdate = PreviewSetup(true, false, "v2.3.0");
         // This is a copy of installedModule where each required mod gains one extra install
         // record; optional mods are unchanged.
         var duplicateRequired = new JalleDexSetupSnapshot(

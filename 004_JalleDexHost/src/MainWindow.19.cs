@@ -115,17 +115,17 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         Section(column, ScreenText.L("DAMAGE YOU RECEIVE"), 22);
         column = BattleSettingField(column);
         var label = Body(ScreenText.L("Player damage reduction (Bannerlord)"));
-        label.Margin = new Padding(0, Px(14), 0, Px(1));
+        label.Margin = new Padding(0, (int)Px(14), 0, (int)Px(1));
         column.Controls.Add(label);
         // Half the column is plenty: the bar maps three equal notches ONTO its length, and a bar
         // wider than that would strand the far notch in empty space away from its reading. The
         // row keeps the reading beside the bar; the column keeps only the words under it.
         var dragWidth = (int)(_wrap * 0.5f);
-        var gap = Px(12); // Between the bar and its reading, so the equal-notch mapping holds back
+        var gap = (int)Px(12); // Between the bar and its reading, so the equal-notch mapping holds back
                           // to the pixel; the same reserve that keeps the reading's wrap exact.
         var bar = new SliderBar(0, 2, 0, _scale, dragWidth, 0) { Margin = new Padding(0, 0, gap, 0) };
         var readout = Body(PlayerDamageCaption(0), Gold);
-        readout.Margin = new Padding(0, Px(3), 0, 0); // The bar's own drawn height is its baseline.
+        readout.Margin = new Padding(0, (int)Px(3), 0, 0); // The bar's own drawn height is its baseline.
         // Longer translated readings would wrap beside a bar drawn for the English, whose mapping
         // and travel stay exact.
         readout.MaximumSize = new Size(SliderReadingWidth(dragWidth, gap), 0);
@@ -143,10 +143,10 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         column.Controls.Add(row);
         var hint = Body(ScreenText.L("Changes Bannerlord's damage setting for you and your ridden horse."),
             Faded);
-        hint.Margin = new Padding(0, 0, 0, Px(2));
+        hint.Margin = new Padding(0, 0, 0, (int)Px(2));
         column.Controls.Add(hint);
         var status = Body(string.Empty, Faded);
-        status.Margin = new Padding(0, 0, 0, Px(2));
+        status.Margin = new Padding(0, 0, 0, (int)Px(2));
         column.Controls.Add(status);
 
         _playerDamageBar = bar;
@@ -347,7 +347,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         one.Controls.Add(_shokuhoLine);
         one.Controls.Add(_shokuhoNote);
         _openWorkshop = Action(ScreenText.L("Open Shokuho on the Steam Workshop"), (_, _) => _host.OpenShokuhoWorkshopFromWindow());
-        _openWorkshop.Margin = new Padding(0, Px(6), 0, Px(4));
+        _openWorkshop.Margin = new Padding(0, (int)Px(6), 0, (int)Px(4));
         one.Controls.Add(_openWorkshop);
 
         Section(one, ScreenText.L("SHŌGUNSBLADE"), 22);
@@ -355,11 +355,11 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         _shogunsNote = Body(string.Empty, Faded);
         one.Controls.Add(_shogunsLine);
         one.Controls.Add(_shogunsNote);
-        _shogunsBar = new PulseBar(_scale, _wrap) { Margin = new Padding(0, Px(6), 0, Px(2)), Visible = false };
+        _shogunsBar = new PulseBar(_scale, _wrap) { Margin = new Padding(0, (int)Px(6), 0, (int)Px(2)), Visible = false };
         one.Controls.Add(_shogunsBar);
         _buildShogunsBlade = Action(ScreenText.F(
             $"Build {ShogunsBladeName} from Shokuho"), (_, _) => _host.BuildShogunsBladeFromWindow());
-        _buildShogunsBlade.Margin = new Padding(0, Px(6), 0, Px(4));
+        _buildShogunsBlade.Margin = new Padding(0, (int)Px(6), 0, (int)Px(4));
         one.Controls.Add(_buildShogunsBlade);
 
         AddPrologueTurn(one, 1);
@@ -371,7 +371,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         _dreamsLine = Body(string.Empty, Faded);
         two.Controls.Add(_dreamsLine);
         var openDreams = Action(ScreenText.L("Open Dreams of Legends on the Steam Workshop"), (_, _) => _host.OpenDreamsOfLegendsWorkshopFromWindow());
-        openDreams.Margin = new Padding(0, Px(6), 0, Px(4));
+        openDreams.Margin = new Padding(0, (int)Px(6), 0, (int)Px(4));
         two.Controls.Add(openDreams);
 
         AddJapaneseRoyalWeapons(two);
@@ -382,7 +382,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
 
         foreach (var mod in BattleMods)
         {
-            AddKingsSetupMod(two, mod, 1, optional: true);
+            AddKingsSetupMod(two, mod, 1, shoguns: true);
         }
         AddPrologueTurn(two, 2);
         chapters[1] = PrologueChapterOf(two);
@@ -409,7 +409,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         // chapter 3 to match.
         AddShogunsEras(four, shogunateEditionChosen);
         AddShogunsTerrain(four);
-        AddRbmCulturePacks(four, standaloneShogunsBlade: true);
+        AddRbmCulturePacks(four, true);
         if (!shogunateEditionChosen)
         {
             AddShogunsEditor(four);
@@ -424,7 +424,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         _shogunsReady = Body(string.Empty, Faded);
         four.Controls.Add(_shogunsReady);
         _shogunsContinue = Action(ScreenText.F($"Continue to {ShogunsBladeName}"), (_, _) => LeavePrologue());
-        _shogunsContinue.Margin = new Padding(0, Px(14), 0, Px(8));
+        _shogunsContinue.Margin = new Padding(0, (int)Px(14), 0, (int)Px(8));
         _shogunsContinue.Visible = false;
         four.Controls.Add(_shogunsContinue);
         chapters[3] = PrologueChapterOf(four);
@@ -490,7 +490,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         var title = Body(text);
         // The new font is built from the label's own font, so it keeps that font's face and size.
         title.Font = new Font(title.Font, FontStyle.Bold);
-        title.Margin = new Padding(0, Px(10), 0, Px(2));
+        title.Margin = new Padding(0, (int)Px(10), 0, (int)Px(2));
         column.Controls.Add(title);
         return title;
     }
@@ -508,17 +508,17 @@ internal sealed partial class MainWindow : Form, IMessageFilter
     void AddRebuild(System.Windows.Forms.Control column)
     {
         _rebuildLine = Body(string.Empty, Faded);
-        _rebuildLine.Margin = new Padding(0, Px(8), 0, Px(2));
-        _rebuildBar = new PulseBar(_scale, _wrap) { Margin = new Padding(0, Px(6), 0, Px(2)), Visible = false };
+        _rebuildLine.Margin = new Padding(0, (int)Px(8), 0, (int)Px(2));
+        _rebuildBar = new PulseBar(_scale, _wrap) { Margin = new Padding(0, (int)Px(6), 0, (int)Px(2)), Visible = false };
         _rebuildShogunsBlade = Action(ScreenText.F(
             $"Rebuild {ShogunsBladeName} from Shokuho"), (_, _) => _host.BuildShogunsBladeFromWindow());
-        _rebuildShogunsBlade.Margin = new Padding(0, Px(8), 0, Px(4));
+        _rebuildShogunsBlade.Margin = new Padding(0, (int)Px(8), 0, (int)Px(4));
 
         column.Controls.Add(_rebuildLine);
         column.Controls.Add(_rebuildBar);
         column.Controls.Add(_rebuildShogunsBlade);
         _shogunsSetupReopen = Action(ScreenText.L("Open setup prologue"), (_, _) => ReopenShogunsPrologue());
-        _shogunsSetupReopen.Margin = new Padding(0, Px(4), 0, Px(4));
+        _shogunsSetupReopen.Margin = new Padding(0, (int)Px(4), 0, (int)Px(4));
         column.Controls.Add(_shogunsSetupReopen);
         ShowRebuild();
     }
@@ -554,10 +554,10 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         var line = Body(string.Empty, Faded);
         column.Controls.Add(line);
         var openWorkshop = Action(ScreenText.L("Open Shogunate on the Steam Workshop"), (_, _) => _host.OpenShogunateWorkshopFromWindow());
-        openWorkshop.Margin = new Padding(0, Px(6), 0, Px(4));
+        openWorkshop.Margin = new Padding(0, (int)Px(6), 0, (int)Px(4));
         column.Controls.Add(openWorkshop);
-        var launchCk3 = Action(ScreenText.L("Open CK3 launcher"), (_, _) => _host.StartGameFromWindow(InstalledGame.Ck3, preview: false));
-        launchCk3.Margin = new Padding(0, Px(2), 0, Px(4));
+        var launchCk3 = Action(ScreenText.L("Open CK3 launcher"), (_, _) => _host.StartGameFromWindow(InstalledGame.Ck3));
+        launchCk3.Margin = new Padding(0, (int)Px(2), 0, (int)Px(4));
         // Hidden until a refresh chooses to show it.
         launchCk3.Visible = false;
         column.Controls.Add(launchCk3);
@@ -574,11 +574,11 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         }
         _shogunsBanners = Body(string.Empty);
         column.Controls.Add(_shogunsBanners);
-        _shogunsBannerBar = new PulseBar(_scale, _wrap) { Margin = new Padding(0, Px(6), 0, Px(2)), Visible = false };
+        _shogunsBannerBar = new PulseBar(_scale, _wrap) { Margin = new Padding(0, (int)Px(6), 0, (int)Px(2)), Visible = false };
         column.Controls.Add(_shogunsBannerBar);
         // A click in the preview does nothing.
         _shogunsGenerateBanners = KingsSetupAction(ScreenText.L("Generate realm banners"), (_, _) => { if (!_preview) _host.GenerateRealmBannersFromWindow(); });
-        _shogunsGenerateBanners.Margin = new Padding(0, Px(6), 0, Px(4));
+        _shogunsGenerateBanners.Margin = new Padding(0, (int)Px(6), 0, (int)Px(4));
         column.Controls.Add(_shogunsGenerateBanners);
     }
 

@@ -112,7 +112,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
 		}
 		// The first letter is set as a capital in a framed tab; the rest of the title follows in the
 		// cover's lettering.
-		using var titlePath = _coverLettering.TitlePath(text[1..], 64 * u, g, LocalizedFontFamily, bookRounds: true);
+		using var titlePath = _coverLettering.TitlePath(text[1..], 64 * u, g, LocalizedFontFamily, apart: true);
 		var titleBounds = titlePath.GetBounds();
 		// "Home" gets a wider capital tab and a taller title.
 		bool boldTitle = text == "Home";

@@ -13,6 +13,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
     internal void ExportProloguePreview(string folder)
     {
         Directory.CreateDirectory(folder);
+        _shotsFolder = folder;
         _resettle.Stop();
         _renderingFrames = true;
         var shipped = ShogunsBladeBuildInputs.Shipped(AppContext.BaseDirectory, string.Empty, string.Empty);
@@ -44,7 +45,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
                     $"The Shogunate Edition's cover has no SHOGUNATE EDITION line: {theirLine:P0} of it differs.");
             results.Add($"The Shogunate Edition's cover differs from ShōgunsBlade's across {theirLine:P0} of its SHOGUNATE EDITION line.");
         }
-        foreach (var (name, standing, building, failure) in new (string Name, ShogunsBladeStanding Standing, double? Building, string Failure)[]
+        foreach (var (name, standing, building, failure) in new (string Name, TrayHost.ShogunsBladeStanding Standing, double? Building, string Failure)[]
         {
             ("prologue-1-ready", Standing(true, ShogunsBladeBuilt.No, shokuho), null, null),
             ("prologue-2-building", Standing(true, ShogunsBladeBuilt.No, shokuho), 0.64, null),
@@ -63,7 +64,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             // opening an unbuilt book switched the troops on, rather than seeing a value left from
             // an earlier state.
             _settings.ShogunsBladeEnabled = false;
-            OpenSelectedBook(immediately: true);
+            OpenSelectedBook(_shogunsBook);
             FinishMotion();
             Frame(name);
             if (_settings.ShogunsBladeEnabled)
@@ -76,7 +77,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             // outside the four chapters never leave the Prologue.
             foreach (var (keys, expected) in new[] { (Keys.Control | Keys.D2, 1), (Keys.Control | Keys.Tab, 2), (Keys.Alt | Keys.Right, 3), (Keys.Control | Keys.D0, 3), (Keys.Control | Keys.D6, 3) })
             {
-                KeyDown(keys);
+                Navigate(keys);
                 FinishMotion();
                 Frame($"{name}, {keys}", expected);
             }
@@ -86,18 +87,18 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             {
                 for (var chapter = 1; chapter < 4; chapter++)
                 {
-                    ShowTab(chapter, immediately: false, themeSoon: false);
+                    ShowTab(chapter, true);
                     FrameEnd($"{name}-{Numerals[chapter].ToLowerInvariant()}");
                 }
                 // The texts and colours are refreshed before they are read.
-                Refresh(busy: true);
+                Refresh(true);
                 if (_shogunsReady.Text != ScreenText.F($"Build {ShogunsBladeName} in chapter I to continue.") || _shogunsReady.ForeColor == Good)
                     throw new InvalidOperationException(name + ": BEGIN YOUR CHRONICLE does not say ShōgunsBlade is to be built first: \"" + _shogunsReady.Text + "\".");
             }
             // The summary line is added only once every check for this state has passed.
             results.Add(ScreenText.F($"{name}: four ribbons, its own numeral and arrows, no centre fold, no actions at its foot; the chapter keys stay among its chapters."));
             CloseBook();
-            FinishMotion(immediately: true);
+            FinishMotion(true, true);
         }
         // At 0.99 built the book opens on an unbuilt ShōgunsBlade. The standing then becomes
         // Current while the book stays open, which stands in for a build finishing on screen (the
@@ -106,18 +107,18 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         _previewBuilding = 0.99;
         _previewFailure = null;
         _settings.ShogunsBladeEnabled = false;
-        OpenSelectedBook(immediately: true);
+        OpenSelectedBook(_shogunsBook);
         FinishMotion();
         _previewStanding = Standing(true, ShogunsBladeBuilt.Current, shokuho);
         _previewBuilding = null;
-        Refresh(busy: true);
+        Refresh(true);
         // N0 formats with the current culture's group separator, so 1234 battle maps reads
         // "1,234". verification.txt writes the plain counts.
         var ready = ScreenText.F($"{ShogunsBladeName} — built from Shokuho {made}: Japanese troops, {stamp.BattleMaps:N0} battle maps, {stamp.Castles:N0} castles, duels and arenas.");
         if (_shogunsLine.ForeColor != Good || _shogunsLine.Text != ready)
             throw new InvalidOperationException($"Built, ShōgunsBlade's line is not \"{ready}\" in green: \"{_shogunsLine.Text}\".");
         FrameEnd("prologue-8-built-stays");
-        ShowTab(3, immediately: false, themeSoon: false);
+        ShowTab(3, true);
         if (!_prologue || _motion != Motion.Still || !_pages[ShownPage].Visible
             || !_shogunsContinue.Visible || !_settings.ShogunsBladeEnabled || _shogunsRow?.On != true
             || !_editorViews.Any(view => view.Book == EditorBook.ShogunsBlade && !view.Install.IsDisposed && view.Install.Enabled))
@@ -131,11 +132,11 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         FrameEnd("prologue-8-built-begin-your-chronicle");
         SaveRbmCulturePacksStates(_pages[ShownPage], "prologue-8-built", RevealBuilt, FrameEnd,
             new[] { RbmCulturePacksState.NotNeeded, RbmCulturePacksState.Preparing, RbmCulturePacksState.Ready, RbmCulturePacksState.Failed });
-        ShowTab(2, immediately: false, themeSoon: false);
+        ShowTab(2, true);
         _settings.ShogunateEditionChosen = true;
-        Resettle(immediately: true);
+        Resettle(true);
         FinishMotion();
-        Refresh(busy: true);
+        Refresh(true);
         // Chapter indexes are zero-based: 2 is chapter III, which ShowTab(2) opened just before
         // the edition was picked.
         if (!_prologue || _prologueChapter != 2)
@@ -158,7 +159,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         foreach (var (name, standing, colour) in new[] { ("not-installed", null as ShogunateStanding, Faded), ("not-in-playset", new ShogunateStanding(true, null, shogunateMod), Waiting), ("in-playset", new ShogunateStanding(true, shogunateMod, shogunateMod), Good) })
         {
             _previewShogunate = standing;
-            Refresh(busy: true);
+            Refresh(true);
             if (shogunateLine.ForeColor != colour)
                 throw new InvalidOperationException($"SHOGUNATE {name}: its line is not in its colour: \"{shogunateLine.Text}\".");
             if (shogunate.Launcher.Visible != (name == "not-in-playset"))
@@ -170,12 +171,12 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             FrameEnd("prologue-8-shogunate-" + name);
         }
         _previewShogunate = null;
-        Refresh(busy: true);
+        Refresh(true);
         editionPage.ScrollControlIntoView(shaders.Prepare);
         _scrollBar.Follow();
         FrameEnd("prologue-8-sengoku-culture-packs");
-        ShowTab(3, immediately: false, themeSoon: false);
-        Refresh(busy: true);
+        ShowTab(3, true);
+        Refresh(true);
         var bookPage = (ScrollableControl)(object)_pages[ShownPage];
         // The Shogunate Editor's status must share the banners' parent and sit above them. Its
         // Install must be disabled until the packs are prepared, and no live ShōgunsBlade Editor
@@ -191,8 +192,8 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             throw new InvalidOperationException("With the Shogunate Edition picked and its shaders not prepared, the Prologue showed its Continue.");
         if (_shogunsReady.Text != ScreenText.L("Prepare the Sengoku culture packs and their shaders in chapter III to continue."))
             throw new InvalidOperationException("With the Shogunate Edition picked and its shaders not prepared, BEGIN YOUR CHRONICLE says \"" + _shogunsReady.Text + "\".");
-        var allDevDevelopment = AllControls(bookPage).Count(control => control.Text == ScreenText.L("Standard ShōgunsBlade equipment."));
-        var editionDevelopment = AllControls(bookPage).Count(control => control.Text == ScreenText.L("Standard Shogunate Edition equipment."));
+        var allDevDevelopment = Descendants(bookPage).Count(control => control.Text == ScreenText.L("Standard ShōgunsBlade equipment."));
+        var editionDevelopment = Descendants(bookPage).Count(control => control.Text == ScreenText.L("Standard Shogunate Edition equipment."));
         if (allDevDevelopment != EquipmentEras.All.Count || editionDevelopment != EditionPeriods.Value.Count(period => period.Sengoku))
             throw new InvalidOperationException($"Chapter IV has {allDevDevelopment} eras saying ShōgunsBlade's standard equipment and {editionDevelopment} Sengoku periods the edition's.");
         var sengoku = EditionPeriods.Value.Count(period => period.Sengoku);
@@ -229,9 +230,9 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         results.Add("With the Shogunate Edition picked: SHOGUNATE, SENGOKU CULTURE PACKS and SHADERS in chapter III; the edition's periods, the SHOGUNATE EDITOR and REALM BANNERS in chapter IV; the SHŌGUNSBLADE EDITOR is not there.");
         results.Add("With the Shogunate Edition picked, Continue waits for the shaders; CK3's launcher shows while Shogunate waits for a playset.");
         _settings.ShogunateEditionChosen = false;
-        Resettle(immediately: true);
+        Resettle(true);
         FinishMotion();
-        Refresh(busy: true);
+        Refresh(true);
         // Unpicking must undo everything the edition added: edition builds disposed, no edition
         // periods, and the RBM lines back to the era count alone.
         if (!_prologue || !_editorViews.Any(view => view.Book == EditorBook.ShogunsBlade && !view.Install.IsDisposed)
@@ -261,21 +262,21 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         if (_prologue || _tab != 0 || !_pages["HOME"].Visible || _pages.Any(page => page.Key.StartsWith(ProloguePage, StringComparison.Ordinal) && page.Value.Visible)
             || _footer?.Visible != true || _tabBounds.Length != Tabs.Length || _centreFoldTab.IsEmpty || _previousPage.IsEmpty || !_settings.ShogunsBladeEnabled || _shogunsRow?.On != true)
             throw new InvalidOperationException(ScreenText.L("Once built, the book did not come whole with its troops switched on."));
-        ShowTab(3, immediately: false, themeSoon: false);
+        ShowTab(3, true);
         if (!_rebuildShogunsBlade.Visible || !_rebuildShogunsBlade.Enabled)
             throw new InvalidOperationException("ShōgunsBlade's OPTIONS have no rebuild to press.");
         ((ScrollableControl)(object)_pages["OPTIONS"]).ScrollControlIntoView(_rebuildShogunsBlade);
         FrameEnd("shoguns-options-rebuild");
         _previewBuilding = 0.64;
-        Refresh(busy: true);
+        Refresh(true);
         FrameEnd("shoguns-options-rebuilding");
         _previewBuilding = null;
-        Refresh(busy: true);
+        Refresh(true);
         if (_shogunsSetupReopen?.Visible != true)
             throw new InvalidOperationException("ShōgunsBlade's OPTIONS have no way back to its Prologue.");
         ReopenShogunsPrologue();
         FinishMotion();
-        Refresh(busy: true);
+        Refresh(true);
         var onPrologue = _prologue;
         var onChapter = _prologueChapter;
         // A missing footer counts as hidden here, so the check fails. At the later check after
@@ -284,7 +285,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         if (!onPrologue || onChapter != 0 || !_pages[ShownPage].Visible || barHidden)
             throw new InvalidOperationException("ShōgunsBlade's Prologue, opened again, did not stay on its chapter I.");
         FrameEnd("prologue-10-opened-again");
-        ShowTab(3, immediately: false, themeSoon: false);
+        ShowTab(3, true);
         if (!_shogunsContinue.Visible)
             throw new InvalidOperationException("ShōgunsBlade's Prologue, opened again, has no Continue on its last chapter.");
         LeavePrologue();
@@ -294,13 +295,13 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         if (!backAtBook || !barShownAgain)
             throw new InvalidOperationException("Continue did not go back to ShōgunsBlade's book.");
         CloseBook();
-        FinishMotion(immediately: true);
+        FinishMotion(true, true);
         // With ShōgunsBlade unbuilt again, the book opened here must show neither the Prologue nor
         // the rebuild and reopen controls.
         _previewStanding = Standing(true, ShogunsBladeBuilt.No, shokuho);
-        OpenSelectedBook(immediately: false);
+        OpenSelectedBook(_shogunsBook);
         FinishMotion();
-        ShowTab(3, immediately: false, themeSoon: false);
+        ShowTab(3, true);
         var prologueAgain = _prologue;
         var restShown = _rebuildShogunsBlade.Visible || (_shogunsSetupReopen?.Visible ?? false);
         if (prologueAgain || restShown || _footer?.Visible != true || _tabBounds.Length != Tabs.Length)

@@ -311,7 +311,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter {
 			return;
 		}
 		// This check passes waitingIsFine, unlike the other resets.
-		if (!_host.CanChangeBannerlordsFiles(waitingIsFine: true)) {
+		if (!_host.CanChangeBannerlordsFiles(true)) {
 			SayCloseBannerlordFirst();
 			return;
 		}

@@ -582,16 +582,16 @@ internal sealed partial class MainWindow : Form, IMessageFilter
 
 		(long used, long total)? space = this._preview ? null : this._host.ShogunateEditionSpace(standing);
 		// A space line appears only when the host returns a pair. Preview never shows one.
-		string? spaceLine = space is (var have, var need) ? this.SpaceSaid(have, need) : null;
+		string? spaceLine = space is (var have, var need) ? SpaceSaid(have, need) : null;
 		string spaceText = spaceLine is null ? string.Empty : SengokuPacksName + " — " + spaceLine;
 
 		double work = building ? this._host.ShogunateEditionProgress : 0;
 		foreach (ShogunateEditionView view in this._shogunateEditionViews)
 		{
-			this.Say(view.Space, spaceText, Faded);
-			this.Show(view.Space, spaceText.Length > 0);
-			this.Say(view.Line, line, tone);
-			this.Show(view.Bar, building);
+			Say(view.Space, spaceText, Faded);
+			Show(view.Space, spaceText.Length > 0);
+			Say(view.Line, line, tone);
+			Show(view.Bar, building);
 			if (building)
 			{
 				view.Bar.Set(work);

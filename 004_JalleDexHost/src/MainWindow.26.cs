@@ -35,7 +35,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
     /// Commander and advisor rows share this shape and differ only by Kind.
     /// </summary>
     private sealed record Shogun2SpeechRow(
-        Shogun2Speeches.Shogun2PackKind Kind,
+        Orchestration.Shogun2Speeches.Shogun2PackKind Kind,
         Label Status,
         PulseBar Progress,
         ActionButton Import);

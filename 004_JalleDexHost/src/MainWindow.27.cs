@@ -228,15 +228,15 @@ namespace JalleDex.Host {
                 return MainWindow.Pixels(bitmap, source).Count(p => (p >> 8 & 0xFF) > (p >> 16 & 0xFF) + MainWindow.HtTop);
             }
             internal void CheckEdges(Bitmap frame, string name) {
-                MainWindow.cj perimeter = new MainWindow.cj();
+                MainWindow.EdgeSampler perimeter = new MainWindow.EdgeSampler();
                 perimeter.w = frame.Width;
                 perimeter.h = frame.Height;
                 perimeter.pixels = MainWindow.Pixels(frame, new Rectangle(Point.Empty, frame.Size));
                 var sides = new (string Edge, double Measure, double Other)[4];
-                sides[0] = ("top", perimeter.aws(perimeter.w, (int x) => x, perimeter.awt), perimeter.aws(perimeter.w, perimeter.awu, perimeter.awv));
-                sides[1] = ("left", perimeter.aws(perimeter.h, perimeter.aww, perimeter.awx), perimeter.aws(perimeter.h, perimeter.awy, perimeter.awz));
-                sides[2] = ("right", perimeter.aws(perimeter.h, perimeter.axa, perimeter.axb), perimeter.aws(perimeter.h, perimeter.axc, perimeter.axd));
-                sides[3] = ("bottom", perimeter.aws(perimeter.w, perimeter.axe, perimeter.axf), perimeter.aws(perimeter.w, perimeter.axg, perimeter.axh));
+                sides[0] = ("top", perimeter.Difference(perimeter.w, (int x) => x, perimeter.SecondRow), perimeter.Difference(perimeter.w, perimeter.SecondRowAgain, perimeter.ThirdRow));
+                sides[1] = ("left", perimeter.Difference(perimeter.h, perimeter.FirstColumn, perimeter.SecondColumn), perimeter.Difference(perimeter.h, perimeter.SecondColumnAgain, perimeter.ThirdColumn));
+                sides[2] = ("right", perimeter.Difference(perimeter.h, perimeter.LastColumn, perimeter.SecondLastColumn), perimeter.Difference(perimeter.h, perimeter.SecondLastColumnAgain, perimeter.ThirdLastColumn));
+                sides[3] = ("bottom", perimeter.Difference(perimeter.w, perimeter.LastRow, perimeter.SecondLastRow), perimeter.Difference(perimeter.w, perimeter.SecondLastRowAgain, perimeter.ThirdLastRow));
                 for (int i = 0; i < sides.Length; i++) {
                     (string edge, double measure, double other) = sides[i];
                     // The outermost line may differ from the one inside it by at most twice the
@@ -264,7 +264,7 @@ namespace JalleDex.Host {
                 return bitmap;
             }
             internal string CheckMaximiseAndRestore() {
-                this.auz.ShowTab(1, jump: false, turn: false);
+                this.auz.ShowTab(1, false);
                 Size before = this.auz.Size;
                 List<string> sizes = new List<string>();
                 // Maximised first and restored last, so the window ends in its normal state and
@@ -304,7 +304,7 @@ namespace JalleDex.Host {
                 Bitmap bitmap = new Bitmap(this.auz.ClientSize.Width, this.auz.ClientSize.Height, PixelFormat.Format32bppPArgb);
                 try {
                     using (Graphics graphics = Graphics.FromImage(bitmap)) {
-                        this.auz.PaintOpenBook(graphics);
+                        this.auz.PaintManuscript(graphics);
                     }
                     return MainWindow.Lopsided(bitmap, this.auz.BookBounds, this.auz.BookUnit);
                 }
@@ -313,7 +313,7 @@ namespace JalleDex.Host {
                 }
             }
             internal string CheckLogWheel() {
-                this.auz.ShowTab(Array.IndexOf(MainWindow.Tabs, "LOG"), jump: false, turn: false);
+                this.auz.ShowTab(Array.IndexOf(MainWindow.Tabs, "LOG"), false);
                 this.auz._log.Text = string.Join(Environment.NewLine, Enumerable.Range(1, 300).Select((int i) => $"Line {i} of the log."));
                 // Caret at the end and scrolled to it, so the log starts at its bottom. A first
                 // line of 0 or less means it never left the top, and the check fails.
@@ -351,9 +351,9 @@ namespace JalleDex.Host {
                 for (int i = 0; i < MainWindow.Tabs.Length; i++) {
                     // Shows a different chapter first, 1 when the target is 0, so every jump is a
                     // real turn.
-                    this.auz.ShowTab(i == 0 ? 1 : 0, jump: false, turn: false);
+                    this.auz.ShowTab(i == 0 ? 1 : 0, false);
                     int from = this.ScrolledDown(MainWindow.Tabs[i]);
-                    this.auz.ShowTab(i, jump: true, turn: false);
+                    this.auz.ShowTab(i, false);
                     // The animation must hold the keyboard during the turn, so the focus it passes
                     // on when the leaf lands can be checked.
                     if (!this.auz._animation.Focused) {
@@ -363,8 +363,8 @@ namespace JalleDex.Host {
                     this.CheckKeyboard("Turned onto " + MainWindow.Tabs[i], from, lit);
                 }
                 int options = Array.IndexOf(MainWindow.Tabs, "OPTIONS");
-                this.auz.ShowTab(options, jump: false, turn: false);
-                Control keyboardHome = MainWindow.no(this.auz._pages["OPTIONS"]).First((Control control) => control.CanSelect && control.TabStop);
+                this.auz.ShowTab(options, false);
+                Control keyboardHome = MainWindow.Descendants(this.auz._pages["OPTIONS"]).First((Control control) => control.CanSelect && control.TabStop);
                 keyboardHome.Focus();
                 if (!keyboardHome.Focused) {
                     throw new InvalidOperationException("OPTIONS' first setting, " + this.Describe(keyboardHome) + ", could not be given the keyboard.");
@@ -373,17 +373,17 @@ namespace JalleDex.Host {
                 // Read while BATTLE SETTINGS is hidden, so any scroll caused by showing it shows
                 // up as a change.
                 int battleFrom = this.ScrolledDown("BATTLE SETTINGS");
-                this.auz.ShowTab(battleSettings, jump: false, turn: false);
+                this.auz.ShowTab(battleSettings, false);
                 this.CheckKeyboard("BATTLE SETTINGS shown without a turn from " + this.Describe(keyboardHome) + " on OPTIONS", battleFrom, lit);
-                this.auz.ShowTab(options, jump: false, turn: false);
+                this.auz.ShowTab(options, false);
                 ((ScrollableControl)this.auz._pages["OPTIONS"]).AutoScrollPosition = Point.Empty;
                 int optionsFrom = this.ScrolledDown("OPTIONS");
-                this.auz.ShowCentreFold(turn: false);
+                this.auz.ShowCentreFold(false);
                 if (!this.auz._centreFoldOpen || !this.auz._animation.Focused) {
                     throw new InvalidOperationException("The centre fold did not come up with the keyboard.");
                 }
                 battleFrom = this.ScrolledDown("BATTLE SETTINGS");
-                this.auz.ShowTab(battleSettings, jump: false, turn: false);
+                this.auz.ShowTab(battleSettings, false);
                 this.CheckKeyboard("BATTLE SETTINGS shown without a turn from the centre fold over OPTIONS", battleFrom, lit);
                 // The page left under the centre fold must not move when another chapter is shown.
                 if (this.ScrolledDown("OPTIONS") != optionsFrom) {
@@ -405,7 +405,7 @@ namespace JalleDex.Host {
             }
             internal void CheckKeyboard(string how, int from, List<string> lit) {
                 Control home = this.auz.KeyboardHome();
-                Control focused = MainWindow.no(this.auz).FirstOrDefault((Control control) => control.Focused);
+                Control focused = MainWindow.Descendants(this.auz).FirstOrDefault((Control control) => control.Focused);
                 int down = this.ScrolledDown(this.auz.ShownPage);
                 // No keyboard home counts as a failure, as does a page that moved.
                 if (home == null || focused != home || down != from) {
@@ -423,8 +423,8 @@ namespace JalleDex.Host {
                 return "nothing";
             }
             internal string CheckLogHighlight() {
-                this.auz.ShowTab(0, jump: false, turn: false);
-                this.auz.ShowTab(Array.IndexOf(MainWindow.Tabs, "LOG"), jump: true, turn: false);
+                this.auz.ShowTab(0, false);
+                this.auz.ShowTab(Array.IndexOf(MainWindow.Tabs, "LOG"), false);
                 this.auz.FinishMotion(land: false, keepLanded: true);
                 bool focused = this.auz._log.Focused;
                 if (!focused) {
@@ -442,8 +442,8 @@ namespace JalleDex.Host {
                 return $"Nothing highlighted as the log comes up (focus {((!focused) ? ScreenText.A("given by the check") : ScreenText.A("given by the landing"))}).\n";
             }
             internal string CheckScrolledBorder(string book) {
-                MainWindow.cn scroll = new MainWindow.cn();
-                this.auz.ShowTab(Array.IndexOf(MainWindow.Tabs, "BATTLE SETTINGS"), jump: false, turn: false);
+                MainWindow.WheelScroll scroll = new MainWindow.WheelScroll();
+                this.auz.ShowTab(Array.IndexOf(MainWindow.Tabs, "BATTLE SETTINGS"), false);
                 scroll.page = (ScrollableControl)this.auz._pages["BATTLE SETTINGS"];
                 // The page host's client area in the window's client coordinates, so it lines up
                 // with the captured frames.
@@ -451,7 +451,7 @@ namespace JalleDex.Host {
                 (double Peek, string Where) worst = (0.0, "nowhere");
                 int notches = 0;
                 (string Way, Action Notch)[] ways = new (string Way, Action Notch)[2] {
-                    ("the wheel", new Action(scroll.axk)),
+                    ("the wheel", new Action(scroll.ScrollDown)),
                     ("the book's bar", this.cachedBarNotch ??= new Action(this.BarNotch))
                 };
                 for (int i = 0; i < ways.Length; i++) {
@@ -505,7 +505,7 @@ namespace JalleDex.Host {
                 foreach (string chapter in tabs) {
                     // LOG is skipped.
                     if (!(chapter == "LOG")) {
-                        this.auz.ShowTab(Array.IndexOf(MainWindow.Tabs, chapter), jump: false, turn: false);
+                        this.auz.ShowTab(Array.IndexOf(MainWindow.Tabs, chapter), false);
                         int scrolled = this.auz.PageEndsClearOfItsFoot();
                         // BATTLE SETTINGS must be long enough to scroll, or its foot is never
                         // reached.
@@ -522,7 +522,7 @@ namespace JalleDex.Host {
                     this.auz._footer.Visible = false;
                 }
                 for (int j = 0; j < 4; j++) {
-                    this.auz.ShowTab(j, jump: false, turn: false);
+                    this.auz.ShowTab(j, false);
                     feet.Add($"its Prologue's chapter {MainWindow.Numerals[j]} {this.auz.PageEndsClearOfItsFoot()}");
                 }
                 // Prologue mode, its chapter, the footer and the first tab are put back, so later
@@ -532,7 +532,7 @@ namespace JalleDex.Host {
                 if (this.auz._footer != null) {
                     this.auz._footer.Visible = true;
                 }
-                this.auz.ShowTab(0, jump: false, turn: false);
+                this.auz.ShowTab(0, false);
                 return book + "'s pages all end clear of their foot by the book's bar and the wheel, px of scrolling: " + string.Join(", ", feet) + ".\n";
             }
         }

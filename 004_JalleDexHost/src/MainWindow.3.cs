@@ -42,7 +42,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
     {
         // Once _gpuFailed is set, the CPU path paints every later turn.
         if (!BookTurnGpu.Enabled || _gpuFailed || _softwareOnly || _departingPage == null || _arrivingPage == null) return false;
-        var device = nint.Zero;
+        var device = IntPtr.Zero;
         try
         {
             _gpu ??= Renderer();
@@ -56,7 +56,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             if (_gpu.Draw(Rectangle.Round(ArtLeaf), ReadingPixels, _turnForward, TurningLeaf(), BookUnit)) { _gpuFrames++; return true; }
         }
         catch (Exception exception) when (exception is SharpGen.Runtime.SharpGenException or DllNotFoundException or EntryPointNotFoundException or System.Runtime.InteropServices.COMException) { }
-        finally { if (device != nint.Zero) graphics.ReleaseHdc(device); }
+        finally { if (device != IntPtr.Zero) graphics.ReleaseHdc(device); }
         // Reached both when Draw returns false and when one of the listed interop errors is
         // caught. Any other exception leaves the GPU path on.
         _gpuFailed = true;
@@ -266,7 +266,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         // Layout must be settled before any bottom edge is measured.
         PerformLayout();
         _content.PerformLayout();
-        var surfaces = new List<(ScrollableControl Backing, Control Flow)> { (_pages[ShownPage], _pageHost!) };
+        var surfaces = new List<(ScrollableControl Backing, Control Flow)> { ((ScrollableControl)_pages[ShownPage], _pageHost!) };
         if (BattleSettingsSpreadVisible && _battleSettingsRightPage is { } battleSettingsRightPage)
         {
             surfaces.Add((battleSettingsRightPage, _battleSettingsRight));
@@ -276,7 +276,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         string page = BookName + "'s " + ShownPage;
         var source = _scrollBar!.Source ?? throw new InvalidOperationException(page + " has nothing for the book's bar to read.");
         int position = source.Position;
-        var ways = new List<(string Name, Action Scroll)> { ("the book's bar, pulled down", () => _scrollBar.Position = source.Most), ("the wheel over the book's bar", () => _scrollBar.Scroll(source.LargeChange)) };
+        var ways = new List<(string Name, Action Scroll)> { ("the book's bar, pulled down", () => source.ScrollTo(source.Most)), ("the wheel over the book's bar", () => _scrollBar.Wheel(-120)) };
         foreach (var (leaf, _) in surfaces) ways.Add(("the wheel over the page", () => leaf.VerticalScroll.Value = leaf.VerticalScroll.Maximum));
         try
         {

@@ -208,7 +208,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         {
             throw new InvalidOperationException("The BOOKS link did not start closing the book.");
         }
-        FinishMotion(finishOpening: true);
+        FinishMotion(true, true);
         if (_motion != Motion.Closed)
         {
             throw new InvalidOperationException("The closing did not return to book selection.");
@@ -405,7 +405,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             {
                 throw new InvalidOperationException($"A click on the logo at {press} did not start closing the book.");
             }
-            FinishMotion(finishOpening: true);
+            FinishMotion(true, true);
             OpenFromCover();
             FinishMotion();
             if (_tab != 0 || _motion != Motion.Idle || !_content.Visible || _animation.Visible)
@@ -414,7 +414,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             }
         }
         ShowTab(0);
-        ShowTab(2, animate: true);
+        ShowTab(2, true);
         _motionTimer.Stop();
         _previewProgress = SnipShape;
         settled += SettleCheck("A page turn", true);
@@ -423,16 +423,16 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         _previewProgress = null;
         // Two turns are queued behind the first, and the two FinishMotion calls must end on ABOUT
         // with its live page showing.
-        ShowTab(3, animate: true);
-        ShowTab(Tabs.Length - 1, animate: true);
-        FinishMotion(finishOpening: true);
-        FinishMotion(finishOpening: true);
+        ShowTab(3, true);
+        ShowTab(Tabs.Length - 1, true);
+        FinishMotion(true, true);
+        FinishMotion(true, true);
         if (_tab != Tabs.Length - 1 || !_content.Visible || !_pages["ABOUT"].Visible || _animation.Visible)
         {
             throw new InvalidOperationException("A queued chapter did not finish on its live page.");
         }
         // Resizing while the book turns resettles it: no animation survives it.
-        ShowTab(0, animate: true);
+        ShowTab(0, true);
         Resettle();
         if (_motion != Motion.Idle || !_content.Visible || _animation.Visible)
         {
@@ -441,15 +441,15 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         Message message = default;
         // The two shortcuts together must land on chapter index 2.
         ProcessCmdKey(ref message, Keys.Control | Keys.D2);
-        FinishMotion(finishOpening: true);
+        FinishMotion(true, true);
         ProcessCmdKey(ref message, Keys.Control | Keys.Tab);
-        FinishMotion(finishOpening: true);
+        FinishMotion(true, true);
         if (_tab != 2)
         {
             throw new InvalidOperationException("Chapter keyboard navigation failed.");
         }
         // One more turn back, held at a fixed progress.
-        ShowTab(1, animate: true);
+        ShowTab(1, true);
         _motionTimer.Stop();
         _previewProgress = 0.68f;
         Frame("page-turn-back");
@@ -460,7 +460,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         foreach ((string direction, int from, int to) in new[] { ("on", 0, 1), ("back", 1, 0) })
         {
             ShowTab(from);
-            ShowTab(to, animate: true);
+            ShowTab(to, true);
             _motionTimer.Stop();
             // 13 frames, 0 to 12, so frame 6 is exactly halfway.
             for (int at = 0; at <= 12; at++)
@@ -588,7 +588,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         int gpuB = _gpuFrames;
         TimeSpan cpuB = Process.GetCurrentProcess().TotalProcessorTime;
         Stopwatch wallB = Stopwatch.StartNew();
-        ShowTab(2, animate: true);
+        ShowTab(2, true);
         RunAnimationRealTime(2120);
         TimeSpan turnCpu = Process.GetCurrentProcess().TotalProcessorTime - cpuB;
         int turnFrames = Math.Max(1, _animation.FramesPainted - beginB);

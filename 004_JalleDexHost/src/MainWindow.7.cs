@@ -107,8 +107,8 @@ sealed partial class MainWindow : Form, IMessageFilter
         var worstMarginByTurn = new List<string>();
         foreach (var (from, to) in new[] { (2, -1), (-1, 3), (3, -1), (-1, 2), (0, 1), (1, 0) })
         {
-            if (from < 0) ShowCentreFold(false); else ShowTab(from, false, animate: false);
-            if (to < 0) ShowCentreFold(true); else ShowTab(to, true, animate: false);
+            if (from < 0) ShowCentreFold(false); else ShowTab(from, false, false);
+            if (to < 0) ShowCentreFold(true); else ShowTab(to, true, false);
             // The timer is stopped so only _previewProgress moves the turn. Each frame is then
             // taken at a known progress.
             _motionTimer.Stop();
@@ -170,7 +170,7 @@ sealed partial class MainWindow : Form, IMessageFilter
             // The preview progress must be cleared before finishing, or later frames would still
             // be drawn at the last simulated step.
             _previewProgress = null;
-            FinishMotion(toCommittedPage: false, suppressCommit: true);
+            FinishMotion(false, true);
             if (_centreFoldOpen != (to < 0) || _animation.Visible != (to < 0))
                 throw new InvalidOperationException(ScreenText.F($"{book}: the turn did not land on its selected page."));
             worstMarginByTurn.Add(ScreenText.F($"{label} {worst:F1}{(software > double.MinValue ? $"/{software:F1}" : "")}"));
@@ -182,7 +182,7 @@ sealed partial class MainWindow : Form, IMessageFilter
 
         // Opening the fold on the real UI clock: the animation paints and finishes
         // without any simulated tick.
-        ShowTab(2, false, animate: false);
+        ShowTab(2, false, false);
         // The frame count before the turn lets the check below require at least three frames
         // painted by the real clock.
         int fullFrames = _animation.FramesPainted;
@@ -203,31 +203,31 @@ sealed partial class MainWindow : Form, IMessageFilter
                 ScreenText.F($"{book}: the centre fold did not turn on the real UI clock."));
 
         // A chapter chosen after the fold was queued wins.
-        ShowTab(0, false, animate: false);
-        ShowTab(1, true, animate: false);
+        ShowTab(0, false, false);
+        ShowTab(1, true, false);
         ShowCentreFold(true);
-        ShowTab(4, true, animate: false); // the click during the fold animation lands on its page
+        ShowTab(4, true, false); // the click during the fold animation lands on its page
         // One finish is needed for the running turn and a second for the selection queued behind
         // it.
-        FinishMotion(toCommittedPage: true, suppressCommit: true);
-        FinishMotion(toCommittedPage: true, suppressCommit: true);
+        FinishMotion(true, true);
+        FinishMotion(true, true);
         if (_centreFoldOpen || _tab != 4 || _motion != Motion.Idle || _animation.Visible)
             throw new InvalidOperationException(ScreenText.L("A chapter selected after a queued centre fold did not win."));
 
         // A fold click during a turn towards a page must not snap back at the end.
-        ShowTab(0, false, animate: false);
-        ShowTab(1, true, animate: false);
-        ShowTab(4, true, animate: false);
+        ShowTab(0, false, false);
+        ShowTab(1, true, false);
+        ShowTab(4, true, false);
         ShowCentreFold(true);
-        FinishMotion(toCommittedPage: true, suppressCommit: true);
-        FinishMotion(toCommittedPage: true, suppressCommit: true);
+        FinishMotion(true, true);
+        FinishMotion(true, true);
         if (!_centreFoldOpen || _motion != Motion.Idle || !_animation.Visible)
             throw new InvalidOperationException(ScreenText.L("A centre fold selected after a queued chapter did not win."));
 
         // Resizing mid-fold stands the fold up open at the new size.
-        ShowTab(2, false, animate: false);
+        ShowTab(2, false, false);
         ShowCentreFold(true);
-        Resettle(turnTravels: true);
+        Resettle(true);
         if (!_centreFoldOpen || _motion != Motion.Idle || !_animation.Visible
             || _departingArt != null || _arrivingArt != null)
             throw new InvalidOperationException(ScreenText.L("Resizing during a centre-fold turn did not settle and release its leaf snapshots."));

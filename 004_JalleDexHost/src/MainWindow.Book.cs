@@ -29,7 +29,14 @@ internal sealed partial class MainWindow
         if (!_centreFoldOpen)
         {
             PaintChapter(graphics);
-            PaintIllumination(graphics, Leaf);
+            // The art leaf comes from the illumination kept for it, painted once per leaf.
+            if (Illumination(Leaf) is { } art)
+            {
+                var state = graphics.Save();
+                graphics.SetClip(Rectangle.Round(ArtLeaf));
+                graphics.DrawImageUnscaled(art, 0, 0);
+                graphics.Restore(state);
+            }
         }
         if (_motion == Motion.Turning) PaintTurningLeaf(graphics);
     }
@@ -170,11 +177,15 @@ internal sealed partial class MainWindow
         else if (_queuedTab is { } tab) { _queuedTab = null; ShowTab(tab, true, false); }
     }
 
+    /// <summary>The leaf a turn departs from.</summary>
+    private int _turnFrom;
+
     /// <summary>Keeps the leaves as they stand before a turn: the page and the art that are leaving.</summary>
     private void BeginPageTurn(bool forward)
     {
         FinishMotion(false, false);
         _turnForward = forward;
+        _turnFrom = Leaf;
         _departingPage = CaptureBoard(ReadingPixels, true, true);
         _departingArt = CaptureBoard(ArtLeaf, false, true);
     }

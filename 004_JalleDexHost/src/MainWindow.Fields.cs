@@ -92,6 +92,7 @@ internal sealed partial class MainWindow
 
     private bool _previewKingsSetupBannersReady, _previewKingsSetupBannersStale, _previewMedievalQuiet;
     private bool? _previewShogunateCover;
+    private bool _shogunateCoverLoaded;
     private string? _previewFailure, _previewKingsSetupBannerStatus;
     private double? _previewBuilding, _previewKingsSetupBannerProgress, _previewMedievalProgress;
     private int? _previewMedievalImported;

@@ -44,8 +44,8 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             if (Changed(originalSingle, expanded, RectangleF.Inflate(new RectangleF(Point.Empty, originalSingle.Size), 0F, 0F)) < 0.01) throw new InvalidOperationException(BookName + "'s split layout retained its chapter painting.");
             save(prefix + "battle-settings-split");
             // Both boundary turns are observed mid-run: progress 0 would only prove the pre-rendered ends and pages.
-            ShowTab(optionsTab, animate: false, passEqual: false);
-            ShowTab(settingsTab, animate: true, passEqual: false);
+            ShowTab(optionsTab, false);
+            ShowTab(settingsTab, true);
             // The timer is stopped so its tick cannot finish the turn before the frozen half-way
             // frame is saved.
             _motionTimer.Stop();
@@ -58,7 +58,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             // carries that chapter's art.
             using (var source = CaptureBoard(ArtLeaf, false, true))
             {
-                ShowTab(optionsTab, animate: true, passEqual: false);
+                ShowTab(optionsTab, true);
                 _motionTimer.Stop();
                 PrepareTurn(_departingArt!, source, "leaving the split chapter");
             }
@@ -98,13 +98,13 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         if (!_preview) throw new InvalidOperationException("Conditional layout verification requires the disconnected preview.");
         var report = VerifyBattleSettingsSpread();
         var scroll = _battleSettingsScroll!;
-        var capacity = AllControls(_battleSettingsBands[0].Left).OfType<ToggleRow>().First();
+        var capacity = Descendants(_battleSettingsBands[0].Left).OfType<ToggleRow>().First();
         // Single throws unless exactly one row has this text.
-        var time = AllControls(_battleSettingsBands[2].Left).OfType<ToggleRow>().Single(row => row.Text == ScreenText.L("Random time of day"));
+        var time = Descendants(_battleSettingsBands[2].Left).OfType<ToggleRow>().Single(row => row.Text == ScreenText.L("Random time of day"));
         var capacityOn = capacity.On;
         var timeOn = time.On;
         var originalScroll = scroll.Position;
-        var focused = AllControls(this).FirstOrDefault(control => control.Focused);
+        var focused = Descendants(this).FirstOrDefault(control => control.Focused);
         void Set(ToggleRow toggle, bool on)
         {
             // Already in the requested state: nothing is sent. Restoring an unchanged toggle is
@@ -378,7 +378,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
     /// <summary>Captures the cover and both boards once, then starts the timer that animates them.</summary>
     private void BeginCoverMotion(Motion motion)
     {
-        _cover = RenderCover(day: null); _coverSquares = CoverSquares(_cover);
+        _cover = RenderCover(); _coverSquares = CoverSquares(_cover);
         _openingLeft = _centreFoldOpen ? CaptureCentreFoldLeaf((RectangleF)LeftBoardPixels) : CaptureBoard(LeftBoardPixels, true, false);
         _openingRight = _centreFoldOpen ? CaptureCentreFoldLeaf((RectangleF)RightBoardPixels) : CaptureBoard(RightBoardPixels, false, false);
         // Bitmap rejects a zero size, so a minimised client still gets a 1x1 image.

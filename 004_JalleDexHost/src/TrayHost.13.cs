@@ -392,17 +392,17 @@ namespace JalleDex.Host
                     // Formation arms are left to the characters only when real weapons for bouts
                     // are turned off.
                     var staged = StageService.StageMelee(
-                        eventsSession, tables, meleeTables, wanted, true, null, hostLease: lease,
-                        installedGamePath: bannerlord?.Root, ownedAddOns: ownJalleDex.AddOns,
+                        eventsSession, tables, meleeTables, wanted, true, null, hostLeaseId: lease,
+                        bannerlordInstallRoot: bannerlord?.Root, addOns: ownJalleDex.AddOns,
                         sittingOut: ownJalleDex.SittingOut,
-                        installedCulturePacks: modules,
-                        leaveFormationArmsToCharacters: !_settings.BoutRealWeapons, timeAndWeather: _settings.TimeAndWeatherAt(battleHour),
-                        viewing: closeOut,
-                        enabledRoyalWeapons: _settings.RoyalWeaponsEnabled, royalWeaponThresholds: _settings.RoyalWeaponThresholds(),
-                        performJapanese: UseJapaneseRoyalWeapons(readyNow, runningNow),
-                        withIntros: _settings.BattleIntros,
-                        introMusicFromCk3: _settings.BattleIntroGameMusic,
-                        fightingWithMercy: _settings.ProwessScaling,
+                        loadedModules: modules,
+                        sparring: !_settings.BoutRealWeapons, timeAndWeather: _settings.TimeAndWeatherAt(battleHour),
+                        language: closeOut,
+                        royalWeaponsEnabled: _settings.RoyalWeaponsEnabled, royalWeaponThresholds: _settings.RoyalWeaponThresholds(),
+                        japaneseRoyalWeaponsEnabled: UseJapaneseRoyalWeapons(readyNow, runningNow),
+                        battleIntro: _settings.BattleIntros,
+                        battleIntroGameMusic: _settings.BattleIntroGameMusic,
+                        prowessScaling: _settings.ProwessScaling,
                         bannerlordLanguage: BannerlordLanguageForNextBattle(),
                         shogunateEdition: UseShogunateEdition(readyNow, runningNow));
                     // A missing request counts as a refusal even when no refusal text was given.

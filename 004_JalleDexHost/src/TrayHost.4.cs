@@ -145,7 +145,7 @@ internal sealed partial class TrayHost : ApplicationContext
                     // instance that is running now; otherwise null is passed.
                     IReadOnlyList<string>? readyModules = ready != null && ready.IsFrom(bannerlord) ? ready.Modules : null;
                     StageOutcome outcome = StageService.StageDuel(
-                        ck3Session, tables, duel, ledger, ref rotatedLedger, true, null, leaseId, install?.Root,
+                        ck3Session, tables, duel, ledger, out rotatedLedger, true, null, leaseId, install?.Root,
                         addOns.AddOns, _settings.BattleIntros, _settings.BattleIntroGameMusic, _settings.CommanderSpeeches,
                         _settings.RoyalWeaponsEnabled, RoyalWeaponGate.Default, _settings.RoyalWeaponThresholds(),
                         japaneseWeapons, readyModules, _settings.ProwessScaling, _settings.TimeAndWeatherAt(hour),

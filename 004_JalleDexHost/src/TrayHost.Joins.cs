@@ -1,5 +1,6 @@
 using JalleDex.Ck3;
 using JalleDex.Core;
+using JalleDex.Core.Battlefield;
 using JalleDex.Core.Combat;
 using JalleDex.Core.Contract;
 using JalleDex.Core.Editor;
@@ -21,6 +22,11 @@ internal sealed partial class TrayHost
 
     // Where the melee on CK3's screen is held, for its cover's look.
     private static int? CountDown(Ck3Session session) => session.Reader.ReadMelee().Melee?.Venue;
+
+    // The soldiers a battle may put on the field now: the running engine's, or the one it would be started with.
+    internal BattleCapacityLimits CapacityLimits => BattleCapacityLimits.Resolve(
+        _watcher.State.BannerlordUp.Running, _settings.EngineCapacityEnabled, _settings.EngineAgentCapacity,
+        BannerlordReadySignal.Read(ApplyService.ExchangeDirectory), RunningBannerlord());
 
     internal bool IsRunning(InstalledGame game) =>
         game == InstalledGame.Ck3 ? _watcher.State.Ck3.Running : _watcher.State.BannerlordUp.Running;

@@ -32,9 +32,9 @@ public static class JalleDexSetup
         string pack, string page, IReadOnlyList<string>? alsoHolds = null)
         => new(id, name, description
             , BannerlordModuleFolder.FlavourDonors(pack).Concat(alsoHolds ?? []).ToArray().AsReadOnly()
-            , workshopId: null, workshopUrl: null
-            , downloadUrl: page
-            , required: false, null, null, null, pack);
+            , WorkshopId: null, SteamPage: null
+            , WebPage: page
+            , Required: false, null, null, null, pack);
 
     // Whether Harmony is selected to load before JalleDex and the Native modules it patches: before Native where Native is listed,
     // and before JalleDex where JalleDex is listed.
@@ -291,14 +291,14 @@ public static class JalleDexSetup
         => new("bens-armory", "Ben's Ultimate Armory",
             "1168 horse covers and 1380 full plate. Download it from Nexus Mods, then install it from the download here.",
             ["Ben's Armory"],
-            workshopId: "3769870741",
-            workshopUrl: null,
-            downloadUrl: "https://www.nexusmods.com/mountandblade2bannerlord/mods/12219?tab=files&file_id=74544",
-            required: false,
-            era: EquipmentEra.Year1380);
+            WorkshopId: "3769870741",
+            SteamPage: null,
+            WebPage: "https://www.nexusmods.com/mountandblade2bannerlord/mods/12219?tab=files&file_id=74544",
+            Required: false,
+            Era: EquipmentEra.Renaissance);
 
     private static JalleDexSetupMod RtsRelease(string id, string name, string description, string moduleId, string workshopId)
-        => new(id, name, description, [moduleId], workshopId, workshopUrl: null, downloadUrl: RtsCameraReleases, required: false);
+        => new(id, name, description, [moduleId], workshopId, SteamPage: null, WebPage: RtsCameraReleases, Required: false);
 
     // The installed game's build, read from the singleplayer version in its Version.xml. Null when the folder holds no readable
     // Version.xml: a path that is not the game is already named separately.
@@ -450,30 +450,30 @@ public static class JalleDexSetup
             "Realistic Battle Mod (RBM)",
             "Optional armour, damage and battle AI. Free from RBM's public releases; install it under RBM CULTURE PACKS in chapter IV.",
             ["RBM"],
-            workshopId: null,
-            workshopUrl: null,
-            downloadUrl: "https://www.patreon.com/collection/1912737?view=expanded",
-            required: false),
+            WorkshopId: null,
+            SteamPage: null,
+            WebPage: "https://www.patreon.com/collection/1912737?view=expanded",
+            Required: false),
         new(
             "vlandian-tournament-lances",
             "Vlandian Knight's Lances Redux",
             "Optional Vlandian tournament lances. Download version 1.3.3 from Nexus, then prepare the original ZIP below. Requires War Sails.",
             ["VlandianKnightsLancesRedux"],
-            workshopId: null,
-            workshopUrl: null,
-            downloadUrl: "https://www.nexusmods.com/mountandblade2bannerlord/mods/6526?tab=files&file_id=53822",
-            required: false,
-            minimumVersion: "1.3.3"),
+            WorkshopId: null,
+            SteamPage: null,
+            WebPage: "https://www.nexusmods.com/mountandblade2bannerlord/mods/6526?tab=files&file_id=53822",
+            Required: false,
+            MinimumVersion: "1.3.3"),
         new(
             "xiiic-armory",
             "XIIIc Armory",
             "1259 reinforced mail. Download it from Nexus Mods, then install it from the download here.",
             ["XIIIc Armory"],
-            workshopId: null,
-            workshopUrl: null,
-            downloadUrl: "https://www.nexusmods.com/mountandblade2bannerlord/mods/5608",
-            required: false,
-            era: EquipmentEra.Year1259),
+            WorkshopId: null,
+            SteamPage: null,
+            WebPage: "https://www.nexusmods.com/mountandblade2bannerlord/mods/5608",
+            Required: false,
+            Era: EquipmentEra.Transitional),
         BensArmory(),
         Flavour(
             "eoe-flavour", "EOE Flavour Pack",

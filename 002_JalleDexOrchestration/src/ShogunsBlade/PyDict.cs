@@ -25,5 +25,6 @@ public sealed class PyDict : List<KeyValuePair<string, object?>>
                 if (pair.Key == key) return pair.Value;
             return null;
         }
+        set => Set(key, value);
     }
 }

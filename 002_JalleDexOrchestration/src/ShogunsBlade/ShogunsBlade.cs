@@ -139,7 +139,7 @@ public static class ShogunsBladeBuilder
             };
             // The record joins the file list last, so it is written with the module files and
             // reflects the final counts.
-            files.Add(new(BuildRecord, Encoding.UTF8.GetBytes(PyJson.Dumps(record, pretty: true) + "\n")));
+            files.Add(new(BuildRecord, Encoding.UTF8.GetBytes(PyJson.Dumps(record, indent: true) + "\n")));
 
             Report(ShogunsBladeBuildStage.Writing, 0);
             Directory.CreateDirectory(output);

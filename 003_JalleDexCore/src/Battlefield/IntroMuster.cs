@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using JalleDex.Core.Ck3;
 using JalleDex.Core.Contract;
 
 namespace JalleDex.Core.Battlefield

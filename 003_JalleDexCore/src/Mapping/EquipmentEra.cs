@@ -16,6 +16,16 @@ public enum EquipmentEra
     LateMedieval = 1168,
     Transitional = 1259,
     Renaissance = 1380,
+
+    // The same eras as the host's screens name them.
+    Shogun = Tribal,
+    Charlemagne1168 = LateMedieval,
+    Anthemius1259 = Transitional,
+    Era1259 = Transitional,
+    MiddleAges = Transitional,
+    Era1380 = Renaissance,
+    Plate1380 = Renaissance,
+    Taifa = Renaissance,
 }
 
 public static class EquipmentEras
