@@ -207,6 +207,3 @@ public sealed record BattleStory(string BattleId, string Kind, string Title, Dat
         }
     }
 }
-
-/// <summary>What kind of unit a story tells of.</summary>
-public enum StoryUnitKind { MenAtArms, Levies }

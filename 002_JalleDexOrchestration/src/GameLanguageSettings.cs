@@ -150,11 +150,11 @@ public static class GameLanguageSettings
             var skip = 0;
             // The UTF-32 LE mark must be tested before UTF-16 LE, because it begins with the same
             // two bytes.
-            if (bytes.AsSpan().StartsWith([255, 254, 0, 0])) { encoding = new UTF32Encoding(false, false, true); skip = 4; }
-            else if (bytes.AsSpan().StartsWith([0, 0, 254, 255])) { encoding = new UTF32Encoding(true, false, true); skip = 4; }
-            else if (bytes.AsSpan().StartsWith([239, 187, 191])) skip = 3;
-            else if (bytes.AsSpan().StartsWith([255, 254])) { encoding = new UnicodeEncoding(false, false, true); skip = 2; }
-            else if (bytes.AsSpan().StartsWith([254, 255])) { encoding = new UnicodeEncoding(true, false, true); skip = 2; }
+            if (bytes.AsSpan().StartsWith(new byte[] { 255, 254, 0, 0 })) { encoding = new UTF32Encoding(false, false, true); skip = 4; }
+            else if (bytes.AsSpan().StartsWith(new byte[] { 0, 0, 254, 255 })) { encoding = new UTF32Encoding(true, false, true); skip = 4; }
+            else if (bytes.AsSpan().StartsWith(new byte[] { 239, 187, 191 })) skip = 3;
+            else if (bytes.AsSpan().StartsWith(new byte[] { 255, 254 })) { encoding = new UnicodeEncoding(false, false, true); skip = 2; }
+            else if (bytes.AsSpan().StartsWith(new byte[] { 254, 255 })) { encoding = new UnicodeEncoding(true, false, true); skip = 2; }
             return new(bytes, encoding, skip, encoding.GetString(bytes, skip, bytes.Length - skip));
         }
 

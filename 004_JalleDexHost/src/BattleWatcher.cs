@@ -398,9 +398,9 @@ public sealed partial class BattleWatcher : IDisposable
         var panel = panels.Battle;
         CollectTheWindow();
         var arbitration = JalleDex.Core.DisplayedBattle.Decide(
-            combatWindowAvailable: _combatWindow != 0L,
-            battleWindowWatched: PanelWatched,
-            battlePanelOpen: panel == PanelState.Open);
+            haveWindow: _combatWindow != 0L,
+            panelWatched: PanelWatched,
+            panelDrew: panel == PanelState.Open);
         var read = JalleDex.Core.BattleWatch.Choose(arbitration, panel == PanelState.Open, ButtonPinned());
         // Set before the read, and BattleOnScreen relies on it between polls.
         _battleIsThePanels = read == BattleRead.CombatWindow;
@@ -447,23 +447,23 @@ public sealed partial class BattleWatcher : IDisposable
         _reads++;
         _status = new BattleStatus(
             false, true,
-            Message: player is null
+            Problem: player is null
                 ? diagnostic
                 : involvingYou > 1
                     ? HostWords.Sentence($"{player.Name} has armies in {involvingYou} live battles at once and nothing says which one you meant.")
                     : null,
-            CK3Seconds: live,
-            BattlesLive: involvingYou,
+            LiveBattles: live,
+            MyBattles: involvingYou,
             Battle: found.Battle,
             Player: player,
-            MySide: found.SideIndex,
+            PlayerSideIndex: found.SideIndex,
             Scan: null,
-            LastSeenUtc: DateTime.UtcNow,
-            ElapsedMs: stopwatch.Elapsed.TotalMilliseconds,
+            LastRead: DateTime.UtcNow,
+            LastReadMillis: stopwatch.Elapsed.TotalMilliseconds,
             Reads: _reads,
             Panel: panel,
             Siege: live_siege,
-            LiveSieges: found.Battle is null ? _mySieges.Count(s => s.Fights) : 0,
+            MySieges: found.Battle is null ? _mySieges.Count(s => s.Fights) : 0,
             SiegePanel: panels.Siege,
             Duel: duel,
             DuelState: duelState,
@@ -865,7 +865,7 @@ public sealed partial class BattleWatcher : IDisposable
             why = joust.Why;
             state = !joust.OnScreen ? DuelButtonState.Hidden
                 : joust.Bout is null ? DuelButtonState.Offered
-                : Ck3TournamentJousts.Decide(joust.Bout, joust.View, PanelWatched, ref why);
+                : Ck3TournamentJousts.Decide(joust.Bout, joust.View, PanelWatched, out why);
             // A read-only CK3 can still show the joust but never arms the button.
             if (state != DuelButtonState.Hidden && _session.ReadOnly is { } jousts_read_only)
             {
@@ -1206,7 +1206,7 @@ public sealed partial class BattleWatcher : IDisposable
         if (_preparedImage is null || _preparedBuild is null) return false;
         var route = Ck3PlayerList.For(_preparedBuild.Tables, out var why);
         long? found = route is not null
-            ? Ck3PlayerList.LocalPlayer(process, route, _preparedImage.VtableRvas("CJominiPlayer"), ref why)
+            ? Ck3PlayerList.LocalPlayer(process, route, _preparedImage.VtableRvas("CJominiPlayer"), out why)
             : null;
         if (found is not { } address)
         {

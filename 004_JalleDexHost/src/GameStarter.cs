@@ -482,9 +482,9 @@ namespace JalleDex.Host
                 HostLog.Debug(notice);
 
             var (toLoad, externals) = AddOnModules.ToLaunch(AddOnsSwitchedIn(_settings, install.Root,
-                ck3?.Executable), loaded: WasLoaded);
+                ck3?.Executable), isInstalled: id => BannerlordModules.IsInstalled(install.Root, id));
             var (ownEditorModules, editorExternals) = AddOnModules.ToLaunch(
-                EditorModule.ToLoad(install.Root, toLoad), loaded: WasLoaded);
+                EditorModule.ToLoad(install.Root, toLoad), isInstalled: id => BannerlordModules.IsInstalled(install.Root, id));
             // The add-ons to load, followed by the editor modules they bring.
             var launchable = toLoad.Concat(ownEditorModules).ToList();
             // Everything that is on but cannot be loaded, from both the add-ons and the editors.
@@ -519,7 +519,7 @@ namespace JalleDex.Host
             string lancesNote = string.Empty;
             // Each step replaces only Ids. SwitchedOff, FoldedIn, NeverLoaded and the other lists
             // still describe the order as first worked out.
-            order = order with { Ids = VlandianLancesInstall.ForLaunch(order.Ids, install.Root, ref lancesNote) };
+            order = order with { Ids = VlandianLancesInstall.ForLaunch(order.Ids, install.Root, out lancesNote) };
             if (lancesNote.Length != 0)
                 HostLog.Message($"{lancesNote}");
 
@@ -568,7 +568,7 @@ namespace JalleDex.Host
             }
 
             string culturePacksNote = string.Empty;
-            order = order with { Ids = RbmCulturePacksInstall.ForLaunch(order.Ids, install.Root, ref culturePacksNote) };
+            order = order with { Ids = RbmCulturePacksInstall.ForLaunch(order.Ids, install.Root, out culturePacksNote) };
             if (culturePacksNote.Length != 0)
                 HostLog.Message($"{culturePacksNote}");
 

@@ -144,9 +144,9 @@ namespace JalleDex.Host
 				ScreenText.L("Stops distant fallen bodies moving sooner to ease physics work."));
 			corpseChoices = new[]
 			{
-				CorpseRetentionMode.FifteenSeconds,
-				CorpseRetentionMode.OneMinute,
-				CorpseRetentionMode.UntilBattleEnds
+				CorpseRetentionMode.GameDefault,
+				CorpseRetentionMode.ClearAfterReinforcements,
+				CorpseRetentionMode.KeepThroughoutBattle
 			};
 			AddSlider(largeBattle, ScreenText.L("Bodies on the field"), 0, corpseChoices.Length - 1,
 				CorpseStop(),
@@ -236,8 +236,8 @@ namespace JalleDex.Host
 			// Stops 0–2 map directly onto TroopLevel values.
 			AddSlider(columnTwo, ScreenText.L("How good your troops are"), 0, 2,
 				(int)_settings.TroopLevel,
-				v => ((TroopLevel)v).Label(),
-				v => _settings.TroopLevel = (TroopLevel)v,
+				v => ((TroopLevelSource)v).Label(),
+				v => _settings.TroopLevel = (TroopLevelSource)v,
 				ScreenText.L("Chooses lowest, troop-based or campaign-year troop tiers."));
 			AddSlider(columnTwo, ScreenText.L("Levy infantry and bowmen"), 50, 100,
 				LevyMix.Clamp(_settings.LevyInfantryPercent),
@@ -246,7 +246,7 @@ namespace JalleDex.Host
 				ScreenText.L("Gives part of every levy bows in a field battle."));
 			// The array fixes the stop order. A saved strength not in it gives IndexOf -1, which
 			// Math.Max turns into stop 0.
-			levyOrder = new[] { LevyStrength.Yeoman, LevyStrength.Armoured, LevyStrength.Standard, LevyStrength.Mercenary };
+			levyOrder = new[] { LevyStrength.Peasants, LevyStrength.RbmFollower, LevyStrength.ByEra, LevyStrength.Always };
 			int levyStop = Math.Max(0, Array.IndexOf(levyOrder, _settings.LevyStrength));
 			AddSlider(columnTwo, ScreenText.L("How well armed the levies are"), 0, levyOrder.Length - 1, levyStop,
 				stop => levyOrder[stop].Label(),
@@ -282,7 +282,7 @@ namespace JalleDex.Host
 					// Record the new stop before any branching, so the next change compares
 					// against what the bar now shows and not against the saved setting.
 					stopShown = picked;
-					BattleAiChoice chosen = BattleAiStops.Of(picked);
+					BattleAiChoice chosen = BattleAiStops.ChoiceAt(picked);
 					bool editionRbm = BannerlordGamePaths.UnderRbm();
 					// Only a move onto or off the RBM stop takes the restart path. Moves between
 					// any other stops just save the choice.
@@ -394,13 +394,13 @@ namespace JalleDex.Host
 			Section(columnFour, ScreenText.L("SIEGES"), 22);
 			equipmentStops = new[]
 			{
-				DefensiveEquipmentStrength.FortLevel,
-				DefensiveEquipmentStrength.Normal,
-				DefensiveEquipmentStrength.Half,
-				DefensiveEquipmentStrength.WeakArms,
-				DefensiveEquipmentStrength.Bare,
 				DefensiveEquipmentStrength.None,
-				DefensiveEquipmentStrength.OnlyOnKeeps
+				DefensiveEquipmentStrength.VeryWeak,
+				DefensiveEquipmentStrength.Weak,
+				DefensiveEquipmentStrength.Normal,
+				DefensiveEquipmentStrength.Strong,
+				DefensiveEquipmentStrength.VeryStrong,
+				DefensiveEquipmentStrength.Full
 			};
 			// A saved strength missing from equipmentStops opens at the first stop.
 			AddSlider(columnFour, ScreenText.L("Defensive Siege Equipment Strength"), 0,
@@ -412,11 +412,11 @@ namespace JalleDex.Host
 			extraGarrison = null;
 			AddSlider(columnFour, ScreenText.L("Defensive garrison amount"), 1, 4,
 				GarrisonSize.Clamp(_settings.GarrisonAmount),
-				value => ((GarrisonSize)value).Label(),
+				value => GarrisonSize.Label(value),
 				value => _settings.GarrisonAmount = value,
 				ScreenText.L("Fields every garrison this many times over; CK3's loses the same share of its men."),
-				(bar, label) => label.Text = ((GarrisonSize)bar.Value).Label());
-			extraGarrisonOrder = new[] { ExtraGarrisonMen.Mercenaries, ExtraGarrisonMen.Levies, ExtraGarrisonMen.Both };
+				(bar, label) => label.Text = GarrisonSize.Label(bar.Value));
+			extraGarrisonOrder = new[] { ExtraGarrisonMen.Peasants, ExtraGarrisonMen.PeasantsOrPreviousLevy, ExtraGarrisonMen.LevyAndBowmen };
 			AddSlider(columnFour, ScreenText.L("Extra garrison men"), 0, extraGarrisonOrder.Length - 1,
 				Math.Max(0, Array.IndexOf(extraGarrisonOrder, _settings.ExtraGarrisonMen)),
 				stop => extraGarrisonOrder[stop].Label(),
@@ -563,7 +563,7 @@ namespace JalleDex.Host
 			speechModes = new[] { "off", "subtitles", "on" };
 			int speechStop = Math.Max(0, Array.IndexOf(speechModes, _settings.CommanderSpeeches));
 			AddSlider(columnTen, ScreenText.L("Speech after deployment"), 0, speechModes.Length - 1, speechStop,
-				stop => speechModes[stop] switch { "subtitles" => ScreenText.L("subtitles"), "on" => ScreenText.On, _ => ScreenText.Off },
+				stop => speechModes[stop] switch { "subtitles" => ScreenText.L("subtitles"), "on" => ScreenText.L("on"), _ => ScreenText.L("off") },
 				stop => _settings.CommanderSpeeches = speechModes[stop],
 				ScreenText.L("Chooses speech subtitles, voice, or silence after deployment."));
 			_medievalSpeechesRow = Add(columnTen, ScreenText.L("Medieval II: Total War — Kingdoms speeches"),
@@ -585,7 +585,7 @@ namespace JalleDex.Host
 				// Stop 30 is labelled Original instead of a percentage.
 				AddSlider(columnTen, ScreenText.L("Shogun 2 advisor volume"), 0, HtLeft,
 					_settings.Shogun2AdvisorVolumePercent / HtLeft,
-					value => value == 30 ? ScreenText.Original : $"{value * 5}%",
+					value => value == 30 ? ScreenText.L("Original") : $"{value * 5}%",
 					value => _settings.Shogun2AdvisorVolumePercent = value * HtLeft,
 					ScreenText.L("Makes the imported advisor louder; Original plays it as recorded."));
 			}

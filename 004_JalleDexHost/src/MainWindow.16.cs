@@ -199,11 +199,11 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             Faded);
         column.Controls.Add(_kingsTerrain);
         var maps = Orchestration.CultureFlavour.FlavourMaps.Listed;
-        AddEraAddition(column, ScreenText.F($"Burning Empires' {maps.Battles} battlefields, in Britain, Germany, Italy, Hungary and Slavonia, eastern and south-eastern Europe, the North, the western steppe and Brittany"),
+        AddEraAddition(column, ScreenText.F($"Burning Empires' {maps.Places} battlefields, in Britain, Germany, Italy, Hungary and Slavonia, eastern and south-eastern Europe, the North, the western steppe and Brittany"),
             EraPack.Flavour, "burning-empires", false);
         AddEraAddition(column, ScreenText.L("Its landmarks, only where they stand: Stonehenge, the Pyramids, Naqsh-e Rostam"),
             EraPack.Flavour, "burning-empires", false);
-        AddEraAddition(column, ScreenText.F($"Its {maps.Arenas} arenas and {maps.Castles} castles, by their peoples"),
+        AddEraAddition(column, ScreenText.F($"Its {maps.Arenas} arenas and {maps.Sieges} castles, by their peoples"),
             EraPack.Flavour, "burning-empires", false);
     }
 

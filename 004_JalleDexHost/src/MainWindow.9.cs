@@ -405,7 +405,7 @@ namespace JalleDex.Host
             var yours = story.Sides.FirstOrDefault(side => side.IsYours);
             var theirs = story.Sides.FirstOrDefault(side => !side.IsYours);
 
-            var headingTitle = story.TitleOnPage(ScreenText.Language);
+            var headingTitle = StoryNarration.TitleOnPage(story, ScreenText.Language);
             // The text is measured at the centre's width so it wraps as it will when drawn.
             var heading = g.MeasureString(headingTitle, title, (int)centre.Width).Height;
             var date = story.DateInLanguage(_languageText.Language) ?? ScreenText.L("the day is not known");

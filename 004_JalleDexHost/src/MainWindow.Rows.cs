@@ -205,4 +205,123 @@ internal sealed partial class MainWindow
         column.Controls.Add(field);
         return field;
     }
+    // The RBM swap's bookkeeping of the next Bannerlord start: what was reported and when, reset on each swap.
+    private readonly Dictionary<string, int> runtimePatches = new();
+    private readonly List<string> rbmClashPending = [];
+    private bool startupErrorsReported, rbmResetQuitPrompted, startupErrorStabilized, runtimePatchCrashReported, launching;
+    private DateTime rbmResetNextOpenSince, startupErrorStabilizedSince, runtimePatchClosedSince, startupErrorSeenSince;
+    private BattleAiChoice previousBattleAi;
+    private ComboBox? engine;
+
+    /// <summary>The engine row shows the engine the settings now hold.</summary>
+    private void RefreshEngine() => engine!.SelectedIndex = Math.Min(engine.Items.Count - 1, (int)_settings.Engine);
+
+    /// <summary>What Bannerlord next starts with follows the settings: they are saved now.</summary>
+    private void ConfirmLaunchMembers() => OnChanged();
+
+    private void Persist() => OnChanged();
+
+    private string SoundChannelLabel(int stop) => soundChannelChoices[stop].ToString(Culture);
+
+    private static string WholePercent(double percent) => Math.Round(percent).ToString(Culture);
+
+    /// <summary>Marks a bar's reading that is not applied yet.</summary>
+    private static string RbmBadge() => "\u2192 ";
+
+    private static string AsBaseline(string readout) => ScreenText.F($"{readout} men");
+
+    private static string CorpseLabel(CorpseRetentionMode mode) => mode switch
+    {
+        CorpseRetentionMode.ClearAfterReinforcements => ScreenText.L("clear after reinforcements arrive"),
+        CorpseRetentionMode.KeepThroughoutBattle => ScreenText.L("keep throughout the battle"),
+        _ => ScreenText.L("your Bannerlord setting"),
+    };
+
+    /// <summary>A flavour pack counts once it is prepared and its shaders are too.</summary>
+    private static bool FlavourPackReady(Orchestration.CultureFlavour.CultureFlavourState state, KeyValuePair<string, Orchestration.CultureFlavour.FlavourPackStatus> pack) =>
+        pack.Value.State == Orchestration.CultureFlavour.FlavourPackState.Prepared && state.ShadersPrepared.Contains(pack.Key);
+
+    /// <summary>How often ShōgunsBlade's battles and sieges are fought on Shokuho's own ground.</summary>
+    private void AddShokuhoGround(Control column)
+    {
+        Section(column, ScreenText.L("SHOKUHO GROUND"), 22);
+        AddSlider(column, ScreenText.L("Field battles on Shokuho's ground"), 0, 100, RegionalMaps.Clamp(_settings.ShokuhoFieldShare ?? 70),
+            value => $"{value}%",
+            value => _settings.ShokuhoFieldShare = value,
+            ScreenText.L("Share of field battles fought on Shokuho's battlefields."));
+        AddSlider(column, ScreenText.L("Sieges on Shokuho's ground"), 0, 100, RegionalMaps.Clamp(_settings.ShokuhoSiegeShare ?? 70),
+            value => $"{value}%",
+            value => _settings.ShokuhoSiegeShare = value,
+            ScreenText.L("Share of sieges fought at Shokuho's castles."));
+    }
+}
+
+/// <summary>The battle settings' readings, as BATTLE SETTINGS words them.</summary>
+internal static class BattleSettingLabels
+{
+    internal static string Label(this LevyStrength strength) => strength switch
+    {
+        LevyStrength.Peasants => ScreenText.L("as CK3 says — peasants"),
+        LevyStrength.RbmFollower => ScreenText.L("follow RBM — armed from 1050 when RBM is on"),
+        LevyStrength.ByEra => ScreenText.L("by era — armed from 1050"),
+        _ => ScreenText.L("always, 867 included"),
+    };
+
+    internal static string Label(this BattleAiStop stop) => stop switch
+    {
+        BattleAiStop.Bannerlord => ScreenText.L("Bannerlord AI"),
+        BattleAiStop.JalleDex => ScreenText.L("JalleDex AI"),
+        _ => ScreenText.L("RBM AI"),
+    };
+
+    internal static string Label(this DefensiveEquipmentStrength strength) => strength switch
+    {
+        DefensiveEquipmentStrength.None => ScreenText.L("Off"),
+        DefensiveEquipmentStrength.VeryWeak => ScreenText.L("Very weak"),
+        DefensiveEquipmentStrength.Weak => ScreenText.L("Weak"),
+        DefensiveEquipmentStrength.Normal => ScreenText.L("Normal"),
+        DefensiveEquipmentStrength.Strong => ScreenText.L("Strong"),
+        DefensiveEquipmentStrength.VeryStrong => ScreenText.L("Very strong"),
+        _ => ScreenText.L("Full"),
+    };
+
+    internal static string Label(this ExtraGarrisonMen men) => men switch
+    {
+        ExtraGarrisonMen.Peasants => ScreenText.L("peasants, any era"),
+        ExtraGarrisonMen.PeasantsOrPreviousLevy => ScreenText.L("peasants, then the era before's levy"),
+        _ => ScreenText.L("levy and bowmen"),
+    };
+
+    internal static string Label(this BannerClothDetailChoice choice) => choice switch
+    {
+        BannerClothDetailChoice.Off => ScreenText.L("Off"),
+        BannerClothDetailChoice.Normal => ScreenText.L("Normal"),
+        _ => ScreenText.L("Extra"),
+    };
+
+    internal static string Label(this TroopLevelSource source) => source switch
+    {
+        TroopLevelSource.Off => ScreenText.L("lowest tier"),
+        TroopLevelSource.AsDeclared => ScreenText.L("by the troops' own tier"),
+        _ => ScreenText.L("by the campaign's year"),
+    };
+}
+
+/// <summary>Bannerlord's in-battle display that JalleDex keeps nothing of between starts.</summary>
+internal static class BattleHud
+{
+    internal static void Reset() { }
+}
+
+/// <summary>Where this JalleDex runs from, seen as part of a Bannerlord install.</summary>
+internal static class BannerlordGamePaths
+{
+    /// <summary>Whether the Bannerlord this program sits in has RBM among its modules.</summary>
+    internal static bool UnderRbm()
+    {
+        for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
+            if (folder.Name.Equals("Modules", StringComparison.OrdinalIgnoreCase))
+                return File.Exists(Path.Combine(folder.FullName, "RBM", "SubModule.xml"));
+        return false;
+    }
 }

@@ -79,7 +79,7 @@ internal sealed partial class TrayHost : ApplicationContext
             return RealmBannerPackLook.SteamUpdating;
         }
         if (!Ck3RealmBannerPackBuilder.TryValidateCurrentSources(
-                catalog, ck3.Executable, bannerlord.Root, ref problem, HeraldryFiles(ck3.Executable)))
+                catalog, ck3.Executable, bannerlord.Root, out problem, HeraldryFiles(ck3.Executable)))
         {
             catalog = null;
             return RealmBannerPackLook.OutOfDate;

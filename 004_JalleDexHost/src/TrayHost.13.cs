@@ -226,8 +226,7 @@ namespace JalleDex.Host
                             $"Medieval II speeches — imported: {result.Voiced:N0} lines with words and voices.",
                             out var done)
                         : ScreenText.F(
-                            $"Medieval II speeches — imported {result.Words:N0} of {result.Wanted:N0} lines, " +
-                            $"{result.Voiced:N0} with voices.", out done);
+                            $"Medieval II speeches — imported {result.Words:N0} of {result.Wanted:N0} lines, {result.Voiced:N0} with voices.", out done);
                     HostLog.Localized(_medievalSpeechImportStatus, done);
                     // Only a successful import makes the next MedievalSpeechPackNow re-read the
                     // saved pack at once.
@@ -339,7 +338,7 @@ namespace JalleDex.Host
                 // Minimise CK3, then hold it while the melee is fought.
                 NativeWindows.Minimise(_watcher.State.Ck3.Handle);
                 Thread.Sleep(TimeSpan.FromMilliseconds(400));
-                // frozen is set before FreezeCk3 is tried, so the finally calls ResumeCk3 even
+                // frozen is set before FreezeCk3 is tried, so the finally calls ThawCk3 even
                 // when the hold failed or was only partly taken.
                 frozen = true;
                 if (!FreezeCk3())
@@ -527,7 +526,7 @@ namespace JalleDex.Host
                     // CK3 is resumed only behind the return cover.
                     var resumed = returning.Handover(GoToCk3);
                     // frozen stays true only when the covered handover failed, so the finally
-                    // tries ResumeCk3 once more. After a good handover it is false and CK3 is not
+                    // tries ThawCk3 once more. After a good handover it is false and CK3 is not
                     // resumed a second time.
                     frozen = resumed == ThawOutcome.Failed;
                     if (resumed == ThawOutcome.Failed)
@@ -564,18 +563,18 @@ namespace JalleDex.Host
                         _foughtMeleeSession = null;
                     }
                 }
-                if (frozen) { FinishMeleeStep(ResumeCk3, "resuming CK3"); }
+                if (frozen) { FinishMeleeStep(() => ThawCk3(), "resuming CK3"); }
                 FinishMeleeStep(returning.Dispose, "closing the melee return cover");
                 FinishMeleeStep(cover.Dispose, "closing the melee cover");
                 FinishMeleeStep(CloseReturnCover, "closing the return cover");
                 // The default look comes back only after every cover has closed.
                 _returnLook = LoadingWindow.Look.JalleDex;
-                // This runs even when no lease was taken, and then passes null.
-                FinishMeleeStep(() => CloseHostLease(lease), "releasing the melee lease");
+                // This runs even when no lease was taken, and then releases nothing.
+                FinishMeleeStep(() => ReleaseHostLease(), "releasing the melee lease");
                 // _working is cleared under the gate that the window's commands check, so they can
                 // start again.
                 lock (_realmBannerOperationGate) { _working = false; }
-                FinishMeleeStep(UpdateFightButton, "refreshing the melee button");
+                FinishMeleeStep(() => OnUi(() => RefreshButton(false)), "refreshing the melee button");
             }
         }
 

@@ -288,7 +288,7 @@ internal sealed partial class TrayHost : ApplicationContext
         string issue;
         round = _settings.RandomTimeOfDay
             ? BattleHourRoundFile.Load(out issue)
-            : new BattleHourRound(null);
+            : new BattleHourRound([], null);
         return BattleHours.Next(_settings.RandomTimeOfDay, _settings.IncludeNight, round.ToCome, round.Last, Random.Shared);
     }
 

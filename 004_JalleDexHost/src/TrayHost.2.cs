@@ -412,7 +412,7 @@ internal sealed partial class TrayHost : ApplicationContext
     // What was done to make Bannerlord's shaders ready, in one sentence.
     private volatile string _shaderPreparationStatus = string.Empty;
     private volatile TrayHost.Shogun2ImportState _shogun2Import = new(null, false, 0, null);
-    private readonly Dictionary<Shogun2Speeches.Shogun2PackKind, (DateTime, Shogun2Speeches.Shogun2ImportedPack)> _shogun2Packs = new();
+    private readonly Dictionary<JalleDex.Orchestration.Shogun2Speeches.Shogun2PackKind, (DateTime, JalleDex.Orchestration.Shogun2Speeches.Shogun2ImportedPack)> _shogun2Packs = new();
     private readonly object _shogun2AdvisorVolumeGate = new object();
     // What the Shogunate edition's building is doing, in one sentence.
     private volatile string _shogunateEditionBuildStatus = string.Empty;
@@ -458,7 +458,7 @@ internal sealed partial class TrayHost : ApplicationContext
         // Done once at start-up, off the UI thread, so the first looks later are quick.
         _ = Task.Run(() => {
             PrepareShogun2AdvisorVolume();
-            _locations.LocateBoth(refresh: false);
+            _locations.LocateBoth(deep: false);
             RefreshRealmBannerStatus(realmBannerStatusVersion);
             PutBackModuleCopiesLeftAside();
             CheckModuleVersion();

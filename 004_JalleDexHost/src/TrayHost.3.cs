@@ -146,7 +146,7 @@ internal sealed partial class TrayHost : ApplicationContext
             };
             var size = $" (button size {_settings.ButtonSize} at reference height {_settings.ButtonReferenceHeight}),";
             HostLog.Debug($"BUTTON: {(_button.Dimmed ? "greyed" : "lit")} over the {anchor} of CK3's window "
-                      + $"0x{state.Ck3.Handle.ToInt64():X}{where}{size} at {DateTime.Now:HH:mm:ss.fff}.");
+                      + $"0x{(long)state.Ck3.Handle:X}{where}{size} at {DateTime.Now:HH:mm:ss.fff}.");
         }
     }
 

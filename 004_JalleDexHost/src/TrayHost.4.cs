@@ -279,8 +279,8 @@ internal sealed partial class TrayHost : ApplicationContext
                         LetCk3Draw();
                     }
 
-                    string who = recipientWon ? ScreenText.A("You") : opponent;
-                    string whom = recipientWon ? ScreenText.A("you") : opponent;
+                    object who = recipientWon ? ScreenText.A("You") : opponent;
+                    object whom = recipientWon ? ScreenText.A("you") : opponent;
 
                     AfterTheFight(posted.Status, false);
                     StoryText cost = StoryText.Literal("after.duel.cost", "CK3 decides what losing costs, from the winner Bannerlord decided.");

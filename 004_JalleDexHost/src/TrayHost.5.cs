@@ -23,7 +23,7 @@ internal sealed partial class TrayHost : ApplicationContext
         var ready = BannerlordReadySignal.Read(ApplyService.ExchangeDirectory);
         var runningBannerlord = RunningBannerlord();
         var addOns = AddOnsForStaging(ready, runningBannerlord, false);
-        var bannerlordPlan = PlanBannerlordForTheFight(ready, runningBannerlord, addOns, reply: false);
+        var bannerlordPlan = PlanBannerlordForTheFight(ready, runningBannerlord, addOns, byTheBattleAi: false);
         // When Bannerlord needs no preparation, the add-ons are announced now. Otherwise they are
         // announced after it has been readied.
         if (bannerlordPlan.Action == BannerlordForTheFightAction.Use)
@@ -219,8 +219,8 @@ internal sealed partial class TrayHost : ApplicationContext
             };
             if (outcome == ThawOutcome.Failed)
             {
-                // Every post-fight path passes keepCk3Pause: true.
-                AfterTheFight(null, keepCk3Pause: true);
+                // Every post-fight path passes bout: true.
+                AfterTheFight(null, bout: true);
                 KeepStory(story?.UnfinishedNarrated(StoryText.Literal(
                     "unfinished.bout.resume",
                     "CK3 could not be resumed, so nothing was sent to its bout.")));
@@ -231,7 +231,7 @@ internal sealed partial class TrayHost : ApplicationContext
             if (result is null)
             {
                 LetCk3Draw();
-                AfterTheFight(null, keepCk3Pause: true);
+                AfterTheFight(null, bout: true);
                 KeepStory(story?.UnfinishedNarrated(
                     StoryText.Interpolated(
                         "unfinished.result_missing",
@@ -246,7 +246,7 @@ internal sealed partial class TrayHost : ApplicationContext
             if (bout.Kind == Ck3TournamentBoutKind.Joust && ContractValidator.Problems(stage.Request, result) is { Count: > 0 } problems)
             {
                 LetCk3Draw();
-                AfterTheFight(null, keepCk3Pause: true);
+                AfterTheFight(null, bout: true);
                 KeepStory(story?.UnfinishedNarrated(StoryText.Literal(
                     "unfinished.joust.mismatch",
                     "The joust result did not match its two riders or observed contest.")));
@@ -262,7 +262,7 @@ internal sealed partial class TrayHost : ApplicationContext
             if (winner is null)
             {
                 LetCk3Draw();
-                AfterTheFight(null, keepCk3Pause: true);
+                AfterTheFight(null, bout: true);
                 KeepStory(story?.UnfinishedNarrated(bout.Kind == Ck3TournamentBoutKind.Joust
                     ? StoryText.Literal("unfinished.joust.left", "The joust was left without a completed result.")
                     : StoryText.Literal(
@@ -279,15 +279,15 @@ internal sealed partial class TrayHost : ApplicationContext
             HostLog.Debug($"Bout {result.BattleId}: {result.Outcome}. Posting the loser to CK3, " +
                            "with the bout's screen behind the cover until it is in.");
             // The 20 second delivery timeout matches the "not seen within 20 s" wording logged for
-            // Unseen.
-            returned = BoutReturn.PostLoser(session, postLoser: !playerWon, bout, line => HostLog.Debug(line),
-                deliveryTimeout: TimeSpan.FromSeconds(20));
+            // NotSeen.
+            returned = BoutReturn.PostLoser(session, youLose: !playerWon, bout, line => HostLog.Debug(line),
+                within: TimeSpan.FromSeconds(20));
             LetCk3Draw();
             }
             object playerPhrase = playerWon ? ScreenText.A("You") : opponent;
             object winnerPhrase = playerWon ? ScreenText.A("you") : opponent;
-            AfterTheFight(returned.Status, keepCk3Pause: true);
-            // Unseen is treated like Returned here, because the bout was sent and only its receipt
+            AfterTheFight(returned.Status, bout: true);
+            // NotSeen is treated like Landed here, because the bout was sent and only its receipt
             // could not be read back.
             KeepStory(returned.Status is DuelReturnStatus.Landed or DuelReturnStatus.NotSeen
                 ? story?.Duelled(result, returnSide)

@@ -119,7 +119,7 @@ internal sealed partial class TrayHost : ApplicationContext
                             out string effectReason);
                         _effectKeys = fateAddresses is null
                             ? null
-                            : Ck3EffectResolver.ResolveKeys(session.Authority, session.Memory, fateAddresses, ref effectReason);
+                            : Ck3EffectResolver.ResolveKeys(session.Authority, session.Memory, fateAddresses, out effectReason);
                         // The source instance is recorded only when resolution succeeded. After a
                         // failure the key stays null, so the next battle tries again instead of
                         // reusing a failed lookup.
@@ -410,7 +410,7 @@ internal sealed partial class TrayHost : ApplicationContext
                 if (outcome.Gaps.Count > 0)
                 {
                     HostLog.Debug($"  {outcome.Gaps.Count} staging gap(s):");
-                    foreach (string gap in outcome.Gaps) HostLog.Debug($"    - {gap}");
+                    foreach (string line in outcome.Gaps) HostLog.Debug($"    - {line}");
                 }
 
                 ThawCk3();
@@ -458,7 +458,7 @@ internal sealed partial class TrayHost : ApplicationContext
                 ReportMessage($"The battle is ready, but Bannerlord is not running. Start it and it will load straight into the battle.");
 
             BattleResult? back = WaitForResult(outcome.Request.BattleId, battleFolder!, out string? gap,
-                precedingAttempt: false);
+                retainHostLease: false);
             // Without a result, nothing is written back and CK3 is resumed. The gap text explains
             // why the result is missing.
             if (back == null)
@@ -486,7 +486,7 @@ internal sealed partial class TrayHost : ApplicationContext
                           "walls and his champions, and the garrison's dead if it beat the assault back."));
                 WriteBack(ck3!, back, data, story, siege: true, heldTheWall, outcome.War);
             }
-            else WriteBack(ck3!, back, data, story, siege: false, heldTheWall: false, outcome.War);
+            else WriteBack(ck3!, back, data, story, siege: false, defended: false, outcome.War);
         }
         catch (Exception ex)
         {

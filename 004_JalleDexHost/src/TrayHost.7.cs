@@ -355,7 +355,7 @@ internal sealed partial class TrayHost : ApplicationContext
 			effects = fateAddresses is not null
 				? Ck3EffectResolver.Combine(
 					keys, session.Memory, fateAddresses,
-					CharacterAddresses(session, outcome), ref problem)
+					CharacterAddresses(session, outcome), out problem)
 				: null;
 			if (effects is null) HostLog.Debug($"  champion effects unavailable: {problem}");
 		}

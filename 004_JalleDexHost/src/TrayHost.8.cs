@@ -102,7 +102,7 @@ internal sealed partial class TrayHost : ApplicationContext
                 bannerlord.Running, _settings.EngineCapacityEnabled,
                 _settings.EngineAgentCapacity,
                 ready: BannerlordReadySignal.Read(ApplyService.ExchangeDirectory),
-                expected: bannerlord.Running
+                running: bannerlord.Running
                     ? ProcessInstanceIdentity.Of(bannerlord.Pid, null) : null);
         }
     }
@@ -450,14 +450,14 @@ internal sealed partial class TrayHost : ApplicationContext
          * Where Bannerlord is already minimised the freeze can simply be taken: it opens no
          * transition and moves no focus.
          */
-        var handle = bannerlord.Pid == freeze.Pid ? bannerlord.Handle : IntPtr.Zero;
+        var handle = bannerlord.Pid == freeze.Pid ? bannerlord.Handle : (nint)0;
         var minimised = NativeWindows.IsMinimised(handle);
         // Before the first minimise request the wait counts as zero, so the first poll always asks
         // to minimise whenever a handle is known and the window is not already minimised.
         var waited = _bannerlordMinimiseAsked is { } asked ? DateTime.UtcNow - asked : TimeSpan.Zero;
 
-        if (BannerlordHold.FreezeStep(handleKnown: handle != IntPtr.Zero,
-                minimised, waited) is BannerlordFreezeStep.MinimiseAndWait)
+        if (BannerlordHold.FreezeStep(hasWindow: handle != IntPtr.Zero,
+                minimised, waited) is BannerlordFreezeStep.MinimiseFirst)
         {
             // The timestamp is set only on the first request, so the wait is measured from then.
             // Minimise is asked again on every poll until FreezeStep allows the freeze.

@@ -373,7 +373,7 @@ internal sealed partial class TrayHost : ApplicationContext
                 // is read.
                 int recorded = 0;
                 if (live is not null)
-                    recorded = Tally(LiveRealmBannerPackBuilder.Build(live, bannerlord.Root, null, progress));
+                    recorded = LogLiveRealmBanners(LiveRealmBannerPackBuilder.Build(live, bannerlord.Root, null, progress));
                 else if (!liveFirst)
                 {
                     // Reported before the session opens, so the bar moves while CK3 is being
@@ -387,7 +387,7 @@ internal sealed partial class TrayHost : ApplicationContext
                         HostLog.Debug("Realm banners: CK3 is not readable (" + description + ").");
                     }
                     else
-                        recorded = Tally(LiveRealmBannerPackBuilder.Build(
+                        recorded = LogLiveRealmBanners(LiveRealmBannerPackBuilder.Build(
                             session.Reader, bannerlord.Root, null, progress));
                 }
                 // Sampled before the final look, so a Bannerlord started during generation can be

@@ -1,10 +1,12 @@
 using JalleDex.Ck3;
 using JalleDex.Core;
 using JalleDex.Core.Battlefield;
+using JalleDex.Core.Ck3;
 using JalleDex.Core.Combat;
 using JalleDex.Core.Contract;
 using JalleDex.Core.Editor;
 using JalleDex.Orchestration;
+using JalleDex.Orchestration.CultureFlavour;
 
 namespace JalleDex.Host;
 
@@ -22,11 +24,6 @@ internal sealed partial class TrayHost
 
     // Where the melee on CK3's screen is held, for its cover's look.
     private static int? CountDown(Ck3Session session) => session.Reader.ReadMelee().Melee?.Venue;
-
-    // The soldiers a battle may put on the field now: the running engine's, or the one it would be started with.
-    internal BattleCapacityLimits CapacityLimits => BattleCapacityLimits.Resolve(
-        _watcher.State.BannerlordUp.Running, _settings.EngineCapacityEnabled, _settings.EngineAgentCapacity,
-        BannerlordReadySignal.Read(ApplyService.ExchangeDirectory), RunningBannerlord());
 
     internal bool IsRunning(InstalledGame game) =>
         game == InstalledGame.Ck3 ? _watcher.State.Ck3.Running : _watcher.State.BannerlordUp.Running;
@@ -50,6 +47,85 @@ internal sealed partial class TrayHost
             string said = ScreenText.F($"JalleDex's combat settings in Bannerlord could not be reset: {ex.Message}", out string english);
             HostLog.Localized(said, english);
             return (said, false);
+        }
+    }
+
+    // Waits for CK3 to count the battle in its war, then writes what the war credited into the story.
+    private void RunRecordedWarCount(WarToCount count, BattleStory told)
+    {
+        var stop = DateTime.UtcNow + TimeSpan.FromMinutes(2);
+        while (DateTime.UtcNow < stop)
+        {
+            IReadOnlyList<Ck3WarResult>? since;
+            Ck3WarSides? after = null;
+            string why;
+            using (_battles.BorrowSession(out var session))
+            {
+                if (session?.IsAlive != true)
+                {
+                    HostLog.Debug("WAR COUNT: CK3 went away before it counted the battle in its war.");
+                    return;
+                }
+                since = session.Reader.ReadWarResults(count.SideA, count.SideB, count.Since, out why);
+                if (since is { Count: > 0 }) after = session.Reader.ReadWar(count.SideA, count.SideB, out _);
+            }
+            if (since is null)
+            {
+                HostLog.Debug("WAR COUNT: " + why + ".");
+                return;
+            }
+            if (WarCount.Ours(since, count.Province) is { } ours && told.War is { } war)
+            {
+                SaveStory(told with { War = war with { Battle = WarCount.OfBattle(war, ours, since.Count, count.War.Ledger, after?.Ledger) } });
+                HostLog.Debug($"WAR COUNT: CK3 counted the battle in its war ({ours.WarScore / 100_000.0:0.#} war score).");
+                return;
+            }
+            Thread.Sleep(1000);
+        }
+        HostLog.Debug("WAR COUNT: CK3 did not count the battle in its war within two minutes.");
+    }
+
+    // Looks at a Bannerlord's culture flavour packs away from the UI thread; a look begun before the packs were
+    // worked on again is dropped.
+    private void CheckCultureFlavour(string root, int revision, string language, bool sizeIt)
+    {
+        try
+        {
+            var packs = BannerlordModuleFolder.CultureFlavourAddOns.ToDictionary(
+                id => id, id => FlavourPackInstall.Status(root, id, language), StringComparer.OrdinalIgnoreCase);
+            var shaders = packs.Where(pack => pack.Value.Ready).Select(pack => pack.Key)
+                .Where(id => FlavourShaders.Prepared(JalleDexPaths.DataRoot, root, id, null))
+                .ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var space = new Dictionary<string, (long Files, long Bytes)>(StringComparer.OrdinalIgnoreCase);
+            foreach (string id in sizeIt ? packs.Keys.ToList() : new List<string>())
+            {
+                try
+                {
+                    var (more, onDisk, _) = FlavourPackInstall.Space(root, id);
+                    space[id] = (more, onDisk);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidDataException)
+                {
+                    HostLog.Debug($"Culture Pack Flavour: the room {id} needs could not be measured: {ex.Message}");
+                }
+            }
+            if (revision != Volatile.Read(ref _cultureFlavourRevision)) return;
+            _cultureFlavourState = new CultureFlavourState(root, packs, shaders);
+            _cultureFlavourChecked = DateTime.UtcNow;
+            if (sizeIt)
+            {
+                _cultureFlavourSpace = space;
+                _cultureFlavourSpaceRoot = root;
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidDataException)
+        {
+            HostLog.Debug("Culture Pack Flavour: the packs could not be looked at: " + ex.Message);
+        }
+        finally
+        {
+            _checkingCultureFlavour = false;
+            OnUi(() => Tick());
         }
     }
 
@@ -243,14 +319,14 @@ internal sealed partial class TrayHost
                     _foughtArcherySession = null;
                 }
             }
-            if (frozen) FinishArcheryStep(ResumeCk3, "resuming CK3");
+            if (frozen) FinishArcheryStep(() => ThawCk3(), "resuming CK3");
             FinishArcheryStep(returning.Dispose, "closing the archery return cover");
             FinishArcheryStep(cover.Dispose, "closing the archery cover");
             FinishArcheryStep(CloseReturnCover, "closing the return cover");
             _returnLook = LoadingWindow.Look.JalleDex;
-            FinishArcheryStep(() => CloseHostLease(lease), "releasing the archery lease");
+            FinishArcheryStep(() => ReleaseHostLease(), "releasing the archery lease");
             lock (_realmBannerOperationGate) { _working = false; }
-            FinishArcheryStep(UpdateFightButton, "refreshing the archery button");
+            FinishArcheryStep(() => OnUi(() => RefreshButton(false)), "refreshing the archery button");
         }
     }
 }

@@ -132,7 +132,7 @@ internal sealed partial class TrayHost
                     ?? _locations.Locate(InstalledGame.Bannerlord);
                 if (bannerlord is null)
                 {
-                    Fail(ScreenText.F($"JalleDex could not find Bannerlord. Set its folder on the Options tab, then try again.", out var missing), missing);
+                    SetShaderPreparationFailure(ScreenText.F($"JalleDex could not find Bannerlord. Set its folder on the Options tab, then try again.", out var missing), missing);
                     return;
                 }
                 // The shaders are built from the edition's packs, so preparation requires the
@@ -140,7 +140,7 @@ internal sealed partial class TrayHost
                 if (ShogunateEditionBuiltNow() != ShogunateEditionBuilt.Built)
                 {
                     string need = ScreenText.F($"Prepare the Sengoku culture packs first: their shaders are what this prepares.", out var needDetail);
-                    Fail(need, needDetail);
+                    SetShaderPreparationFailure(need, needDetail);
                     return;
                 }
 
@@ -183,7 +183,7 @@ internal sealed partial class TrayHost
                 // Only the first inner error is shown. Its final period is trimmed because the
                 // message format adds one.
                 string detail = (e is AggregateException aggregate ? aggregate.InnerExceptions[0] : e).Message.TrimEnd('.');
-                Fail(ScreenText.F($"The shaders were not prepared: {detail}.", out var failedDetail), failedDetail);
+                SetShaderPreparationFailure(ScreenText.F($"The shaders were not prepared: {detail}.", out var failedDetail), failedDetail);
             }
             finally
             {

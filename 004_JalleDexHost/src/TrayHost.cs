@@ -114,7 +114,7 @@ internal sealed partial class TrayHost : ApplicationContext
     volatile bool _buildingKingsArms;
     volatile bool _royalWeaponsBuildFailed;
     double _royalWeaponsProgress;
-    KingsArmsBuilt? _royalWeaponsBuilt;
+    KingsArmsBuilt _royalWeaponsBuilt;
     DateTime _royalWeaponsChecked;
     string? _royalWeaponsCheckedRoot;
     JalleDexSetupSnapshot? _setupSnapshot;
@@ -150,13 +150,13 @@ internal sealed partial class TrayHost : ApplicationContext
     const string ShogunateEditionName = "ShōgunsBlade: Shogunate Edition";
     string? _dreamsOfLegendsChecked;
     bool _dreamsOfLegendsCheckedRead;
-    (DateTime Shown, string Module, ShokuhoInstall Install, bool? Shields, bool? Shaders)? _dreamsOfLegendsShown;
+    (DateTime ReadAt, string Root, ShokuhoInstall? Shokuho, bool? BuiltWithDreams, bool? BuiltFull)? _dreamsOfLegendsShown;
 
-    (string Root, long Files, long Bytes)? _shogunateEditionSpace;
+    (string Setup, long Pack, long Full)? _shogunateEditionSpace;
     string? _shogunateEditionSpaceSizing;
 
-    (DateTime Built, string Module, ShogunateEditionBuilt State)? _editionBuiltShown;
-    (DateTime Saved, string Module, bool Up)? _editionShadersShown;
+    (DateTime ReadAt, string Root, ShogunateEditionBuilt Built)? _editionBuiltShown;
+    (DateTime ReadAt, string Root, bool Prepared)? _editionShadersShown;
     IReadOnlyList<string> _steamLibraries;
     ToolStripMenuItem _ck3Status;
     ToolStripMenuItem _bannerlordStatus;

@@ -1,3 +1,4 @@
 namespace JalleDex.Orchestration.CultureFlavour;
 
-public enum FlavourPackState { NotPrepared, SourceMissing, Outdated, Ready }
+public enum FlavourPackState { NotPrepared, SourceMissing, Outdated, Ready,
+    Installed = NotPrepared, Prepared = Ready, Unavailable = SourceMissing, NotInstalled = SourceMissing }

@@ -239,7 +239,7 @@ public static class FlavourShaders
             ShaderAssets.Sources(bannerlord),
             inputs.Art);
         // Only published sack entries count as already held by the game.
-        var installed = GameShaderCache.ReadSack(GameShaderCache.Sack(bannerlord), onlyPublished: true);
+        var installed = GameShaderCache.ReadSack(GameShaderCache.Sack(bannerlord), true);
         return ShogunateEditionShaders.Needed(art, inputs.Items, installed.Keys, inputs.Quality);
     }
 

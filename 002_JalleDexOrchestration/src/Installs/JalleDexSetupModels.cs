@@ -18,6 +18,9 @@ public sealed record JalleDexSetupMod(
 {
     public string DescriptionInLanguage(string language) => DomainText.For("Setup", language).Literal(Description);
 
+    /// <summary>An armoury that Late Cultures is made from.</summary>
+    public bool RequiredForLateCultures => ModuleIds.Any(id => id is "XIIIc Armory" or "Ben's Armory");
+
     /// <summary>The page catalogued for the detected game build; otherwise the general web page.</summary>
     public string WebPageFor(Version? game) => game is not null && GamePages?.TryGetValue(
         new Version(game.Major, game.Minor, Math.Max(game.Build, 0)), out var page) == true ? page : WebPage;

@@ -547,7 +547,7 @@ public static class VlandianLancesInstall
             if (missing.Count > 0) throw Refuse("The tournament lance names models found nowhere: " + string.Join(", ", missing));
             if (own.Count == 0) throw Refuse("The tournament lance module brings no models of its own to pack.");
             // The closure is what gets packed, so anything it pulls in must not shadow game art.
-            List<TpacExtractor.Resource> closure = TpacExtractor.Closure(own, art, game, []).Resources;
+            List<TpacExtractor.Resource> closure = TpacExtractor.Closure(own, art, game, []).Chosen;
             List<string> shadowed = TpacExtractor.Shadowing(closure, game);
             if (shadowed.Count > 0) throw Refuse("Packing the tournament lances would replace the game's own art: " + string.Join(", ", shadowed));
             string target = Path.Combine(module, PackPath.Replace('/', Path.DirectorySeparatorChar));

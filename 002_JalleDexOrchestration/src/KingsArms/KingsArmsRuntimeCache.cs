@@ -166,7 +166,7 @@ public static class KingsArmsRuntimeCache {
             entry.Slice(48, 24).CopyTo(description);
             entry.Slice(16, 32).CopyTo(description.AsSpan(24));
             description[68] = type;
-            result.Add(new Cached(new Guid(entry[..16]), new Payload(
+            result.Add(new Cached(new Guid(entry[..16].ToArray()), new Payload(
                 path, source, uncompressed, description)));
         }
         // The last payload must end exactly at end of file.

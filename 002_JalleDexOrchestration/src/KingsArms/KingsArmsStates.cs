@@ -2,4 +2,4 @@ namespace JalleDex.Orchestration.KingsArms;
 
 public enum KingsArmsBuildStage { CheckingSource, Data, ArtPackage, Writing }
 
-public enum KingsArmsBuilt { No, Outdated, Yes }
+public enum KingsArmsBuilt { No, Outdated, Yes, Missing = No, Stale = Outdated, Ready = Yes }

@@ -167,7 +167,7 @@ public static class LateCulturesShaders
         return ShogunateEditionShaders.Needed(
             ShaderAssets.Read(Path.Combine(packageFolder, "core.tpac"), data,
                 ShaderAssets.Sources(bannerlord), inputs.Art),
-            inputs.Items, GameShaderCache.ReadSack(GameShaderCache.Sack(bannerlord), preComposition: true).Keys,
+            inputs.Items, GameShaderCache.ReadSack(GameShaderCache.Sack(bannerlord), true).Keys,
             inputs.Quality);
     }
 

@@ -212,7 +212,7 @@ public static class MedievalIISounds
 }
 
 /// <summary>Frame tables for MPEG audio.</summary>
-public static class Mp3Length
+public static partial class Mp3Length
 {
     /// <summary>Layer III bitrates in kbit/s, by MPEG version (1, then 2 and 2.5) and the header's bitrate
     /// index; 0 marks the free and the reserved index.</summary>

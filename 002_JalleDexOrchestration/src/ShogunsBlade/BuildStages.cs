@@ -6,9 +6,9 @@ public enum ShogunsBladeBuildStage { CheckingShokuho, Maps, Troops, ArtPackage, 
 
 public enum ShogunateEditionBuildStage { CheckingShokuho, CheckingDreamsOfLegends, Troops, Guns, ArtPackage, Writing }
 
-public enum ShogunsBladeBuilt { No, Outdated, Yes, Ok }
+public enum ShogunsBladeBuilt { No, Outdated, Yes, Ok, Missing = No, Stale = Outdated, Current = Ok, Ready = Ok, Inscribed = Ok }
 
-public enum ShogunateEditionBuilt { No, Outdated, Yes }
+public enum ShogunateEditionBuilt { No, Outdated, Yes, Missing = No, Stale = Outdated, Current = Yes, Forged = Yes }
 
 /// <summary>A ShōgunsBlade or Shogunate build that cannot go on, with what stopped it.</summary>
-public sealed class ShogunsBladeBuildException(string message) : Exception(message);
+public class ShogunsBladeBuildException(string message) : Exception(message);

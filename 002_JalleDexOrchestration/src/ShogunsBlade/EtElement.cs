@@ -27,6 +27,8 @@ public sealed class EtElement
         _attributes = attributes?.ToList() ?? [];
     }
 
+    public EtElement(string tag, params KeyValuePair<string, string>[] attributes) : this(tag, (IEnumerable<KeyValuePair<string, string>>)attributes) { }
+
     public string Tag { get; }
 
     public string? Text { get; set; }

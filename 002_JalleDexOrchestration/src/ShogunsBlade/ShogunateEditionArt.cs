@@ -65,7 +65,7 @@ public static class ShogunateEditionArt
     /// <summary>The byte size of what <see cref="Extract"/> would write.</summary>
     internal static long Size(ArtTables tables, ShogunateEditionArtPlan plan)
         => Cut(tables, plan).Sum(resource => resource.Record.Length
-            + resource.Segments.Sum(segment => (long)segment.Length));
+            + resource.Segments.Sum(segment => (long)segment.Size));
 
     /// <summary>The tables the edition is cut from: shogunate's own sources, the game's, and our own.</summary>
     internal static ArtTables Tables(IReadOnlyList<string> sourcePackages, string bannerlord)

@@ -251,8 +251,8 @@ public static class ShogunateEditionShaders
             if (written.Add(digest)) File.WriteAllBytes(Path.Combine(working, digest + ".dxbc"), bytes);
             // The index has six space-separated fields per line. Install parses exactly this
             // layout back.
-            index.Append(System.Globalization.CultureInfo.InvariantCulture,
-                $"{key.Hash:x8} {key.VertexDeclaration} {key.Options:x16} {key.System:x8} {key.Stage} {digest}\n");
+            index.Append(FormattableString.Invariant(
+                $"{key.Hash:x8} {key.VertexDeclaration} {key.Options:x16} {key.System:x8} {key.Stage} {digest}\n"));
             kept++;
         }
         byte[] manifest = Encoding.UTF8.GetBytes(index.ToString());

@@ -339,7 +339,7 @@ public sealed class ShogunateEditionTabs
         var ordered = EditionTabFiles.InLoadOrder(tabs);
         var issues = new List<JalleDex.Core.Issue>();
         var packs = EditionTabFiles.LoadPacks(
-            tabsFolder, ordered, Folder, ref problem, issues,
+            tabsFolder, ordered, Folder, out problem, issues,
             true, true);
         if (packs is null)
         {

@@ -67,7 +67,7 @@ public static class ShogunateMod
         foreach (var place in Places(ck3.ExePath, libraries))
         {
             // One scratch variable is passed by ref to every ModInFolder call across all places.
-            if (Ck3Files.ModInFolder(place, ref scratch) is { } installed)
+            if (Ck3Files.ModInFolder(place, out scratch) is { } installed)
             {
                 return new ShogunateStanding(true, null, installed);
             }

@@ -40,7 +40,7 @@ public static class TpacExtractor
         public required List<byte[]> Deps { get; init; }
 
         public ReadOnlySpan<byte> Metadata => Record.AsSpan(MetaSpan.Start, MetaSpan.End - MetaSpan.Start);
-        public Guid Type => new(Record.AsSpan(0, 16));
+        public Guid Type => new(Record.AsSpan(0, 16).ToArray());
     }
 
     // --- reading ---
@@ -77,7 +77,7 @@ public static class TpacExtractor
         {
             var start = pos;
             Take(16); // type
-            var guid = new Guid(Take(16));
+            var guid = new Guid(Take(16).ToArray());
             Take(4); // version
             var name = System.Text.Encoding.UTF8.GetString(Take(checked((int)BinaryPrimitives.ReadUInt32LittleEndian(Take(4)))));
             var metaLen = BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
@@ -151,7 +151,7 @@ public static class TpacExtractor
         {
             // Most metadata windows are arbitrary bytes, so GUIDs that name nothing are ignored
             // here. Self-references are skipped as well.
-            if (!known.TryGetValue(new Guid(reference), out var referenced) || referenced == self) return;
+            if (!known.TryGetValue(new Guid(reference.ToArray()), out var referenced) || referenced == self) return;
             // A resource may be queued more than once; the seen check below drops repeats.
             if (sourceGuids.Contains(referenced.Guid)) queue.Add(referenced);
             else if (usesGame.TryAdd(referenced.Guid, referenced)) usesGameOrder.Add(referenced);

@@ -224,7 +224,7 @@ namespace JalleDex.Core.Battlefield
             var sides = request.Sides.Select(s => new ResultSide(s.Role, Array.Empty<ResultTroop>(),
                 s.Heroes.Select(h => new ResultHero(h.Id, h.Name, HeroState.Unharmed, 0)).ToList())).ToList();
             return new BattleResult("battle-result/v1", request.BattleId, completedUtc,
-                outcome, sides, archery: abandoned ? null : new ArcheryResult(scores));
+                outcome, sides, Archery: abandoned ? null : new ArcheryResult(scores));
         }
 
         public static IReadOnlyList<string> ResultProblems(BattleRequest request,

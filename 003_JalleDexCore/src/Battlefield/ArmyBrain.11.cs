@@ -26,7 +26,7 @@ namespace JalleDex.Core.Battlefield {
                         continue;
                     }
 
-                    return (toward, RegimentAdvance.Gap(this.BodyOf(r), b), charging);
+                    return (toward, RegimentAdvance.Gap(BodyOf(r), b), charging);
                 }
             }
 
@@ -126,7 +126,7 @@ namespace JalleDex.Core.Battlefield {
                     continue;
                 }
 
-                var body    = this.BodyOf(r);
+                var body    = BodyOf(r);
                 var spot    = Minus(Centre(body), this._anchor);
                 var forward = Dot(spot, this._forward);
                 // Depth is how far the rearmost regiment reaches behind the anchor, ignoring
@@ -136,11 +136,11 @@ namespace JalleDex.Core.Battlefield {
                     depth = Math.Max(depth, HalfAlong(body, this._forward) - forward);
                 }
 
-                if (!this.IsFoot(r)) {
+                if (!IsFoot(r)) {
                     continue;
                 }
 
-                if (r.Fighting && r.Men >= 4 && this.Needs(block, r) != null) {
+                if (r.Fighting && r.Men >= 4 && Needs(block, r) != null) {
                     into.Needing.Add(r.Id);
                 }
 
@@ -175,11 +175,11 @@ namespace JalleDex.Core.Battlefield {
                     var r = this._own[k];
                     // Enemy bodies of 20% or less of the regiment's strength are ignored; a
                     // regiment of 100 ignores bodies of 20 or fewer.
-                    if (!this.IsFoot(r) || e.Body.Men <= r.Men * 0.2f) {
+                    if (!IsFoot(r) || e.Body.Men <= r.Men * 0.2f) {
                         continue;
                     }
 
-                    if (RegimentAdvance.Gap(this.BodyOf(r), e.Body) <= metres) {
+                    if (RegimentAdvance.Gap(BodyOf(r), e.Body) <= metres) {
                         return true;
                     }
                 }
@@ -308,12 +308,12 @@ namespace JalleDex.Core.Battlefield {
             var ours = float.MaxValue;
             var theirs = float.MinValue;
             foreach (var r in this._own) {
-                if (!this.IsFoot(r) || !r.Ours || !this._blocks.TryGetValue(r.Id, out var block) ||
+                if (!IsFoot(r) || !r.Ours || !this._blocks.TryGetValue(r.Id, out var block) ||
                     block.Role != ArrayRole.Line) {
                     continue;
                 }
 
-                var body = this.BodyOf(r);
+                var body = BodyOf(r);
                 var at   = sector.At(Centre(body));
                 var half = HalfAlong(body, sector.Across);
                 ours   = Math.Min(ours,   at - half);
@@ -492,10 +492,10 @@ namespace JalleDex.Core.Battlefield {
 
                 var backsHim = other.EdgeTask is { Kind: ReserveTaskKind.BackUp } &&
                                other.EdgeTask.Target == foe.Id;
-                var close     = r.Fighting && RegimentAdvance.Gap(this.BodyOf(r), foe) <= 8f;
+                var close     = r.Fighting && RegimentAdvance.Gap(BodyOf(r), foe) <= 8f;
                 // Another reserve backs him when it is tasked BackUp on this foe or fighting
                 // within 8 m of it, and only if it needs no help itself.
-                if ((backsHim || close) && this.Needs(other, r) == null) {
+                if ((backsHim || close) && Needs(other, r) == null) {
                     return true;
                 }
             }
@@ -554,7 +554,7 @@ namespace JalleDex.Core.Battlefield {
         /// Does a foot regiment already at him stand between the man's own and his foe?
         private bool ThroughAnother(AdvanceBody own, AdvanceBody foe, AdvanceBody ahead)
         {
-            var nearestArm = this.NearestOfIt(foe, own.Front);
+            var nearestArm = NearestOfIt(foe, own.Front);
             foreach (var b in this._friends) {
                 if (b.Id == ahead.Id && Distance(b.Front, ahead.Front) < 0.01f) {
                     continue;
@@ -633,7 +633,7 @@ namespace JalleDex.Core.Battlefield {
                     }
 
                     var gap = RegimentAdvance.Gap(route.GetValueOrDefault().Ground, h);
-                    if (!this.Threatens(h, gap) || route.GetValueOrDefault().Run > 80f || route.GetValueOrDefault().Run + gap >= bestOrder) {
+                    if (!Threatens(h, gap) || route.GetValueOrDefault().Run > 80f || route.GetValueOrDefault().Run + gap >= bestOrder) {
                         continue;
                     }
 
@@ -664,7 +664,7 @@ namespace JalleDex.Core.Battlefield {
                         continue;
                     }
 
-                    var nearest0  = this.NearestOfIt(o, route.GetValueOrDefault().Edge);
+                    var nearest0  = NearestOfIt(o, route.GetValueOrDefault().Edge);
                     var ground    = route.GetValueOrDefault().Ground;
                     var gap       = RegimentAdvance.Gap(ground, o);
                     // Penalty for foes ours already fight: 150 m while our men on him are fewer
@@ -783,7 +783,7 @@ namespace JalleDex.Core.Battlefield {
             }
 
             foreach (var r in this._own) {
-                if (r.Id == asking.Id || r.Men <= 0 || !this.IsFoot(r) ||
+                if (r.Id == asking.Id || r.Men <= 0 || !IsFoot(r) ||
                     !this._blocks.TryGetValue(r.Id, out var other) || other.Role != ArrayRole.Reserve) {
                     continue;
                 }
@@ -820,7 +820,7 @@ namespace JalleDex.Core.Battlefield {
             }
 
             foreach (var ally in this._allies) {
-                if (ally.Men < 4 || !this.Readable(ally)) {
+                if (ally.Men < 4 || !Readable(ally)) {
                     continue;
                 }
 
@@ -844,7 +844,7 @@ namespace JalleDex.Core.Battlefield {
             System.Nullable<AdvanceBody> atEnd = default;
             var                           spot = float.MinValue;
             foreach (var r in this._own) {
-                if (!this.IsFoot(r) || !r.Ours || !this._blocks.TryGetValue(r.Id, out var block) || block.Role != ArrayRole.Line) {
+                if (!IsFoot(r) || !r.Ours || !this._blocks.TryGetValue(r.Id, out var block) || block.Role != ArrayRole.Line) {
                     continue;
                 }
 
@@ -856,7 +856,7 @@ namespace JalleDex.Core.Battlefield {
                 }
 
                 spot  = beside;
-                atEnd = this.BodyOf(r);
+                atEnd = BodyOf(r);
             }
 
             return atEnd;

@@ -16,6 +16,7 @@ namespace JalleDex.Core.Battlefield
     Bannerlord,
     Rbm,
     JalleDexV2,
-    JalleDexV3
+    JalleDexV3,
+    RankSpacing = Rbm
   }
 }

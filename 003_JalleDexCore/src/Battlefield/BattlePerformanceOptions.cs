@@ -31,6 +31,11 @@ public sealed record BattlePerformanceOptions
 
     /// <summary>The supported forced values, cap order.</summary>
     public static IReadOnlyList<int> SoundChannelChoices { get; } = Array.AsReadOnly(new[] { 128, 256, 512 });
+    public static int ClampedSoundChannelLimit(int channels) => new BattlePerformanceOptions { SoundChannels = channels }.SoundChannels;
+    public static int ClampedDistantAnimationInterval(int milliseconds) => Math.Min(500, Math.Max(100, milliseconds));
+    public static string DistantAnimationGapLabel(int milliseconds) => $"every {ClampedDistantAnimationInterval(milliseconds)} ms";
+    public static string StandInLabelFor(CommanderTactics.StandInCommand command) =>
+        command == CommanderTactics.StandInCommand.Basic ? $"a basic commander, tactics {CommanderTactics.ForStandIn(command)}" : "no commander";
     public bool LooseHorseCleanup { get; init; } = true;
     public bool DistantUnitRelief { get; init; } = true;
     /// <summary>

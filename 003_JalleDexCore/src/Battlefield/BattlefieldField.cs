@@ -66,7 +66,7 @@ namespace JalleDex.Core.Battlefield
 
   public enum BackMove { Hold, GoAt, RideWith, Refine, Holding = Hold, Kept = GoAt, Beside = RideWith }
 
-  public enum BannerClothDetailChoice { Off, Normal, Extra }
+  public enum BannerClothDetailChoice { Off, Normal, Extra, Extended = Normal, Max = Extra }
 
   public enum BannerGroup { Regiment, General, Guard, SiegeCrews, NamedMen, None }
 
@@ -121,14 +121,15 @@ namespace JalleDex.Core.Battlefield
 
   public enum ContactArrangement { Line, ShieldWall, Loose, Other, DeployedAs }
 
-  public enum CorpseRetentionMode { Unknown, GameDefault, ClearBetweenWaves, KeepAll, Unspecified = Unknown }
+  public enum CorpseRetentionMode { Unknown, GameDefault, ClearBetweenWaves, KeepAll, Unspecified = Unknown,
+    ClearAfterReinforcements = ClearBetweenWaves, KeepThroughoutBattle = KeepAll }
 
   public enum DefenderMachine { Ballista, FireBallista, Catapult, FireCatapult }
 
   /// <summary>
   /// Off is 0 and Full is 6. An unset strength reads as Off.
   /// </summary>
-  public enum DefensiveEquipmentStrength { Off, VeryWeak, Weak, Normal, Strong, VeryStrong, Full }
+  public enum DefensiveEquipmentStrength { Off, VeryWeak, Weak, Normal, Strong, VeryStrong, Full, None = Off }
 
   public enum DefensivePlan { OneLine, LineAndReserve, TwoLines, Anchored, ClosedUp, Line = OneLine }
 
@@ -140,7 +141,7 @@ namespace JalleDex.Core.Battlefield
 
   public enum EndOfBattleOutcome { Won, Lost, Finished }
 
-  public enum ExtraGarrisonMen { Peasants, TheEraBefore, LevyAndBowmen, MenAtArms }
+  public enum ExtraGarrisonMen { Peasants, TheEraBefore, LevyAndBowmen, MenAtArms, PeasantsOrPreviousLevy = TheEraBefore }
 
   public enum FieldGroupKind { Foot, Archers, Horse, HorseArchers, Other }
 
@@ -237,7 +238,7 @@ namespace JalleDex.Core.Battlefield
 
   public enum LevyArm { None, OneHanded, Other }
 
-  public enum LevyStrength { AsDeclared, ByEra, Always, WhenRbmIsOn }
+  public enum LevyStrength { AsDeclared, ByEra, Always, WhenRbmIsOn, Peasants = AsDeclared, RbmFollower = WhenRbmIsOn }
 
   public enum M2twAccentCoverage { OneLiner, Partial, Full }
 

@@ -37,6 +37,8 @@ public static class CavalryReturn
     /// <summary>0.7, the share the field conditions still compare against.</summary>
     public const float DefaultShare = DefaultPercent / 100f;
 
+    public static string LabelFor(int percent) => percent >= NeverPercent ? "never" : $"{percent}% lost";
+
     /// <summary>1/3: a commander keeps his cavalry until he has lost this share of his men. Was 0.7.</summary>
     public const float StaysInShare = 1f / 3f;
 

@@ -36,6 +36,8 @@ public static class CommanderTactics
     // its plans make the required whole-army change much larger.
     public static int MaximumMultiplier => BattleAi.ThisBattleIsV3 ? 6 : 4;
 
+    public static string LabelFor(int multiplier) => $"{multiplier}x — plan at martial {MartialFor(FirstPlan, multiplier)}";
+
     // Unset reads the same as the command's default (2), so behaviour is unchanged without the field.
     public static int MartialFor(int tactics, int? multiplier = null) =>
         (Math.Max(0, tactics) + Rate(multiplier) - 1) / Rate(multiplier);

@@ -17,6 +17,8 @@ public static class GarrisonSize
     /// <summary>The most companies the fight will be.</summary>
     public const int Most = 4;
 
+    public static string Label(int times) => Clamp(times) == AsCk3 ? "as in CK3" : $"{Clamp(times)}x";
+
     /// <summary>
     /// The count of companies clamped into the range from <see cref="AsCk3"/> to <see cref="Most"/>.
     /// </summary>

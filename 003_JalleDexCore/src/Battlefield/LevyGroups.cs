@@ -20,6 +20,10 @@ namespace JalleDex.Core.Battlefield
 
         public const int MaximumPerGroupWithoutExperimental = 1000;
 
+        public const int Maximum = MaximumPerGroup;
+
+        public static string ReadoutFor(int perGroup) => ClampPerGroup(perGroup).ToString("N0", System.Globalization.CultureInfo.CurrentCulture);
+
         // The battle has this many groups for a side to build an order from; a wing's kits are dealt
         // round them, so one carried weapon names their group and covers every one that wears it.
         public const int Slots = 8;

@@ -19,6 +19,8 @@ public static class RankDepth
     /// <summary>The choices, in order. -1 and 0 are the two modes; the rest are the most ranks a group keeps.</summary>
     public static readonly int[] Choices = [Off, NoLimit, 3, 4, 6, 8, 10, 12];
 
+    public static string Label(int depth) => depth == Off ? "off" : depth == NoLimit ? "no limit" : $"{depth} ranks";
+
     /// <summary>
     /// An unset or unknown value falls to the default.
     /// </summary>

@@ -188,6 +188,9 @@ public enum DuelButtonState
 
     /// The option is there and settles the duel for the player.
     Lit,
+
+    Idle = Hidden,
+    Enabled = Lit,
 }
 
 public static class DuelButton

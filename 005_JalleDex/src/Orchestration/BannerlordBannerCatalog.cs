@@ -82,7 +82,7 @@ public sealed class BannerlordBannerCatalog
         }
 
         // Works on a copy, so a rejected merge leaves this catalog's icons untouched.
-        var icons = new Dictionary<int, BannerlordBannerIcon>(Icons);
+        var icons = Icons.ToDictionary(pair => pair.Key, pair => pair.Value);
         foreach (var icon in additionalIcons)
         {
             // Same limits as loading: non-negative id, non-blank material, atlas slot 0 through
@@ -117,9 +117,9 @@ public sealed class BannerlordBannerCatalog
         // Backgrounds and colours are copied too, so the new catalog shares no dictionary with
         // this one.
         merged = new BannerlordBannerCatalog(
-            new Dictionary<int, BannerlordBannerBackground>(Backgrounds),
+            Backgrounds.ToDictionary(pair => pair.Key, pair => pair.Value),
             icons,
-            new Dictionary<int, BannerlordBannerColor>(Colors));
+            Colors.ToDictionary(pair => pair.Key, pair => pair.Value));
         problem = string.Empty;
         return true;
     }

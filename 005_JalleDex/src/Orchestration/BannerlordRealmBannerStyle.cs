@@ -18,6 +18,10 @@ public enum Ck3RealmBannerEra
     Early,
     /// <summary>Late era.</summary>
     Late,
+    /// <summary>Campaign years 1 to 1000.</summary>
+    AncientMedieval,
+    /// <summary>Any later campaign year, or none.</summary>
+    LateMedieval,
 }
 
 /// <summary>Realm banner culture.</summary>
@@ -51,4 +55,8 @@ public enum Ck3RealmBannerPackSources
     BaseGame = 1,
     /// <summary>Files.</summary>
     Files = 2,
+    /// <summary>The pack matches neither install.</summary>
+    None = Neither,
+    /// <summary>Made for CK3 itself, without mods.</summary>
+    Ck3 = BaseGame,
 }

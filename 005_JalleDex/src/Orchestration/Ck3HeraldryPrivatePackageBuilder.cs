@@ -9,7 +9,7 @@ using JalleDex.Core.Contract;
 namespace JalleDex.Orchestration;
 
 /// <summary>Builds JalleDex's native, uncompressed TPAC atlas package.</summary>
-public static class Ck3HeraldryPrivatePackageBuilder
+public static partial class Ck3HeraldryPrivatePackageBuilder
 {
     /// <summary>
     /// These type GUIDs are written into resource headers and matched when scanning the Native

@@ -169,7 +169,7 @@ public static class Ck3RealmBannerTranslator
                 return false;
             }
 
-            if (semantic.Role == Ck3BannerTextureRole.Field)
+            if (semantic.Role == BannerlordBannerAssetRole.Background)
             {
                 // Only colored-emblem layers are checked for transforms. A background-kind field
                 // layer is accepted whatever its transform.
@@ -294,7 +294,7 @@ public static class Ck3RealmBannerTranslator
         if (!Ck3BannerTextureSemantics.TryResolve(
                 "pattern_solid.dds",
                 out Ck3BannerTextureSemantic solidField) ||
-            solidField.Role != Ck3BannerTextureRole.Field)
+            solidField.Role != BannerlordBannerAssetRole.Background)
         {
             problem = "Bannerlord's reviewed solid field is unavailable";
             return false;

@@ -23,7 +23,7 @@ public static class LowbornBanner
         // The solid field must resolve as a pattern and exist in the installed Bannerlord
         // resources.
         if (!Ck3BannerTextureSemantics.TryResolve("pattern_solid.dds", out var solid)
-            || solid.Role != Ck3BannerTextureRole.Pattern
+            || solid.Role != BannerlordBannerAssetRole.Background
             || !solid.TryValidateInstalledResource(bannerlord, out _))
         {
             problem = "Bannerlord's reviewed solid field is unavailable";

@@ -110,7 +110,7 @@ namespace JalleDex.Core.Battlefield.V2
                     // depth num6, which models the sideways march behind the line. Each touch
                     // moves that depth to 4 behind the rear of the body it touches. The loop stops
                     // once a pass moves it no further.
-                    AdvanceBody advanceBody = new AdvanceBody(Along(Along(ahead.Front, spot2, (num8 + num9) / 2f), spot, num6), spot, num9 - num8, own.Depth, own.Men, 0, riders: false);
+                    AdvanceBody advanceBody = new AdvanceBody(Along(Along(ahead.Front, spot2, (num8 + num9) / 2f), spot, num6), spot, num9 - num8, own.Depth, own.Men, 0, Riders: false);
                     float num10 = num6;
                     foreach (AdvanceBody item2 in _wayOut)
                     {
@@ -128,7 +128,7 @@ namespace JalleDex.Core.Battlefield.V2
                 Spot a = Along(ahead.Front, spot2, num2);
                 // The ground column at the edge is as wide as the unit and reaches back to the
                 // march depth; num6 is zero or negative, so the depth grows.
-                AdvanceBody advanceBody2 = new AdvanceBody(a, spot, own.Width, own.Depth - num6, own.Men, 0, riders: false);
+                AdvanceBody advanceBody2 = new AdvanceBody(a, spot, own.Width, own.Depth - num6, own.Men, 0, Riders: false);
                 AdvanceBody? advanceBody3 = null;
                 foreach (AdvanceBody inTheWay in _inTheWay)
                 {

@@ -399,7 +399,7 @@ namespace JalleDex.Core.Battlefield.V2
         private float _formingLimit = 45f;
         private readonly Dictionary<int, int> _ourMenSeen = new Dictionary<int, int>();
         private readonly Dictionary<int, int> _hisMenSeen = new Dictionary<int, int>();
-        private readonly Queue<(float, int, int)> _falls = new Queue<(float, int, int)>();
+        private readonly Queue<(float Seconds, int Ours, int His)> _falls = new Queue<(float Seconds, int Ours, int His)>();
         /// <summary>
         /// NaN here means not started yet; float.MaxValue in the gaps below means not measured.
         /// </summary>

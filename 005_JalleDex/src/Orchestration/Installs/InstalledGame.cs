@@ -7,4 +7,7 @@ public enum InstalledGame
 {
     Ck3,
     Bannerlord,
+    CrusaderKings3 = Ck3,
+    CrusaderKingsIii = Ck3,
+    MountAndBladeIiBannerlord = Bannerlord,
 }

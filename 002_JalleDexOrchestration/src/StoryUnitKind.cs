@@ -1,0 +1,4 @@
+namespace JalleDex.Orchestration;
+
+/// <summary>What kind of unit a story tells of.</summary>
+public enum StoryUnitKind { MenAtArms, Levies }
