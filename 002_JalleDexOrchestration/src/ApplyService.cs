@@ -98,10 +98,16 @@ public static class ApplyService
 
         var traits = new List<PendingTrait>();
         var captures = new List<PendingCapture>();
+        IReadOnlyDictionary<string, ulong>? traitKeys = fateEffects is null ? null
+            : Ck3Traits.Resolve(session.Memory, fateEffects.Fate, Ck3TraitApply.Keys.ToList(), out string traitProblem) is { Count: > 0 } found
+                ? found : null;
+        var roll = new Random();
         foreach (CharacterFate fate in outcome.Fates)
         {
-            if (fateEffects is not null && fate.Handle is int handle
-                && Ck3TraitApply.Plan(session.Memory, handle, fate.WoundRank, fate.Maim) is { } calls)
+            if (fateEffects is not null && traitKeys is not null && fate.Outcome is CharacterOutcome.Wounded or CharacterOutcome.Killed
+                && fateEffects.AddressOf(fate.Handle) is long character
+                && Ck3TraitApply.Plan(session.Memory, character, fate.WoundRank, fate.Maim, fate.LegacyWoundKind, roll.Next(100),
+                    traitKeys, session.Layout, fateEffects.Fate, out _, out string planProblem) is { } calls)
                 traits.AddRange(calls.Select(call => new PendingTrait(fate, call)));
             if (fate.Captured && fate.Handle is int captive
                 && Ck3CapturePlan.For(session, outcome.Battle!, captive, fate.Side) is { } capture)
@@ -121,7 +127,7 @@ public static class ApplyService
     public static AssaultRecorded? RecordAssault(Ck3Session session, ApplyCommitOutcome commit, Action<string> log)
     {
         if (commit.AssaultRecord is not { } pending) return null;
-        AssaultRecorded recorded = Ck3AssaultWar.Record(session.OpenWriter().Authority, session.Memory, session.Layout, pending);
+        AssaultRecorded recorded = Ck3AssaultWar.Record(session.Authority, session.Memory, session.Layout, pending);
         log(recorded.Said);
         return recorded;
     }
@@ -135,13 +141,13 @@ public static class ApplyService
         foreach (PendingCapture pending in commit.PendingCaptures)
         {
             Ck3CaptureTaken taken = pending.Plan.Take(session);
-            log(taken.ToString());
-            callback(taken.ToString());
+            log(taken.Said);
+            callback(taken.Said);
             ApplyPresentationEvent said = ApplyPresentation.CaptureResult(pending, taken);
             events.Add(said);
             captives.Add(new CaptiveTaken(pending, taken));
         }
-        return new CapturePresentationRun(events, captives);
+        return new CapturePresentationRun(captives, events);
     }
 
     /// <summary>Posts the champions' pending wounds and deaths to CK3, one line each.</summary>
@@ -155,10 +161,9 @@ public static class ApplyService
             log("champion effects unavailable: " + why);
             return events;
         }
-        Ck3Writer writer = session.OpenWriter();
         foreach (PendingTrait pending in commit.PendingTraits)
         {
-            bool accepted = Ck3TraitApply.Apply(writer.Authority, session.Memory, addresses, pending.Call, out string problem);
+            bool accepted = Ck3TraitApply.Apply(session.Authority, session.Memory, addresses, pending.Call, out string problem);
             ApplyPresentationEvent said = ApplyPresentation.EffectResult(pending, accepted, problem);
             log(said.English);
             callback(said.English);

@@ -38,15 +38,16 @@ public sealed record BattleStory(string BattleId, string Kind, string Title, Dat
     public int? Province { get; set; }
     public string? Book { get; set; }
     public StoryPlayer? Player { get; set; }
+    public string? Ck3Build { get; set; }
 
     [JsonIgnore] public bool IsSiege => Kind == "siege";
     [JsonIgnore] public bool IsDuel => Kind is "duel" or "tournament bout";
     [JsonIgnore] public bool IsContest => Kind is "joust" or "archery" or "melee";
     [JsonIgnore] public bool IsTournament => Kind is "tournament bout" || IsContest;
 
-    /// <summary>The side of yours, or Neither when none is.</summary>
+    /// <summary>The side of yours, or Unknown when none is.</summary>
     [JsonIgnore]
-    public SideRole YourSide => Sides.FirstOrDefault(side => side.IsYours)?.Role ?? SideRole.Neither;
+    public SideRole YourSide => Sides.FirstOrDefault(side => side.IsYours)?.Role ?? SideRole.Unknown;
 
     /// <summary>Your own name, when you fought in it.</summary>
     [JsonIgnore]
@@ -131,7 +132,7 @@ public sealed record BattleStory(string BattleId, string Kind, string Title, Dat
     {
         SideRole yours = YourSide;
         string outcome = plan.Winner is not { } winner ? "unfinished"
-            : winner == yours || yours == SideRole.Neither && winner == SideRole.Attacker ? "victory" : "defeat";
+            : winner == yours || yours == SideRole.Unknown && winner == SideRole.Attacker ? "victory" : "defeat";
         var losses = result.Sides.Select(side =>
         {
             int of = side.Troops.Sum(troop => troop.Deployed);

@@ -64,7 +64,7 @@ public static class ChronicleTournament
 
         // On a defeat the winning side is the opposite of the player's; a player on neither side,
         // or any other outcome, names no winner.
-        return result.Outcome is "victory" or "defeat" && story.YourSide != JalleDex.Core.Ck3.SideRole.Neither
+        return result.Outcome is "victory" or "defeat" && story.YourSide != JalleDex.Core.Ck3.SideRole.Unknown
             ? WinnerOf(story, result.Outcome == "victory"
                 ? story.YourSide
                 : story.YourSide == JalleDex.Core.Ck3.SideRole.Attacker ? JalleDex.Core.Ck3.SideRole.Defender : JalleDex.Core.Ck3.SideRole.Attacker)

@@ -248,7 +248,7 @@ public static class ChronicleWords
         // first is not null, so first! cannot be null on that branch.
         return byCharacter != false
             ? war.Name + " · you " + (side ? "attack" : "defend")
-            : $"{war.Name} · you joined the {(side ? "attack" : "defence")}, led by {new StoryRealm(first!.Name).InProse}";
+            : $"{war.Name} · you joined the {(side ? "attack" : "defence")}, led by {new StoryRealm(first!.Name, true).InProse}";
     }
 
     /// <summary>
@@ -452,7 +452,7 @@ public static class ChronicleWords
         // The speaker's name is left out when it is the commander already named above the speech.
         if (!string.IsNullOrWhiteSpace(speech.Name) && !string.Equals(speech.Name, commandedBy, StringComparison.Ordinal))
         {
-            lines.Add(new ChronicleSpeechLine(speech.Name!, supporting: false));
+            lines.Add(new ChronicleSpeechLine(speech.Name!, Aside: false));
         }
         // A quality not listed here gives no quality line. So does a speech with no score.
         if (score != null && speech.Quality is { } quality
@@ -466,7 +466,7 @@ public static class ChronicleWords
                 _ => null
             }) is { } qualityLine)
         {
-            lines.Add(new ChronicleSpeechLine(qualityLine, supporting: false));
+            lines.Add(new ChronicleSpeechLine(qualityLine, Aside: false));
         }
         if (EffectOf(speech, language) is { } effect)
         {
@@ -477,7 +477,7 @@ public static class ChronicleWords
         }
         if (speech.SergeantsTookCommand)
         {
-            lines.Add(new ChronicleSpeechLine(text.Literal("Your sergeants took command"), supporting: false));
+            lines.Add(new ChronicleSpeechLine(text.Literal("Your sergeants took command"), Aside: false));
         }
         // If Martial is read but the Martial needed is not, no reason is printed.
         if (speech.Withheld switch
@@ -492,7 +492,7 @@ public static class ChronicleWords
             _ => null
         } is { } withheld)
         {
-            lines.Add(new ChronicleSpeechLine(withheld, supporting: true));
+            lines.Add(new ChronicleSpeechLine(withheld, Aside: true));
         }
 
         var causes = new List<string>();
@@ -502,7 +502,7 @@ public static class ChronicleWords
         }
         if (speech.DiplomacyPoints != 0 && speech.Diplomacy is { } diplomacyTerm)
         {
-            causes.Add(CharacterSheetWords.Skills(new(diplomacy: diplomacyTerm), language: language) + " " + Signed(speech.DiplomacyPoints));
+            causes.Add(CharacterSheetWords.Skills(new(Diplomacy: diplomacyTerm), language: language) + " " + Signed(speech.DiplomacyPoints));
         }
         var traits = speech.Traits.Where(trait => trait is not null && !string.IsNullOrWhiteSpace(trait.Name) && trait.Points != 0).ToList();
         causes.AddRange(traits.Select(trait => trait.Name + " " + Signed(trait.Points)));
@@ -510,7 +510,7 @@ public static class ChronicleWords
         {
             // Non-breaking spaces keep each cause such as "Martial +3" whole when the row wraps.
             var joined = string.Join(" · ", causes.Select(cause => cause.Replace(' ', '\u00A0'))); // one unit: no line ends inside a cause
-            lines.Add(new ChronicleSpeechLine(text.Interpolated($"From {joined}"), supporting: true));
+            lines.Add(new ChronicleSpeechLine(text.Interpolated($"From {joined}"), Aside: true));
         }
         // This line shows only when the traits listed add up to more, in size, than the trait
         // points the speech declared. Example: traits of +4 and +3 make 7 against a declared +5,
@@ -519,7 +519,7 @@ public static class ChronicleWords
             && Math.Abs(traits.Sum(trait => trait.Points)) > Math.Abs(declared))
         {
             var cap = Signed(declared);
-            lines.Add(new ChronicleSpeechLine(text.Interpolated($"Traits count at most {cap}"), supporting: true));
+            lines.Add(new ChronicleSpeechLine(text.Interpolated($"Traits count at most {cap}"), Aside: true));
         }
         return lines;
     }

@@ -15,6 +15,8 @@ public sealed record StoryRealm(string Name, bool IsTitle, int? Men = null,
     /// Titles get a leading "the " unless the name already starts with one in any case, so "Duchy
     /// of Kent" reads "the Duchy of Kent" and "The Horde" stays unchanged.
     /// </summary>
+    /// <summary>Whether the realm is named.</summary>
+    [JsonIgnore] public bool AreKnown => !string.IsNullOrWhiteSpace(Name);
     public string InProse => IsTitle && !Name.StartsWith("the ", System.StringComparison.OrdinalIgnoreCase) ? "the " + Name : Name;
     public IReadOnlyList<string>? Contestants { get; init; }
     public IReadOnlyList<int?>? ContestSkills { get; init; }

@@ -1370,7 +1370,7 @@ public sealed partial class BattleWatcher : IDisposable
                 reading.WhileWaiting(Ck3Screen.EventShown, _status.EventShownPanel),
                 reading.WhileWaiting(Ck3Screen.Activity, _status.ActivityPanel),
                 _panel.Watches(Ck3Screen.EventPut)
-                    ? reading.WhileWaiting(Ck3Screen.EventPut, PanelState.Shut)
+                    ? reading.WhileWaiting(Ck3Screen.EventPut, PanelState.Closed)
                     : PanelState.Unknown);
             return Said(waiting, battle != _status.Panel || siege != _status.SiegePanel
                                  || waiting.ScreensDifferFrom(_status));
@@ -1827,7 +1827,7 @@ public sealed partial class BattleWatcher : IDisposable
     static string PanelText(PanelState state) => state switch
     {
         PanelState.Open => "open",
-        PanelState.Shut => "shut",
+        PanelState.Closed => "shut",
         _ => "not watched",
     };
 

@@ -39,7 +39,7 @@ namespace JalleDex.Host
 			var rows = _battleSettingsRows = new List<(int Pair, List<Control> Left, List<Control> Right)>();
 			SpaceNextRow(0f);
 
-			var flowCol = Column();
+			var flowCol = NextColumn();
 			cpuRelief = Block();
 			largeBattle = NextColumn();
 			// Both blocks are hidden unless engine capacity is enabled, matching the slots panel.
@@ -112,8 +112,8 @@ namespace JalleDex.Host
 			Section(largeBattle, ScreenText.L("LARGE BATTLE PERFORMANCE"), 22);
 			largeBattle.Controls.Add(Body(ScreenText.L("Graphics changes apply during battles of 2,000 soldiers or more, then your settings return."), Faded));
 			LargeBattleSwitch(ScreenText.L("Lighter plants and shorter-lived blood marks (restart Bannerlord)"),
-				() => _settings.PlantAndBloodReduction,
-				value => _settings.PlantAndBloodReduction = value,
+				() => _settings.BattleSceneryProfile,
+				value => _settings.BattleSceneryProfile = value,
 				ScreenText.L("Reduces plants and blood marks; restart Bannerlord to apply."));
 			LargeBattleSwitch(ScreenText.L("Use lighter graphics in large battles"),
 				() => _settings.LargeBattlePerformanceGraphics,
@@ -159,7 +159,7 @@ namespace JalleDex.Host
 				value => _settings.RecordFrameRate = value,
 				ScreenText.L("Records frame rate and timings for comparison and diagnosis."));
 			SpaceNextRow(28f);
-			var columnTwo = Column();
+			var columnTwo = NextColumn();
 			Section(columnTwo, ScreenText.L("HOW BIG A BATTLE IS"), 22);
 			// The ratio is held as a fraction and the bar as whole percent, so 0.75 opens at 75
 			// and stop 120 saves 1.2.
@@ -385,8 +385,8 @@ namespace JalleDex.Host
 				(bar, label) => label.Text = RankDepth.Label(RankDepth.Choices[bar.Value]));
 			if (rankDepth != null) rankDepth.Visible = _settings.BattleAi == BattleAiChoice.Rbm;
 			holdRanks = Add(columnThree, ScreenText.L("Hold ranks in the fight"),
-				() => _settings.RbmHoldRanks,
-				value => _settings.RbmHoldRanks = value,
+				() => _settings.HoldRanksInTheFight,
+				value => _settings.HoldRanksInTheFight = value,
 				ScreenText.L("The men behind a block's front keep their places; off, every man goes for the fight once the lines meet."));
 			holdRanks.Visible = _settings.BattleAi == BattleAiChoice.Rbm;
 
@@ -432,8 +432,8 @@ namespace JalleDex.Host
 				value => _settings.SiegeLevyInfantryPercent = value,
 				ScreenText.L("Gives part of every levy bows in a siege, on both sides."));
 			Add(columnFour, ScreenText.L("Defensive Siege sallies out into field battle"),
-				() => _settings.SallyOutIntoBattle,
-				value => _settings.SallyOutIntoBattle = value,
+				() => _settings.DefensiveSiegeSallyOut,
+				value => _settings.DefensiveSiegeSallyOut = value,
 				ScreenText.L("A siege held against you is fought in the field, on the holding's own ground."));
 			var columnFive = NextColumn();
 			BuildPlayerDamageSlider(columnFive);
@@ -479,29 +479,29 @@ namespace JalleDex.Host
 			var columnSeven = Below(columnTwo);
 			Section(columnSeven, ScreenText.L("TOURNAMENTS"), 22);
 			Add(columnSeven, ScreenText.L("Bouts are fought with real weapons"),
-				() => _settings.HarmfulTournaments,
-				value => _settings.HarmfulTournaments = value,
+				() => _settings.BoutRealWeapons,
+				value => _settings.BoutRealWeapons = value,
 				ScreenText.L("Uses real weapons instead of sparring ones; armour stays the same."));
 			BuildJoustAiTraining(columnSeven);
 
 			// Starts a fresh row. The column placement after this differs between the two books.
 			SpaceNextRow(0f);
-			var columnEight = _shogunsBook ? NextColumn() : Column();
+			var columnEight = _shogunsBook ? NextColumn() : NextColumn();
 			Section(columnEight, ScreenText.L("KINGSGUARD"), 22);
 			Add(columnEight, ScreenText.L("Kings & Emperors field a Royal Guard"),
-				() => _settings.RoyalGuard,
-				value => _settings.RoyalGuard = value,
+				() => _settings.KingsGuard,
+				value => _settings.KingsGuard = value,
 				ScreenText.L("Gives rulers a guard sized by their court's grandeur."));
 			Add(columnEight, ScreenText.L("Your Royal Guard follows you as your bodyguard"),
-				() => _settings.RoyalGuardBodyguard,
-				value => _settings.RoyalGuardBodyguard = value,
+				() => _settings.KingsGuardFollowsKing,
+				value => _settings.KingsGuardFollowsKing = value,
 				ScreenText.L("Keeps your guard following you as a personal bodyguard."));
 			AddSlider(columnEight, ScreenText.L("Mounted KingsGuard"), 1, HtRight, _settings.MountedKingsGuard,
 				v => BattleSize.Percent(v / 10.0),
 				v => _settings.MountedKingsGuard = v,
 				ScreenText.L("Court grandeur a guard needs to ride in field battles."),
 				(bar, label) => label.Text = BattleSize.Percent(bar.Value / 10.0));
-			var columnNine = _shogunsBook ? Column() : Below(columnEight);
+			var columnNine = _shogunsBook ? NextColumn() : Below(columnEight);
 			Section(columnNine, ScreenText.L("KINGSBANNERS"), 22);
 			var banners = new BookFlowLayoutPanel
 			{
@@ -542,8 +542,8 @@ namespace JalleDex.Host
 				value => _settings.KingdomBanners = value,
 				ScreenText.L("Shows each kingdom's main standard on the battlefield."));
 			Add(columnNine, ScreenText.L("Vassal realm levy banners"),
-				() => _settings.VassalRealmLevyBanners,
-				value => _settings.VassalRealmLevyBanners = value,
+				() => _settings.VassalLevyBanners,
+				value => _settings.VassalLevyBanners = value,
 				ScreenText.L("Vassal levies carry their own realm's banners."));
 			clothStops = new[] { BannerClothDetailChoice.Off, BannerClothDetailChoice.Extended, BannerClothDetailChoice.Max };
 			AddSlider(columnNine, ScreenText.L("Extra cloth detail"), 0, clothStops.Length - 1,
@@ -567,8 +567,8 @@ namespace JalleDex.Host
 				stop => _settings.CommanderSpeeches = speechModes[stop],
 				ScreenText.L("Chooses speech subtitles, voice, or silence after deployment."));
 			_medievalSpeechesRow = Add(columnTen, ScreenText.L("Medieval II: Total War — Kingdoms speeches"),
-				() => _settings.M2kCommanderSpeeches,
-				value => _settings.M2kCommanderSpeeches = value,
+				() => _settings.MedievalSpeeches,
+				value => _settings.MedievalSpeeches = value,
 				ScreenText.L("Uses imported Kingdoms speeches for the cultures below."));
 			columnTen.Controls.Add(
 				Body(ScreenText.L("Anglo, Germanic, Norse, Frankish, Italian, Iberian and Byzantine in full."), Faded));
@@ -605,8 +605,8 @@ namespace JalleDex.Host
 				v => _settings.CommanderSpeechHealthPercent = v,
 				ScreenText.L("Scales the speech's health effect; zero switches it off."));
 			Add(columnTen, ScreenText.L("Sergeants take command after a positive speech"),
-				() => _settings.CommanderSpeechSergeantCommand,
-				value => _settings.CommanderSpeechSergeantCommand = value,
+				() => _settings.CommanderSpeechSergeants,
+				value => _settings.CommanderSpeechSergeants = value,
 				ScreenText.L("Hands your groups to sergeants after a positive speech."));
 
 			var columnEleven = _shogunsBook ? Below(columnNine) : Below(columnTen);
@@ -616,8 +616,8 @@ namespace JalleDex.Host
 				value => _settings.BattleIntros = value,
 				ScreenText.L("Shows the armies, battle name and date before deployment."));
 			Add(columnEleven, ScreenText.L("Bannerlord Music on Intros"),
-				() => _settings.IntroMusic,
-				value => _settings.IntroMusic = value,
+				() => _settings.BattleIntroGameMusic,
+				value => _settings.BattleIntroGameMusic = value,
 				ScreenText.L("Plays Bannerlord's cultural battle music during the intro."));
 
 			var columnTwelve = _shogunsBook ? Below(columnEleven) : Below(columnNine);
@@ -636,8 +636,8 @@ namespace JalleDex.Host
 				ScreenText.L("Varies the battle's starting time of day."),
 				value => { night.Visible = value; Persist(); });
 			night = Add(time, ScreenText.L("Include night"),
-				() => _settings.AllowNightBattles,
-				value => _settings.AllowNightBattles = value,
+				() => _settings.IncludeNight,
+				value => _settings.IncludeNight = value,
 				ScreenText.L("Allows night battles when random time is enabled."));
 			night.Visible = _settings.RandomTimeOfDay;
 			columnTwelve.Controls.Add(time);
@@ -697,11 +697,11 @@ namespace JalleDex.Host
 				ScreenText.L("Chance a downed enemy survivor suffers a maiming."));
 
 			SpaceNextRow(0f);
-			var columnFourteen = Column();
+			var columnFourteen = NextColumn();
 			Section(columnFourteen, ScreenText.L("DEATH IN BATTLE"), 22);
 			Add(columnFourteen, ScreenText.L("Your champions and commanders can die"),
-				() => _settings.DeathInBattle,
-				value => _settings.DeathInBattle = value,
+				() => _settings.ChampionsCanDie,
+				value => _settings.ChampionsCanDie = value,
 				ScreenText.L("Off prevents death, wounds and maiming for non-player characters."));
 			Add(columnFourteen, ScreenText.L("You can die"),
 				() => _settings.PlayerCanDie,
@@ -716,8 +716,8 @@ namespace JalleDex.Host
 				value => _settings.ProwessLowersDeathChance = value,
 				ScreenText.L("Prowess reduces death, wound and maiming chances."));
 			Add(columnFourteen, ScreenText.L("Decapitation = Death"),
-				() => _settings.DecapitationFatal,
-				value => _settings.DecapitationFatal = value,
+				() => _settings.DecapitationIsCertainDeath,
+				value => _settings.DecapitationIsCertainDeath = value,
 				ScreenText.L("Makes qualifying head cuts fatal when harm is enabled; needs Dismemberment (Plus)."));
 			var prisoners = NextColumn();
 			Section(prisoners, ScreenText.L("PRISONERS"), 22);
@@ -731,12 +731,12 @@ namespace JalleDex.Host
 			var columnFifteen = Below(prisoners);
 			Section(columnFifteen, ScreenText.L("BEFORE AND AFTER A BATTLE"), 22);
 			Add(columnFifteen, ScreenText.L("Show what CK3 gave me, before the battle"),
-				() => _settings.ShowCk3BattleDetails,
-				value => _settings.ShowCk3BattleDetails = value,
+				() => _settings.ConfirmBeforeStaging,
+				value => _settings.ConfirmBeforeStaging = value,
 				ScreenText.L("Shows CK3's battle details before staging them in Bannerlord."));
 			Add(columnFifteen, ScreenText.L("Show what I will write back, after the battle"),
-				() => _settings.ShowDestructiveBattleDetails,
-				value => _settings.ShowDestructiveBattleDetails = value,
+				() => _settings.ConfirmBeforeWriting,
+				value => _settings.ConfirmBeforeWriting = value,
 				ScreenText.L("Shows the result before writing it back to CK3."));
 
 			// The split layout hands the rows to the two-page spread. Otherwise they go into one

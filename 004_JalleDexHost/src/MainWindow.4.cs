@@ -125,9 +125,9 @@ internal sealed partial class MainWindow : Form, IMessageFilter
                 // set, and the flag is cleared before the comparison. _gpuFailed is read after
                 // both renders because the card's render can set it.
                 _previewProgress = at;
-                using Bitmap card = Renderer();
+                using Bitmap card = Capture();
                 _softwareOnly = true;
-                using Bitmap floor = Renderer();
+                using Bitmap floor = Capture();
                 _softwareOnly = false;
                 double apart = Unlike(card, floor, ClientRectangle);
                 if (_gpuFailed || apart > 0.05)
@@ -155,7 +155,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
         // ShōgunsBlade opening with JalleDex still on the shelf beside it.
         _motionTimer.Stop();
         _previewProgress = 0.08f;
-        using (Bitmap opening = Renderer())
+        using (Bitmap opening = Capture())
         {
             double away = Changed(BookSurface(false), opening, shelfKings);
             if (away < 0.25)
@@ -287,9 +287,9 @@ internal sealed partial class MainWindow : Form, IMessageFilter
             foreach (float at in new[] { 0.08f, 0.58f, 0.95f })
             {
                 _previewProgress = at;
-                using Bitmap card = Renderer();
+                using Bitmap card = Capture();
                 _softwareOnly = true;
-                using Bitmap floor = Renderer();
+                using Bitmap floor = Capture();
                 _softwareOnly = false;
                 // Saved directly too, and these are also left out of the edge tally. They are kept
                 // so a failing comparison can be looked at.
@@ -494,7 +494,7 @@ internal sealed partial class MainWindow : Form, IMessageFilter
 
         // The chronicles: scrolled, pictured, ruled and sized.
         ExerciseChronicleScroll(Frame);
-        string pictures = ExerciseChroniclePictures(Frame, Renderer);
+        string pictures = ExerciseChroniclePictures(Frame, Capture);
         string rulers = ExerciseChronicleRulers(Frame);
         string sizes = ExerciseChronicleTextSize(Frame);
         ShowTab(2);

@@ -221,6 +221,14 @@ internal sealed partial class MainWindow
 
     private void Persist() => OnChanged();
 
+    /// <summary>A fate bar's reading: the chance the stop gives a champion at the reference.</summary>
+    private string Reading(int percent, Action<ChampionFateSettings> apply, Func<ChampionFateSettings, double> chance)
+    {
+        var trial = new ChampionFateSettings();
+        apply(trial);
+        return $"{WholePercent(chance(trial) * 100)}%";
+    }
+
     private string SoundChannelLabel(int stop) => soundChannelChoices[stop].ToString(Culture);
 
     private static string WholePercent(double percent) => Math.Round(percent).ToString(Culture);
@@ -245,11 +253,11 @@ internal sealed partial class MainWindow
     private void AddShokuhoGround(Control column)
     {
         Section(column, ScreenText.L("SHOKUHO GROUND"), 22);
-        AddSlider(column, ScreenText.L("Field battles on Shokuho's ground"), 0, 100, RegionalMaps.Clamp(_settings.ShokuhoFieldShare ?? 70),
+        AddSlider(column, ScreenText.L("Field battles on Shokuho's ground"), RegionalMaps.LeastShare, RegionalMaps.MostShare, RegionalMaps.Clamp(_settings.ShokuhoFieldShare ?? RegionalMaps.AddOnShare),
             value => $"{value}%",
             value => _settings.ShokuhoFieldShare = value,
             ScreenText.L("Share of field battles fought on Shokuho's battlefields."));
-        AddSlider(column, ScreenText.L("Sieges on Shokuho's ground"), 0, 100, RegionalMaps.Clamp(_settings.ShokuhoSiegeShare ?? 70),
+        AddSlider(column, ScreenText.L("Sieges on Shokuho's ground"), RegionalMaps.LeastShare, RegionalMaps.MostShare, RegionalMaps.Clamp(_settings.ShokuhoSiegeShare ?? RegionalMaps.AddOnShare),
             value => $"{value}%",
             value => _settings.ShokuhoSiegeShare = value,
             ScreenText.L("Share of sieges fought at Shokuho's castles."));

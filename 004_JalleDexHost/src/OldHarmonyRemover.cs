@@ -49,7 +49,7 @@ internal static class OldHarmonyRemover
     // Runs the removal as a process of its own and hands on its console lines.
     internal static OldHarmonyOutcome RunSeparately(string bannerlordRoot, Action<string> log)
     {
-        var start = new ProcessStartInfo(Process.GetCurrentProcess().MainModule!.FileName!,
+        var start = new ProcessStartInfo(Application.ExecutablePath,
             $"{OldHarmonyRemoval.RunSwitch} \"{bannerlordRoot}\"")
         {
             UseShellExecute = false,

@@ -45,7 +45,7 @@ internal sealed partial class TrayHost
         string madeFrom = ShippedEditionStamp(out _)?.MadeFrom ?? shogunsBlade.MadeFrom;
         var (dreamsOfLegends, builtWithDreams, builtFull) = DreamsOfLegendsShown();
         return new ShogunateEditionStanding(
-            BannerlordInstalled: bannerlord is not null,
+            BannerlordFound: bannerlord is not null,
             Built: ShogunateEditionBuiltShown(),
             ShogunsBlade: shogunsBlade.Built,
             Shokuho: shogunsBlade.Shokuho,

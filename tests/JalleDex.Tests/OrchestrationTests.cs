@@ -64,4 +64,31 @@ public class OrchestrationTests
         Assert.True(File.Exists(Path.Combine(root, "Modules", "A_Old", "SubModule.xml")));
         Directory.Delete(root, true);
     }
+
+    // BattleChronicle and BattleStory wait on Ck3 types (Ck3CapturePlan, Ck3CaptureTaken, Ck3CampaignDate) and Core ones
+    // (ArcheryContest, JoustContest, CommanderSpeechPlan); define CHRONICLE_BUILT once they build.
+#if CHRONICLE_BUILT
+    [Fact]
+    public void BattleChronicle_ReadsTheFoughtStories_AndTotalsThem()
+    {
+        string folder = NewFolder("battles");
+        StorySide Side(SideRole role, bool yours) => new(role, yours, yours ? "Yours" : "Theirs", [], null, 100, 0, 100, 0, 100);
+        BattleStory Story(string id, string outcome) =>
+            new BattleStory(id, "battle", "A battle", DateTime.UtcNow, [Side(SideRole.Attacker, true), Side(SideRole.Defender, false)])
+            {
+                Result = new StoryResult(outcome, "", [new StoryLoss(SideRole.Attacker, true, 10, 0, 10, 100)], [], [], [], []),
+            };
+        Assert.NotNull(Story("won", "victory").Save(folder));
+        Assert.NotNull(Story("left", "unfinished").Save(folder));
+
+        var entries = BattleChronicle.Read(folder);
+        var totals = BattleChronicle.Totals(entries);
+
+        Assert.Single(entries);
+        Assert.Equal("won", entries[0].Story.BattleId);
+        Assert.True(entries[0].Won);
+        Assert.Equal(1, totals.Fought);
+        Directory.Delete(folder, true);
+    }
+#endif
 }

@@ -46,15 +46,15 @@ internal static class FlavourArt
         {
             // Only names the donor carries are copied, along with the resources Closure gathers
             // for them from the donor and the game.
-            var kept = TpacExtractor.Closure(names.Where(theirs.Contains).ToArray(), donor, game);
+            var kept = TpacExtractor.Closure(names.Where(theirs.Contains).ToArray(), donor, game, []);
             // A resource the game's own packages already carry would shadow the copy, so the
             // build stops instead.
-            var shadowed = TpacExtractor.Shadowing(kept.Resources, game);
+            var shadowed = TpacExtractor.Shadowing(kept.Chosen, game);
             if (shadowed is { Count: > 0 }) throw FlavourBuildException.From($"{DonorName} could not be read: {string.Join(", ", shadowed.Take(5))}");
-            var record = TpacExtractor.PackageGuid(kept.Resources);
+            var record = TpacExtractor.PackageGuid(kept.Chosen);
             // Cancellation is checked at every progress step, so writing and checking can stop
             // part way.
-            var written = TpacExtractor.Write(package, kept.Resources, record, (done, total) => { cancellation.ThrowIfCancellationRequested(); progress?.Report(TpacExtractor.Writing(done, total)); });
+            var written = TpacExtractor.Write(package, kept.Chosen, record, (done, total) => { cancellation.ThrowIfCancellationRequested(); progress?.Report(TpacExtractor.Writing(done, total)); });
             TpacExtractor.Verify(package, written, (done, total) => { cancellation.ThrowIfCancellationRequested(); progress?.Report(TpacExtractor.Checking(done, total)); });
         }
         catch (ShogunsBladeBuildException failure)
@@ -95,7 +95,7 @@ internal static class FlavourArt
         var theirs = donor.Select(resource => resource.Name).ToHashSet(StringComparer.Ordinal);
         // Counts the same closure Write copies, each resource's record plus its decoded segment
         // lengths, summed as long. Names the donor lacks and shadowing are not checked here.
-        try { return TpacExtractor.Closure(names.Where(theirs.Contains).ToArray(), donor, game).Resources.Sum(resource => resource.Record.Length + resource.Segments.Sum(segment => (long)segment.Decoded)); }
+        try { return TpacExtractor.Closure(names.Where(theirs.Contains).ToArray(), donor, game, []).Chosen.Sum(resource => resource.Record.Length + resource.Segments.Sum(segment => (long)segment.Size)); }
         catch (ShogunsBladeBuildException failure) { throw FlavourBuildException.From($"{DonorName} could not be read: {failure.Message}"); }
     }
 }

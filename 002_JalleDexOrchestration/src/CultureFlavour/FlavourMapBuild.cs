@@ -129,7 +129,7 @@ internal static partial class FlavourMapBuild
 
 		/* A spawn path numbered with one digit gets a leading zero; two paths left with one name are an error. */
 		xml = ShortSpawnPath().Replace(xml, match => "<path name=\"spawn_path_0" + match.Groups[1].Value + "\"");
-		if (SpawnPath().Matches(xml).GroupBy(match => match.Value, StringComparer.Ordinal).Any(same => same.Count() > 1))
+		if (SpawnPath().Matches(xml).Cast<Match>().GroupBy(match => match.Value, StringComparer.Ordinal).Any(same => same.Count() > 1))
 		{
 			throw new ShogunsBladeBuildException("two of its spawn paths have one name");
 		}

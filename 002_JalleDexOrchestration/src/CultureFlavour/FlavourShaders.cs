@@ -105,7 +105,7 @@ public static class FlavourShaders
 
         // Item materials, read from source.
         var items = ItemShaderSources
-            .Read(new NativeManifestFile<string>(modules))
+            .Read(new[] { modules })
             .DistinctBy(Described, StringComparer.Ordinal)
             .ToArray();
         // Only item descriptions and the art stamps reach the identity. A data file edit that

@@ -7,7 +7,7 @@ static class ModuleDefinitions
     /// <summary>
     /// With customGameOnly, a node listing no game types counts as loaded in every mode.
     /// </summary>
-    public static IReadOnlyList<string> Files(string module, string type, bool customGameOnly) =>
+    public static IReadOnlyList<string> Files(string module, string type, bool customGameOnly = false) =>
         Files(module, type, modes => !customGameOnly || modes.Count == 0 || modes.Contains("CustomGame"));
 
     /// <summary>The armouries that exist only in a campaign, where JalleDex never reaches.</summary>
@@ -42,7 +42,7 @@ static class ModuleDefinitions
         return files;
     }
 
-    public static IEnumerable<XElement> Read(string module, string type, string documentRoot, bool customGameOnly) {
+    public static IEnumerable<XElement> Read(string module, string type, string documentRoot, bool customGameOnly = false) {
         foreach (var file in Files(module, type, customGameOnly)) {
             var document = Parse(File.ReadAllBytes(file));
             // A file whose root is not documentRoot stops the whole read.

@@ -220,8 +220,7 @@ public static class WarElephantsInstall
                 foreach (LockedFile file in SourceFiles)
                     if (!Is(Path.Combine(donor, file.Path), file.Sha256))
                         throw FlavourBuildException.From(
-                            $"{DonorName} is not as published. " +
-                            $"Install its current download again.");
+                            $"{DonorName} is not as published. Install its current download again.");
                 // Stamped before and after the build, so a donor that changes
                 // meanwhile is refused.
                 string package = Path.Combine(donor, Package);
@@ -229,8 +228,7 @@ public static class WarElephantsInstall
                 // The exact byte length is required before anything is built.
                 if (packageRead.Length != 203668900L)
                     throw FlavourBuildException.From(
-                        $"{DonorName} is not as published. " +
-                        $"Install its current download again.");
+                        $"{DonorName} is not as published. Install its current download again.");
 
                 // Copy excludes the manifest and the donor item file, so no copied path collides
                 // with a generated one. File.Copy without overwrite throws if a target already
@@ -264,8 +262,7 @@ public static class WarElephantsInstall
                 // the donor package during the build is refused even if its bytes are unchanged.
                 if (packageRead != Stamp(package))
                     throw FlavourBuildException.From(
-                        $"A mod this pack is made from changed while it was " +
-                        $"being prepared. Prepare it again.");
+                        $"A mod this pack is made from changed while it was being prepared. Prepare it again.");
 
                 // The donor stamp is the one read before the build, not a fresh read, so Status
                 // compares the donor against what was actually repaired.
@@ -308,8 +305,7 @@ public static class WarElephantsInstall
             game?.Major == 1 && game.Minor == 4 && game.Build == 8 ? new(1, 4, 8) :
             game?.Major == 1 && game.Minor == 5 && game.Build == 7 ? new(1, 5, 7) :
             throw FlavourBuildException.From(
-                $"War Elephants are made for Bannerlord 1.4.8 and 1.5.7. " +
-                $"This one is {game?.ToString() ?? "?"}.");
+                $"War Elephants are made for Bannerlord 1.4.8 and 1.5.7. This one is {game?.ToString() ?? "?"}.");
         return engine;
     }
 
@@ -322,8 +318,7 @@ public static class WarElephantsInstall
         // Ordinal equality with "v1.1.0"; any other tag, or none, is refused.
         if (version != DonorVersion)
             throw FlavourBuildException.From(
-                $"War Elephants are made from {DonorName} {DonorVersion}. " +
-                $"The one installed is {version}.");
+                $"War Elephants are made from {DonorName} {DonorVersion}. The one installed is {version}.");
         return source;
     }
 
@@ -487,8 +482,7 @@ public static class WarElephantsInstall
         {
             if (!File.Exists(Path.Combine(schemas, schema)))
                 throw FlavourBuildException.From(
-                    $"Bannerlord is missing files this pack needs. " +
-                    $"Verify the game's files in Steam.");
+                    $"Bannerlord is missing files this pack needs. Verify the game's files in Steam.");
             try
             {
                 var settings = new System.Xml.XmlReaderSettings
@@ -554,8 +548,7 @@ public static class WarElephantsInstall
             if (needed.Count == 0) return;
         }
         throw FlavourBuildException.From(
-            $"Bannerlord is missing files this pack needs. " +
-            $"Verify the game's files in Steam.");
+            $"Bannerlord is missing files this pack needs. Verify the game's files in Steam.");
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ public static class EarlyCapacityInstaller
         // plan accepts it.
         if (!BannerlordCapacityPlan.IsValid(capacity) || capacity == 2040)
             throw new ArgumentOutOfRangeException(nameof(capacity));
-        var preflight = RendererCapacityPreflight.Inspect(engine, memory.ImageBase, memory.Read, preInitialization: true);
+        var preflight = RendererCapacityPreflight.Inspect(engine, memory.ImageBase, memory.Read, beforeRendererStartup: true);
         if (!preflight.Allowed)
             throw new InvalidOperationException(preflight.Detail);
         // A short read or any nonzero byte means the session game type is already set. Patching

@@ -342,7 +342,7 @@ namespace JalleDex.Core.Battlefield
             block.GoesAnyway = false;
         }
 
-        private void Emit(Block block, ArmyOrderKind kind, Spot place, Spot facing, bool stands, int target, bool breaksOff = false, bool? moving = null, bool keepsArrangement = false, float width = 0f, bool reformHold = false, bool archersRun = false)
+        private void Emit(Block block, ArmyOrderKind kind, Spot place, Spot facing, bool stands = false, int target = -1, bool breaksOff = false, bool? moving = null, bool keepsArrangement = false, float width = 0f, bool reformHold = false, bool archersRun = false)
         {
             // Width falls back in this order: asked width, edge task width, own width (first line
             // only), reform width (front or reserve between waves), then line width (front only).

@@ -144,7 +144,7 @@ namespace JalleDex.Core.Battlefield
                 if (block.Role == ArrayRole.Reserve || block.Role == ArrayRole.Horse)
                 {
                     // Broken blocks and ones not ours are left uncommitted.
-                    if (block.State != MoraleState.In || !IsOurs(block.Id))
+                    if (block.State != BlockState.InLine || !IsOurs(block.Id))
                         continue;
                     // Read before Committed is set, so only blocks committed by this call are
                     // placed; a repeat call places none of the earlier ones.
@@ -239,7 +239,7 @@ namespace JalleDex.Core.Battlefield
             var asked = 0;
             foreach (var wing in _blocks.Values)
             {
-                if (wing.Role != ArrayRole.Reserve || wing.State != MoraleState.In || wing.Committed
+                if (wing.Role != ArrayRole.Reserve || wing.State != BlockState.InLine || wing.Committed
                     || !IsOurs(wing.Id) || !IsReserveFoot(wing.Id))
                     continue;
                 asked++;
@@ -464,7 +464,7 @@ namespace JalleDex.Core.Battlefield
                     // Only blocks out of the In state count, and the regiment being decided for is
                     // left out.
                     if (regiment.Id != own.Id && _blocks.TryGetValue(regiment.Id, out var block)
-                        && block.State != MoraleState.In && block.Target == target.Id)
+                        && block.State != BlockState.InLine && block.Target == target.Id)
                         men += regiment.Men;
                 }
 
@@ -602,7 +602,7 @@ namespace JalleDex.Core.Battlefield
 
         private sealed class ReserveTask
         {
-            public ReserveTask(ReserveTaskKind kind, int target, EdgeRoute? route)
+            public ReserveTask(ReserveTaskKind kind, int target, EdgeRoute? route = null)
             {
                 Kind = kind;
                 Target = target;

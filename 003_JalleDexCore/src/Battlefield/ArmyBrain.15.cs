@@ -222,6 +222,7 @@ public sealed partial class ArmyBrain : IArmyBrain
         public float LineWidth { get; set; } = float.NaN;
         public bool SecondLine { get; set; }
         public bool CompactSupport { get; set; }
+        public bool ChargingNow => State == BlockState.Charging;
         public float ShallowWidth { get; set; }
         public float DressUntil { get; set; }
         public Spot DressAt { get; set; }
@@ -244,8 +245,8 @@ public sealed partial class ArmyBrain : IArmyBrain
 
     private enum LordsTaskKind
     {
-        Flank,
-        Archers
+        Charge,
+        PutToFlight
     }
 
     private enum ReserveTaskKind
@@ -260,6 +261,15 @@ public sealed partial class ArmyBrain : IArmyBrain
         Flank,
         HoldsTheFlank,
         CutsOff,
-        Gap
+        Gap,
+        Joins,
+        Shooters,
+        TakeBack,
+        TakeShooter,
+        TakeRider,
+        TakeAtArms,
+        TakeUnformed,
+        Close,
+        HoldLast
     }
 }

@@ -118,7 +118,7 @@ namespace JalleDex.Core.Battlefield
             IReadOnlyList<AdvanceBody> targets = TargetsFor(block);
             const float Appetite = 30f;
             int index = RegimentAdvance.PickFight(body, targets, _friends, _claims,
-                excluded: -1, anyLeft: OnlyHisArchersAreLeft() || _atRest);
+                avoid: -1, everyoneGoes: OnlyHisArchersAreLeft() || _atRest);
             if (index < 0)
             {
                 return false;
@@ -515,9 +515,7 @@ namespace JalleDex.Core.Battlefield
                     || Distance(plan.Place, block.GivenPlace) > 0.01f;
                 if (abandoned) block.HasGiven = false;
             }
-            Emit(block, ArmyOrderKind.Move, plan.Place, plan.Facing,
-                approach: plan.Stage != InfantryApproachStage.Blocked && !assigned,
-                dress: resistedDressing);
+            Emit(block, ArmyOrderKind.Move, plan.Place, plan.Facing);
             return true;
         }
 
@@ -556,7 +554,7 @@ namespace JalleDex.Core.Battlefield
             {
                 return InfantryApproach.Plan(own, foe, face, preferred, _approachSeconds,
                     regiment.Pace, _approachObstacles, _approachClaims,
-                    contactLane: lane);
+                    lane: lane);
             }
 
             // Copies are taken before planning, so the diagnostic keeps the inputs as they stood.
@@ -565,7 +563,7 @@ namespace JalleDex.Core.Battlefield
             InfantryApproachDiagnostic diagnostic = new InfantryApproachDiagnostic();
             InfantryApproachPlan plan = InfantryApproach.Plan(own, foe, face, preferred,
                 _approachSeconds, regiment.Pace, _approachObstacles, _approachClaims,
-                contactLane: lane, diagnostic: diagnostic);
+                lane: lane, diagnostic: diagnostic);
             decision = new InfantryApproachDecision(regiment.Id, own, foe, face, preferred,
                 _approachSeconds, regiment.Pace, range, inLine, selected, lane,
                 obstacles, claims, plan, diagnostic, alternative);

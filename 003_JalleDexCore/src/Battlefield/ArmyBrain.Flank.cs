@@ -530,7 +530,7 @@ namespace JalleDex.Core.Battlefield
             for (var side = -1; side <= 1; side += 2)
             {
                 if (EndOfTheLine(side) is not { } end) continue;
-                if (RoundTheEnd(lordsBody, end, side, allowSetAside: true) is not { } route) continue;
+                if (RoundTheEnd(lordsBody, end, side) is not { } route) continue;
 
                 foreach (var enemy in _targets)
                 {
@@ -548,7 +548,7 @@ namespace JalleDex.Core.Battlefield
                     var gap = RegimentAdvance.Gap(route.Ground, enemy);
 
                     if (onOurs
-                            ? !CanTake(route.Ground, enemy, nearest, gap, allowTheirLords: true)
+                            ? !CanTake(route.Ground, enemy, nearest, gap, fightingOurs: true)
                             : gap > 100f || !CanGetAt(route.Ground, enemy, nearest, gap))
                         continue;
 
@@ -840,7 +840,7 @@ namespace JalleDex.Core.Battlefield
                 block.LordsOn = sent.Target;
                 FillTheLordsWay(block, regiment.Id);
                 block.LordsRoute = EndOfTheLine(sent.Side) is { } end
-                    ? RoundTheEnd(BodyOf(in regiment), end, sent.Side, allowSetAside: true)
+                    ? RoundTheEnd(BodyOf(in regiment), end, sent.Side)
                     : null;
                 // With no point behind the line, the route starts at the edge leg.
                 block.LordsLeg = block.LordsRoute is { Behind: null } ? 1 : 0;
@@ -860,8 +860,8 @@ namespace JalleDex.Core.Battlefield
             {
                 if (route.Behind is { } behind && !PastTheCorner(us, route, route.Edge, target.Id))
                 {
-                    Emit(block, ArmyOrderKind.Move, destination: behind,
-                        direction: Toward(behind, route.Edge), shootIn: false, target: -1, allowRough: true);
+                    Emit(block, ArmyOrderKind.Move, behind,
+                        Toward(behind, route.Edge), stands: false, target: -1);
                     return true;
                 }
 
@@ -891,13 +891,13 @@ namespace JalleDex.Core.Battlefield
                         if (Distance(regiment.Front, corner) > 8f)
                         {
                             var checkedFor = us;
-                            checkedFor.Facing = approach.Direction;
+                            checkedFor.Facing = approach.Facing;
                             // The corner is used only when the straight way to the face is
                             // blocked.
-                            if (!LocalFootAssault.ClearRoute(checkedFor, approach.Destination, new[] { target }))
+                            if (!LocalFootAssault.ClearRoute(checkedFor, approach.At, new[] { target }))
                             {
-                                Emit(block, ArmyOrderKind.Move, corner, Toward(corner, approach.Destination),
-                                    shootIn: false, target: -1, allowRough: true);
+                                Emit(block, ArmyOrderKind.Move, corner, Toward(corner, approach.At),
+                                    stands: false, target: -1);
                                 return true;
                             }
                         }
@@ -907,8 +907,8 @@ namespace JalleDex.Core.Battlefield
                         block.LordsRoundHisCorner = true;
                     }
 
-                    Emit(block, ArmyOrderKind.Move, approach.Destination, approach.Direction,
-                        shootIn: false, target: -1, allowRough: true);
+                    Emit(block, ArmyOrderKind.Move, approach.At, approach.Facing,
+                        stands: false, target: -1);
                     return true;
                 }
             }
@@ -919,7 +919,7 @@ namespace JalleDex.Core.Battlefield
                     if (Distance(regiment.Front, route.Edge) > 8f)
                     {
                         Emit(block, ArmyOrderKind.Move, route.Edge, Toward(route.Edge, nearest),
-                            shootIn: false, target: -1, allowRough: true);
+                            stands: false, target: -1);
                         return true;
                     }
 
@@ -932,7 +932,7 @@ namespace JalleDex.Core.Battlefield
                     // It stops 27 m off, 3 m inside the 30 m mark, so the next step passes. From
                     // 100 m it moves 73 m.
                     Emit(block, ArmyOrderKind.Move, Along(regiment.Front, face, across - 30f + 3f),
-                        face, shootIn: false, target: -1, allowRough: true);
+                        face, stands: false, target: -1);
                     return true;
                 }
             }
@@ -946,7 +946,7 @@ namespace JalleDex.Core.Battlefield
             }
 
             block.Target = target.Id;
-            Emit(block, ArmyOrderKind.Charge, default, face, shootIn: false, target: target.Id);
+            Emit(block, ArmyOrderKind.Charge, default, face, stands: false, target: target.Id);
             return true;
         }
 

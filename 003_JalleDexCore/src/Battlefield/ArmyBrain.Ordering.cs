@@ -252,6 +252,26 @@ namespace JalleDex.Core.Battlefield
                 block.FacingAhead = 1;
             }
             return laid;
+
+            // A block of the row laid at the across given, as deep as it opened and in its
+            // fitted shape; a block no longer here leaves its place empty.
+            void CommitTo(int i, float across, Dictionary<int, (float Width, float Depth)> shapes,
+                Dictionary<int, BrainRegiment> here, ref Dictionary<int, (float Across, float Ahead, float Width, float Depth)> placed)
+            {
+                var id = row[i].Id;
+                if (!here.ContainsKey(id) || !shapes.TryGetValue(id, out var shape)) return;
+                placed[id] = (across, _opening[id].Ahead, shape.Width, shape.Depth);
+            }
+
+            // The open ground between two blocks of the row as they opened; none past its ends.
+            float GapBetween(int i, int j, Dictionary<int, (float Width, float Depth)> shapes, Dictionary<int, BrainRegiment> here)
+                => j < 0 || j >= row.Count ? 0
+                    : Math.Max(0, Math.Abs(row[i].Across - row[j].Across) - (row[i].Frontage + row[j].Frontage) / 2);
+
+            // How far the row closes up in passing a block toward its neighbour j: a body its own
+            // slack, a hole its whole frontage and the ground between.
+            float RowStep(int i, int j, Dictionary<int, (float Width, float Depth)> shapes, Dictionary<int, BrainRegiment> here)
+                => row[i].Body ? row[i].Gap : row[i].Frontage + GapBetween(i, j, shapes, here);
         }
 
         // Places what the opening did not: regiments fitted into a row clear
@@ -268,7 +288,7 @@ namespace JalleDex.Core.Battlefield
             var dueBack = new List<BrainRegiment>();
             // Rows are taken in order so blocks already set in an earlier row count when a later
             // one is fitted clear of its row.
-            foreach (var r in here.Values.Where(r => _blocks.ContainsKey(r.Id)).OrderBy(r => RowOf(r.Id)).ThenBy(r => r.Id))
+            foreach (var r in here.Values.Where(r => _blocks.ContainsKey(r.Id) && !placed.ContainsKey(r.Id)).OrderBy(r => RowOf(r.Id)).ThenBy(r => r.Id))
             {
                 var kind = RowOf(r.Id);
                 if (kind == 2) { dueBack.Add(r); continue; }

@@ -239,7 +239,7 @@ namespace JalleDex.Core.Battlefield
         /// can still be looked up.
         /// </summary>
         private readonly Dictionary<int, (ArrayRole Role, float Across, float Ahead, ArrayKind Kind)> _opening = new Dictionary<int, (ArrayRole, float, float, ArrayKind)>();
-        private readonly Dictionary<int, (float Metres, float Centre, int Top)> _openingFrontage = new Dictionary<int, (float, float, int)>();
+        private readonly Dictionary<int, (float RideBy, float Deep, int Men)> _openingFrontage = new Dictionary<int, (float, float, int)>();
         private readonly Dictionary<int, (float Across, float Ahead)> _openingPosts = new Dictionary<int, (float, float)>();
         /// <summary>
         /// Blocks are keyed by regiment id; a regiment with no block is skipped by every query

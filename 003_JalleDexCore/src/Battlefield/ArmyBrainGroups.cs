@@ -601,7 +601,7 @@ namespace JalleDex.Core.Battlefield
             ReserveTask task = block.EdgeTask;
             // A hold-last reserve not yet ordered to charge goes in after 8 s stood, but only at
             // its task target and only within 60.
-            if (task != null && task.Kind == ReserveKind.HoldLast && (!block.HasGiven || block.GivenKind != ArmyOrderKind.Charge))
+            if (task != null && task.Kind == ReserveTaskKind.HoldLast && (!block.HasGiven || block.GivenKind != ArmyOrderKind.Charge))
             {
                 if (stood < 8f || !(FootTarget(task.Target) is { } caught) || RegimentAdvance.Gap(body, caught) > 60f)
                 {

@@ -34,8 +34,8 @@ public sealed record BattlePerformanceOptions
     public static int ClampedSoundChannelLimit(int channels) => new BattlePerformanceOptions { SoundChannels = channels }.SoundChannels;
     public static int ClampedDistantAnimationInterval(int milliseconds) => Math.Min(500, Math.Max(100, milliseconds));
     public static string DistantAnimationGapLabel(int milliseconds) => $"every {ClampedDistantAnimationInterval(milliseconds)} ms";
-    public static string StandInLabelFor(CommanderTactics.StandInCommand command) =>
-        command == CommanderTactics.StandInCommand.Basic ? $"a basic commander, tactics {CommanderTactics.ForStandIn(command)}" : "no commander";
+    /// <summary>How a stand-in commander stop reads: 0 is none, the other the basic command (CommanderTactics.StandInCommand).</summary>
+    public static string StandInLabelFor(Enum command) => Convert.ToInt32(command) == 0 ? "no commander" : "a basic commander";
     public bool LooseHorseCleanup { get; init; } = true;
     public bool DistantUnitRelief { get; init; } = true;
     /// <summary>

@@ -329,6 +329,10 @@ namespace JalleDex.Core.Ck3
         public static readonly IReadOnlyList<int> ChancePercents = new[]
             { 2, 5, 10, 20, 30, 40, 50, 60, 70, 80, 90, 100 };
 
+        public static double DeathChance(ChampionFateSettings settings) => settings.DeathChance;
+        public static double WoundChance(ChampionFateSettings settings) => settings.WoundChance;
+        public static double MaimChance(ChampionFateSettings settings) => settings.MaimChance;
+
         /// <summary>
         /// The offered chance nearest to the one given, as a fraction.
         /// </summary>

@@ -14,11 +14,7 @@ public enum BannerlordBannerAssetRole
 /// <summary>Realm banner era.</summary>
 public enum Ck3RealmBannerEra
 {
-    /// <summary>Early era.</summary>
-    Early,
-    /// <summary>Late era.</summary>
-    Late,
-    /// <summary>Campaign years 1 to 1000.</summary>
+    /// <summary>Campaign years 1 to 1000, whose arms are resolved at the early start date.</summary>
     AncientMedieval,
     /// <summary>Any later campaign year, or none.</summary>
     LateMedieval,

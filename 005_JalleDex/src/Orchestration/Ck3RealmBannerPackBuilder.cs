@@ -433,7 +433,7 @@ public static class Ck3RealmBannerPackBuilder
             _ => Array.Empty<string>(),
         };
         // Only the early era pins a date. Other eras resolve with no date.
-        JalleDex.Ck3.Ck3CoatOfArmsDate? date = context.Era != Ck3RealmBannerEra.Early
+        JalleDex.Ck3.Ck3CoatOfArmsDate? date = context.Era != Ck3RealmBannerEra.AncientMedieval
             ? null
             : EarlyStartDate;
         return new JalleDex.Ck3.Ck3CoatOfArmsResolveContext(date, triggers, null);
@@ -459,7 +459,7 @@ public static class Ck3RealmBannerPackBuilder
             return false;
         }
         // Non-early contexts are accepted after the first successful resolve.
-        if (context.Era != Ck3RealmBannerEra.Early)
+        if (context.Era != Ck3RealmBannerEra.AncientMedieval)
         {
             problem = string.Empty;
             return true;
