@@ -2,8 +2,6 @@ using JalleDex.Core;
 
 namespace JalleDex.Host;
 
-internal enum FightButtonFace { Lit, Greyed }
-
 // What the tray knows at one poll about CK3's screens, for the Fight button.
 internal sealed record FightButtonFacts
 {
@@ -36,7 +34,7 @@ internal static class FightButton
     internal static FightButtonView Decide(FightButtonFacts facts)
     {
         bool busy = facts.BannersBusy || facts.PreparationBusy;
-        if (!facts.Ck3Shown) return new(false, FightButtonFace.Greyed, OverlayAnchor.BattleBar);
+        if (!facts.Ck3Shown) return new(false, FightButtonFace.Hidden, OverlayAnchor.BattleBar);
         if (!facts.HasBattle && (facts.SiegeLit || facts.SiegeGreys))
             return new(true, Face(!facts.SiegeLit || facts.SiegeGreys || facts.SiegeWaits || busy), OverlayAnchor.SiegePanel);
         if (!facts.HasBattle && (facts.DuelLit || facts.DuelGreys))
@@ -45,7 +43,7 @@ internal static class FightButton
             return new(true, Face(!facts.BoutLit || facts.BoutGreys || facts.BoutFought || busy), OverlayAnchor.BoutScreen);
         bool shown = facts.BattlePanelUp || facts.Pinned;
         bool lit = facts.HasBattle && facts.BattleReady && !facts.BattleFought && !facts.Ambiguous && !busy;
-        return new(shown, Face(!lit), OverlayAnchor.BattleBar);
+        return new(shown, shown ? Face(!lit) : FightButtonFace.Hidden, OverlayAnchor.BattleBar);
     }
 
     static FightButtonFace Face(bool greyed) => greyed ? FightButtonFace.Greyed : FightButtonFace.Lit;

@@ -8,7 +8,7 @@ using JalleDex.Core.Ck3;
 namespace JalleDex.Host;
 
 // Every setting the tray and the window read and write, kept as one plain JSON file in the data folder.
-internal sealed class HostSettings
+internal sealed partial class HostSettings
 {
     internal const string FileName = "settings.json";
 
@@ -83,8 +83,6 @@ internal sealed class HostSettings
     public bool LateCulturesEnabled { get; set; }
     public bool RoyalWeaponsEnabled { get; set; }
     public bool JapaneseRoyalWeaponsEnabled { get; set; }
-    public int RoyalWeaponEliteProwess { get; set; } = Core.Battlefield.RoyalWeaponThresholds.Default.EliteProwess;
-    public int RoyalWeaponEliteCourt { get; set; } = Core.Battlefield.RoyalWeaponThresholds.Default.EliteCourt;
     public bool DismembermentPlusEnabled { get; set; }
     public bool RtsCameraEnabled { get; set; }
     public bool RealisticBattleSounds { get; set; }
@@ -118,7 +116,6 @@ internal sealed class HostSettings
     public double ArcherPriority { get; set; } = 1.0;
     public double CavalryPriority { get; set; } = 1.0;
     public int CommanderTacticsMultiplier { get; set; } = 2;
-    public CommanderTactics.StandInCommand StandInCommanderTactics { get; set; }
     public TroopLevelSource TroopLevel { get; set; }
     public int LevyInfantryPercent { get; set; } = 50;
     public LevyStrength LevyStrength { get; set; }
@@ -208,36 +205,7 @@ internal sealed class HostSettings
     public bool ShowCk3BattleDetails { get; set; } = true;
     public bool ShowDestructiveBattleDetails { get; set; }
 
-    // The settings on BATTLE SETTINGS, and the app's own options, by name: what the window's resets restore.
-    internal static readonly string[] BattleSettingNames =
-    [
-        nameof(Engine), nameof(BattleAi), nameof(EngineCapacityEnabled), nameof(EngineAgentCapacity), nameof(EngineInputBridgeEnabled),
-        nameof(CpuRelief), nameof(PlantAndBloodReduction), nameof(BattleSceneryProfile), nameof(LargeBattlePerformanceGraphics),
-        nameof(SoundChannelLimit), nameof(ClearLooseHorses), nameof(ReducedDistantSoldierDetail), nameof(DistantAnimationInterval),
-        nameof(QuickerDownedSettling), nameof(CorpseRetention), nameof(RecordFrameRate), nameof(BattleSizeRatio), nameof(MaxTroopsPerSide),
-        nameof(SoldiersOnField), nameof(SiegeSoldiersOnField), nameof(LeviesInOneGroup), nameof(SiegeLeviesInOneGroup),
-        nameof(MenAtArmsPriority), nameof(ArcherPriority), nameof(CavalryPriority), nameof(CommanderTacticsMultiplier),
-        nameof(StandInCommanderTactics), nameof(TroopLevel), nameof(LevyInfantryPercent), nameof(LevyStrength),
-        nameof(FallBackOnReinforcements), nameof(CavalryReturnLossPercent), nameof(RankDepth), nameof(HoldRanksInTheFight),
-        nameof(RbmHoldRanks), nameof(ShokuhoFieldShare), nameof(ShokuhoSiegeShare), nameof(DefensiveSiegeEquipment), nameof(GarrisonAmount),
-        nameof(ExtraGarrisonMen), nameof(SiegeLevyInfantryPercent), nameof(SallyOutIntoBattle), nameof(DefensiveSiegeSallyOut),
-        nameof(SiegeKeepCaptureChance), nameof(ProwessStartingSkill), nameof(ProwessSkillFromProwess), nameof(ProwessHealthFromProwess),
-        nameof(ProwessSkillCap), nameof(MountedChampions), nameof(HarmfulTournaments), nameof(JoustAiTraining), nameof(BoutRealWeapons),
-        nameof(KingsGuard), nameof(KingsGuardFollowsKing), nameof(MountedKingsGuard), nameof(RoyalGuard), nameof(RoyalGuardBodyguard),
-        nameof(ChampionsCanDie), nameof(PlayerCanDie), nameof(DeathInBattle), nameof(WoundBeforeDeath), nameof(ProwessLowersDeathChance),
-        nameof(DecapitationFatal), nameof(DecapitationIsCertainDeath), nameof(ChampionDeathChance), nameof(ChampionWoundChance),
-        nameof(ChampionMaimChance), nameof(EnemyChampionDeathChance), nameof(EnemyChampionWoundChance), nameof(EnemyChampionMaimChance),
-        nameof(Bannermen), nameof(SecondaryBanners), nameof(KingdomBanners), nameof(VassalLevyBanners), nameof(VassalRealmLevyBanners),
-        nameof(LevyMenPerBanner), nameof(MenAtArmsMenPerBanner), nameof(BannerClothDetail), nameof(Sashimono), nameof(BattleIntros),
-        nameof(BattleIntroGameMusic), nameof(IntroMusic), nameof(CommanderSpeeches), nameof(M2kCommanderSpeeches), nameof(MedievalSpeeches),
-        nameof(Shogun2CommanderSpeeches), nameof(Shogun2Advisor), nameof(Shogun2AdvisorVolumePercent), nameof(CommanderSpeechMoralePercent),
-        nameof(CommanderSpeechHealthPercent), nameof(CommanderSpeechPositiveMartial), nameof(CommanderSpeechSergeants),
-        nameof(CommanderSpeechSergeantCommand), nameof(RandomTimeOfDay), nameof(IncludeNight), nameof(AllowNightBattles),
-        nameof(WeatherHarshness), nameof(RainFrequency), nameof(SeasonalGround), nameof(ShowCk3BattleDetails),
-        nameof(ShowDestructiveBattleDetails), nameof(RoyalWeaponsEnabled), nameof(JapaneseRoyalWeaponsEnabled),
-        nameof(RoyalWeaponEliteProwess), nameof(RoyalWeaponEliteCourt),
-    ];
-
+    // The app's own options, by name: what the window's full reset restores with the battle settings.
     internal static readonly string[] AppOptionNames =
     [
         nameof(StartWithWindows), nameof(StartMinimised), nameof(DebugLog), nameof(IntroCameraDebug), nameof(OpeningMusic),
@@ -328,7 +296,6 @@ internal sealed class HostSettings
     internal string LanguageFor(string? exposed) =>
         Language != "auto" ? Language : string.IsNullOrEmpty(exposed) ? "english" : exposed!;
 
-    internal RoyalWeaponThresholds RoyalWeaponThresholds() => new RoyalWeaponThresholds(RoyalWeaponEliteProwess, RoyalWeaponEliteCourt).Clamped();
 
     internal TimeAndWeather TimeAndWeatherAt(BattleHourTurn hour) =>
         new(hour.Hour, hour.Why, WeatherHarshness, RainFrequency, SeasonalGround, RandomTimeOfDay);

@@ -531,7 +531,7 @@ internal sealed partial class TrayHost : ApplicationContext
                 {
                     throw new InvalidOperationException("Bannerlord started during the build. Close it and build again.");
                 }
-                KingsArmsInstall.Replace(result.Module, parked, bannerlord, log: null);
+                KingsArmsInstall.Replace(result.Module, parked, bannerlord, moveDirectory: null);
                 _royalWeaponsBuildStatus = ScreenText.F($"Royal weapons — built: {result.Items} weapons. Restart Bannerlord to load them.", out var localizedStatus);
                 HostLog.Localized(_royalWeaponsBuildStatus, localizedStatus);
                 // Clearing the stamp makes the next RoyalWeaponsBuilt read run Check again instead

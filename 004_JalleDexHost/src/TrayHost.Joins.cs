@@ -7,6 +7,7 @@ using JalleDex.Core.Contract;
 using JalleDex.Core.Editor;
 using JalleDex.Orchestration;
 using JalleDex.Orchestration.CultureFlavour;
+using JalleDex.Orchestration.Installs;
 
 namespace JalleDex.Host;
 

@@ -9,6 +9,22 @@ public class HostTests
     static string NewFolder(string name) => Path.Combine(Path.GetTempPath(), "jalledex-" + name + "-" + Guid.NewGuid().ToString("n"));
 
     [Fact]
+    public void HostSettings_SavedWithAChange_LoadsBackWithIt()
+    {
+        string folder = NewFolder("settings");
+        string path = Path.Combine(folder, HostSettings.FileName);
+        var settings = HostSettings.Load(path);
+        settings.MaxTroopsPerSide = 1234;
+        settings.StartMinimised = !settings.StartMinimised;
+        settings.Save();
+
+        var again = HostSettings.Load(path);
+        Assert.Equal(1234, again.MaxTroopsPerSide);
+        Assert.Equal(settings.StartMinimised, again.StartMinimised);
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
     public void JalleDexDataMove_MovesTheLegacyFolder_AndRemovesIt()
     {
         string legacy = NewFolder("legacy"), data = NewFolder("data");

@@ -6,7 +6,7 @@ public enum ShogunsBladeBuildStage { CheckingShokuho, Maps, Troops, ArtPackage, 
 
 public enum ShogunateEditionBuildStage { CheckingShokuho, CheckingDreamsOfLegends, Troops, Guns, ArtPackage, Writing }
 
-public enum ShogunsBladeBuilt { No, Outdated, Yes, Ok, Missing = No, Stale = Outdated, Current = Ok, Ready = Ok, Inscribed = Ok }
+public enum ShogunsBladeBuilt { No, Outdated, Yes, Ok = Yes, Missing = No, Stale = Outdated, Current = Yes, Ready = Yes, Inscribed = Yes }
 
 public enum ShogunateEditionBuilt { No, Outdated, Yes, Missing = No, Stale = Outdated, Current = Yes, Forged = Yes }
 

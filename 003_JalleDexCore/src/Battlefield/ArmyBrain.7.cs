@@ -483,8 +483,7 @@ namespace JalleDex.Core.Battlefield
             }
 
             // This is evaluated after the search, so it holds only if still blocked. A successful
-            // dress becomes Dressing, but assigned keeps it from claiming the target or span and
-            // from flagging an approach.
+            // dress becomes Dressing, but assigned keeps it from claiming the target or span.
             bool resistedDressing = autonomousFront && plan.Stage == InfantryApproachStage.Blocked;
             Spot dressPlace = regiment.Front;
             Spot dressFacing = regiment.Facing;

@@ -57,4 +57,5 @@ public sealed record RequestSource(
     bool? HoldRanksInTheFight = null,
     bool? Shogun2CommanderSpeeches = null,
     bool? Shogun2Advisor = null,
-    bool? SallyOut = null);
+    bool? SallyOut = null,
+    bool? Standard = null);
