@@ -7,15 +7,6 @@ using JalleDex.Orchestration.ShogunsBlade;
 
 namespace JalleDex.Orchestration;
 
-/// <summary>Lengthy grounds sourced from a content/build add-on catalogue.</summary>
-/// <param name="Absent">Absent required ground files.</param>
-public sealed record AddOnSceneCatalogue(
-    string AddOn,
-    string Region,
-    IReadOnlyList<RegionalMap> Maps,
-    IReadOnlyList<string> Absent,
-    IReadOnlyList<RegionalEncounter>? Encounters = null);
-
 public static class AddOnEncounters
 {
     /// <summary>

@@ -2,6 +2,15 @@ using System.Text.Json;
 
 namespace JalleDex.Orchestration;
 
+/// <summary>Lengthy grounds sourced from a content/build add-on catalogue.</summary>
+/// <param name="Absent">Absent required ground files.</param>
+public sealed record AddOnSceneCatalogue(
+    string AddOn,
+    string Region,
+    IReadOnlyList<JalleDex.Core.Battlefield.RegionalMap> Maps,
+    IReadOnlyList<string> Absent,
+    IReadOnlyList<JalleDex.Core.Battlefield.RegionalEncounter>? Encounters = null);
+
 /// <summary>
 /// Reads the scene catalogues that add-on modules ship in their ModuleData
 /// folder. Structural JSON problems throw instead of yielding a scene.
@@ -15,6 +24,54 @@ public static class AddOnScenes
     public static string CataloguePath(string bannerlordInstallRoot, string addOn) =>
         Path.Combine(bannerlordInstallRoot, "Modules", addOn, "ModuleData",
             addOn.ToLowerInvariant() + "-scenes.json");
+
+    /// <summary>
+    /// The add-on's catalogue: its region, its maps whose scene is installed (the others in Absent) and its
+    /// encounters. Null when there is none (<paramref name="problem"/> empty) or it does not read (why).
+    /// </summary>
+    public static AddOnSceneCatalogue? Load(string bannerlordInstallRoot, string addOn, out string problem)
+    {
+        problem = string.Empty;
+        var path = CataloguePath(bannerlordInstallRoot, addOn);
+        if (!File.Exists(path)) return null;
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllBytes(path));
+            var root = document.RootElement;
+            var maps = new List<JalleDex.Core.Battlefield.RegionalMap>();
+            var absent = new List<string>();
+            var encounters = new List<JalleDex.Core.Battlefield.RegionalEncounter>();
+            foreach (var scene in root.GetProperty("scenes").EnumerateArray())
+            {
+                var id = scene.GetProperty("id").GetString() ?? "";
+                if (!SafeId(id)) throw new JsonException($"'{id}' is not a scene id.");
+                if (scene.TryGetProperty("kind", out var kind) && kind.GetString() is { } encounter)
+                {
+                    encounters.Add(ReadEncounter(scene, id, encounter));
+                    continue;
+                }
+                if (!Directory.Exists(Path.Combine(bannerlordInstallRoot, "Modules", addOn, "SceneObj", id)))
+                {
+                    absent.Add(id);
+                    continue;
+                }
+                maps.Add(new JalleDex.Core.Battlefield.RegionalMap(id,
+                    scene.GetProperty("terrains").EnumerateArray().Select(terrain => terrain.GetString() ?? "").ToList(),
+                    scene.TryGetProperty("needs", out var needs) && needs.ValueKind == JsonValueKind.String ? needs.GetString() : null,
+                    scene.TryGetProperty("siege", out var siege) && siege.ValueKind == JsonValueKind.True,
+                    scene.TryGetProperty("tower_lanes", out var lanes) && lanes.ValueKind == JsonValueKind.Number ? lanes.GetInt32() : null)
+                {
+                    Family = scene.TryGetProperty("family", out var family) ? family.GetString() : null,
+                });
+            }
+            return new AddOnSceneCatalogue(addOn, root.GetProperty("region").GetString() ?? "", maps, absent, encounters);
+        }
+        catch (Exception e) when (e is JsonException or IOException or KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            problem = $"{addOn}'s scene catalogue could not be read: {e.Message}";
+            return null;
+        }
+    }
 
     /// <summary>
     /// Reads one authored RegionalEncounter scene. The scene id must be a

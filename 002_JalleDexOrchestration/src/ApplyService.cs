@@ -110,8 +110,9 @@ public static class ApplyService
                     traitKeys, session.Layout, fateEffects.Fate, out _, out string planProblem) is { } calls)
                 traits.AddRange(calls.Select(call => new PendingTrait(fate, call)));
             if (fate.Captured && fate.Handle is int captive
-                && Ck3CapturePlan.For(session, outcome.Battle!, captive, fate.Side) is { } capture)
-                captures.Add(new PendingCapture(fate, capture));
+                && CaptorOf(fate.Side, outcome.Conclusion?.Siege ?? outcome.Garrison?.Siege, outcome.Battle, out _) is var (captor, captorName))
+                captures.Add(new PendingCapture(fate, new Ck3CapturePlan(fate.Name, captive,
+                    new Ck3Character(captorName, null, Handle: captor), captorName)));
         }
 
         return new ApplyCommitOutcome(true, backup, written, true, null, notes,

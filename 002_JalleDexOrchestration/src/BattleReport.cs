@@ -136,7 +136,7 @@ public static class BattleReport
 
             // `side.Characters` holds every rolled character, including the unharmed ones, so
             // only those with another fate are shown.
-            var champions = side.Characters.Where(c => c.Outcome != FateOutcome.Unharmed).ToList();
+            var champions = side.Characters.Where(c => c.Outcome != CharacterOutcome.Unharmed).ToList();
             yield return champions.Count == 0
                 ? "   champions     all unharmed"
                 : "   champions     " + string.Join(", ", champions.Select(f =>

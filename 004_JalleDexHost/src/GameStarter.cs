@@ -13,6 +13,7 @@ using JalleDex.Core.Contract;
 using JalleDex.Core.Editor;
 using JalleDex.Core.Engine;
 using JalleDex.Core.Localization;
+using JalleDex.Core.Mapping;
 using JalleDex.Orchestration;
 using JalleDex.Orchestration.CultureFlavour;
 using JalleDex.Orchestration.Engine;

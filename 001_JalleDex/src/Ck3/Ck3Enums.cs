@@ -35,6 +35,7 @@ public enum RealmParticipantSource
     ArmyOwner,
     ArmyCommander,
     LevyLord,
+    MainParticipant = SideIdentity,
 }
 
 public enum RegimentKind
@@ -42,6 +43,9 @@ public enum RegimentKind
     MenAtArms,
     Levy,
     Champion,
+    Knight = Champion,
+    Knights = Champion,
+    Levies = Levy,
 }
 
 /// <summary>

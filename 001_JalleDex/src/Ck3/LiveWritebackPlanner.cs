@@ -43,6 +43,9 @@ public sealed record LiveWritebackPlan(IReadOnlyList<PlannedWrite> Writes, int? 
     /// <summary>The side the engine recorded as beaten, if it recorded one.</summary>
     public int? BeatenSideIndex => WinningSideIndex is { } w ? (w == 0 ? 1 : 0) : null;
 
+    /// <summary>Nothing was refused, so the writes may go in.</summary>
+    public bool IsSafeToWrite => Refusals.Count == 0;
+
     /// <summary>
     /// Sums both sides together, so any negative loss lowers the total.
     /// </summary>

@@ -294,7 +294,7 @@ public static class ShogunsBladeInstall
     // JSON inputs are read without their UTF-8 byte-order mark, so a file reads
     // the same whether an editor saved it with or without one.
     internal static byte[] WithoutBom(byte[] data) =>
-        data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF ? data[3..] : data;
+        data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF ? data.AsSpan()[3..].ToArray() : data;
 
     /// <summary>
     /// The hex is lowercase, and the recorded hashes are matched against it exactly.

@@ -1540,7 +1540,7 @@ public static class ShogunsBladeMaps
             // The bytes between the line break and the first point are the indentation copied.
             // With no line break before the first point, new points are written flush and without
             // breaks.
-            var indent = nl < 0 ? Array.Empty<byte>() : xscene[(nl + 1)..first];
+            var indent = nl < 0 ? Array.Empty<byte>() : xscene.AsSpan()[(nl + 1)..first].ToArray();
             // A CR before the LF keeps a CRLF file in CRLF.
             var newline = nl < 0 ? Array.Empty<byte>()
                 : Encoding.UTF8.GetBytes(nl > 0 && xscene[nl - 1] == 0x0D ? "\r\n" : "\n");
@@ -1569,11 +1569,11 @@ public static class ShogunsBladeMaps
             // The end first, so the start's offset still holds.
             if (sides["end"] is PyDict extra)
             {
-                xscene = ShogunsBladeRoster.Concat(new[] {xscene[..last], newline, indent, Point(extra), xscene[last..]});
+                xscene = ShogunsBladeRoster.Concat(new[] {xscene.AsSpan()[..last].ToArray(), newline, indent, Point(extra), xscene.AsSpan()[last..].ToArray()});
             }
             if (sides["start"] is PyDict lead)
             {
-                xscene = ShogunsBladeRoster.Concat(new[] {xscene[..first], Point(lead), newline, indent, xscene[first..]});
+                xscene = ShogunsBladeRoster.Concat(new[] {xscene.AsSpan()[..first].ToArray(), Point(lead), newline, indent, xscene.AsSpan()[first..].ToArray()});
             }
         }
         return xscene;
@@ -1611,7 +1611,7 @@ public static class ShogunsBladeMaps
         }
         // Only the tag's opening is replaced, and the scene element's other attributes stay as
         // they were.
-        return ShogunsBladeRoster.Concat(new[] {xscene[..at], newTag, xscene[(at + oldTag.Length)..]});
+        return ShogunsBladeRoster.Concat(new[] {xscene.AsSpan()[..at].ToArray(), newTag, xscene.AsSpan()[(at + oldTag.Length)..].ToArray()});
     }
 
     private static EtElement Without(EtElement element, ISet<string> scripts)

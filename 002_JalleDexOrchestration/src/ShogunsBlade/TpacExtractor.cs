@@ -110,7 +110,7 @@ public static class TpacExtractor
             for (var d = 0; d < (long)depCount; d++) deps.Add(Take(48).ToArray());
             resources.Add(new Resource
             {
-                Path = path, Index = index, Record = table[start..pos], Guid = guid, Name = name, MetaSpan = (metaStart, metaEnd),
+                Path = path, Index = index, Record = table.AsSpan()[start..pos].ToArray(), Guid = guid, Name = name, MetaSpan = (metaStart, metaEnd),
                 Segments = segments, Deps = deps,
             });
         }
@@ -202,7 +202,7 @@ public static class TpacExtractor
         // Sorting first makes the package GUID depend only on the set of resources, not on their
         // order.
         var joined = string.Join("\n", chosen.Select(r => r.Guid.ToString("D")).OrderBy(s => s, StringComparer.Ordinal));
-        var uuid = SHA1.HashData(PackageNamespace.Concat(System.Text.Encoding.UTF8.GetBytes(joined)).ToArray())[..16];
+        var uuid = SHA1.HashData(PackageNamespace.Concat(System.Text.Encoding.UTF8.GetBytes(joined)).ToArray()).AsSpan()[..16].ToArray();
         // These two lines set the version nibble to 5 and the variant bits to 10, as a name-based
         // UUID requires.
         uuid[6] = (byte)((uuid[6] & 0x0F) | 0x50);

@@ -16,7 +16,7 @@ namespace JalleDex.Core.Ck3
       Incapable
     }
 
-    public enum PrisonType { HouseArrest, Dungeon }
+    public enum PrisonType { HouseArrest, Dungeon, House = HouseArrest }
 
     public enum LiveCoatOfArmsReadOutcome
     {

@@ -17,6 +17,8 @@ namespace JalleDex.Core.Ck3
     {
       Unknown,
       ExactPrimaryTitle,
-      HighestTierHeldApproximation
+      HighestTierHeldApproximation,
+      ExactRealm = ExactPrimaryTitle,
+      TitleApproximation = HighestTierHeldApproximation
     }
 }

@@ -77,7 +77,7 @@ public sealed record Ck3DynamicCoatOfArmsRule(string TitleKey, string Definition
     /// A trigger must be in active to satisfy a required one and absent to satisfy a forbidden one;
     /// empty lists match any set.
     /// </summary>
-    public bool Matches(IReadOnlySet<string> active) =>
+    public bool Matches(ISet<string> active) =>
         RequiredTriggers.All(active.Contains) &&
         ForbiddenTriggers.All(trigger => !active.Contains(trigger));
 }

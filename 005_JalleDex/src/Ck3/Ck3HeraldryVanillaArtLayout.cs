@@ -2,20 +2,7 @@ using System.Collections.Generic;
 
 namespace JalleDex.Ck3;
 
-public enum Ck3HeraldryAssetKind
-{
-    ColoredEmblemMask,
-    BorderMask,
-    PatternMask,
-    InstructionMask,
-    EffectMask,
-}
-
-public enum Ck3HeraldryMaskChannel
-{
-    Rgb,
-    AlphaOnly,
-}
+// Ck3HeraldryAssetKind and Ck3HeraldryMaskChannel: the copies in HeraldryActionManifest.cs are the ones used.
 
 public sealed record Ck3HeraldryAssetPlan(
     Ck3HeraldryAssetKind Kind,

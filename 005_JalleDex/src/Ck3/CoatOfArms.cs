@@ -95,13 +95,7 @@ public static class Ck3CoatOfArmsListReference
     }
 }
 
-public enum Ck3CoatOfArmsLayerKind
-{
-    Pattern,
-    Colored,
-    Textured,
-    Tree,
-}
+// Ck3CoatOfArmsLayerKind: the copy in HeraldryActionManifest.cs is the one used.
 
 public sealed record Ck3CoatOfArmsLayer(
     Ck3CoatOfArmsLayerKind Kind,

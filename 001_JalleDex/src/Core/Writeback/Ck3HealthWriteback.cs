@@ -13,6 +13,7 @@ public enum CharacterOutcome
     Survived,
     Wounded,
     Died,
+    Killed = Died,
 }
 
 /// <summary>
