@@ -115,4 +115,4 @@ public sealed record ApplyPresentationEvent(
 /// classification.
 /// </summary>
 public sealed record ApplyPresentationCallback(
-    string English, bool IsProblem);
+    string English, bool IsProblem = false);

@@ -35,4 +35,8 @@ public sealed record BattleScene(string Id, string Name, TerrainKind Terrain, bo
 
 /// <summary>The scene chosen for a fight: its id and terrain, why it was chosen, and the name and ground it is told by.</summary>
 public sealed record ChosenScene(string SceneId, TerrainKind Terrain, string Why, bool Naval = false,
-    string? Name = null, string? Ground = null);
+    string? Name = null, string? Ground = null)
+{
+    /// <summary>The scene's name as the request tells it; the same as <see cref="Name"/>.</summary>
+    public string? SceneName => Name;
+}

@@ -173,7 +173,7 @@ public sealed record BattleStory(string BattleId, string Kind, string Title, Dat
         };
 
     /// <summary>The story of a fight that came to nothing, with why.</summary>
-    public BattleStory UnfinishedNarrated(StoryText why, IReadOnlyList<string>? afterwards) =>
+    public BattleStory UnfinishedNarrated(StoryText why, IReadOnlyList<string>? afterwards = null) =>
         this with { Result = new StoryResult("unfinished", why.English, [], [], [], [], afterwards ?? []) { WhyText = why } };
 
     public BattleStory WithAfterwardsNarration(IReadOnlyList<StoryTextAtLine> narration) =>

@@ -207,11 +207,11 @@ public static class BoutReturn
             // A read that names no bout is not final mid-watch; the next read may show one again.
             var now = CurrentBout(out var whyNow);
             if (now != null && Ck3TournamentBouts.Landed(
-                bout: ck3Bout,
+                posted: ck3Bout,
                 now: now,
                 youLose: youLose,
                 route: route,
-                why: out whyNow))
+                reading: out whyNow))
             {
                 return new BoutReturnOutcome(DuelReturnStatus.Landed, whyNow, ck3Bout);
             }

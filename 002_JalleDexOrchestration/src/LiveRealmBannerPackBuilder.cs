@@ -50,7 +50,7 @@ public static class LiveRealmBannerPackBuilder
         var titles = reader.LandedTitleKeys;
         // Listing the titles is a single step, reported as 1 of 1.
         progress?.Report(new Ck3HeraldryProgress(
-            Ck3HeraldryStage.ListingRealmTitles, Current: 1, Total: 1));
+            Ck3HeraldryStage.ListingRealmTitles, Done: 1, Total: 1));
 
         var arms = new List<(string Title, LiveCoatOfArms Coat)>();
         var done = 0;
@@ -131,7 +131,7 @@ public static class LiveRealmBannerPackBuilder
 
         var titles = reader.LandedTitleKeys;
         progress?.Report(new Ck3HeraldryProgress(
-            Ck3HeraldryStage.ListingRealmTitles, Current: 1, Total: 1));
+            Ck3HeraldryStage.ListingRealmTitles, Done: 1, Total: 1));
         var codes = new Dictionary<string, LiveRealmBannerEntry>(StringComparer.Ordinal);
         var read = 0;
         var done = 0;
@@ -148,7 +148,7 @@ public static class LiveRealmBannerPackBuilder
             }
         }
         progress?.Report(new Ck3HeraldryProgress(
-            Ck3HeraldryStage.ReadingRealmArms, Current: titles.Count, titles.Count));
+            Ck3HeraldryStage.ReadingRealmArms, Done: titles.Count, titles.Count));
 
         return Save(directory, bannerlordInstallRoot, heraldry, codes, titles.Count, read, issues);
     }
@@ -185,7 +185,7 @@ public static class LiveRealmBannerPackBuilder
             done += 1;
         }
         progress?.Report(new Ck3HeraldryProgress(
-            Ck3HeraldryStage.TranslatingRealmArms, Current: arms.Arms.Count, arms.Arms.Count));
+            Ck3HeraldryStage.TranslatingRealmArms, Done: arms.Arms.Count, arms.Arms.Count));
 
         // The counts line up with the one-phase build: arms.Titles is the swept count, and
         // ReadArms kept only usable arms, so their count equals Read.

@@ -98,11 +98,11 @@ public static class RealmBannerGenerator
             return RealmBannerCatalog.Empty;
         }
 
-        // These start empty because TryCode takes them by ref.
+        // These start empty: the catalogue load fills problem first, TryCode both.
         string code = string.Empty;
         string problem = string.Empty;
         if (!BannerlordBannerCatalog.TryLoadFromInstall(bannerlordInstallRoot, out BannerlordBannerCatalog? bannerlord, out problem) ||
-            !LowbornBanner.TryCode(bannerlord, ref code, ref problem))
+            !LowbornBanner.TryCode(bannerlord, out code, out problem))
         {
             issues.Add(new Issue(IssueSeverity.Information, 0, "CK3's lowborn banner could not be made (" +
                 problem + "), so a lowborn man flies his culture's banner"));
@@ -497,7 +497,7 @@ public static class RealmBannerGenerator
 
         List<Issue> issues = new();
         Dictionary<string, RequestRealmBanner> catalogue = new(StringComparer.Ordinal);
-        // These are declared once because the translator takes them by ref.
+        // These are declared once, and the translator fills them for each title.
         string? code = null;
         string? problem = null;
         bool reduced = false;
@@ -517,7 +517,7 @@ public static class RealmBannerGenerator
             if (!resolution.Resolved) continue;
 
             if (!Ck3RealmBannerTranslator.TryTranslate(resolution.CoatOfArms!, ck3, bannerlord, heraldry,
-                    ref code, ref problem, ref reduced, ref requiredHeraldry))
+                    out code, out problem, out reduced, out requiredHeraldry))
             {
                 issues.Add(new Issue(IssueSeverity.Information,0, $"{side.Role.ToString().ToLowerInvariant()} realm banner '{titleKey}' was not " +
                     $"translated ({problem}); Bannerlord will use its culture banner"));

@@ -121,7 +121,7 @@ public static partial class StageService
         // A sally is fought as a field battle under the sally's own settings.
         SallyOutSettings? sallyOut2=SalliesOut(sallyOut,to.PlayerSideIndex)?sallyOut:null;
         // The side comes from the fresh read, not the caller. Without a sally, the four rank and
-        // reinforcement settings go through as null and generalBound is false.
+        // reinforcement settings go through as null and sallyOut is false.
         return StageLive(session,tables,to.Walls,to.PlayerSideIndex,force,write,requestPath,hostLeaseId,
             bannerlordInstallRoot,curve,menAtArmsPriority,commanderTacticsMultiplier,standInCommander,troopLevel,levyStrength,
             championFate,to.Siege,sallyOut2==null?onFieldTroops:sallyOut2.OnFieldTroops,addOns:addOns,bannermen:bannermen,mainStandard:mainStandard,
@@ -143,7 +143,7 @@ public static partial class StageService
             sashimono:sashimono,levyMenPerBanner:levyMenPerBanner,menAtArmsMenPerBanner:menAtArmsMenPerBanner,
             secondaryBanners:secondaryBanners,levyInfantryPercent:sallyOut2==null?levyInfantryPercent:sallyOut2.LevyInfantryPercent,
             shogun2CommanderSpeeches:shogun2CommanderSpeeches,shogun2Advisor:shogun2Advisor,garrisonAmount:garrisonAmount,
-            extraGarrisonMen:extraGarrisonMen,generalBound:sallyOut2!=null,sittingOut:sittingOut);
+            extraGarrisonMen:extraGarrisonMen,sallyOut:sallyOut2!=null,sittingOut:sittingOut);
     }
 
     /// <summary>
@@ -236,10 +236,10 @@ public static partial class StageService
             commanderSpeeches:commanderSpeeches,royalWeaponsEnabled:royalWeaponsEnabled,
             royalWeaponGate:royalWeaponGate,
             royalWeaponThresholds:royalWeaponThresholds,
-            japaneseRoyalWeaponsEnabled:japaneseRoyalWeaponsEnabled,encounter:AddOnEncounters.Request(encounter),
+            japaneseRoyalWeaponsEnabled:japaneseRoyalWeaponsEnabled,encounterScene:AddOnEncounters.Request(encounter),
             prowessScaling:prowessScaling,bannerlordLanguage:bannerlordLanguage,shogunateEdition:shogunateEdition,
             regionalShare:regionalShare,timeAndWeather:timeAndWeather,language:language,
-            engagement:EngagementKind.Duel,duel:DuelTermsOf(live),sittingOut:sittingOut);
+            engagement:EngagementKind.Duel,duelTerms:DuelTermsOf(live),sittingOut:sittingOut);
         // A refused staging returns before the ledger advances, so the ground pick is not
         // recorded.
         if(!outcome.Staged) return outcome;

@@ -5,9 +5,10 @@ using System.Linq;
 using JalleDex.Ck3;
 using JalleDex.Core;
 using JalleDex.Core.Battlefield;
-using JalleDex.Core.Battlefield.CommanderTactics;
+using static JalleDex.Core.Battlefield.CommanderTactics;
 using JalleDex.Core.Ck3;
 using JalleDex.Core.Contract;
+using JalleDex.Core.Mapping;
 
 namespace JalleDex.Orchestration;
 
@@ -105,12 +106,12 @@ public static partial class StageService
         // Royal weapons are always off while sparring, whatever the caller asked. Time and weather
         // default to AsBefore and are then adjusted for the round.
         var staged = StageLive(session, tables, live, 0, false, write, requestPath, hostLeaseId, root,
-            addOns: addOns, battleScene: (arena.SceneId, arena.Name ?? "Tournament arena"),
+            addOns: addOns, arena: (arena.SceneId, arena.Name ?? "Tournament arena"),
             host: seats, battleIntro: battleIntro, battleIntroGameMusic: battleIntroGameMusic, commanderSpeeches: commanderSpeeches,
             royalWeaponsEnabled: royalWeaponsEnabled && !sparring, royalWeaponGate: royalWeaponGate,
             royalWeaponThresholds: royalWeaponThresholds, japaneseRoyalWeaponsEnabled: japaneseRoyalWeaponsEnabled && !sparring,
             loadedModules: loadedModules,
-            requestScene: arena.Authored, timeAndWeather: (timeAndWeather ?? TimeAndWeather.AsBefore).ForTournamentRound(fresh.Identity?.Round),
+            encounterScene: arena.Authored, timeAndWeather: (timeAndWeather ?? TimeAndWeather.AsBefore).ForTournamentRound(fresh.Identity?.Round),
             language: language, bannerlordLanguage: bannerlordLanguage, bout: fresh, sparring: sparring,
             prowessScaling: prowessScaling, joustAiTraining: joustAiTraining, battleAi: battleAi, shogunateEdition: shogunateEdition);
         // A failed staging is returned as is, without the arena, host and allegiance lines.

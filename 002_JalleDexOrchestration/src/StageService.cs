@@ -1,6 +1,6 @@
 using JalleDex.Core;
 using JalleDex.Core.Battlefield;
-using JalleDex.Core.Battlefield.CommanderTactics;
+using static JalleDex.Core.Battlefield.CommanderTactics;
 using JalleDex.Core.Contract;
 using JalleDex.Core.Ck3;
 using JalleDex.Core.Mapping;
@@ -171,7 +171,7 @@ public static partial class StageService
             prowessScaling: prowessScaling,
             baselineLevyCulture: null,
             weather: (timeAndWeather ?? TimeAndWeather.AsBefore)
-                .ForTournamentRound(null, interior: true),
+                .ForTournamentRound(null, singleRound: true),
             game: language,
             bannerlordLanguage: bannerlordLanguage,
             contestAsTerms: archery,

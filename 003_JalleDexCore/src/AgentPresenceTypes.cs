@@ -41,7 +41,7 @@ namespace JalleDex.Core
 
     public enum FightOperationBlock { None, Fighting, PreparingEquipment, RealmBanners }
 
-    public enum IssueSeverity { Info, Warning, Error }
+    public enum IssueSeverity { Info, Warning, Error, Information = Info, Notice = Info, Attention = Warning, Critical = Error }
 
     // What is displayed must say whether its source can be trusted.
     public enum DisplayedBattleVerdict { Trust, NoWindow, CannotTell, PanelShut }

@@ -65,8 +65,8 @@ public class OrchestrationTests
         Directory.Delete(root, true);
     }
 
-    // BattleChronicle and BattleStory wait on Ck3 types (Ck3CapturePlan, Ck3CaptureTaken, Ck3CampaignDate) and Core ones
-    // (ArcheryContest, JoustContest, CommanderSpeechPlan); define CHRONICLE_BUILT once they build.
+    // BattleChronicle and BattleStory wait on the Ck3 DLL holding Ck3CapturePlan/Ck3CaptureTaken (Agent/Ck3Capture.cs) and
+    // Ck3CampaignDate (which waits on Ck3DateFormats); define CHRONICLE_BUILT once they build.
 #if CHRONICLE_BUILT
     [Fact]
     public void BattleChronicle_ReadsTheFoughtStories_AndTotalsThem()

@@ -21,4 +21,6 @@ public enum Ck3TournamentBoutKind
     Duel,
 
     Joust,
+
+    Jousting = Joust,
 }

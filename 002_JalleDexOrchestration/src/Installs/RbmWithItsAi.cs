@@ -39,7 +39,9 @@ public enum RbmNotAdded
     None,
     NotInstalled,
     NeedsAModNotInstalled,
-    NeedsAModNotTicked
+    NeedsAModNotTicked,
+    NeedsNotInstalled = NeedsAModNotInstalled,
+    NeedsNotTicked = NeedsAModNotTicked
 }
 
 /// <summary>

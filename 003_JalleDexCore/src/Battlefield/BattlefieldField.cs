@@ -238,7 +238,7 @@ namespace JalleDex.Core.Battlefield
 
   public enum LevyArm { None, OneHanded, Other }
 
-  public enum LevyStrength { AsDeclared, ByEra, Always, WhenRbmIsOn, Peasants = AsDeclared, RbmFollower = WhenRbmIsOn }
+  public enum LevyStrength { AsDeclared, ByEra, Always, WhenRbmIsOn, Peasants = AsDeclared, RbmFollower = WhenRbmIsOn, Default = AsDeclared }
 
   public enum M2twAccentCoverage { OneLiner, Partial, Full }
 
@@ -274,7 +274,7 @@ namespace JalleDex.Core.Battlefield
 
   public enum RoyalWeaponBand { Unknown, Elite, Finest }
 
-  public enum RoyalWeaponGate { Either, Prowess, Court, Both }
+  public enum RoyalWeaponGate { Either, Prowess, Court, Both, Default = Either }
 
   public enum RoyalWeaponRole
   {
@@ -307,10 +307,11 @@ namespace JalleDex.Core.Battlefield
   /// </summary>
   public enum TerrainKind
   {
-    Unknown, Plain, Forest, Hills, Steppe, Desert, Swamp, River, CoastalSea, OpenSea
+    Unknown, Plain, Forest, Hills, Steppe, Desert, Swamp, River, CoastalSea, OpenSea,
+    Mountains = Hills, Plains = Plain
   }
 
-  public enum TroopLevelSource { Off, AsDeclared, ByEra }
+  public enum TroopLevelSource { Off, AsDeclared, ByEra, Default = Off }
 
   public enum WarRealmKind { Realm, Band }
 

@@ -70,6 +70,7 @@ public static class CommanderTactics
     {
         None,
         Basic,
+        Default = None,
     }
 
     /// <summary>

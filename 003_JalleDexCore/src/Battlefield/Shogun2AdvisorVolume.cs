@@ -26,6 +26,21 @@ public static class Shogun2AdvisorVolume
     /// </summary>
     public static string FolderFor(int percent) =>
         "volume-v1-" + Clamp(percent).ToString(CultureInfo.InvariantCulture);
+
+    /// <summary>The percent selected in the folder's <see cref="SelectionFile"/>, clamped; null where none reads.</summary>
+    public static int? ReadSelection(string folder)
+    {
+        try
+        {
+            var path = System.IO.Path.Combine(folder, SelectionFile);
+            return System.IO.File.Exists(path) && int.TryParse(System.IO.File.ReadAllText(path).Trim(), NumberStyles.Integer,
+                CultureInfo.InvariantCulture, out int percent) ? Clamp(percent) : null;
+        }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
 }
 
 public static class Shogun2ClanIdentity

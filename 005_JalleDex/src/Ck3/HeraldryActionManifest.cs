@@ -43,6 +43,17 @@ public enum Ck3HeraldryStage
     LiveArms,
     /// <summary>Live translation stage.</summary>
     LiveTranslation,
+    ListingRealmTitles = Connecting,
+    ReadingRealmArms = LiveArms,
+    TranslatingRealmArms = LiveTranslation,
+    RenderingAtlases = Atlas,
+    CompilingPackage = Package,
+    TranslatingTitles = Translation,
+    Verifying = Checking,
+    ConnectingToCk3 = Connecting,
+    ReadingGame = Connecting,
+    ReadingArms = LiveArms,
+    TranslatingLiveTitles = LiveTranslation,
 }
 
 /// <summary>
@@ -67,4 +78,5 @@ public enum Ck3CoatOfArmsSelectionKind
     StartupOverride,
     /// <summary>Selection of an explicit definition.</summary>
     ExplicitDefinition,
+    CurrentSelection = ExplicitDefinition,
 }

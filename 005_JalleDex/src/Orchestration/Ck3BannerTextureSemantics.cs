@@ -14,6 +14,12 @@ public enum Ck3BannerTextureFamily
 
     /// <summary>The vanilla vertical stripes, which paint as the runtime multi-texture they are.</summary>
     VerticalStripes,
+
+    /// <summary>A two-colour pattern; an emblem of it paints in its first colour alone.</summary>
+    TwoColor,
+
+    /// <summary>A three-colour pattern; a field of it takes its first colour for both shades.</summary>
+    ThreeColor,
 }
 
 /// <summary>

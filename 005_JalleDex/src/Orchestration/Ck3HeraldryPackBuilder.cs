@@ -135,7 +135,7 @@ public static partial class Ck3HeraldryPackBuilder
                 // them.
                 CleanupStaleGeneratedFiles(root, expected, issues);
                 progress?.Report(new Ck3HeraldryProgress(Ck3HeraldryStage.Atlas, atlasCount, atlasCount));
-                return new Ck3HeraldryPackBuildResult(root, Generated: false, ReusedCache: true,
+                return new Ck3HeraldryPackBuildResult(root, Rebuilt: false, Cached: true,
                     definitionCount, assetCount, iconCount, atlasCount, existingBytes, fingerprint, issues.ToArray());
             }
             // The notice is added only when a manifest existed and the build was not forced. A
@@ -199,7 +199,7 @@ public static partial class Ck3HeraldryPackBuilder
             // files of the previous pack.
             CleanupStaleGeneratedFiles(root, expected, issues);
 
-            return new Ck3HeraldryPackBuildResult(root, Generated: true, ReusedCache: false,
+            return new Ck3HeraldryPackBuildResult(root, Rebuilt: true, Cached: false,
                 definitionCount, assetCount, iconCount, atlasCount, generatedBytes, fingerprint, issues.ToArray());
         }
         catch (Exception exception) when (IsFailSoftException(exception))
@@ -224,7 +224,7 @@ public static partial class Ck3HeraldryPackBuilder
         string message)
     {
         issues.Add(new Issue(IssueSeverity.Critical, 0, message));
-        return new Ck3HeraldryPackBuildResult(outputDirectory, Generated: false, ReusedCache: false,
+        return new Ck3HeraldryPackBuildResult(outputDirectory, Rebuilt: false, Cached: false,
             definitionCount, assetCount, iconCount, atlasCount, 0L, fingerprint, issues.ToArray());
     }
 

@@ -383,8 +383,8 @@ public static class Ck3RealmBannerPackBuilder
                     Ck3HeraldryStage.Checking, CheckingSteps, CheckingSteps));
                 return new Ck3RealmBannerPackBuildResult(
                     outputDirectoryResolved,
-                    changed: false,
-                    reusedExisting: true,
+                    Rebuilt: false,
+                    Cached: true,
                     entryCount,
                     manifest.TitleCount,
                     sourceFingerprint,
@@ -409,8 +409,8 @@ public static class Ck3RealmBannerPackBuilder
                 Ck3HeraldryStage.Checking, CheckingSteps, CheckingSteps));
             return new Ck3RealmBannerPackBuildResult(
                 outputDirectoryResolved,
-                changed: true,
-                reusedExisting: false,
+                Rebuilt: true,
+                Cached: false,
                 entryCount,
                 manifest.TitleCount,
                 sourceFingerprint,
@@ -815,8 +815,8 @@ public static class Ck3RealmBannerPackBuilder
         issues.Add(new Issue(IssueSeverity.Warning, 0, message));
         return new Ck3RealmBannerPackBuildResult(
             outputDirectory,
-            changed: false,
-            reusedExisting: false,
+            Rebuilt: false,
+            Cached: false,
             entryCount,
             titleCount,
             sourceFingerprint,

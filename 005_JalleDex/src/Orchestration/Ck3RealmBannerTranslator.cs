@@ -186,7 +186,7 @@ public static class Ck3RealmBannerTranslator
                     semantic.BannerlordId,
                     firstColor,
                     outerColor,
-                    drawHalf: true);
+                    drawStroke: true);
             }
             else
             {
@@ -331,7 +331,7 @@ public static class Ck3RealmBannerTranslator
                     solidField.BannerlordId,
                     fieldColor,
                     fieldColor,
-                    drawHalf: true),
+                    drawStroke: true),
                 GeneratedLayerKind.Field,
                 double.PositiveInfinity,
                 double.PositiveInfinity)

@@ -6,6 +6,8 @@ public enum AgentHealth
     Beating,
     NeverBeat,
     Stalled,
+    Normal = Beating,
+    Responding = Beating,
 }
 
 public enum CatchCommand
