@@ -259,7 +259,7 @@ public sealed partial class BattleReader
     {
         if (_warDbs.Count == 0) { why = "no CWar database was located"; return null; }
         if (SiegeWar(sieger, controller, out var siegeAgainst, out var siegeSide, out var siegeWhy) is not { } war)
-            return afs(siegeWhy, out why);
+            return Na(siegeWhy, out why);
         return SidesOf(war, siegeWhy, out why);
     }
 

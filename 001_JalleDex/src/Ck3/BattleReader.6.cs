@@ -486,7 +486,7 @@ public sealed partial class BattleReader
         }
         // When a recorder is given, it stands in for the process, so that every read it makes is
         // recorded.
-        return Ck3TournamentJousts.Read(recorder ?? _process, _layout, route, read, ReadActivityView(recorder));
+        return Ck3TournamentJousts.Read(recorder ?? (ICk3Memory)_process, _layout, route, read, ReadActivityView(recorder));
     }
 
     /// <summary>

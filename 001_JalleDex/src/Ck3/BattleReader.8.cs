@@ -173,7 +173,7 @@ public sealed partial class BattleReader
     }
 
     public Ck3MeleeEffectReading ReadMeleeEffect(Ck3TournamentMelee melee, Ck3ReadRecorder? recorder = null) =>
-        Ck3MeleeEffect.Read(recorder ?? _process, _layout, melee);
+        Ck3MeleeEffect.Read(recorder ?? (ICk3Memory)_process, _layout, melee);
 
     public Ck3TournamentMeleeReading ReadMelee(Ck3ReadRecorder? recorder = null, Ck3PendingEventsReading? pending = null)
     {
@@ -198,7 +198,7 @@ public sealed partial class BattleReader
 
         // The recorder stands in for the process when given, and the resolver is wrapped through
         // it, so character lookups are recorded too.
-        return Ck3TournamentMelees.Read(recorder ?? _process, _layout, route, pending, view, recorder?.Remember(resolve) ?? resolve,
+        return Ck3TournamentMelees.Read(recorder ?? (ICk3Memory)_process, _layout, route, pending, view, recorder?.Remember(resolve) ?? resolve,
             x => ReadCharacterFull(x).Name);
     }
 

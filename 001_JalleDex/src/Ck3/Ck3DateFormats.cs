@@ -253,7 +253,7 @@ public sealed class Ck3DateFormats
 
     private static bool ValidDateTemplate(string template)
     {
-        var tokens = DateToken.Matches(template).Select(match => match.Value).ToArray();
+        var tokens = DateToken.Matches(template).Cast<Match>().Select(match => match.Value).ToArray();
         if (tokens.Length != 4 || tokens.Count(token => token is "$DAY$" or "$DAY|O$") != 1 ||
             tokens.Count(token => token == "$MONTH$") != 1 || tokens.Count(token => token == "$YEAR$") != 1 ||
             tokens.Count(token => token == "$ERA$") != 1)
@@ -269,7 +269,7 @@ public sealed class Ck3DateFormats
 
     private static bool ValidYearTemplate(string template)
     {
-        var tokens = YearToken.Matches(template).Select(match => match.Value).ToArray();
+        var tokens = YearToken.Matches(template).Cast<Match>().Select(match => match.Value).ToArray();
         return tokens.Length == 2 && tokens.Contains("$YEAR$") && tokens.Contains("$ERA$") &&
                Plain(YearToken.Replace(template, string.Empty));
     }

@@ -12,6 +12,8 @@ public enum CombatEntryOutcome
     Found,
     NotPresent,
     Unreadable,
+    NoneFound = NotPresent,
+    Unavailable = Unreadable,
 }
 
 public enum LedgerRowKind

@@ -6,10 +6,10 @@ namespace JalleDex.Ck3;
 public readonly record struct CombatEntrySearch(
     CombatEntryOutcome Outcome,
     long Address,
-    bool InLevyVector,
+    bool InLevy,
     int LevyEntriesSearched,
     int OtherEntriesSearched,
-    string? Problem)
+    string? Problem = null)
 {
     /// <summary>How many entries were searched in all.</summary>
     public int Searched => LevyEntriesSearched + OtherEntriesSearched;

@@ -8,7 +8,7 @@ namespace JalleDex.Orchestration.RbmCulturePacks;
 
 /// <summary>
 /// RBM's scale as <see cref="RbmScaleData"/> writes it: armour ladders and tier caps per slot, shields and
-/// missiles. With a locked scale, the armour is placed on the locked ladders.
+/// missiles. With a locked scale, the armour is placed on the locked ladders where it has them.
 /// </summary>
 public sealed class RbmScale
 {
@@ -76,13 +76,13 @@ public sealed class RbmScale
     }
 
     /// <summary>RBM's armour peaks of a slot, weakest first.</summary>
-    public IReadOnlyList<int> Ladder(string slot) => _armour._spread.TryGetValue(slot, out var spread) ? spread.Rbm : [];
+    public IReadOnlyList<int> Ladder(string slot) => SpreadOf(slot) is { } spread ? spread.Rbm : [];
 
     /// <summary>Where the game's <paramref name="peak"/> falls on RBM's ladder of the slot: the same rank among RBM's peaks.</summary>
     public int Place(string slot, int peak)
     {
         if (peak <= 0) return 0;
-        if (!_armour._spread.TryGetValue(slot, out var spread)) return peak;
+        if (SpreadOf(slot) is not { } spread) return peak;
         return spread.Rbm[Rank(spread.Native, spread.Rbm.Length, peak)];
     }
 
@@ -99,7 +99,7 @@ public sealed class RbmScale
     public Dictionary<string, int> Tiered(IReadOnlyDictionary<string, int> values, string slot, int tier)
     {
         var scaled = AtRbmScale(values, slot);
-        if (tier < 1 || !_armour._tierCaps.TryGetValue(slot, out var caps) || caps.Length == 0) return scaled;
+        if (tier < 1 || !(_armour._tierCaps.TryGetValue(slot, out var caps) || _tierCaps.TryGetValue(slot, out caps)) || caps.Length == 0) return scaled;
         int cap = caps[Math.Min(tier, caps.Length) - 1];
         return scaled.ToDictionary(value => value.Key, value => Math.Min(value.Value, cap), StringComparer.Ordinal);
     }
@@ -188,6 +188,10 @@ public sealed class RbmScale
         }
         return new XElement(item);
     }
+
+    /// <summary>The slot's ladder: the locked one, else the one read from what is installed.</summary>
+    private (int[] Native, int[] Rbm)? SpreadOf(string slot) =>
+        _armour._spread.TryGetValue(slot, out var locked) ? locked : _spread.TryGetValue(slot, out var read) ? read : null;
 
     private static int? TierOf(string id, string? tierPrefix) =>
         tierPrefix is not null && id.StartsWith(tierPrefix + "t", StringComparison.Ordinal) && id.Length > tierPrefix.Length + 1

@@ -27,6 +27,9 @@ public enum DisplayedArmsRoute
     /// The facts do not determine which arms CK3 displays.
     /// </summary>
     Unknown,
+
+    HolderHouseArms = HolderHouse,
+    RealmDressingArms = Liege,
 }
 
 /// <summary>

@@ -23,6 +23,10 @@ namespace JalleDex.Core.Ck3
       NotAttempted,
       Read,
       Unreadable,
-      Incomplete
+      Incomplete,
+      Refused,
+      Corrupt,
+      CharacterHasNoHouseRecord,
+      NotFound
     }
 }

@@ -19,6 +19,8 @@ namespace JalleDex.Core.Ck3
       ExactPrimaryTitle,
       HighestTierHeldApproximation,
       ExactRealm = ExactPrimaryTitle,
-      TitleApproximation = HighestTierHeldApproximation
+      TitleApproximation = HighestTierHeldApproximation,
+      HeldTitle = HighestTierHeldApproximation,
+      RealmPointer = ExactPrimaryTitle
     }
 }
