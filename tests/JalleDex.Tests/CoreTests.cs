@@ -1,3 +1,5 @@
+using JalleDex.Core.Ck3;
+using JalleDex.Core.Contract;
 using JalleDex.Core.Mapping;
 using Xunit;
 
@@ -23,5 +25,24 @@ public class CoreTests
         Assert.Equal("norse_levy", packs.Culture("norse")!.Troop("levies"));
         Assert.Equal("norse_champion", Assert.Single(packs.Culture("norse")!.Champions).TroopId);
         Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void BattleRequestBuilder_BuildsARequestThatValidatesAndReadsBack()
+    {
+        var (mapping, _) = MappingLoader.Load(Path.Combine(Path.GetTempPath(), "no-such-mapping.json"));
+        Ck3Side Side(SideRole role, int men) => new(role, men, men, [], [],
+            [new Ck3Realm("Ruler", "English", "english", "Catholic", "catholic", "heritage_frankish", [new Ck3Army(men, 0, [])])]);
+        var battle = new Ck3Battle("1", Side(SideRole.Attacker, 400), Side(SideRole.Defender, 300), SideRole.Attacker);
+
+        var built = BattleRequestBuilder.Build(battle, mapping!,
+            new RequestOptions("test-battle", DateTimeOffset.UtcNow, Engagement: EngagementKind.Field));
+
+        Assert.NotNull(built.Request);
+        Assert.Empty(ContractValidator.Problems(built.Request));
+        Assert.True(ContractJson.TryParse<BattleRequest>(ContractJson.Request(built.Request), "test", out var back, out var problem), problem);
+        Assert.Equal("test-battle", back!.BattleId);
+        Assert.Equal(EngagementKind.Field, back.Engagement);
+        Assert.Equal(built.Request.Sides.Count, back.Sides.Count);
     }
 }

@@ -93,19 +93,19 @@ public static class Ck3AssaultWar
 
         // THE BESIEGERS: each owner's own losses.
 
-        foreach (var share in besiegerShares)
+        foreach (var brought in besiegerShares)
         {
             // A besieger missing from the war has its losses logged but booked to nobody.
-            var participant = war.Find(share.Owner);
+            var participant = war.Find(brought.Owner);
             if (participant is not null)
             {
-                Book(participant, share.Losses, 0);
+                Book(participant, brought.Losses, 0);
             }
             else
             {
                 lines.Add(
-                    $"war ledger: character {share.Owner} brought {share.Weight:N0} men to the assault and " +
-                    $"lost {share.Losses:N0}, but is not in {war.Said}, so it counts none of them - " +
+                    $"war ledger: character {brought.Owner} brought {brought.Weight:N0} men to the assault and " +
+                    $"lost {brought.Losses:N0}, but is not in {war.Said}, so it counts none of them - " +
                     "as CK3 credits a battle.");
             }
         }

@@ -72,7 +72,9 @@ public sealed record BattleRequest(
     /// <summary>
     /// The Kingdom Kompanion language the player chose at handoff (for example <c>en</c>). <see cref="InBannerlordsLanguage"/> falls back to it when the Bannerlord language it is given is not one it recognises.
     /// </summary>
-    string? FallbackLanguage = null
+    string? FallbackLanguage = null,
+    bool? ShowTitles = null,
+    string? QualificationNoun = null
 )
 {
     /// <summary>

@@ -14,7 +14,9 @@ public sealed record RequestSide(
     SideRealmName? RealmName = null,
     RequestRealmBanner? RealmBanner = null,
     int? PlayerRealmIndex = null,
-    string? StandInTroopId = null)
+    string? StandInTroopId = null,
+    int? PlayerCharacter = null,
+    string? CityGuardCommander = null)
 {
     /// <summary>
     /// A null Heroes argument becomes an empty list, so callers can enumerate it without null

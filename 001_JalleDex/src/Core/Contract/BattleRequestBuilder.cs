@@ -111,7 +111,7 @@ public static class BattleRequestBuilder
                 BattleIntro: options.BattleIntro,
                 BattleIntroGameMusic: options.BattleIntroGameMusic,
                 LeviesInOneGroup: options.LeviesInOneGroup,
-                BattleEnd: options.BattleAi is { } battleAi ? BattleAi.IdOf(battleAi) : null,
+                BattleAi: options.BattleAi is { } battleAi ? BattleAi.IdOf(battleAi) : null,
                 FallBackOnReinforcements: options.Engagement != EngagementKind.Field
                     ? null : options.FallBackOnReinforcements,
                 CavalryReturnLossPercent: options.Engagement == EngagementKind.Field
