@@ -112,7 +112,7 @@ public static partial class StageService
             royalWeaponThresholds: royalWeaponThresholds, japaneseRoyalWeaponsEnabled: japaneseRoyalWeaponsEnabled && !sparring,
             loadedModules: loadedModules,
             encounterScene: arena.Authored, timeAndWeather: (timeAndWeather ?? TimeAndWeather.AsBefore).ForTournamentRound(fresh.Identity?.Round),
-            language: language, bannerlordLanguage: bannerlordLanguage, bout: fresh, sparring: sparring,
+            language: language, bannerlordLanguage: bannerlordLanguage, engagement: EngagementKind.Joust, joust: fresh, joustSparring: sparring,
             prowessScaling: prowessScaling, joustAiTraining: joustAiTraining, battleAi: battleAi, shogunateEdition: shogunateEdition);
         // A failed staging is returned as is, without the arena, host and allegiance lines.
         if (!staged.Staged)

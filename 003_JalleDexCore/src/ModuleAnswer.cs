@@ -19,5 +19,8 @@ namespace JalleDex.Core
 
         /// <summary>Neither source gave an answer; <see cref="ModuleAnswer.Loaded"/> is false, not a finding.</summary>
         Unknown,
+
+        /// <summary>The module's own folder in Bannerlord's Modules was read.</summary>
+        Folder,
     }
 }

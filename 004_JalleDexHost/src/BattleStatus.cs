@@ -51,6 +51,9 @@ public sealed record BattleStatus(
 
     public bool Ready => Connected && Player is not null;
 
+    /// <summary>The player's battle is on its side and CK3 has started it.</summary>
+    public bool BattleWaiting => Ready && Battle is { IsReadyToFight: true } && PlayerSideIndex is not null;
+
     /// <summary>
     /// With no read yet this is TimeSpan.MaxValue, so any staleness limit counts it as stale.
     /// </summary>

@@ -844,7 +844,7 @@ public sealed partial class BattleWatcher : IDisposable
         var shownRoute = Ck3Duel.For(_session.Layout.Tables, out var routeWhy);
         var botched = routeWhy;
         var refused = shownRoute is not null
-            ? Ck3TournamentJousts.FindEvent(events, shownRoute, ref botched) : null;
+            ? Ck3TournamentJousts.FindEvent(events, shownRoute, out botched) : null;
         // When no joust event was found along the route, a pending Full Tilt event for the player
         // is still looked for, so its refusal can be logged with the reason the route gave.
         var refused_here = refused is null && events.Status == Ck3PendingEventsStatus.Read
@@ -903,7 +903,7 @@ public sealed partial class BattleWatcher : IDisposable
         Ck3TournamentBout? bout = null;
         var notFound = routeWhy;
         if (shownRoute is not null && events.Status == Ck3PendingEventsStatus.Read)
-            bout = Ck3TournamentBouts.Find(events, shownRoute, ref notFound);
+            bout = Ck3TournamentBouts.Find(events, shownRoute, out notFound);
         // The activity view is read only when a bout has been found.
         var view = bout is null ? null : _session.Reader.ReadActivityView(null);
         stopwatch.Stop();
@@ -1368,7 +1368,7 @@ public sealed partial class BattleWatcher : IDisposable
             var waiting = new Panels(battle, siege,
                 reading.WhileWaiting(Ck3Screen.EventWindow, _status.EventWindowPanel),
                 reading.WhileWaiting(Ck3Screen.EventShown, _status.EventShownPanel),
-                reading.WhileWaiting(Ck3Screen.Activity, _status.ActivityPanel),
+                reading.WhileWaiting(Ck3Screen.ActivityScreen, _status.ActivityPanel),
                 _panel.Watches(Ck3Screen.EventPut)
                     ? reading.WhileWaiting(Ck3Screen.EventPut, PanelState.Closed)
                     : PanelState.Unknown);
@@ -1382,7 +1382,7 @@ public sealed partial class BattleWatcher : IDisposable
             SayScreenSitesOnce(reading);
             return Said(new Panels(reading.State, reading.SiegeState,
                                    reading.Screen(Ck3Screen.EventWindow), reading.Screen(Ck3Screen.EventShown),
-                                   reading.Screen(Ck3Screen.Activity), reading.Screen(Ck3Screen.EventPut)), false);
+                                   reading.Screen(Ck3Screen.ActivityScreen), reading.Screen(Ck3Screen.EventPut)), false);
         }
         // Three unknown readings in a row are tolerated. The third tries to restart the detector,
         // and a failed restart gives up on the panel for this session.

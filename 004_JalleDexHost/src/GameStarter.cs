@@ -199,11 +199,11 @@ namespace JalleDex.Host
                 // from Content rather than editing it, and Removed deletes the file.
                 switch (BattleSoundsProject.Change(existing, on))
                 {
-                    case BattleSoundsChange.Added:
+                    case BattleSoundsChange.Write:
                         AtomicFile.WriteAllText(modProject, BattleSoundsProject.Content);
                         HostLog.Message($"{RealisticBattleSounds} is on: JalleDex's module loads its sounds in this Bannerlord.");
                         break;
-                    case BattleSoundsChange.Removed:
+                    case BattleSoundsChange.Remove:
                         File.Delete(modProject);
                         HostLog.Message($"{RealisticBattleSounds} is off: JalleDex's module leaves its sounds out of this Bannerlord.");
                         break;
@@ -727,7 +727,7 @@ namespace JalleDex.Host
                 if (parked.Problem is not null)
                     return new StartOutcome(Started: false, parked.Problem);
 
-                string said = parked.State == BannerlordReadyState.WaitingForBattle
+                string said = parked.State == BannerlordReadyState.CustomBattle
                     ? "Bannerlord is ready and waiting for a battle."
                     : "Bannerlord is up and waiting at its menu.";
 
@@ -1173,7 +1173,7 @@ namespace JalleDex.Host
                     if (BannerlordForTheFight.IsIdle(ready.State) &&
                         (!protectedStart || ready.ConfirmsExpandedCapacity(requiredCapacity)))
                     {
-                        if (preWarm && ready.State == BannerlordReadyState.Menu)
+                        if (preWarm && ready.State == BannerlordReadyState.MainMenu)
                             HostLog.Debug("Bannerlord reached its menu without loading the custom battle. Parking it there; the first battle will load it instead.");
                         reached = ready.State;
                         readyFrom = identity;

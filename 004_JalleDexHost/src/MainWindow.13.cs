@@ -9,7 +9,6 @@ using JalleDex.Core;
 using JalleDex.Core.Battlefield;
 using JalleDex.Core.Ck3;
 using DialogResult = System.Windows.Forms.DialogResult;
-using StandInCommanderTactics = JalleDex.Core.Battlefield.CommanderTactics.StandInCommand;
 using Panel = System.Windows.Forms.Panel;
 using Size = System.Drawing.Size;
 
@@ -227,13 +226,13 @@ namespace JalleDex.Host
 				v => CommanderTactics.LabelFor(v),
 				v => _settings.CommanderTacticsMultiplier = v,
 				ScreenText.L("Converts Martial to Tactics, unlocking more battle plans."));
-			// The bar has two stops, cast straight to and from StandInCommanderTactics.
+			// The bar has two stops, cast straight to and from CommanderTactics.StandInCommand.
 			AddSlider(columnTwo, ScreenText.L("An army CK3 gave no commander"), 0, 1,
 				(int)_settings.StandInCommanderTactics,
-				v => BattlePerformanceOptions.StandInLabelFor((StandInCommanderTactics)v),
-				v => _settings.StandInCommanderTactics = (StandInCommanderTactics)v,
+				v => BattlePerformanceOptions.StandInLabelFor((CommanderTactics.StandInCommand)v),
+				v => _settings.StandInCommanderTactics = (CommanderTactics.StandInCommand)v,
 				ScreenText.L("Chooses how armies without a commander begin their battle."));
-			// Stops 0–2 map directly onto TroopLevel values.
+			// Stops 0–2 map directly onto TroopLevelSource values.
 			AddSlider(columnTwo, ScreenText.L("How good your troops are"), 0, 2,
 				(int)_settings.TroopLevel,
 				v => ((TroopLevelSource)v).Label(),

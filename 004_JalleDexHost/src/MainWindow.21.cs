@@ -3,7 +3,6 @@ using JalleDex.Core.Editor;
 using JalleDex.Core.Mapping;
 using JalleDex.Orchestration.RbmCulturePacks;
 using JalleDex.Orchestration.ShogunsBlade;
-using TrayHost;
 
 namespace JalleDex.Host;
 

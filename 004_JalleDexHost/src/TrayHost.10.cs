@@ -48,7 +48,7 @@ internal sealed partial class TrayHost : ApplicationContext
             .Select(mask => new Ck3HeraldryBannerIconReference(mask.IconId, mask.MaterialName, mask.TextureIndex))
             .ToArray();
         if (!Ck3HeraldryBannerIconsDocument.TryValidate(
-                Path.Combine(heraldry.Directory, heraldry.Manifest.BannerIconsFile), icons, ref problem))
+                Path.Combine(heraldry.Directory, heraldry.Manifest.BannerIconsFile), icons, out problem))
         {
             catalog = null;
             return RealmBannerPackLook.NotPrepared;

@@ -421,7 +421,7 @@ namespace JalleDex.Host
 
                     foreach (var issue in staged.Issues)
                     {
-                        if (issue.Severity == IssueSeverity.Hint) { HostLog.Debug($"  {issue}"); }
+                        if (issue.Severity == IssueSeverity.Info) { HostLog.Debug($"  {issue}"); }
                         else { HostLog.Message($"Note: {issue.Message}"); }
                     }
 

@@ -1,16 +1,8 @@
 using JalleDex.Core;
-using JalleDex.Core.Armory;
 using JalleDex.Core.Battlefield;
 using JalleDex.Core.Ck3;
-using JalleDex.Core.Ck3.Save;
 using JalleDex.Orchestration;
-using JalleDex.Orchestration.Arms;
-using JalleDex.Orchestration.Armory;
-using JalleDex.Orchestration.Battlefield;
-using JalleDex.Orchestration.Heraldry;
 using JalleDex.Orchestration.Installs;
-using JalleDex.Orchestration.Kit;
-using JalleDex.Orchestration.Release;
 using JalleDex.Orchestration.ShogunsBlade;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;

@@ -113,21 +113,21 @@ internal sealed partial class TrayHost : ApplicationContext
         {
             // The app is already starting Bannerlord; whatever it loads is what this fight waits for.
             HostLog.Debug("BANNERLORD FOR THE FIGHT: Bannerlord is being started from the app; the fight waits for it.");
-            return new BannerlordForTheFightPlan(BannerlordForTheFightAction.Start, Array.Empty<string>(), BannerlordKept.Undecided, RbmDifference.Undecided);
+            return new BannerlordForTheFightPlan(BannerlordForTheFightAction.Start, Array.Empty<string>(), BannerlordKept.LacksNothing, RbmDifference.None);
         }
         // The Battle AI is weighed only where it is what is being set up, so a fight that does not need it never asks after it.
-        var rbm = byTheBattleAi ? RbmDiffersFor(signal, running) : RbmDifference.Undecided;
+        var rbm = byTheBattleAi ? RbmDiffersFor(signal, running) : RbmDifference.None;
         var plan = BannerlordForTheFight.Plan(
             _watcher.State.BannerlordUp.Running, signal, running,
             addOns.NotLoaded, _starter.WeighedBy(running),
             rbm);
         HostLog.Debug($"BANNERLORD FOR THE FIGHT: {plan.Action}"
             + (plan.Missing.Count > 0 ? "; it did not load " + string.Join(", ", plan.Missing) : string.Empty)
-            + (plan.Rbm != RbmDifference.Undecided ? $"; its RBM differs: {plan.Rbm}" : string.Empty)
-            + (plan.Kept != BannerlordKept.Undecided ? $"; kept as it is: {plan.Kept}" : string.Empty) + ".");
+            + (plan.Rbm != RbmDifference.None ? $"; its RBM differs: {plan.Rbm}" : string.Empty)
+            + (plan.Kept != BannerlordKept.LacksNothing ? $"; kept as it is: {plan.Kept}" : string.Empty) + ".");
         // The mismatch is only said when there is a sentence for it. A null from Said keeps the
         // log silent.
-        if (plan.Kept == BannerlordKept.NotRightForThem)
+        if (plan.Kept == BannerlordKept.InAGame)
         {
             // Kept, but said: what is running is not set up for the Battle AI that was chosen.
             var said = BattleAiStops.Said(plan.Rbm);

@@ -4,7 +4,6 @@ using JalleDex.Core.Contract;
 using JalleDex.Ck3;
 using JalleDex.Orchestration;
 using JalleDex.Orchestration.Installs;
-using JalleDex.Orchestration.Mounting;
 using System.Diagnostics;
 using System.Windows.Forms;
 using JalleDex.Core.Ck3;
@@ -275,7 +274,7 @@ internal sealed partial class TrayHost : ApplicationContext
                 return;
             }
             returnSide = winner.Value;
-            playerWon = winner == SideRole.Host;
+            playerWon = winner == SideRole.Attacker;
             HostLog.Debug($"Bout {result.BattleId}: {result.Outcome}. Posting the loser to CK3, " +
                            "with the bout's screen behind the cover until it is in.");
             // The 20 second delivery timeout matches the "not seen within 20 s" wording logged for

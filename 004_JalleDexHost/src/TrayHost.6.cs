@@ -6,11 +6,8 @@ using JalleDex.Core.Battlefield;
 using JalleDex.Core.Ck3;
 using JalleDex.Core.Contract;
 using JalleDex.Core.Scaling;
-using JalleDex.Heraldry;
 using JalleDex.Orchestration;
-using JalleDex.Orchestration.Detection;
 using JalleDex.Orchestration.Installs;
-using JalleDex.Orchestration.Paths;
 
 namespace JalleDex.Host;
 
@@ -422,7 +419,7 @@ internal sealed partial class TrayHost : ApplicationContext
             KeepHour(hourRound, hours);
             ArmReturnCover(outcome.Request!.BattleId, battleFolder!);
             foreach (Issue issue in outcome.Issues)
-                if (issue.Severity == IssueSeverity.Diagnostic) HostLog.Debug($"  {issue}");
+                if (issue.Severity == IssueSeverity.Info) HostLog.Debug($"  {issue}");
                 else HostLog.Message($"Note: {issue.Message}");
 
             // If no staged side is marked as the player's, the side asked for is reported instead.

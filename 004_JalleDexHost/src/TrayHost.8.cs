@@ -369,7 +369,7 @@ internal sealed partial class TrayHost : ApplicationContext
 
                 ThawBannerlord();
                 break;
-            case BannerlordHoldVerdict.Leave:
+            case BannerlordHoldVerdict.NothingToDo:
             default:
                 _saidBannerlordReleased = false;
                 break;

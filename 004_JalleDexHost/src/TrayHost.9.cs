@@ -6,7 +6,6 @@ using JalleDex.Core.Ck3;
 using JalleDex.Core.Contract;
 using JalleDex.Core.Localization;
 using JalleDex.Ck3;
-using JalleDex.Heraldry;
 using JalleDex.Orchestration;
 using JalleDex.Orchestration.Installs;
 

@@ -23,4 +23,17 @@ public class Ck3Tests
         Assert.Contains(resolution.CoatOfArms.DrawLayers,
             layer => layer.Kind == Ck3CoatOfArmsLayerKind.ColoredEmblem && layer.Texture == "ce_lion.dds");
     }
+
+    [Fact]
+    public void CompiledLayoutsPassTheirChecksAndACopyKeepsEveryOffset()
+    {
+        foreach (var layout in Ck3Layout.Compiled.Where(layout => !layout.Dropped))
+            Assert.Empty(layout.Validate());
+
+        var moved = Ck3Layout.Ck3_1_19_0_6 with { CombatSide2 = Ck3Layout.Ck3_1_19_0_6.CombatSize - 8 };
+        Assert.Equal(Ck3Layout.Ck3_1_19_0_6.SideSize, moved.SideSize);
+        Assert.Equal(Ck3Layout.Ck3_1_19_0_6.Sha256, moved.Sha256);
+        Assert.Contains(moved.Validate(), problem => problem.StartsWith("CombatSide2 at 0x"));
+        Assert.Equal(Ck3Layout.Ck3_1_19_0_6, Ck3Layout.Ck3_1_19_0_6 with { });
+    }
 }

@@ -1,5 +1,4 @@
 using JalleDex.Core.Ck3;
-using JalleDex.Core.War;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

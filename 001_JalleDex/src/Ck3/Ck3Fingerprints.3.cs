@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using JalleDex.Core;
-using PeFile = JalleDex.Core.PeFile;
 
 namespace JalleDex.Ck3;
 

@@ -1,5 +1,4 @@
 using JalleDex.Core;
-using PeFile = JalleDex.Core.PeFile;
 
 namespace JalleDex.Ck3;
 

@@ -408,6 +408,7 @@ public sealed partial record Ck3Layout
     /// azf, _version, azg, azh, bbg, bbm, bcz, bkq, blb, bmx, bnd, bni, bnl and bnu through bnw.
     /// They keep the value from their declaration or from the caller's object initializer.
     /// </summary>
+    [SetsRequiredMembers]
     public Ck3Layout()
     {
         // A caller's object initializer runs after this body, so any entry here can be overridden

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using JalleDex.Core.Memory;
 
 namespace JalleDex.Ck3;
 

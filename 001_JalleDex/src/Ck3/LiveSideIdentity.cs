@@ -1,8 +1,5 @@
 using System.Text.Json;
 using JalleDex.Core.Ck3;
-using JalleDex.Core.War;
-using JalleDex.Mapping;
-using Extractor = JalleDex.Ck3.WarHistoryExtractor;
 
 namespace JalleDex.Ck3;
 

@@ -141,7 +141,8 @@ namespace JalleDex.Core.Battlefield
 
   public enum EndOfBattleOutcome { Won, Lost, Finished }
 
-  public enum ExtraGarrisonMen { Peasants, TheEraBefore, LevyAndBowmen, MenAtArms, PeasantsOrPreviousLevy = TheEraBefore }
+  public enum ExtraGarrisonMen { Peasants, TheEraBefore, LevyAndBowmen, MenAtArms, PeasantsOrPreviousLevy = TheEraBefore,
+    Off = Peasants, None = Peasants, PlainLevies = Peasants }
 
   public enum FieldGroupKind { Foot, Archers, Horse, HorseArchers, Other }
 
@@ -238,7 +239,8 @@ namespace JalleDex.Core.Battlefield
 
   public enum LevyArm { None, OneHanded, Other }
 
-  public enum LevyStrength { AsDeclared, ByEra, Always, WhenRbmIsOn, Peasants = AsDeclared, RbmFollower = WhenRbmIsOn, Default = AsDeclared }
+  public enum LevyStrength { AsDeclared, ByEra, Always, WhenRbmIsOn, Peasants = AsDeclared, RbmFollower = WhenRbmIsOn, Default = AsDeclared,
+    Full = AsDeclared, Ordinary = AsDeclared, FollowModule = WhenRbmIsOn }
 
   public enum M2twAccentCoverage { OneLiner, Partial, Full }
 
@@ -274,7 +276,8 @@ namespace JalleDex.Core.Battlefield
 
   public enum RoyalWeaponBand { Unknown, Elite, Finest }
 
-  public enum RoyalWeaponGate { Either, Prowess, Court, Both, Default = Either }
+  public enum RoyalWeaponGate { Either, Prowess, Court, Both, Default = Either,
+    Off = Either, Automatic = Either, Durable = Either, CurrentAndGenealogical = Either }
 
   public enum RoyalWeaponRole
   {
@@ -311,7 +314,7 @@ namespace JalleDex.Core.Battlefield
     Mountains = Hills, Plains = Plain
   }
 
-  public enum TroopLevelSource { Off, AsDeclared, ByEra, Default = Off }
+  public enum TroopLevelSource { Off, AsDeclared, ByEra, Default = Off, Fixed = Off, Character = Off, HighestClass = Off }
 
   public enum WarRealmKind { Realm, Band }
 

@@ -71,6 +71,7 @@ public static class CommanderTactics
         None,
         Basic,
         Default = None,
+        Prudent = None,
     }
 
     /// <summary>
