@@ -98,7 +98,7 @@ public static partial class MeleeReturn
                 {
                     // The melee is read again under the mutex so that any change since the
                     // caller's read refuses the preparation.
-                    var before = session.Reader.ReadMelee(recorder: null, events: null);
+                    var before = session.Reader.ReadMelee(recorder: null, pending: null);
                     var drift = StageService.WhyNotTheMeleeToStage(melee, before);
                     if (drift is not null) { why = drift; return false; }
                     var effect = session.Reader.ReadMeleeEffect(melee, recorder: null);
@@ -220,7 +220,7 @@ public static partial class MeleeReturn
         {
             if (ResultRefusal(melee, request, result) is { } refusal) { why = refusal; return null; }
             if (!IsPrepared(session, melee, out why)) return null;
-            if (StageService.WhyNotTheMeleeToStage(melee, session.Reader.ReadMelee(recorder: null, events: null)) is { } drift)
+            if (StageService.WhyNotTheMeleeToStage(melee, session.Reader.ReadMelee(recorder: null, pending: null)) is { } drift)
             { why = drift; return null; }
             var host = ProcessInstanceIdentity.OfCurrent();
             var game = ProcessInstanceIdentity.Of(session.Pid, "ck3");

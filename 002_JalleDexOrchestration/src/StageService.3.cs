@@ -319,8 +319,8 @@ public static partial class StageService
     {
         if (wanted is null) throw new ArgumentNullException(nameof(wanted));
         if (fresh is null) throw new ArgumentNullException(nameof(fresh));
-        // Both conditions are needed. A Live status with no duel is refused too.
-        if (fresh.Status != Ck3DuelStatus.Live || fresh.Duel is not { } window)
+        // Both conditions are needed. An Open status with no duel is refused too.
+        if (fresh.Status != Ck3DuelStatus.Open || fresh.Duel is not { } window)
             return $"the duel's window could not be read again with CK3 held ({fresh.Status}: {fresh.Why}). " +
                    "Nothing was staged.";
 
@@ -358,7 +358,7 @@ public static partial class StageService
             DefenderStripped: duel.Defender.Stripped is true ? true : null,
             WinnerControlsLoser: null,
             HostBanner: null,
-            HostBannerOwner: null,
+            HostRealm: null,
             Armoured: null);
     }
 

@@ -36,7 +36,7 @@ public static partial class StageService
 
         var types = tables.Types;
         var styler = tables.Styler;
-        var adapted = LiveBattleAdapter.Adapt(live, types, cultures: null,
+        var adapted = LiveBattleAdapter.Adapt(live, types, cultureOverride: null,
             tables.UnitNames, styler.Cultures, player, styler.Nicknames,
             new Ck3KnightWords(tables.Governments, styler.Cultures, tables.Titles, tables.Faiths));
         // The same gap can be reported more than once, so duplicates are dropped before counting.
@@ -92,7 +92,7 @@ public static partial class StageService
         {
             playerWarSide = live.Sides[0].Identity?.Handle;
             foreignWarSide = live.Sides[1].Identity?.Handle;
-            warCast = session.Reader.ReadBattleWar(playerWarSide ?? -1, foreignWarSide ?? -1, ref declaredWar);
+            warCast = session.Reader.ReadBattleWar(playerWarSide ?? -1, foreignWarSide ?? -1, out declaredWar);
         }
         else if (siege is not null && showsOwnSiege)
         {
@@ -100,7 +100,7 @@ public static partial class StageService
             // Both the besieger's owner and the defender must be known before the war is read at
             // all.
             warCast = siege.Besieger is null || !defender.Known ? null
-                : session.Reader.ReadSiegeWar(siege.Besieger.OwnerHandle, defender.Handle, ref declaredWar);
+                : session.Reader.ReadSiegeWar(siege.Besieger.OwnerHandle, defender.Handle, out declaredWar);
             // Fills in only when the war read left no name, and says which half of the read
             // failed.
             declaredWar ??= defender.Known

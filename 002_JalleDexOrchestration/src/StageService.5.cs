@@ -228,7 +228,7 @@ public static partial class StageService
         if (place is null) return null;
 
         // A county whose base name is the place's own adds nothing after it.
-        var countyName = titles.TitleName(titles.CountyOf(province));
+        var countyName = titles.TitleName(titles.CountyOf(province), null);
         // Both names here are base names, read without either name list, so whether the county is
         // appended never depends on the tongue. Only the returned text is rendered in the lists.
         // With place "X" in a county also called "X", only "X" comes back.
@@ -253,8 +253,8 @@ public static partial class StageService
         var country = titles.TitleName(
             FirstOf(chain.Where(k => k.StartsWith("k_", StringComparison.Ordinal))) ??
             FirstOf(chain.Where(k => k.StartsWith("e_", StringComparison.Ordinal))) ??
-            FirstOf(chain.Where(k => k.StartsWith("d_", StringComparison.Ordinal))));
-        var holder = titles.TitleName(titles.CountyOf(province));
+            FirstOf(chain.Where(k => k.StartsWith("d_", StringComparison.Ordinal))), null);
+        var holder = titles.TitleName(titles.CountyOf(province), null);
         // The comparison is against the county's base name. A country spelled the same as the
         // county is dropped as adding nothing.
         return !string.IsNullOrWhiteSpace(country) && !string.Equals(country, holder, StringComparison.Ordinal) ? country : null;
@@ -355,14 +355,14 @@ public static partial class StageService
         var extra = ExtraSceneCatalogue.Load(bannerlordInstallRoot, out var extraWhy)?.ChooseSiege(
             siege.Province, tables.Terrain?.TerrainOf(siege.Province), tables.Regions, tables.Titles,
             id => BannerlordScenes.ModuleOfScene(bannerlordInstallRoot, id),
-            loadedModules, battleId, upgradeLevel: levels, provinceFeatures: ProvinceFeaturesOf(tables, siege.Province));
+            loadedModules, battleId, upgradeLevel: levels, features: ProvinceFeaturesOf(tables, siege.Province));
         // The catalogue wins only when it yields a scene. Otherwise its reasons ride along after
         // the later choices.
         if (extra is { Scene: { } chosenExtra })
         {
             sceneName = chosenExtra.Name;
             why = extra.Why + "  " + scale;
-            return new RequestScene(Scene: chosenExtra.Id, UpgradeLevels: levels, BreachLevels: breaches, TowerLanes: chosenExtra.TowerLanes);
+            return new RequestScene(Terrain: null, SceneId: chosenExtra.Id, SceneUpgradeLevel: levels, BreachedWalls: breaches, TowerLanes: chosenExtra.TowerLanes);
         }
 
         // Blank reasons are dropped, so a catalogue that loaded but chose nothing adds only its
@@ -373,7 +373,7 @@ public static partial class StageService
         {
             why = $"{regionPart}  {scale}{(extraPart.Length > 0 ? "  " + extraPart : string.Empty)}" +
                 (region.TowerLanes is { } lanes ? $"  It has {lanes} lane(s) for a siege tower." : string.Empty);
-            return new RequestScene(Scene: region.Id, UpgradeLevels: levels, BreachLevels: breaches, TowerLanes: region.TowerLanes);
+            return new RequestScene(Terrain: null, SceneId: region.Id, SceneUpgradeLevel: levels, BreachedWalls: breaches, TowerLanes: region.TowerLanes);
         }
 
         // The culture comes from the first of the garrison's realms only.
@@ -391,9 +391,9 @@ public static partial class StageService
         var keepSlot = BannerlordKeeps.OnDisk(bannerlordInstallRoot, sieged.SceneId, levels)
             ?? BannerlordKeeps.OnDisk(bannerlordInstallRoot, defence.SceneId, levels);
         why += keepSlot is not null ? "  Its keep is " + keepSlot + "." : "  Bannerlord names no keep for it, so a lord at home is not stormed in one.";
-        // Only this path sets DefenceScene. The catalogue and regional paths stage without a keep,
+        // Only this path sets KeepSceneId. The catalogue and regional paths stage without a keep,
         // and only those two pass TowerLanes.
-        return new RequestScene(Scene: sieged.SceneId, UpgradeLevels: levels, BreachLevels: breaches, DefenceScene: keepSlot);
+        return new RequestScene(Terrain: null, SceneId: sieged.SceneId, SceneUpgradeLevel: levels, BreachedWalls: breaches, KeepSceneId: keepSlot);
     }
 
     /// <summary>A closure answering "is this province — the one the battle is fought in — in the region?".</summary>
@@ -433,7 +433,7 @@ public static partial class StageService
             why = regionPart;
             sceneGround = region.Family;
             // Unknown terrain is sent as no terrain rather than as the name "Unknown".
-            return new RequestScene(Terrain: terrain == TerrainKind.Unknown ? null : terrain.ToString(), Scene: region.Id, Ground: Shogun2SpeechFacts.GroundFromMap(region.Id, region.Family));
+            return new RequestScene(Terrain: terrain == TerrainKind.Unknown ? null : terrain.ToString(), SceneId: region.Id, Shogun2Ground: Shogun2SpeechFacts.GroundFromMap(region.Id, region.Family));
         }
 
         var flavoured = FlavourMaps.For(bannerlordInstallRoot, addOns);
@@ -450,7 +450,7 @@ public static partial class StageService
         sceneName = pick.SceneName;
         sceneGround = pick.Ground;
         why = pick.Why + (pick.Naval ? "  NAVAL — nothing fights at sea yet, so this is being staged on land." : string.Empty) + (regionPart.Length > 0 ? "  " + regionPart : string.Empty);
-        return new RequestScene(Terrain: pick.Terrain == TerrainKind.Unknown ? null : pick.Terrain.ToString(), Scene: pick.SceneId, Naval: pick.Naval);
+        return new RequestScene(Terrain: pick.Terrain == TerrainKind.Unknown ? null : pick.Terrain.ToString(), SceneId: pick.SceneId, Naval: pick.Naval);
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ namespace JalleDex.Core
       OwnedCustomGameReady
     }
 
-    public enum BattleRead { Nothing, Displayed, World }
+    public enum BattleRead { Nothing, Displayed, World, CombatWindow = Displayed, Timeline = World }
 
     public enum BattleRequestLifecycleAction
     {

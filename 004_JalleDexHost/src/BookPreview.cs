@@ -10,7 +10,14 @@ internal static class BookPreview
     // user32: a render that is busy for a while must not be swapped for
     // Windows' ghost of a window that stopped responding.
     [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "DisableProcessWindowsGhosting")]
-    private static extern void DisableProcessWindowsGhosting();
+    private static extern void DisableGhosting();
+
+    // Only cosmetic: where user32 lacks it (Mono on Linux) the render goes on without it.
+    private static void DisableProcessWindowsGhosting()
+    {
+        try { DisableGhosting(); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { }
+    }
 
     /// <summary>
     /// Expects at least the verb in args[0]; for render verbs args[1] is the output folder, then

@@ -31,7 +31,7 @@ internal sealed partial class MainWindow
     private static readonly Size Smallest = new(900, 620);
     private const int DefaultHeight = 1000;
     private const int TwoColumns = 900;
-    private const float FoldTabWidth = 34f;
+    private const float FoldTabWidth = 20f;
     private const float LogoShare = 0.25f;
     private const float ChronicleTextBoost = 1.1f;
     private static readonly RectangleF ShogunsNameBox = new(80f, 273f, 560f, 155f);
@@ -43,11 +43,22 @@ internal sealed partial class MainWindow
     private const int WmNcHitTest = 0x84;
     private const int HtLeft = 10, HtRight = 11, HtTop = 12, HtTopLeft = 13, HtTopRight = 14, HtBottomLeft = 16, HtBottomRight = 17;
 
-    [DllImport("user32.dll")] private static extern bool PeekMessage(out QueuedMessage message, nint window, int first, int last, int remove);
+    // Where user32 lacks PeekMessage or PrintWindow (Mono on Linux), no message is waiting and the window is not printed.
+    [DllImport("user32.dll", EntryPoint = "PeekMessage")] private static extern bool PeekUser32(out QueuedMessage message, nint window, int first, int last, int remove);
+    private static bool PeekMessage(out QueuedMessage message, nint window, int first, int last, int remove)
+    {
+        try { return PeekUser32(out message, window, first, last, remove); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { message = default; return false; }
+    }
     [DllImport("user32.dll")] private static extern bool TranslateMessage(ref QueuedMessage message);
     [DllImport("user32.dll")] private static extern nint DispatchMessage(ref QueuedMessage message);
     [DllImport("user32.dll")] private static extern nint SendMessage(nint window, int message, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern bool PrintWindow(nint window, nint deviceContext, int flags);
+    [DllImport("user32.dll", EntryPoint = "PrintWindow")] private static extern bool PrintUser32(nint window, nint deviceContext, int flags);
+    private static bool PrintWindow(nint window, nint deviceContext, int flags)
+    {
+        try { return PrintUser32(window, deviceContext, flags); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return false; }
+    }
 
     private readonly TrayHost _host;
     private readonly HostSettings _settings;

@@ -98,6 +98,8 @@ internal sealed partial class MainWindow
     {
         _vlandianLancesViews.RemoveAll(view => view.Status.IsDisposed);
         Section(column, ScreenText.L("TOURNAMENT LANCES"), 22);
+        // BattleMods leaves the lances out so their row stands here, above their status.
+        AddKingsSetupMod(column, JalleDexSetup.Mods.First(mod => mod.Id == VlandianLancesInstall.SetupId), 1);
         var status = Body(string.Empty, Faded);
         var bar = new PulseBar(_scale, _wrap) { Visible = false };
         column.Controls.Add(status);

@@ -65,9 +65,6 @@ public class OrchestrationTests
         Directory.Delete(root, true);
     }
 
-    // BattleChronicle and BattleStory wait on the Ck3 DLL holding Ck3CapturePlan/Ck3CaptureTaken (Agent/Ck3Capture.cs) and
-    // Ck3CampaignDate (which waits on Ck3DateFormats); define CHRONICLE_BUILT once they build.
-#if CHRONICLE_BUILT
     [Fact]
     public void BattleChronicle_ReadsTheFoughtStories_AndTotalsThem()
     {
@@ -90,5 +87,4 @@ public class OrchestrationTests
         Assert.Equal(1, totals.Fought);
         Directory.Delete(folder, true);
     }
-#endif
 }

@@ -420,7 +420,7 @@ public sealed partial class BattleReader
         var tier = IsPointer(definition) ? _process.ReadInt32(definition + _layout.TitleDefinitionTier) : null;
         var facts = new TitleArmsFacts
         {
-            DynastyNamedRealmsSetting = (_dynastyNamedRealms ??= new Lazy<bool?>(() => _databases.GameRule(Ck3GameRules.DynastyNamedRealmsRuleBlock, "allow_named_realm_dynasties"))).Value,
+            DynastyNamedRealmsSetting = (_dynastyNamedRealms ??= new Lazy<bool?>(() => Ck3GameSettings.DynastyNamedRealms())).Value,
             DynastyNamedGate = _process.ReadByte(title + _layout.TitleDynastyNamedGate) != 0,
             DynastyNamedBlock = _process.ReadByte(title + _layout.TitleDynastyNamedBlock) != 0,
             HouseArmsGate = _process.ReadByte(title + _layout.TitleHouseArmsGate) != 0,

@@ -276,7 +276,7 @@ public sealed partial class BattleReader
         // traits are held.
         var holds = new HashSet<string>(held, StringComparer.Ordinal);
         return (Ck3WoundModel.WoundRank(held),
-                Ck3WoundModel.Maimings.Where(m => holds.Contains(m.Name)).Select(m => m.Name).ToList(),
+                Ck3WoundModel.Maimings.Where(m => holds.Contains(m.Trait)).Select(m => m.Trait).ToList(),
                 held);
     }
 

@@ -12,7 +12,7 @@ namespace JalleDex.Ck3;
 /// </summary>
 public sealed class Ck3Regions
 {
-    private static readonly Ck3TableCache<Ck3Regions> Cached = new(capacity: 2);
+    private static readonly Ck3TableCache<Ck3Regions> Cached = new(keep: 2);
 
     // The lists that carry title keys - `provinces` carries province ids instead.
     private static readonly HashSet<string> TitleLists = new(StringComparer.Ordinal)

@@ -16,6 +16,87 @@ public static class Ck3Bc7
     }
 
     /// <summary>
+    /// Decodes one 16-byte block into 64 bytes, four (red, green, blue, alpha) per texel, texels row
+    /// by row. False for the three-subset modes 0 and 2 and for a block with no mode.
+    /// </summary>
+    public static bool TryDecode(ReadOnlySpan<byte> block, Span<byte> rgba)
+    {
+        int modeNumber = ModeOf(block);
+        if (modeNumber < 0 || Modes[modeNumber].Subsets > 2) return false;
+        var mode = Modes[modeNumber];
+        var bits = new Bits(block);
+        bits.Take(modeNumber + 1);
+        int partition = bits.Take(mode.PartitionBits);
+        int rotation = bits.Take(mode.RotationBits);
+        int selection = bits.Take(mode.SelectionBits);
+
+        // Endpoints: each channel in turn, two per subset; then the p-bits.
+        int ends = mode.Subsets * 2;
+        var endpoints = new int[ends, 4];
+        for (int channel = 0; channel < 3; channel++)
+            for (int e = 0; e < ends; e++)
+                endpoints[e, channel] = bits.Take(mode.ColourBits);
+        for (int e = 0; e < ends; e++)
+            endpoints[e, 3] = mode.AlphaBits > 0 ? bits.Take(mode.AlphaBits) : 255;
+        var pBits = new int[ends];
+        if (mode.EndpointPBits)
+            for (int e = 0; e < ends; e++) pBits[e] = bits.Take(1);
+        else if (mode.SharedPBits)
+            for (int subset = 0; subset < mode.Subsets; subset++) pBits[subset * 2] = pBits[subset * 2 + 1] = bits.Take(1);
+        bool hasP = mode.EndpointPBits || mode.SharedPBits;
+        for (int e = 0; e < ends; e++)
+        {
+            for (int channel = 0; channel < 3; channel++)
+                endpoints[e, channel] = hasP
+                    ? Expand((endpoints[e, channel] << 1) | pBits[e], mode.ColourBits + 1)
+                    : Expand(endpoints[e, channel], mode.ColourBits);
+            if (mode.AlphaBits > 0)
+                endpoints[e, 3] = hasP
+                    ? Expand((endpoints[e, 3] << 1) | pBits[e], mode.AlphaBits + 1)
+                    : Expand(endpoints[e, 3], mode.AlphaBits);
+        }
+
+        // The anchor texel of each subset carries one index bit fewer.
+        int secondAnchor = mode.Subsets == 2 ? SecondAnchor[partition] : -1;
+        var primary = new int[16];
+        for (int texel = 0; texel < 16; texel++)
+            primary[texel] = bits.Take(mode.IndexBits - (texel == 0 || texel == secondAnchor ? 1 : 0));
+        var secondary = new int[16];
+        if (mode.SecondIndexBits > 0)
+            for (int texel = 0; texel < 16; texel++)
+                secondary[texel] = bits.Take(mode.SecondIndexBits - (texel == 0 ? 1 : 0));
+
+        Span<int> texelColour = stackalloc int[4];
+        for (int texel = 0; texel < 16; texel++)
+        {
+            int subset = mode.Subsets == 2 ? (TwoSubsets[partition] >> texel) & 1 : 0;
+            int e0 = subset * 2, e1 = e0 + 1;
+            int colourWeight, alphaWeight;
+            if (mode.SecondIndexBits == 0)
+                colourWeight = alphaWeight = Weight(mode.IndexBits, primary[texel]);
+            else if (selection == 0)
+            {
+                colourWeight = Weight(mode.IndexBits, primary[texel]);
+                alphaWeight = Weight(mode.SecondIndexBits, secondary[texel]);
+            }
+            else
+            {
+                colourWeight = Weight(mode.SecondIndexBits, secondary[texel]);
+                alphaWeight = Weight(mode.IndexBits, primary[texel]);
+            }
+            for (int channel = 0; channel < 3; channel++)
+                texelColour[channel] = Interpolate(endpoints[e0, channel], endpoints[e1, channel], colourWeight);
+            texelColour[3] = mode.AlphaBits > 0 ? Interpolate(endpoints[e0, 3], endpoints[e1, 3], alphaWeight) : 255;
+            // Rotation swaps alpha with red, green or blue.
+            if (rotation > 0)
+                (texelColour[rotation - 1], texelColour[3]) = (texelColour[3], texelColour[rotation - 1]);
+            for (int channel = 0; channel < 4; channel++)
+                rgba[texel * 4 + channel] = (byte)texelColour[channel];
+        }
+        return true;
+    }
+
+    /// <summary>
     /// Any bit count other than 2 or 3 uses the 4-bit table, so index must fit the table chosen.
     /// </summary>
     static int Weight(int bits, int index) => bits switch

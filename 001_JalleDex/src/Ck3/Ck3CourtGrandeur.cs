@@ -31,7 +31,7 @@ public sealed record Ck3CourtGrandeurReading(
     public global::JalleDex.Core.Ck3.CourtGrandeur ToModel() => Status switch
     {
         Ck3CourtGrandeurStatus.Read => new global::JalleDex.Core.Ck3.CourtGrandeur(
-            global::JalleDex.Core.Ck3.CourtGrandeurKind.Level,
+            global::JalleDex.Core.Ck3.CourtGrandeurKind.Read,
             Why,
             Level,
             Value / 100_000.0,
@@ -40,9 +40,9 @@ public sealed record Ck3CourtGrandeurReading(
             InGrace),
         Ck3CourtGrandeurStatus.NoCourt or Ck3CourtGrandeurStatus.NoRoyalCourtDlc
             => new global::JalleDex.Core.Ck3.CourtGrandeur(
-                global::JalleDex.Core.Ck3.CourtGrandeurKind.NoLevel, Why),
+                global::JalleDex.Core.Ck3.CourtGrandeurKind.None, Why),
         _ => new global::JalleDex.Core.Ck3.CourtGrandeur(
-            global::JalleDex.Core.Ck3.CourtGrandeurKind.Unreadable, Why),
+            global::JalleDex.Core.Ck3.CourtGrandeurKind.Unknown, Why),
     };
 }
 

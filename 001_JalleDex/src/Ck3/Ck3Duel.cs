@@ -271,7 +271,7 @@ public static class Ck3Duel
         // OnTop is given only when a window was found, so a closed window reads as "no window",
         // not "behind".
         var snapshot = new DuelSnapshot(
-            Instance: instance, Local: local, WindowOpen: refresh != 0,
+            InstanceId: instance, Recipient: local, WindowOpen: refresh != 0,
             OnTop: refresh != 0 ? onTop : null,
             Attacker: attacker, Defender: defender,
             Initiator: Character(saved, route, "sc_initiator") is { } i ? i : null,
@@ -284,8 +284,8 @@ public static class Ck3Duel
                     ? (int)terrain.Data : null,
             Finished: saved.ContainsKey("sc_finished"),
             Round: defenderRound,
-            Target: defenderThreshold,
-            FollowUp: Flag(saved, route, "follow_up_event"));
+            SuccessThreshold: defenderThreshold,
+            FollowUpEvent: Flag(saved, route, "follow_up_event"));
 
         return new Ck3DuelReading(Ck3DuelStatus.Open, Describe(snapshot), snapshot, record, refresh);
     }

@@ -8,6 +8,10 @@ public enum Ck3DuelStatus
     Ambiguous,
     Unreadable,
     SelfCheckFailed,
+    Read = Open,
+    Live = Open,
+    ReadFailed = SelfCheckFailed,
+    NotReachable = Unreadable,
 }
 
 /// <summary>
@@ -23,4 +27,6 @@ public enum Ck3TournamentBoutKind
     Joust,
 
     Jousting = Joust,
+
+    SoloLifestyle,
 }

@@ -5,6 +5,10 @@ public enum Ck3PendingEventsStatus
     Read,
     Busy,
     Unreadable,
+    Good = Read,
+    Ok = Read,
+    Idle = Read,
+    Unstable = Busy,
 }
 
 public enum CombatEntryOutcome

@@ -328,6 +328,15 @@ public sealed class Ck3HeldTitles
         return ReadVerified(id, address);
     }
 
+    /// <summary>The title's holder field, read now; a title not swept reads as unread.</summary>
+    public HolderReading HolderOf(int id)
+    {
+        if (!_titles.TryGetValue(id, out var title) || _process.ReadInt32(title + _layout.TitleHolder) is not { } raw)
+            return new HolderReading(false, 0);
+        return new HolderReading(true, raw,
+            PackedHandle.IsAbsent(raw) || _resolveCharacter is null || _resolveCharacter(raw) is not null);
+    }
+
     /// <summary>One title read at <paramref name="address"/>, only when the struct there
     /// carries this title's handle; null when it carries any other, or when it does not read.
     /// </summary>

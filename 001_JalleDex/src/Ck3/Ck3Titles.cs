@@ -290,7 +290,7 @@ public sealed class Ck3Titles
     /// A title's name, its cultural name for <paramref name="nameList"/> when it has one. With the article, a localised
     /// <c>_article</c> key comes first; otherwise a definite-form title is "the …" and any other is its name alone.
     /// </summary>
-    public string TitleName(string titleKey, string nameList, bool withArticle = true)
+    public string TitleName(string titleKey, string nameList = null, bool withArticle = true)
     {
         if (string.IsNullOrWhiteSpace(titleKey)) return null;
         var key = titleKey;
@@ -322,7 +322,7 @@ public sealed class Ck3Titles
         string tiered = null;
         foreach (var entry in _flavor.EntriesFor("title", TierWord(title.Tier), Government(government), female,
                      nameList, heritage, title.Key,
-                     domicile: null, flags: null))
+                     domicileType: null, flags: null))
         {
             // The first entry that resolves to a non-blank word gives the tier word.
             tiered = Resolve(entry.Key);

@@ -54,7 +54,7 @@ public static class Ck3TournamentBouts
         if (reading is null) throw new ArgumentNullException(nameof(reading));
         if (route is null) throw new ArgumentNullException(nameof(route));
         // A failed read returns null with its status and reason instead of throwing.
-        if (reading.Status != Ck3ReadStatus.Read) { why = $"CK3's pending events did not read ({reading.Status}: {reading.Why})"; return null; }
+        if (reading.Status != Ck3PendingEventsStatus.Read) { why = $"CK3's pending events did not read ({reading.Status}: {reading.Why})"; return null; }
         var bouts = new List<Ck3TournamentBout>();
         var unusable = new List<string>();
         foreach (var e in reading.Events.Where(e => e.ForYou))
@@ -133,13 +133,13 @@ public static class Ck3TournamentBouts
         problem = string.Empty;
 
         return new Ck3TraitCall(
-            SpoofedRip: 0, post, (ulong)fate.PostCommandFlags,
+            0, post, (ulong)fate.PostCommandFlags,
             0,
-            Detail: $"{Who(loser)}'s {Aptitude} = {LoserAptitude} (the loser; {Who(winner)} wins)",
-            Volatile: false,
-            PackOffset: checked(fate.SetVariableCommand(moduleBase, (ushort)route.TypeCharacter, loser.Handle, (ushort)route.TypeValue, LoserAptitude, bout.AptitudeKey)),
-            EntryPermitted: true,
-            QueueAddress: (ulong)fate.PostQueue(moduleBase));
+            $"{Who(loser)}'s {Aptitude} = {LoserAptitude} (the loser; {Who(winner)} wins)",
+            false,
+            checked(fate.SetVariableCommand(moduleBase, (ushort)route.TypeCharacter, loser.Handle, (ushort)route.TypeValue, LoserAptitude, bout.AptitudeKey)),
+            true,
+            (ulong)fate.PostQueue(moduleBase));
     }
 
     /// <summary>Whether a fresh read shows the bout decided.</summary>

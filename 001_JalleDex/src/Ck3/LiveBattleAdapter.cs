@@ -116,8 +116,8 @@ public static class LiveBattleAdapter
                             // realm of the side has been built.
                             int? ownIndex = regiment.FromSideOnly ? null : realmIndex;
                             Ck3Character champion = new(name, prowess, knightFemale, knightNickname, knightOf, knightHonorific, landed, knightHandle, house, dynasty, nameOrder, prefix, martial, woundRank, maimings,
-                                ownIndex, false, Age: regiment.KnightAge, Traits: regiment.KnightTraits, CharacterSheet: regiment.KnightSheet,
-                                CultureKey: regiment.KnightCultureKey, FaithPredicate: knightWords?.ReligionOf(regiment.KnightRite));
+                                ownIndex, false, Age: regiment.KnightAge, Traits: regiment.KnightTraits, Sheet: regiment.KnightSheet,
+                                CultureKey: regiment.KnightCultureKey, Religion: knightWords?.ReligionOf(regiment.KnightRite));
                             champions.Add(champion);
                             if (regiment.FromSideOnly && PackedHandle.IsPresent(regiment.KnightHandle)
                                 && side.RealmTitleByCharacter.TryGetValue(regiment.KnightHandle, out string? realmTitle))
@@ -200,9 +200,9 @@ public static class LiveBattleAdapter
                         commanded.CommanderLanded, commanded.CommanderHandle == -1 ? null : commanded.CommanderHandle,
                         commanded.CommanderHouse, commanded.CommanderDynasty, NameOrderOf(commanded.CommanderCultureKey),
                         NicknameIsPrefix(commanded.CommanderNicknameKey), commanded.CommanderMartial, commanded.CommanderWoundRank,
-                        commanded.CommanderMaimings, realmIndex, IsCommander: commanded.LeadsTheSide,
-                        Age: commanded.CommanderAge, Traits: commanded.CommanderTraits, CharacterSheet: commanded.CommanderSheet,
-                        CultureKey: commanded.CommanderCultureKey, FaithPredicate: knightWords?.ReligionOf(commanded.CommanderRite), DynastyNameKey: commanded.CommanderDynastyNameKey));
+                        commanded.CommanderMaimings, realmIndex, CommandsTheSide: commanded.LeadsTheSide,
+                        Age: commanded.CommanderAge, Traits: commanded.CommanderTraits, Sheet: commanded.CommanderSheet,
+                        CultureKey: commanded.CommanderCultureKey, Religion: knightWords?.ReligionOf(commanded.CommanderRite), DynastyNameKey: commanded.CommanderDynastyNameKey));
                 }
                 realmLevies[(role, realmIndex)] = realmLiveLevies;
 

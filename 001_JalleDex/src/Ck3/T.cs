@@ -91,7 +91,7 @@ var progressScopes=pending.Scopes.Where(s=>s.Name=="province"&&s.Type==duel.Type
 // The local player is among the qualifiers, so the lookup for you always finds an entry.
 return new(new(pending,spot,phase,people[events.LocalPlayer!.Value],qu.Select(h=>people[h]).ToArray(),progress),string.Empty,pending,true);}
 static Dictionary<string,int[]> Subsets(ICk3Memory memory,long phase,out string why)
-{why="the current phase's guest-subset map would not read";if(memory.Read(phase+16,MostPhases) is not{}header||BitConverter.ToInt64(header,8) is not{}values||BitConverter.ToInt32(header,20) is not{}mask||mask<0||(mask&(mask+1L))!=0||header[24] is not{}s||mask+1L+s is not{}buckets||buckets<1||buckets>MostSubsetBuckets||!Ck3Duel.Plausible(values)||memory.Read(values,checked((int)buckets*MostEntrants)) is not{}bytes)return null;
+{why="the current phase's guest-subset map would not read";if(memory.Read(phase+16,MostPhases) is not{}header||!(BitConverter.ToInt64(header,8) is var values)||!(BitConverter.ToInt32(header,20) is var mask)||mask<0||(mask&(mask+1L))!=0||!(header[24] is var s)||!(mask+1L+s is var buckets)||buckets<1||buckets>MostSubsetBuckets||!Ck3Duel.Plausible(values)||memory.Read(values,checked((int)buckets*MostEntrants)) is not{}bytes)return null;
 // A zero byte at +4 marks an empty bucket.
 var result=new Dictionary<string,int[]>(StringComparer.Ordinal);for(int i=0;i<buckets;i++){int at=i*MostEntrants;if(bytes[at+4]==0)continue;long address=values+at;
  // A duplicate or unreadable key rejects the whole map, not just that bucket.

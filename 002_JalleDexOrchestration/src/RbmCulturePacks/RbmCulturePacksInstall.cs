@@ -220,6 +220,18 @@ public static class RbmCulturePacksInstall
         return open;
     }
 
+    /// <summary>
+    /// Moves every culture pack JalleDex prepared out of the Modules folder; false when none was installed. A pack that
+    /// stays where it is is reported as an IOException.
+    /// </summary>
+    public static bool Remove(string bannerlordRoot)
+    {
+        var outcome = CulturePackRemoval.RemoveAll(bannerlordRoot);
+        if (outcome.Left.Count > 0)
+            throw new IOException(string.Join("; ", outcome.Left.Select(left => $"{left.Name}: {left.Detail}")));
+        return outcome.Removed.Count > 0;
+    }
+
     /// <summary>Every culture module that has RBM armour on what is installed, in the order of RBM's armour parts.</summary>
     private static List<Source> Sources(string bannerlordRoot)
     {

@@ -274,13 +274,14 @@ namespace JalleDex.Core.Ck3
         /// A mod's replace_path over a folder drops what the layers below had
         /// directly in it before the mod's own files are added.
         /// </remarks>
-        public IReadOnlyList<string> Files(string folder, string pattern = "*.txt", bool recursive = false)
+        public IReadOnlyList<string> Files(string folder, string pattern = "*.txt", bool recursive = false, bool includeMods = true)
         {
             var top = Normal(folder);
             var found = new Dictionary<string, (string absolute, string directory)>(StringComparer.OrdinalIgnoreCase);
             var known = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { top };
 
-            for (var source = 0; source < _roots.Length; source++)
+            // Without the mods only the game's own layer is listed.
+            for (var source = 0; source < (includeMods ? _roots.Length : 1); source++)
             {
                 // A layer's replace_path empties the folder before that layer's own files are
                 // added, so the mod's files in it still count. Only files whose own folder equals

@@ -21,6 +21,8 @@ namespace JalleDex.Core.Ck3
       ExactRealm = ExactPrimaryTitle,
       TitleApproximation = HighestTierHeldApproximation,
       HeldTitle = HighestTierHeldApproximation,
-      RealmPointer = ExactPrimaryTitle
+      RealmPointer = ExactPrimaryTitle,
+      LandedRealm = ExactPrimaryTitle,
+      Achievement = HighestTierHeldApproximation
     }
 }

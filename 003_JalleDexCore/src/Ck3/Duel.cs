@@ -191,6 +191,12 @@ public enum DuelButtonState
 
     Idle = Hidden,
     Enabled = Lit,
+    Ready = Lit,
+    Offered = Greyed,
+    Blocked = Greyed,
+    Gated = Greyed,
+    Unverified = Greyed,
+    Unavailable = Greyed,
 }
 
 public static class DuelButton

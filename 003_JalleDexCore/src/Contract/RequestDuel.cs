@@ -10,7 +10,9 @@ namespace JalleDex.Core.Contract
         bool? Tournament = null,
         RequestRealmBanner HostBanner = null,
         string HostRealm = null,
-        bool? Sparring = null)
+        bool? Sparring = null,
+        bool? WinnerControlsLoser = null,
+        bool? Armoured = null)
     {
     }
 }
